@@ -20,6 +20,25 @@ namespace Importacao_XML
                 string textoXml = reader.GetString(0);
                 string ID = reader.GetSqlInt64(1).ToString();
                 string dataEmissao = DateTime.Parse(reader.GetString(2)).ToString("yyyy/MM/dd HH:mm:ss");
+                Insere_CTe(constring, textoXml, ID, dataEmissao);
+            }
+            conn.Close();
+            SqlConnection conn_UPDATE = new SqlConnection(constring);
+            conn_UPDATE.Open();
+            string upgQuery = @"UPDATE LORDEVIO_XML SET 
+                                                     STATUS = 1
+                                                    ,TIPO = 'CTe'
+                                                   
+                                                WHERE STATUS = 0 AND  ID IN (SELECT ID FROM LORDEVIO_CTE)";
+            SqlCommand command_upg = new SqlCommand(upgQuery, conn_UPDATE);
+            command_upg.ExecuteNonQuery();
+            conn_UPDATE.Close();
+        }
+
+        // Parse e insert de um CT-e (cteProc) em LORDEVIO_CTE; usado também por API_ARQUIVEI_CTE_SQLSERVER.
+        // statusImportacaoInicial: STATUS_IMPORTACAO dos registros novos (null = "Cliente não cadastrado").
+        internal static void Insere_CTe(string constring, string textoXml, string ID, string dataEmissao, string statusImportacaoInicial = null)
+        {
                 try {
                     XmlDocument xmlCte = new XmlDocument();
                     xmlCte.LoadXml(textoXml);
@@ -180,6 +199,7 @@ namespace Importacao_XML
                         XmlNodeList xListTomador3 = xmlCte.GetElementsByTagName("toma3");
                         string toma3_toma = (xListTomador3.Count > 0 ? xListTomador3[0].InnerText : "");
                         string statusImportacao = "Cliente não cadastrado";
+                        if (statusImportacaoInicial != null) { statusImportacao = statusImportacaoInicial; }
 
                         string usuario = "importador";
                         string data = DateTime.Now.ToString("yyyy/MM/dd HH:mm:ss");
@@ -349,18 +369,6 @@ namespace Importacao_XML
                 }
                 catch (Exception) {
                 }
-            }
-            conn.Close();
-            SqlConnection conn_UPDATE = new SqlConnection(constring);
-            conn_UPDATE.Open();
-            string upgQuery = @"UPDATE LORDEVIO_XML SET 
-                                                     STATUS = 1
-                                                    ,TIPO = 'CTe'
-                                                   
-                                                WHERE STATUS = 0 AND  ID IN (SELECT ID FROM LORDEVIO_CTE)";
-            SqlCommand command_upg = new SqlCommand(upgQuery, conn_UPDATE);
-            command_upg.ExecuteNonQuery();
-            conn_UPDATE.Close();
         }
     }
 }

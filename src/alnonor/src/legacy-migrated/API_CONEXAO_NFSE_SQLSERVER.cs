@@ -34,6 +34,24 @@ namespace Importacao_XML
                 int NumeroNFSe = dados.GetInt32(4);
                 XmlDocument Xml = new XmlDocument();
                 Xml.LoadXml(Xml_NFSe);
+                Insere_NFSe(constring, Xml, Id, DataEmissaoNFSe, SerieRPS, NumeroNFSe);
+            }
+            SqlConnection con2 = new SqlConnection(constring);
+            con2.Open();
+            string query = @"UPDATE LORDEVIO_XML SET 
+                                                     STATUS = 1
+                                                    ,TIPO = 'NFSe'
+                                                   
+                                                WHERE STATUS = 0 AND  ID IN (SELECT ID FROM LORDEVIO_NFSE)";
+            SqlCommand cmd = new SqlCommand(query, con2);
+            cmd.ExecuteNonQuery();
+            con2.Close();
+            condados.Close();
+        }
+
+        // Parse e insert de uma NFS-e (raiz Nfse, sem namespace) em LORDEVIO_NFSE; usado também por API_ARQUIVEI_NFSE_SQLSERVER.
+        internal static void Insere_NFSe(string constring, XmlDocument Xml, string Id, string DataEmissaoNFSe, string SerieRPS, int NumeroNFSe)
+        {
                 try
                 {
                     XmlElement Nfse = Xml.DocumentElement;
@@ -1277,18 +1295,6 @@ namespace Importacao_XML
                 {
 
                 }
-            }
-            SqlConnection con2 = new SqlConnection(constring);
-            con2.Open();
-            string query = @"UPDATE LORDEVIO_XML SET 
-                                                     STATUS = 1
-                                                    ,TIPO = 'NFSe'
-                                                   
-                                                WHERE STATUS = 0 AND  ID IN (SELECT ID FROM LORDEVIO_NFSE)";
-            SqlCommand cmd = new SqlCommand(query, con2);
-            cmd.ExecuteNonQuery();
-            con2.Close();
-            condados.Close();
         }
     }
 }

@@ -1,0 +1,136 @@
+-- Stand-in for the TOTVS RM ERP database: only the tables and columns Importacao_XML uses.
+
+CREATE TABLE TNFEENTRADA (
+    ID             INT,
+    CODCOLIGADA    INT,
+    CODFILIAL      INT,
+    CODCOLCFO      INT,
+    CODCFO         VARCHAR(25),
+    CHAVEACESSO    VARCHAR(100),
+    NUMERO         VARCHAR(50),
+    TIPOXML        INT,
+    STATUS         VARCHAR(1),
+    IDMOV          INT,
+    RECCREATEDBY   VARCHAR(50),
+    RECCREATEDON   DATETIME,
+    RECMODIFIEDBY  VARCHAR(50),
+    RECMODIFIEDON  DATETIME
+);
+
+CREATE TABLE TMOV (
+    CODCOLIGADA     INT,
+    IDMOV           INT,
+    USUARIOCRIACAO  VARCHAR(50),
+    RECCREATEDON    DATETIME,
+    STATUS          VARCHAR(1),
+    CHAVEACESSONFE  VARCHAR(100)
+);
+
+CREATE TABLE GUSUARIO (
+    CODUSUARIO  VARCHAR(50),
+    NOME        VARCHAR(255)
+);
+
+CREATE TABLE GFILIAL (
+    CODCOLIGADA  INT,
+    CODFILIAL    INT,
+    CGC          VARCHAR(20)
+);
+
+CREATE TABLE FCFO (
+    CODCOLIGADA               INT,
+    CODCFO                    VARCHAR(25),
+    NOMEFANTASIA              VARCHAR(100),
+    NOME                      VARCHAR(100),
+    CGCCFO                    VARCHAR(20),
+    PAGREC                    INT,
+    ATIVO                     INT,
+    PESSOAFISOUJUR            VARCHAR(1),
+    IDCFO                     INT,
+    TIPOCONTRIBUINTEINSS      INT,
+    DATACRIACAO               DATETIME,
+    RUA                       VARCHAR(100),
+    NUMERO                    VARCHAR(8),
+    COMPLEMENTO               VARCHAR(60),
+    BAIRRO                    VARCHAR(80),
+    CODMUNICIPIO              VARCHAR(20),
+    CIDADE                    VARCHAR(255),
+    CODETD                    VARCHAR(50),
+    CEP                       VARCHAR(20),
+    IDPAIS                    INT,
+    INSCRESTADUAL             VARCHAR(20),
+    INSCRMUNICIPAL            VARCHAR(20),
+    TELEFONE                  VARCHAR(50),
+    EMAIL                     VARCHAR(255),
+    DATAULTALTERACAO          DATETIME,
+    VALOROP1                  DECIMAL(18,4),
+    VALOROP2                  DECIMAL(18,4),
+    VALOROP3                  DECIMAL(18,4),
+    PATRIMONIO                DECIMAL(18,4),
+    NUMFUNCIONARIOS           INT,
+    CONTRIBUINTE              INT,
+    CFOIMOB                   INT,
+    VALFRETE                  DECIMAL(18,4),
+    TPTOMADOR                 INT,
+    CONTRIBUINTEISS           INT,
+    NUMDEPENDENTES            INT,
+    LIMITECREDITO             DECIMAL(18,4),
+    CATEGORIAAUTONOMO         INT,
+    REGIMEISS                 VARCHAR(1),
+    TIPOOPCOMBUSTIVEL         INT,
+    CALCULAAVP                INT,
+    NACIONALIDADE             INT,
+    USARCUMULATRETENCAOPAGAR  INT,
+    SITUACAONIF               INT,
+    TIPORENDIMENTO            VARCHAR(3),
+    FORMATRIBUTACAO           VARCHAR(2),
+    INOVAR_AUTO               VARCHAR(1),
+    APLICFORMULA              VARCHAR(1),
+    ENTIDADEEXECUTORAPAA      VARCHAR(1),
+    APOSENTADOOUPENSIONISTA   VARCHAR(1),
+    ISENTOTRIBUTOS            VARCHAR(1),
+    SOCIOCOOPERADO            VARCHAR(1),
+    RECCREATEDBY              VARCHAR(50),
+    RECCREATEDON              DATETIME,
+    RECMODIFIEDBY             VARCHAR(50),
+    RECMODIFIEDON             DATETIME
+);
+
+CREATE TABLE GAUTOINC (
+    CODCOLIGADA    INT,
+    CODSISTEMA     VARCHAR(1),
+    CODAUTOINC     VARCHAR(50),
+    NOMETABELA     VARCHAR(50),
+    VALAUTOINC     INT,
+    RECMODIFIEDBY  VARCHAR(50),
+    RECMODIFIEDON  DATETIME
+);
+
+CREATE TABLE FPARAM (
+    CODCOLIGADA  INT,
+    ID           INT,
+    INTEIRO      INT,
+    TEXTO        VARCHAR(255)
+);
+
+CREATE TABLE GCOLIGADA (
+    CODCOLIGADA  INT
+);
+
+CREATE TABLE DMUNICIPIO (
+    CODETDMUNICIPIO  VARCHAR(2),
+    CODMUNICIPIO     VARCHAR(20),
+    NOMEMUNICIPIO    VARCHAR(255)
+);
+
+CREATE TABLE DCODIFICACAOMUNICIPIO (
+    CODETDMUNICIPIO     VARCHAR(2),
+    CODMUNICIPIO        VARCHAR(20),
+    IDCLASSIFMUNICIPIO  INT,
+    CODIGO              VARCHAR(20)
+);
+
+CREATE TABLE DCLASSIFMUNICIPIO (
+    IDCLASSIFMUNICIPIO  INT,
+    DESCRICAO           VARCHAR(100)
+);
