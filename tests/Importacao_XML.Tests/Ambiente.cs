@@ -1,4 +1,5 @@
 using System.Data.SqlClient;
+using System.Reflection;
 using QiveStub;
 using SqlServerStub;
 
@@ -53,12 +54,7 @@ namespace Importacao_XML.Tests
             return File.Exists(arquivo) ? File.ReadAllLines(arquivo) : new string[0];
         }
 
-        static string AcharRaiz()
-        {
-            var d = new DirectoryInfo(AppContext.BaseDirectory);
-            while (!File.Exists(Path.Combine(d.FullName, "Importacao_XML.sln"))) d = d.Parent;
-            return d.FullName;
-        }
+        static string AcharRaiz() => typeof(Ambiente).Assembly.GetCustomAttributes<System.Reflection.AssemblyMetadataAttribute>().Single(a => a.Key == "Raiz").Value;
 
         public int Executa(string sql, params (string, object)[] parametros)
         {
