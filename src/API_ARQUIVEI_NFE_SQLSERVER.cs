@@ -257,7 +257,7 @@ namespace Importacao_XML
                 string id = reader.GetSqlInt64(1).ToString();
                 string dataInicio = DateTime.Parse(reader.GetString(2)).ToString("yyyy/MM/dd HH:mm:ss");
                 XmlDocument xmlDoc = new XmlDocument();
-                xmlDoc.LoadXml(xmlTexto);
+                xmlDoc.LoadXml(Convertxml(xmlTexto));
                 XmlNamespaceManager nsmgr = new XmlNamespaceManager(xmlDoc.NameTable);
                 nsmgr.AddNamespace("nfe", "http://www.portalfiscal.inf.br/nfe");
                 // Processamento de cada registro XML em Xml e insert na tabela final

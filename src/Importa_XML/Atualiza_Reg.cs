@@ -1587,7 +1587,6 @@ namespace Importacao_XML
             {
 
             }
-            sqlConn.Close();
 
 
             try
@@ -2085,6 +2084,7 @@ namespace Importacao_XML
 
                                     delete from lordevio_eventos
                                     delete from LORDEVIO_EVENTOS_CTE
+                                    delete from LORDEVIO_EVENTOS_NFSE
                                     delete from lordevio_xml where tipo in ( 'events','events-cte') 
 
                                     commit
@@ -2103,7 +2103,7 @@ namespace Importacao_XML
                                     begin tran
 
                                     delete from lordevio_xml
-                                    UPDATE LORDEVIO_CONFIG SET VALOR = '0' where CHAVE = 'CONEXAONFE_ULTIMOID'
+                                    UPDATE LORDEVIO_CONFIG SET VALOR = '0' where CHAVE IN ('CONEXAONFE_ULTIMOID','RESETALL')
 
                                     commit
 
@@ -2482,7 +2482,7 @@ namespace Importacao_XML
                                            ,@recmodifiedby
                                            ,@recmodifiedon
                                            from LORDEVIO_NFSE 
-                                           INNER JOIN LORDEVIO_XML ON LORDEVIO_NFSE.ID = LORDEVIO_XML.ID
+                                           INNER JOIN LORDEVIO_XML ON LORDEVIO_NFSE.ID = LORDEVIO_XML.ID AND LORDEVIO_XML.TIPO = 'NFSe'
                                            WHERE DATAEMISSAO < (GETDATE()-@expurgo_dias)
                                            and not exists (select id from lordevio_expxml where tipo = 'NFSE' and chaveacesso = lordevio_nfse.chaveacesso )
                                            and STATUS_IMPORTACAO in ('Integrado a movimento','Evento de Cancelamento','Manifesto Confirmado')";

@@ -116,7 +116,7 @@ namespace Importacao_XML
                                 WHERE DOC.CODCOLIGADA IS NOT NULL
                                   AND EXISTS (SELECT 1 FROM FCFO F WITH (NOLOCK)
                                                WHERE REPLACE(REPLACE(REPLACE(F.CGCCFO, '.', ''), '/', ''), '-', '') = DOC.CNPJ_CFO
-                                                 AND (F.CODCOLIGADA = DOC.CODCOLIGADA OR F.CODCOLIGADA = 0));";
+                                                 AND (F.CODCOLIGADA = DOC.CODCOLIGADA OR (F.CODCOLIGADA = 0 AND NOT EXISTS (SELECT 1 FROM FPARAM P WITH (NOLOCK) WHERE P.CODCOLIGADA = DOC.CODCOLIGADA AND P.ID = 78 AND P.INTEIRO = 0))));";
 
             SqlConnection sqlConn = new SqlConnection(constring);
             try

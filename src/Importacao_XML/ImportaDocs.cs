@@ -328,6 +328,10 @@ namespace Importacao_XML
                 Importa_CADFOR.Cadfor_NFe(constring2);
                 Importa_CADFOR.Cadfor_NFSe(constring2);
                 Importa_CADFOR.Cadfor_CTe(constring2);
+                Importa_CADFOR.FCFO_NFSe(constring2);
+                Importa_CADFOR.FCFO_NFe(constring2);
+                Importa_CADFOR.FCFO_CTe(constring2);
+                Importa_CADFOR.FCFO_CTe_Remet(constring2);
             }
 
             if (ITEM_NFE == 1)

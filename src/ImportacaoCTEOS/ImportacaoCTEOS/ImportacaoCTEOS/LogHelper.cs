@@ -7,9 +7,9 @@ namespace Importacao_XML
     {
         private static int coderro = 0;
         private static string reccreatedby = "importador";
-        private static string reccreatedon = DateTime.Now.ToString("yyyy/MM/dd HH:mm:ss");
+        private static string reccreatedon => DateTime.Now.ToString("yyyy/MM/dd HH:mm:ss");
         private static string recmodifiedby = "importador";
-        private static string recmodifiedon = DateTime.Now.ToString("yyyy/MM/dd HH:mm:ss");
+        private static string recmodifiedon => DateTime.Now.ToString("yyyy/MM/dd HH:mm:ss");
 
         public static void InserirLog(SqlConnection connection, int coderro, DateTime datahora, string mensagem)
         {

@@ -1,0 +1,24 @@
+namespace Importacao_XML.Tests
+{
+    public class ItensNFeTests
+    {
+        [Fact]
+        public void Itens_da_NFe_vao_para_LORDEVIO_NFEITEM_uma_vez()
+        {
+            using var amb = new Ambiente();
+            amb.Config("DESABILITA_API", "1");
+            amb.Config("ITEM_NFE", "1");
+            amb.Config("ATUALIZA_MD", "1");
+            amb.InsereXml(1, "NFe", DocumentosUtilities.NFeComItem("35250311111111000111550010000001011000001011", "101", "11111111000111", "10.50"));
+            amb.InsereXml(2, "NFe", DocumentosUtilities.NFeComItem("35250311111111000111550010000001021000001021", "102", "11111111000111", "20.25"));
+
+            ImportaDocs.Importa_Docs(amb.ConnectionString);
+            ImportaDocs.Importa_Docs(amb.ConnectionString);
+
+            var itens = amb.Linhas("SELECT CHAVEACESSO, ITEM, CODPRD, QCOM, VPROD FROM LORDEVIO_NFEITEM ORDER BY CHAVEACESSO");
+            Assert.Equal(2, itens.Count);
+            Assert.Equal(new object[] { "35250311111111000111550010000001011000001011", 1, "P1", 2m, 10.50m }, itens[0]);
+            Assert.Equal(20.25m, itens[1][4]);
+        }
+    }
+}
