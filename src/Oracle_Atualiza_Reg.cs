@@ -35,7 +35,7 @@ namespace Importacao_XML
                                             FROM fcfo f
                                             WHERE REPLACE(REPLACE(REPLACE(f.cgccfo, '.', ''), '/', ''), '-', '') = z.cnpj_emissor
                                           )
-                                      AND z.status_importacao <> :Status
+                                      AND z.status_importacao <> :Status;
                                     COMMIT; END; ";
 
             using (OracleCommand myCommand = new OracleCommand(SQLString, OracleCn))
@@ -55,7 +55,7 @@ namespace Importacao_XML
                                             FROM fcfo f
                                             WHERE REPLACE(REPLACE(REPLACE(f.cgccfo, '.', ''), '/', ''), '-', '') = z.cnpj_emissor
                                           )
-                                      AND z.status_importacao <> :Status
+                                      AND z.status_importacao <> :Status;
                                         COMMIT; 
                                         END;";
 
@@ -76,7 +76,7 @@ namespace Importacao_XML
                                             FROM fcfo f
                                             WHERE REPLACE(REPLACE(REPLACE(f.cgccfo, '.', ''), '/', ''), '-', '') = z.cnpj_transp
                                           )
-                                      AND z.status_importacao <> :Status
+                                      AND z.status_importacao <> :Status;
                                         COMMIT; END;
                                         ";
 
@@ -96,7 +96,7 @@ namespace Importacao_XML
                                     WHERE EXISTS (
                                             SELECT 1 
                                             FROM tnfeentrada t
-                                            WHERE z.chaveacesso = t.chaveacesso)
+                                            WHERE z.chaveacesso = t.chaveacesso);
                                     COMMIT; END;
                                           ";
             using (OracleCommand myCommand = new OracleCommand(SQLString, OracleCn))
@@ -115,7 +115,7 @@ namespace Importacao_XML
                                         SELECT 1 
                                         FROM tnfeentrada t
                                         WHERE SUBSTR(z.chaveacesso, 1, 45) = SUBSTR(t.chaveacesso, 1, 45)
-                                          AND z.NUMERONFE = t.NUMERO)
+                                          AND z.NUMERONFE = t.NUMERO);
                                     COMMIT; END;
                                     ";
             using (OracleCommand myCommand = new OracleCommand(SQLString, OracleCn))
@@ -133,7 +133,7 @@ namespace Importacao_XML
                                     WHERE EXISTS (
                                         SELECT 1 
                                         FROM tnfeentrada t
-                                        WHERE z.chaveacesso = t.chaveacesso) 
+                                        WHERE z.chaveacesso = t.chaveacesso); 
                                     COMMIT; END;
                                     ";
             using (OracleCommand myCommand = new OracleCommand(SQLString, OracleCn))
@@ -162,7 +162,7 @@ namespace Importacao_XML
                                                               'Cancelamento registrado', 
                                                               'Cancelamento', 
                                                               'Operacao nao Realizada'))
-                                    )
+                                    );
                                     COMMIT; END;";
 
             using (OracleCommand myCommand = new OracleCommand(SQLString, OracleCn))
@@ -190,7 +190,7 @@ namespace Importacao_XML
                                                               'Cancelamento homologado', 
                                                               'Cancelamento registrado', 
                                                               'Cancelamento', 
-                                                              'Operacao nao Realizada')))
+                                                              'Operacao nao Realizada')));
                                     COMMIT; END;";
 
             using (OracleCommand myCommand = new OracleCommand(SQLString, OracleCn))
@@ -218,7 +218,7 @@ namespace Importacao_XML
                                                               'Cancelamento homologado', 
                                                               'Cancelamento registrado', 
                                                               'Cancelamento', 
-                                                              'Operacao nao Realizada')))
+                                                              'Operacao nao Realizada')));
                                         COMMIT; END;";
 
             using (OracleCommand myCommand = new OracleCommand(SQLString, OracleCn))
@@ -242,7 +242,7 @@ namespace Importacao_XML
                                                            'Cancelamento homologado', 
                                                            'Cancelamento registrado', 
                                                            'Cancelamento', 
-                                                           'Operacao nao Realizada'))
+                                                           'Operacao nao Realizada'));
                                         COMMIT; END;";
 
 
@@ -264,7 +264,7 @@ namespace Importacao_XML
                                         WHERE A.CHAVEACESSO = B.CHAVEACESSO 
                                           AND A.IDMOV IS NOT NULL
                                     ) 
-                                    AND B.STATUS_IMPORTACAO <> :Status
+                                    AND B.STATUS_IMPORTACAO <> :Status;
                                     COMMIT; END;";
 
             using (OracleCommand myCommand = new OracleCommand(SQLString, OracleCn))
@@ -286,7 +286,7 @@ namespace Importacao_XML
                                         WHERE A.CHAVEACESSO = B.CHAVEACESSO 
                                           AND A.IDMOV IS NOT NULL
                                     ) 
-                                    AND B.STATUS_IMPORTACAO <> :Status
+                                    AND B.STATUS_IMPORTACAO <> :Status;
                                     COMMIT; END;";
 
             using (OracleCommand myCommand = new OracleCommand(SQLString, OracleCn))
@@ -308,7 +308,7 @@ namespace Importacao_XML
                                         WHERE A.CHAVEACESSO = B.CHAVEACESSO 
                                           AND A.IDMOV IS NOT NULL
                                     ) 
-                                    AND B.STATUS_IMPORTACAO <> :Status
+                                    AND B.STATUS_IMPORTACAO <> :Status;
                                     COMMIT; END;   ";
 
             using (OracleCommand myCommand = new OracleCommand(SQLString, OracleCn))
@@ -327,7 +327,7 @@ namespace Importacao_XML
                                         SELECT 1 
                                         FROM GFILIAL 
                                         WHERE REPLACE(REPLACE(REPLACE(GFILIAL.CGC,'.',''),'/',''),'-','') = 
-                                              REPLACE(REPLACE(REPLACE(A.CNPJ_DESTINATARIO,'.',''),'/',''),'-',''))
+                                              REPLACE(REPLACE(REPLACE(A.CNPJ_DESTINATARIO,'.',''),'/',''),'-',''));
                                         COMMIT; END;";
 
             using (OracleCommand myCommand = new OracleCommand(SQLString, OracleCn))
@@ -346,7 +346,7 @@ namespace Importacao_XML
                                         SELECT 1 
                                         FROM GFILIAL 
                                         WHERE REPLACE(REPLACE(REPLACE(GFILIAL.CGC,'.',''),'/',''),'-','') = 
-                                              REPLACE(REPLACE(REPLACE(A.CNPJ_DESTINATARIO,'.',''),'/',''),'-',''))
+                                              REPLACE(REPLACE(REPLACE(A.CNPJ_DESTINATARIO,'.',''),'/',''),'-',''));
                                         COMMIT; END;";
 
             using (OracleCommand myCommand = new OracleCommand(SQLString, OracleCn))
@@ -367,7 +367,7 @@ namespace Importacao_XML
                                         SELECT 1 
                                         FROM GFILIAL 
                                         WHERE REPLACE(REPLACE(REPLACE(GFILIAL.CGC,'.',''),'/',''),'-','') = 
-                                              REPLACE(REPLACE(REPLACE(A.CNPJ_REMET,'.',''),'/',''),'-',''))
+                                              REPLACE(REPLACE(REPLACE(A.CNPJ_REMET,'.',''),'/',''),'-',''));
                                         COMMIT; END;";
 
             using (OracleCommand myCommand = new OracleCommand(SQLString, OracleCn))
@@ -388,7 +388,7 @@ namespace Importacao_XML
                                         SELECT 1 
                                         FROM GFILIAL 
                                         WHERE REPLACE(REPLACE(REPLACE(GFILIAL.CGC,'.',''),'/',''),'-','') = 
-                                              REPLACE(REPLACE(REPLACE(A.CNPJ_EXPED,'.',''),'/',''),'-',''))
+                                              REPLACE(REPLACE(REPLACE(A.CNPJ_EXPED,'.',''),'/',''),'-',''));
                                         COMMIT; END;";
 
             using (OracleCommand myCommand = new OracleCommand(SQLString, OracleCn))
@@ -409,7 +409,7 @@ namespace Importacao_XML
                                         SELECT 1 
                                         FROM GFILIAL 
                                         WHERE REPLACE(REPLACE(REPLACE(GFILIAL.CGC,'.',''),'/',''),'-','') = 
-                                              REPLACE(REPLACE(REPLACE(A.CNPJ_RECEB,'.',''),'/',''),'-',''))
+                                              REPLACE(REPLACE(REPLACE(A.CNPJ_RECEB,'.',''),'/',''),'-',''));
                                         COMMIT; END;";
 
             using (OracleCommand myCommand = new OracleCommand(SQLString, OracleCn))
@@ -430,7 +430,7 @@ namespace Importacao_XML
                                         SELECT 1 
                                         FROM GFILIAL 
                                         WHERE REPLACE(REPLACE(REPLACE(GFILIAL.CGC,'.',''),'/',''),'-','') = 
-                                              REPLACE(REPLACE(REPLACE(A.CNPJ_DEST,'.',''),'/',''),'-',''))
+                                              REPLACE(REPLACE(REPLACE(A.CNPJ_DEST,'.',''),'/',''),'-',''));
                                         COMMIT; END;";
 
             using (OracleCommand myCommand = new OracleCommand(SQLString, OracleCn))
@@ -450,7 +450,7 @@ namespace Importacao_XML
                                         SELECT 1 
                                         FROM LORDEVIO_API B 
                                         WHERE A.CHAVEACESSO = B.CHAVEACESSO
-                                        AND B.STATUS = 2 )
+                                        AND B.STATUS = 2 );
                                     COMMIT; END;";
 
             using (OracleCommand myCommand = new OracleCommand(SQLString, OracleCn))
@@ -470,7 +470,7 @@ namespace Importacao_XML
                                         SELECT 1 
                                         FROM LORDEVIO_API B 
                                         WHERE A.CHAVEACESSO = B.CHAVEACESSO
-                                        AND B.STATUS = 2  )
+                                        AND B.STATUS = 2  );
                                         COMMIT; END;";
 
             using (OracleCommand myCommand = new OracleCommand(SQLString, OracleCn))
@@ -490,7 +490,7 @@ namespace Importacao_XML
                                               AND EXISTS (
                                                   SELECT 1 
                                                   FROM LORDEVIO_NFE 
-                                                  WHERE chaveacesso = SUBSTR(UTL_I18N.STRING_TO_RAW(lordevio_xml.XML_TEXTO), 130, 44))
+                                                  WHERE chaveacesso = SUBSTR(UTL_I18N.STRING_TO_RAW(lordevio_xml.XML_TEXTO), 130, 44));
                                             COMMIT; END;";
 
             using (OracleCommand myCommand = new OracleCommand(SQLString, OracleCn))
@@ -507,7 +507,7 @@ namespace Importacao_XML
                                               AND EXISTS (
                                                   SELECT 1 
                                                   FROM LORDEVIO_CTE 
-                                                  WHERE chaveacesso = SUBSTR(UTL_I18N.STRING_TO_RAW(lordevio_xml.XML_TEXTO), 144, 44))
+                                                  WHERE chaveacesso = SUBSTR(UTL_I18N.STRING_TO_RAW(lordevio_xml.XML_TEXTO), 144, 44));
                                             COMMIT; END;";
 
             using (OracleCommand myCommand = new OracleCommand(SQLString, OracleCn))
@@ -524,7 +524,7 @@ namespace Importacao_XML
                                               AND EXISTS (
                                                   SELECT 1 
                                                   FROM LORDEVIO_CTE 
-                                                  WHERE chaveacesso = SUBSTR(UTL_I18N.STRING_TO_RAW(lordevio_xml.XML_TEXTO), 130, 44))
+                                                  WHERE chaveacesso = SUBSTR(UTL_I18N.STRING_TO_RAW(lordevio_xml.XML_TEXTO), 130, 44));
                                             COMMIT; END;";
 
             using (OracleCommand myCommand = new OracleCommand(SQLString, OracleCn))
@@ -541,7 +541,7 @@ namespace Importacao_XML
                                               AND EXISTS (
                                                   SELECT 1 
                                                   FROM LORDEVIO_NFE 
-                                                  WHERE chaveacesso = SUBSTR(UTL_I18N.STRING_TO_RAW(lordevio_xml.XML_TEXTO), 87, 44))
+                                                  WHERE chaveacesso = SUBSTR(UTL_I18N.STRING_TO_RAW(lordevio_xml.XML_TEXTO), 87, 44));
                                                 COMMIT; END;";
 
             using (OracleCommand myCommand = new OracleCommand(SQLString, OracleCn))
@@ -558,7 +558,7 @@ namespace Importacao_XML
                                           WHERE ID = 78 AND INTEIRO = 0
                                       ) 
                                       AND RECCREATEDBY = 'importador' 
-                                      AND idmov IS NULL
+                                      AND idmov IS NULL;
                                     COMMIT; END;";
 
             using (OracleCommand myCommand = new OracleCommand(SQLString, OracleCn))
@@ -575,7 +575,7 @@ namespace Importacao_XML
                                           AND STATUS_IMPORTACAO = 'Evento de Cancelamento' 
                                           AND IDMOV IS NULL 
                                           AND STATUS <> 'C' 
-                                          AND B.RECCREATEDBY = 'importador')
+                                          AND B.RECCREATEDBY = 'importador');
                                     COMMIT; END;";
 
             using (OracleCommand myCommand = new OracleCommand(SQLString, OracleCn))
@@ -592,7 +592,7 @@ namespace Importacao_XML
                                               AND STATUS_IMPORTACAO = 'Evento de Cancelamento' 
                                               AND IDMOV IS NULL 
                                               AND STATUS <> 'C' 
-                                              AND B.RECCREATEDBY = 'importador')
+                                              AND B.RECCREATEDBY = 'importador');
                                           COMMIT; END;";
 
             using (OracleCommand myCommand = new OracleCommand(SQLString, OracleCn))
@@ -614,7 +614,7 @@ namespace Importacao_XML
                                         FROM tmov a
                                         INNER JOIN lordevio_nfse b ON a.CHAVEACESSONFE = b.CODIGOVERIFICACAO
                                         WHERE b.chaveacesso = c.chaveacesso 
-                                          AND a.status <> 'C')
+                                          AND a.status <> 'C');
                                     COMMIT; END;";
 
             using (OracleCommand myCommand = new OracleCommand(SQLString, OracleCn))
@@ -629,7 +629,7 @@ namespace Importacao_XML
                                       AND EXISTS (
                                           SELECT 1
                                           FROM tmov a
-                                          WHERE a.CHAVEACESSONFE = b.CODIGOVERIFICACAO)
+                                          WHERE a.CHAVEACESSONFE = b.CODIGOVERIFICACAO);
                                         COMMIT; END;";
 
             using (OracleCommand myCommand = new OracleCommand(SQLString, OracleCn))
@@ -644,7 +644,7 @@ namespace Importacao_XML
                                         SELECT 1
                                         FROM TNFEENTRADA a
                                         WHERE b.CHAVEACESSO = a.CHAVEACESSO
-                                          AND a.IDMOV IS NULL)
+                                          AND a.IDMOV IS NULL);
                                     COMMIT; END;";
 
             using (OracleCommand myCommand = new OracleCommand(SQLString, OracleCn))
@@ -655,7 +655,7 @@ namespace Importacao_XML
             SQLString = @"BEGIN
                                     UPDATE LORDEVIO_CONFIG
                                     SET VALOR = 'QIVE'
-                                    WHERE VALOR = 'ARQUIVEI' AND CHAVE = 'AMBIENTE'
+                                    WHERE VALOR = 'ARQUIVEI' AND CHAVE = 'AMBIENTE';
                                     COMMIT; END;";
 
             using (OracleCommand myCommand = new OracleCommand(SQLString, OracleCn))
@@ -1413,7 +1413,7 @@ namespace Importacao_XML
 
             OracleCn.Open();
 
-            string selectQuery = "SELECT NVL(TO_NUMBER((SELECT VALOR FROM LORDEVIO_CONFIG WHERE CHAVE = 'EXPURGO_DIAS')), 0) AS EXPURGO_DIAS";
+            string selectQuery = "SELECT NVL(TO_NUMBER((SELECT VALOR FROM LORDEVIO_CONFIG WHERE CHAVE = 'EXPURGO_DIAS')), 0) AS EXPURGO_DIAS FROM DUAL";
 
             using (OracleCommand selectCommand = new OracleCommand(selectQuery, OracleCn))
             {
@@ -1470,7 +1470,7 @@ namespace Importacao_XML
                                                                     WHERE tipo = 'NFE' 
                                                                         AND chaveacesso = lordevio_nfe.chaveacesso
                                                                 )
-                                                                AND STATUS_IMPORTACAO IN ('Integrado a movimento', 'Evento de Cancelamento', 'Manifesto Confirmado');
+                                                                AND STATUS_IMPORTACAO IN ('Integrado a movimento', 'Evento de Cancelamento', 'Manifesto Confirmado')
                                                             ";
 
             using (OracleCommand myCommand = new OracleCommand(insertQuery, OracleCn1))
@@ -1518,7 +1518,7 @@ namespace Importacao_XML
                                                             FROM 
                                                                 LORDEVIO_NFSE 
                                                             INNER JOIN 
-                                                                LORDEVIO_XML ON LORDEVIO_NFSE.ID = LORDEVIO_XML.ID
+                                                                LORDEVIO_XML ON LORDEVIO_NFSE.ID = LORDEVIO_XML.ID AND LORDEVIO_XML.TIPO = 'NFSe'
                                                             WHERE 
                                                                 DATAEMISSAO < (SYSDATE - :expurgo_dias)  -- Use SYSDATE instead of GETDATE()
                                                                 AND NOT EXISTS (
@@ -1527,7 +1527,7 @@ namespace Importacao_XML
                                                                     WHERE tipo = 'NFSE' 
                                                                     AND chaveacesso = lordevio_nfse.chaveacesso 
                                                                 )
-                                                                AND STATUS_IMPORTACAO IN ('Integrado a movimento', 'Evento de Cancelamento', 'Manifesto Confirmado');
+                                                                AND STATUS_IMPORTACAO IN ('Integrado a movimento', 'Evento de Cancelamento', 'Manifesto Confirmado')
                                                             ";
 
             using (OracleCommand myCommand = new OracleCommand(insertQuery1, OracleCn1))
@@ -1578,7 +1578,7 @@ namespace Importacao_XML
                                                                     WHERE tipo = 'CTE' 
                                                                     AND chaveacesso = lordevio_cte.chaveacesso 
                                                                 )
-                                                                AND STATUS_IMPORTACAO IN ('Integrado a movimento', 'Evento de Cancelamento', 'Manifesto Confirmado');
+                                                                AND STATUS_IMPORTACAO IN ('Integrado a movimento', 'Evento de Cancelamento', 'Manifesto Confirmado')
                                                             ";
 
             using (OracleCommand myCommand = new OracleCommand(insertQuery2, OracleCn1))
@@ -1598,7 +1598,7 @@ namespace Importacao_XML
                                                 SELECT 1 
                                                 FROM lordevio_expxml 
                                                 WHERE lordevio_expxml.id = lordevio_xml.id 
-                                                AND lordevio_expxml.tipo = lordevio_xml.tipo
+                                                AND lordevio_expxml.tipo = UPPER(lordevio_xml.tipo)
                                             );
 
                                             COMMIT; 

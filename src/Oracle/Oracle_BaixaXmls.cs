@@ -83,9 +83,8 @@ namespace Importacao_XML.Oracle
                         using (var cmd = new OracleCommand(queryparametrosapi, oracleConnection))
                         {
                             // Adicionar parâmetros para evitar SQL Injection
-                            cmd.Parameters.Add("@CHAVE", OracleDbType.Varchar2).Value = chave;
-                            cmd.Parameters.Add("@XML_TEXTO", OracleDbType.Varchar2).Value = xmlDecoded;
                             cmd.Parameters.Add("@ID", OracleDbType.Int64).Value = cursor;
+                            cmd.Parameters.Add("@XML_TEXTO", OracleDbType.Varchar2).Value = xmlDecoded;
                             cmd.Parameters.Add("@RECCREATEDBY", OracleDbType.Varchar2).Value = RecCreatedBy;
                             cmd.Parameters.Add("@RECCREATEDON", OracleDbType.Date).Value = RecCreatedOn;
                             cmd.Parameters.Add("@RECMODIFIEDBY", OracleDbType.Varchar2).Value = RecModifiedBy;
@@ -176,9 +175,8 @@ namespace Importacao_XML.Oracle
                         using (var cmd = new OracleCommand(queryparametrosapi, oracleConnection))
                         {
                             // Adicionar parâmetros para evitar SQL Injection
-                            cmd.Parameters.Add("@CHAVE", OracleDbType.Varchar2).Value = chave;
-                            cmd.Parameters.Add("@XML_TEXTO", OracleDbType.Varchar2).Value = xmlDecoded;
                             cmd.Parameters.Add("@ID", OracleDbType.Int64).Value = cursor;
+                            cmd.Parameters.Add("@XML_TEXTO", OracleDbType.Varchar2).Value = xmlDecoded;
                             cmd.Parameters.Add("@RECCREATEDBY", OracleDbType.Varchar2).Value = RecCreatedBy;
                             cmd.Parameters.Add("@RECCREATEDON", OracleDbType.Date).Value = RecCreatedOn;
                             cmd.Parameters.Add("@RECMODIFIEDBY", OracleDbType.Varchar2).Value = RecModifiedBy;
@@ -268,9 +266,8 @@ namespace Importacao_XML.Oracle
                         using (var cmd = new OracleCommand(queryparametrosapi, oracleConnection))
                         {
                             // Adicionar parâmetros para evitar SQL Injection
-                            cmd.Parameters.Add("@CHAVE", OracleDbType.Varchar2).Value = chave;
-                            cmd.Parameters.Add("@XML_TEXTO", OracleDbType.Varchar2).Value = xmlDecoded;
                             cmd.Parameters.Add("@ID", OracleDbType.Int64).Value = cursor;
+                            cmd.Parameters.Add("@XML_TEXTO", OracleDbType.Varchar2).Value = xmlDecoded;
                             cmd.Parameters.Add("@RECCREATEDBY", OracleDbType.Varchar2).Value = RecCreatedBy;
                             cmd.Parameters.Add("@RECCREATEDON", OracleDbType.Date).Value = RecCreatedOn;
                             cmd.Parameters.Add("@RECMODIFIEDBY", OracleDbType.Varchar2).Value = RecModifiedBy;
@@ -360,9 +357,8 @@ namespace Importacao_XML.Oracle
                         using (var cmd = new OracleCommand(queryparametrosapi, oracleConnection))
                         {
                             // Adicionar parâmetros para evitar SQL Injection
-                            cmd.Parameters.Add("@CHAVE", OracleDbType.Varchar2).Value = chave;
-                            cmd.Parameters.Add("@XML_TEXTO", OracleDbType.Varchar2).Value = xmlDecoded;
                             cmd.Parameters.Add("@ID", OracleDbType.Int64).Value = cursor;
+                            cmd.Parameters.Add("@XML_TEXTO", OracleDbType.Varchar2).Value = xmlDecoded;
                             cmd.Parameters.Add("@RECCREATEDBY", OracleDbType.Varchar2).Value = RecCreatedBy;
                             cmd.Parameters.Add("@RECCREATEDON", OracleDbType.Date).Value = RecCreatedOn;
                             cmd.Parameters.Add("@RECMODIFIEDBY", OracleDbType.Varchar2).Value = RecModifiedBy;
@@ -470,7 +466,7 @@ namespace Importacao_XML.Oracle
                                 INNER JOIN 
                                     GUSUARIO D ON C.USUARIOCRIACAO = D.CODUSUARIO
                                 WHERE 
-                                    A.STATUS <> 2;";
+                                    A.STATUS <> 2";
 
             var connection = new OracleConnection(constring);
             connection.Open();

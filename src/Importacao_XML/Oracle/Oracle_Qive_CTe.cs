@@ -17,7 +17,7 @@ namespace Importacao_XML.Oracle
                                            NVL((SELECT VALOR FROM LORDEVIO_CONFIG WHERE CHAVE = 'DATAINICIO'), '01/01/1900') AS DATAINICIO
                                     FROM   lordevio_xml
                                     WHERE  status = 0
-                                      AND  tipo = 'CTe';";
+                                      AND  tipo = 'CTe'";
             OracleConnection DbConn = new OracleConnection(constring);
 
 
@@ -267,10 +267,12 @@ namespace Importacao_XML.Oracle
                          :CNPJ_EXPED, :NOME_EXPED, :CNPJ_RECEB, :NOME_RECEB, :VTPREST, :VLRECEB, :VTTRIB, :VTCARGA,
                          :PRODUTO, :UNIDADE, :TPMED, :QTD_CARGA, :RNTRC, :TOMA3, :TOMA4, :STATUS_IMPORTACAO,
                          :XML_TEXTO, :ID, :RECCREATEDBY, :RECCREATEDON, :RECMODIFIEDBY, :RECMODIFIEDON
+                  FROM DUAL
                   WHERE :DATAEMISSAO >= :DATAEMISSAOCTE
                     AND NOT EXISTS (SELECT 1 FROM LORDEVIO_CTE WHERE CHAVEACESSO = :CHAVEACESSO)";
 
                         OracleCommand cmd = new OracleCommand(query, DbConn);
+                        cmd.BindByName = true;
 
                         cmd.Parameters.Add(new OracleParameter("CHAVEACESSO", chCTe));
                         cmd.Parameters.Add(new OracleParameter("PROTOCOLO", nProt));

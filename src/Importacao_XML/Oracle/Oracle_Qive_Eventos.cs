@@ -15,7 +15,7 @@ namespace Importacao_XML.Oracle
                                     ,id
                                     ,NVL((SELECT VALOR  FROM LORDEVIO_CONFIG WHERE CHAVE = 'DATAINICIO'), '01/01/1900') AS DATAINICIO
                                      FROM lordevio_xml
-                                     WHERE status = 0 AND tipo = 'events';";
+                                     WHERE status = 0 AND tipo = 'events'";
             OracleConnection connection = new OracleConnection(constring);
             connection.Open();
             OracleCommand command = new OracleCommand(query, connection);
@@ -103,7 +103,7 @@ namespace Importacao_XML.Oracle
                                                                            :RECMODIFIEDON
                                                                     FROM dual
                                                                     WHERE :DATAEVENTO >= :DATAEMISSAOEVT
-                                                                      AND :ID NOT IN (SELECT ID FROM LORDEVIO_EVENTOS);";
+                                                                      AND :ID NOT IN (SELECT ID FROM LORDEVIO_EVENTOS)";
 
                         OracleCommand commandinsert = new OracleCommand(query, connection);
                         commandinsert.BindByName = true;

@@ -22,7 +22,7 @@ namespace Importacao_XML.Oracle
                                     FROM lordevio_xml
                                     WHERE status = 0
                                       AND tipo = 'NFSe'
-                                    ORDER BY id;
+                                    ORDER BY id
                                     ";
 
             OracleConnection con = new OracleConnection(constring);
@@ -523,7 +523,7 @@ namespace Importacao_XML.Oracle
                           ALIQUOTAINSS, VLRETOUTRAS, RETIDO, DESCONTOCONDICIONADO, DESCONTOINCONDICIONADO,
                           DISCRIMINACAO, CODIGOVERIFICACAO, XML_TEXTO, ID, RECCREATEDBY, RECCREATEDON,
                           RECMODIFIEDBY, RECMODIFIEDON
-                     ) VALUES (
+                     ) SELECT
                           :CHAVEACESSO, :CNPJ_EMISSOR, :NOME_EMISSOR, :IE_EMISSOR, :IM_EMISSOR, :CIDADE_EMISSOR,
                           :UF_EMISSOR, :CODIGO_IBGE, :CNPJ_DESTINATARIO, :NOME_DESTINATARIO, :STATUS_IMPORTACAO,
                           :NUMERONFE, :DATAEMISSAO, :DATACRIACAO, :NUMERORPS, :SERIERPS, :CODIGOSERVICO,
@@ -541,12 +541,13 @@ namespace Importacao_XML.Oracle
                           TO_NUMBER(:VLINSS / NULLIF(:VLSERVICOS, 0) * 100, '99999.99') AS ALIQUOTAINSS,
                           :VLRETOUTRAS, :RETIDO, :DESCONTOCONDICIONADO, :DESCONTOINCONDICIONADO, :DISCRIMINACAO,
                           :CODIGOVERIFICACAO, :XML_TEXTO, :ID, :RECCREATEDBY, :RECCREATEDON, :RECMODIFIEDBY, :RECMODIFIEDON
-                     )
+                     FROM DUAL
                      WHERE :DATAEMISSAO >= :DATAEMISSAONFSE;
                    COMMIT;
                    END;";
 
                             var cmd2 = new OracleCommand(queryXML, con2);
+                            cmd2.BindByName = true;
 
                             cmd2.Parameters.Add("CHAVEACESSO", OracleDbType.Varchar2).Value = prest_cpfCnpj + (numeroValido);
                             cmd2.Parameters.Add("CNPJ_EMISSOR", OracleDbType.Varchar2).Value = prest_cpfCnpj;
@@ -558,7 +559,7 @@ namespace Importacao_XML.Oracle
                             cmd2.Parameters.Add("CODIGO_IBGE", OracleDbType.Varchar2).Value = prest_cMunPrest;
                             cmd2.Parameters.Add("CNPJ_DESTINATARIO", OracleDbType.Varchar2).Value = tom_cpfCnpj;
                             cmd2.Parameters.Add("NOME_DESTINATARIO", OracleDbType.Varchar2).Value = tom_rSocialTom;
-                            cmd2.Parameters.Add("STATUS_IMPORTACAO", OracleDbType.Int32).Value = statusImportacao;
+                            cmd2.Parameters.Add("STATUS_IMPORTACAO", OracleDbType.Varchar2).Value = statusImportacao;
                             cmd2.Parameters.Add("NUMERONFE", OracleDbType.Varchar2).Value = numeroRps;
                             cmd2.Parameters.Add("DATAEMISSAO", OracleDbType.Date).Value = dataEmissao;
                             cmd2.Parameters.Add("DATACRIACAO", OracleDbType.Date).Value = dataCriacao;

@@ -229,7 +229,7 @@ namespace Importacao_XML
 
             if (expDias > 0)
             {
-                Atualiza_Reg.ExpXML(constring2);
+                Oracle_Atualiza_Reg.Oracle_ExpXML(constring2);
             }
 
 

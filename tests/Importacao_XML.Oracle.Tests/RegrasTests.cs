@@ -1,0 +1,94 @@
+using System.Linq;
+using static Importacao_XML.OracleTests.ImportaDocsTests;
+
+namespace Importacao_XML.OracleTests
+{
+    // Regras em que o ciclo Oracle se apoia, cada uma por Oracle_ImportaDocs.Importa_Docs.
+    public class RegrasTests
+    {
+        [Fact]
+        public void NFe_integrada_a_movimento_e_manifestada_na_API()
+        {
+            var amb = new Ambiente();
+            amb.Config("MANIFESTO", "1");
+            amb.Config("MANIFESTO_DATAINICIAL", "01/01/2025");
+            amb.Executa("INSERT INTO TNFEENTRADA (CODCOLIGADA, CHAVEACESSO, IDMOV) VALUES (1, :C, 10)", ("C", ChaveNFe));
+            amb.Executa("INSERT INTO TMOV (CODCOLIGADA, IDMOV, USUARIOCRIACAO, RECCREATEDON) VALUES (1, 10, 'joao', TO_DATE('2025/03/12 08:00:00', 'YYYY/MM/DD HH24:MI:SS'))");
+            amb.Executa("INSERT INTO GUSUARIO (CODUSUARIO, NOME) VALUES ('joao', 'JOAO')");
+            amb.Serve("nfe/received", ChaveNFe, Documentos.NFe(ChaveNFe, "11111111000111", CnpjFilial, "150.50"));
+
+            Oracle_ImportaDocs.Importa_Docs(amb.ConnectionString);
+
+            Assert.Equal("Integrado a movimento", amb.Linhas("SELECT STATUS_IMPORTACAO FROM LORDEVIO_NFE").Single()[0]);
+            Assert.Equal(new object[] { "IncMov", 2m }, amb.Linhas("SELECT TIPO, STATUS FROM LORDEVIO_API").Single());
+            Assert.Equal($"{{\"method\":\"POST\",\"path\":\"/v1/nfe/manifest/sync\",\"body\":{{\"data\":[{{\"access_key\":\"{ChaveNFe}\",\"status\":\"210200\"}}]}}}}",
+                amb.Recebidos().Single());
+        }
+
+        [Fact]
+        public void Segunda_execucao_baixa_so_o_que_e_novo_com_ID_por_TIPO()
+        {
+            const string OutraNFe = "35250311111111000111550010000001021000001021";
+            var amb = new Ambiente();
+            amb.Serve("nfe/received", ChaveNFe, Documentos.NFe(ChaveNFe, "11111111000111", CnpjFilial, "150.50"));
+            amb.Serve("cte/taker", ChaveCTe, Documentos.CTe(ChaveCTe, "55555555000155", CnpjFilial, "80.00"));
+            Oracle_ImportaDocs.Importa_Docs(amb.ConnectionString);
+            amb.Serve("nfe/received", OutraNFe, Documentos.NFe(OutraNFe, "11111111000111", CnpjFilial, "99.90"));
+
+            Oracle_ImportaDocs.Importa_Docs(amb.ConnectionString);
+
+            Assert.Equal(new[] { "CTe 0", "NFe 0", "NFe 1" }, amb.Linhas("SELECT TIPO, ID FROM LORDEVIO_XML ORDER BY TIPO, ID").Select(l => l[0] + " " + l[1]));
+            Assert.Equal(new object[] { ChaveNFe, OutraNFe }, amb.Linhas("SELECT CHAVEACESSO FROM LORDEVIO_NFE ORDER BY ID").Select(l => l[0]));
+            Assert.Single(amb.Linhas("SELECT ID FROM LORDEVIO_CTE"));
+        }
+
+        [Fact]
+        public void DATAINICIO_deixa_de_fora_o_que_foi_emitido_antes()
+        {
+            const string NFeAntiga = "35241211111111000111550010000000901000000901";
+            var amb = new Ambiente();
+            amb.Config("DATAINICIO", "01/01/2025");
+            amb.Serve("nfe/received", NFeAntiga, Documentos.NFe(NFeAntiga, "11111111000111", CnpjFilial, "10.00", "2024-12-20T10:00:00-03:00"));
+            amb.Serve("nfe/received", ChaveNFe, Documentos.NFe(ChaveNFe, "11111111000111", CnpjFilial, "150.50"));
+
+            Oracle_ImportaDocs.Importa_Docs(amb.ConnectionString);
+
+            Assert.Equal(ChaveNFe, amb.Linhas("SELECT CHAVEACESSO FROM LORDEVIO_NFE").Single()[0]);
+        }
+
+        [Fact]
+        public void Cancelamento_da_API_marca_a_NFe_e_a_TNFEENTRADA_nao_integrada()
+        {
+            var amb = new Ambiente();
+            amb.Executa("INSERT INTO TNFEENTRADA (CODCOLIGADA, CHAVEACESSO, STATUS) VALUES (1, :C, 'A')", ("C", ChaveNFe));
+            amb.Serve("nfe/received", ChaveNFe, Documentos.NFe(ChaveNFe, "11111111000111", CnpjFilial, "150.50"));
+            amb.Serve("events/nfe", ChaveNFe, Documentos.Cancelamento(ChaveNFe));
+
+            Oracle_ImportaDocs.Importa_Docs(amb.ConnectionString);
+
+            Assert.Equal(new object[] { "Cancelamento registrado", "Cancelamento" }, amb.Linhas("SELECT EVENTO, DESCEVENTO FROM LORDEVIO_EVENTOS").Single());
+            Assert.Equal("Evento de Cancelamento", amb.Linhas("SELECT STATUS_IMPORTACAO FROM LORDEVIO_NFE").Single()[0]);
+            Assert.Equal("C", amb.Linhas("SELECT STATUS FROM TNFEENTRADA").Single()[0]);
+        }
+
+        [Fact]
+        public void EXPURGO_DIAS_leva_NFe_e_NFSe_integradas_para_LORDEVIO_EXPXML()
+        {
+            var amb = new Ambiente();
+            amb.Config("EXPURGO_DIAS", "30");
+            amb.Executa("INSERT INTO TNFEENTRADA (CODCOLIGADA, CHAVEACESSO, IDMOV) VALUES (1, :C, 10)", ("C", ChaveNFe));
+            amb.Executa("INSERT INTO TMOV (CODCOLIGADA, IDMOV, STATUS, CHAVEACESSONFE) VALUES (1, 11, 'A', 'CV301')");
+            amb.Serve("nfe/received", ChaveNFe, Documentos.NFe(ChaveNFe, "11111111000111", CnpjFilial, "150.50"));
+            amb.Serve("nfse/received", "44444444000144301", Documentos.NFSe("301", "44444444000144", CnpjFilial, "500.00"));
+            amb.Serve("cte/taker", ChaveCTe, Documentos.CTe(ChaveCTe, "55555555000155", CnpjFilial, "80.00"));
+
+            Oracle_ImportaDocs.Importa_Docs(amb.ConnectionString);
+
+            Assert.Equal(new[] { "NFE " + ChaveNFe, "NFSE 4444444400014400000000000000000301" },
+                amb.Linhas("SELECT TIPO, CHAVEACESSO FROM LORDEVIO_EXPXML ORDER BY TIPO").Select(l => l[0] + " " + l[1]));
+            Assert.Contains("<CompNfse", (string)amb.Linhas("SELECT XML_TEXTO FROM LORDEVIO_EXPXML WHERE TIPO = 'NFSE'").Single()[0]);
+            Assert.Empty(amb.Linhas("SELECT ID FROM LORDEVIO_NFE UNION ALL SELECT ID FROM LORDEVIO_NFSE"));
+            Assert.Equal(new[] { "CTe" }, amb.Linhas("SELECT TIPO FROM LORDEVIO_XML").Select(l => l[0]));
+        }
+    }
+}
