@@ -103,7 +103,6 @@ namespace Oracle.ManagedDataAccess.Client
         internal OracleDataReader(Result res, OracleConnection c) { r = res; conn = c; if (r.Cols == null) { r.Cols = new List<OutCol>(); r.Rows = new List<object[]>(); } }
 
         public int FieldCount => r.Cols.Count;
-        public bool HasRows => r.Rows.Count > 0;
         public string GetName(int i) => r.Cols[i].Name;
 
         public bool Read()
