@@ -23,7 +23,7 @@ namespace Importacao_XML.OracleTests
 </infCte></CTe><protCTe versao=""4.00""><infProt><chCTe>{chave}</chCTe><nProt>235250000000001</nProt></infProt></protCTe></cteProc>";
 
         // NFS-e como a Qive entrega: CompNfse no namespace ABRASF.
-        public static string NFSe(string numero, string cnpjPrestador, string cnpjTomador, string valor) => $@"<?xml version=""1.0"" encoding=""UTF-8""?>
+        public static string NFSe(string numero, string cnpjPrestador, string cnpjTomador, string valor, string pis = "0.00") => $@"<?xml version=""1.0"" encoding=""UTF-8""?>
 <CompNfse xmlns=""http://www.abrasf.org.br/nfse.xsd""><Nfse versao=""2.02""><InfNfse Id=""nfse_{numero}"">
 <Numero>{numero}</Numero><CodigoVerificacao>CV{numero}</CodigoVerificacao><DataEmissao>2025-03-10T14:22:05</DataEmissao>
 <ValoresNfse><ValorIss>0.00</ValorIss><ValorLiquidoNfse>{valor}</ValorLiquidoNfse></ValoresNfse>
@@ -31,7 +31,7 @@ namespace Importacao_XML.OracleTests
 <RazaoSocial>PRESTADOR</RazaoSocial><Endereco><Endereco>RUA A</Endereco><Numero>100</Numero><Bairro>CENTRO</Bairro><CodigoMunicipio>4106902</CodigoMunicipio><Uf>PR</Uf><Cep>80000000</Cep></Endereco></PrestadorServico>
 <OrgaoGerador><CodigoMunicipio>4106902</CodigoMunicipio><Uf>PR</Uf></OrgaoGerador>
 <DeclaracaoPrestacaoServico><InfDeclaracaoPrestacaoServico><Rps><IdentificacaoRps><Numero>7{numero}</Numero><Serie>A1</Serie><Tipo>1</Tipo></IdentificacaoRps><Status>1</Status></Rps>
-<Competencia>2025-03-01</Competencia><Servico><Valores><ValorServicos>{valor}</ValorServicos><ValorPis>0.00</ValorPis><ValorCofins>0.00</ValorCofins><ValorInss>0.00</ValorInss><ValorIr>0.00</ValorIr><ValorCsll>0.00</ValorCsll><ValorIss>0.00</ValorIss><Aliquota>2.00</Aliquota></Valores>
+<Competencia>2025-03-01</Competencia><Servico><Valores><ValorServicos>{valor}</ValorServicos><ValorPis>{pis}</ValorPis><ValorCofins>0.00</ValorCofins><ValorInss>0.00</ValorInss><ValorIr>0.00</ValorIr><ValorCsll>0.00</ValorCsll><ValorIss>0.00</ValorIss><Aliquota>2.00</Aliquota></Valores>
 <IssRetido>2</IssRetido><ItemListaServico>17.01</ItemListaServico><Discriminacao>CONSULTORIA</Discriminacao><CodigoMunicipio>4106902</CodigoMunicipio></Servico>
 <Tomador><IdentificacaoTomador><CpfCnpj><Cnpj>{cnpjTomador}</Cnpj></CpfCnpj></IdentificacaoTomador><RazaoSocial>TOMADOR</RazaoSocial></Tomador>
 </InfDeclaracaoPrestacaoServico></DeclaracaoPrestacaoServico></InfNfse></Nfse></CompNfse>";

@@ -90,5 +90,36 @@ namespace Importacao_XML.OracleTests
             Assert.Empty(amb.Linhas("SELECT ID FROM LORDEVIO_NFE UNION ALL SELECT ID FROM LORDEVIO_NFSE"));
             Assert.Equal(new[] { "CTe" }, amb.Linhas("SELECT TIPO FROM LORDEVIO_XML").Select(l => l[0]));
         }
+    
+
+        // A alíquota é o valor sobre o serviço em %, com duas casas: 8.13 / 1250.00 = 0,6504% fica 0.65.
+        [Fact]
+        public void NFSe_com_aliquota_quebrada_e_importada_com_duas_casas()
+        {
+            var amb = new Ambiente();
+            amb.Serve("nfse/received", "44444444000144301", Documentos.NFSe("301", "44444444000144", CnpjFilial, "1250.00", pis: "8.13"));
+
+            Oracle_ImportaDocs.Importa_Docs(amb.ConnectionString);
+
+            Assert.Equal(new object[] { 8.13m, 0.65m }, amb.Linhas("SELECT VLPIS, ALIQUOTAPIS FROM LORDEVIO_NFSE").Single());
+        }
+
+        // RESETALL guarda a NFS-e que já tem movimento e baixa tudo de novo: ela não é inserida outra vez e os ciclos seguintes rodam.
+        [Fact]
+        public void RESETALL_nao_duplica_a_NFSe_com_movimento()
+        {
+            const string ChaveNFSe = "4444444400014400000000000000000301";
+            var amb = new Ambiente();
+            amb.Executa("INSERT INTO TNFEENTRADA (CODCOLIGADA, TIPOXML, CHAVEACESSO, IDMOV) VALUES (1, 2, :C, 11)", ("C", ChaveNFSe));
+            amb.Executa("INSERT INTO TMOV (CODCOLIGADA, IDMOV, STATUS, CHAVEACESSONFE) VALUES (1, 11, 'A', 'CV301')");
+            amb.Serve("nfse/received", "44444444000144301", Documentos.NFSe("301", "44444444000144", CnpjFilial, "500.00"));
+            Oracle_ImportaDocs.Importa_Docs(amb.ConnectionString);
+            amb.Config("RESETALL", "1");
+
+            Oracle_ImportaDocs.Importa_Docs(amb.ConnectionString);
+            Oracle_ImportaDocs.Importa_Docs(amb.ConnectionString);
+
+            Assert.Equal(new object[] { ChaveNFSe, "Integrado a movimento" }, amb.Linhas("SELECT CHAVEACESSO, STATUS_IMPORTACAO FROM LORDEVIO_NFSE").Single());
+        }
     }
 }

@@ -50,5 +50,25 @@ namespace Importacao_XML.Tests
             Assert.Contains("<CompNfse", (string)nfse[2]);
             Assert.Equal(new[] { "CTe", "NFe" }, amb.Linhas("SELECT TIPO FROM LORDEVIO_XML ORDER BY TIPO").Select(l => l[0]));
         }
+
+        // O cursor da API recua ao MAX(ID) que sobrou: o documento expurgado não é gravado de novo, o servido depois dele sim.
+        [Fact]
+        public void Documento_expurgado_nao_volta_da_API()
+        {
+            using var amb = new Ambiente();
+            amb.Serve("nfse/received", "401.xml", Documentos.NFSe("401", "66666666000166", Filial, "1000.00", DateTime.Now.ToString("yyyy-MM-ddTHH:mm:ss")));
+            amb.Serve("nfse/received", "402.xml", Documentos.NFSe("402", "66666666000166", Filial, "1000.00"));
+            ImportaDocs.Importa_Docs(amb.ConnectionString);
+            amb.Executa("UPDATE LORDEVIO_NFSE SET STATUS_IMPORTACAO = 'Integrado a movimento'");
+            amb.Config("DESABILITA_ATUREG", "1");
+            amb.Config("EXPURGO_DIAS", "30");
+            ImportaDocs.Importa_Docs(amb.ConnectionString);
+            amb.Serve("nfse/received", "403.xml", Documentos.NFSe("403", "66666666000166", Filial, "1000.00"));
+            amb.Config("EXPURGO_DIAS", "0");
+            ImportaDocs.Importa_Docs(amb.ConnectionString);
+
+            Assert.Equal(new[] { "0", "2" }, amb.Linhas("SELECT ID FROM LORDEVIO_XML ORDER BY ID").Select(l => l[0].ToString()));
+            Assert.Equal(new[] { "0", "2" }, amb.Linhas("SELECT ID FROM LORDEVIO_NFSE ORDER BY ID").Select(l => l[0].ToString()));
+        }
     }
 }

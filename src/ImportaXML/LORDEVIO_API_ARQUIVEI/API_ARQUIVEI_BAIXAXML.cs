@@ -16,6 +16,7 @@ namespace Importacao_XML.LORDEVIO_API_ARQUIVEI
         private const string URL_ARQUIVEI = "https://api.arquivei.com.br";
 
         // Cursor por TIPO como no port Oracle: MAX(ID) do TIPO; cada item recebe ID = cursor e o cursor avança.
+        // Documento já expurgado (LORDEVIO_EXPXML, TIPO NFE / NFSE / CTE, comparado sem caixa como em ExpXML) não é gravado de novo.
         private const string CURSOR_XML = "ISNULL((SELECT MAX(ID) FROM LORDEVIO_XML WHERE TIPO = @TIPO), 0)";
 
         // ---------------------------------------------------------------- Downloads de XML
@@ -64,7 +65,8 @@ namespace Importacao_XML.LORDEVIO_API_ARQUIVEI
                         {
                             Executa(constring, @"INSERT INTO LORDEVIO_XML (ID, XML_TEXTO, STATUS, TIPO, RECCREATEDBY, RECCREATEDON, RECMODIFIEDBY, RECMODIFIEDON)
                                                  SELECT @ID, @XML_TEXTO, 0, @TIPO, @RECCREATEDBY, @RECCREATEDON, @RECMODIFIEDBY, @RECMODIFIEDON
-                                                 WHERE NOT EXISTS (SELECT 1 FROM LORDEVIO_XML WHERE TIPO = @TIPO AND ID = @ID)",
+                                                 WHERE NOT EXISTS (SELECT 1 FROM LORDEVIO_XML WHERE TIPO = @TIPO AND ID = @ID)
+                                                   AND NOT EXISTS (SELECT 1 FROM LORDEVIO_EXPXML WHERE TIPO = @TIPO AND ID = @ID)",
                                     "@ID", cursor, "@XML_TEXTO", xmlTexto, "@TIPO", tipo);
                         }
                         cursor++;

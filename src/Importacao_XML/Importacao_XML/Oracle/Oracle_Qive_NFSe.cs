@@ -528,21 +528,22 @@ namespace Importacao_XML.Oracle
                           :UF_EMISSOR, :CODIGO_IBGE, :CNPJ_DESTINATARIO, :NOME_DESTINATARIO, :STATUS_IMPORTACAO,
                           :NUMERONFE, :DATAEMISSAO, :DATACRIACAO, :NUMERORPS, :SERIERPS, :CODIGOSERVICO,
                           :VLSERVICOS,
-                          TO_NUMBER(:VLISS / NULLIF(:VLSERVICOS, 0) * 100, '99999.99') AS ALIQUOTASERVICOS,
+                          ROUND(:VLISS / NULLIF(:VLSERVICOS, 0) * 100, 2) AS ALIQUOTASERVICOS,
                           :VLISS, :VLPIS,
-                          TO_NUMBER(:VLPIS / NULLIF(:VLSERVICOS, 0) * 100, '99999.99') AS ALIQUOTAPIS,
+                          ROUND(:VLPIS / NULLIF(:VLSERVICOS, 0) * 100, 2) AS ALIQUOTAPIS,
                           :VLCOFINS,
-                          TO_NUMBER(:VLCOFINS / NULLIF(:VLSERVICOS, 0) * 100, '99999.99') AS ALIQUOTACOFINS,
+                          ROUND(:VLCOFINS / NULLIF(:VLSERVICOS, 0) * 100, 2) AS ALIQUOTACOFINS,
                           :VLCSLL,
-                          TO_NUMBER(:VLCSLL / NULLIF(:VLSERVICOS, 0) * 100, '99999.99') AS ALIQUOTACSLL,
+                          ROUND(:VLCSLL / NULLIF(:VLSERVICOS, 0) * 100, 2) AS ALIQUOTACSLL,
                           :VLIR,
-                          TO_NUMBER(:VLIR / NULLIF(:VLSERVICOS, 0) * 100, '99999.99') AS ALIQUOTAIRRF,
+                          ROUND(:VLIR / NULLIF(:VLSERVICOS, 0) * 100, 2) AS ALIQUOTAIRRF,
                           :VLINSS,
-                          TO_NUMBER(:VLINSS / NULLIF(:VLSERVICOS, 0) * 100, '99999.99') AS ALIQUOTAINSS,
+                          ROUND(:VLINSS / NULLIF(:VLSERVICOS, 0) * 100, 2) AS ALIQUOTAINSS,
                           :VLRETOUTRAS, :RETIDO, :DESCONTOCONDICIONADO, :DESCONTOINCONDICIONADO, :DISCRIMINACAO,
                           :CODIGOVERIFICACAO, :XML_TEXTO, :ID, :RECCREATEDBY, :RECCREATEDON, :RECMODIFIEDBY, :RECMODIFIEDON
                      FROM DUAL
-                     WHERE :DATAEMISSAO >= :DATAEMISSAONFSE;
+                     WHERE :DATAEMISSAO >= :DATAEMISSAONFSE
+                     AND NOT EXISTS (SELECT 1 FROM LORDEVIO_NFSE WHERE CHAVEACESSO = :CHAVEACESSO);
                    COMMIT;
                    END;";
 
