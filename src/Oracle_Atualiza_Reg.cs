@@ -961,7 +961,7 @@ namespace Importacao_XML
                                           
                                           INSERT INTO LORDEVIO_LOG (ID, MENSAGEM, DATAHORA)
                                           SELECT ID, MENSAGEM, SYSDATE FROM DUAL
-                                          WHERE NOT EXISTS (SELECT 1 FROM LORDEVIO_LOG WHERE ID = ID);
+                                          WHERE ID NOT IN (SELECT L.ID FROM LORDEVIO_LOG L WHERE L.ID IS NOT NULL);
 
                                           
                                           BEGIN
@@ -1011,7 +1011,7 @@ namespace Importacao_XML
                                          
                                           INSERT INTO LORDEVIO_LOG (ID, MENSAGEM, DATAHORA)
                                           SELECT ID, MENSAGEM, SYSDATE FROM DUAL
-                                          WHERE NOT EXISTS (SELECT 1 FROM LORDEVIO_LOG WHERE ID = ID);
+                                          WHERE ID NOT IN (SELECT L.ID FROM LORDEVIO_LOG L WHERE L.ID IS NOT NULL);
 
                                           
                                           BEGIN
@@ -1061,7 +1061,7 @@ namespace Importacao_XML
                                           
                                           INSERT INTO LORDEVIO_LOG (ID, MENSAGEM, DATAHORA)
                                           SELECT ID, MENSAGEM, SYSDATE FROM DUAL
-                                          WHERE NOT EXISTS (SELECT 1 FROM LORDEVIO_LOG WHERE ID = ID);
+                                          WHERE ID NOT IN (SELECT L.ID FROM LORDEVIO_LOG L WHERE L.ID IS NOT NULL);
 
                                           
                                           BEGIN
@@ -1111,7 +1111,7 @@ namespace Importacao_XML
                                           
                                           INSERT INTO LORDEVIO_LOG (ID, MENSAGEM, DATAHORA)
                                           SELECT ID, MENSAGEM, SYSDATE FROM DUAL
-                                          WHERE NOT EXISTS (SELECT 1 FROM LORDEVIO_LOG WHERE ID = ID);
+                                          WHERE ID NOT IN (SELECT L.ID FROM LORDEVIO_LOG L WHERE L.ID IS NOT NULL);
 
                                          
                                           BEGIN
@@ -1160,7 +1160,7 @@ namespace Importacao_XML
 
                                             INSERT INTO LORDEVIO_LOG (ID, MENSAGEM, DATAHORA)
                                             SELECT ID, MENSAGEM, SYSDATE FROM DUAL
-                                            WHERE NOT EXISTS (SELECT 1 FROM LORDEVIO_LOG WHERE ID = ID);
+                                            WHERE ID NOT IN (SELECT L.ID FROM LORDEVIO_LOG L WHERE L.ID IS NOT NULL);
 
                                             BEGIN
                                             SELECT DATAHORA INTO DATAERRO FROM LORDEVIO_LOG WHERE ID = 1005;
@@ -1206,7 +1206,7 @@ namespace Importacao_XML
 
                                           INSERT INTO LORDEVIO_LOG (ID, MENSAGEM, DATAHORA)
                                           SELECT ID, MENSAGEM, SYSDATE FROM DUAL
-                                          WHERE NOT EXISTS (SELECT 1 FROM LORDEVIO_LOG WHERE ID = ID);
+                                          WHERE ID NOT IN (SELECT L.ID FROM LORDEVIO_LOG L WHERE L.ID IS NOT NULL);
 
                                           BEGIN
                                             SELECT DATAHORA INTO DATAERRO FROM LORDEVIO_LOG WHERE ID = 1006;
@@ -1251,7 +1251,7 @@ namespace Importacao_XML
 
                                           INSERT INTO LORDEVIO_LOG (ID, MENSAGEM, DATAHORA)
                                           SELECT ID, MENSAGEM, SYSDATE FROM DUAL
-                                          WHERE NOT EXISTS (SELECT 1 FROM LORDEVIO_LOG WHERE ID = ID);
+                                          WHERE ID NOT IN (SELECT L.ID FROM LORDEVIO_LOG L WHERE L.ID IS NOT NULL);
 
                                           BEGIN
                                             SELECT DATAHORA INTO DATAERRO FROM LORDEVIO_LOG WHERE ID = 1007;
@@ -1296,7 +1296,7 @@ namespace Importacao_XML
 
                                               INSERT INTO LORDEVIO_LOG (ID, MENSAGEM, DATAHORA)
                                               SELECT ID, MENSAGEM, SYSDATE FROM DUAL
-                                              WHERE NOT EXISTS (SELECT 1 FROM LORDEVIO_LOG WHERE ID = ID);
+                                              WHERE ID NOT IN (SELECT L.ID FROM LORDEVIO_LOG L WHERE L.ID IS NOT NULL);
 
                                               BEGIN
                                                 SELECT DATAHORA INTO DATAERRO FROM LORDEVIO_LOG WHERE ID = 1008;
@@ -1341,7 +1341,7 @@ namespace Importacao_XML
 
                                           INSERT INTO LORDEVIO_LOG (ID, MENSAGEM, DATAHORA)
                                           SELECT ID, MENSAGEM, SYSDATE FROM DUAL
-                                          WHERE NOT EXISTS (SELECT 1 FROM LORDEVIO_LOG WHERE ID = ID);
+                                          WHERE ID NOT IN (SELECT L.ID FROM LORDEVIO_LOG L WHERE L.ID IS NOT NULL);
 
                                           BEGIN
                                             SELECT DATAHORA INTO DATAERRO FROM LORDEVIO_LOG WHERE ID = 1009;

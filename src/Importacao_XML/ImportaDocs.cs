@@ -337,6 +337,7 @@ namespace Importacao_XML
             if (ITEM_NFE == 1)
             {
                 Desmembra_Item.Importa_Item(constring2, LIMITEITENS);
+                Desmembra_Item.Importa_Item_NFCe(constring2, LIMITEITENS);
             }
 
             if (EXPURGO_DIAS > 0)

@@ -277,7 +277,7 @@ namespace Importacao_XML.Oracle
                                                NVL((SELECT valor FROM LORDEVIO_CONFIG WHERE chave = 'DATAINICIO'), TO_DATE('01/01/1900', 'DD/MM/YYYY')) AS DATAINICIO
                                         FROM lordevio_xml
                                         WHERE status = 0 
-                                          AND tipo = 'NFe';
+                                          AND tipo = 'NFe'
                                         ";
 			OracleConnection dbConnection = new OracleConnection(constring);
 

@@ -3,9 +3,9 @@ namespace Importacao_XML.OracleTests
     // Documentos fiscais mínimos, feitos para os testes, com os campos que os importadores Oracle leem.
     public static class Documentos
     {
-        public static string NFe(string chave, string cnpjEmitente, string cnpjDestinatario, string total, string dhEmi = "2025-03-10T10:00:00-03:00") => $@"<?xml version=""1.0"" encoding=""UTF-8""?>
+        public static string NFe(string chave, string cnpjEmitente, string cnpjDestinatario, string total, string dhEmi = "2025-03-10T10:00:00-03:00", string tpNF = "1") => $@"<?xml version=""1.0"" encoding=""UTF-8""?>
 <nfeProc xmlns=""http://www.portalfiscal.inf.br/nfe"" versao=""4.00""><NFe><infNFe Id=""NFe{chave}"" versao=""4.00"">
-<ide><natOp>VENDA</natOp><serie>1</serie><nNF>{chave.Substring(25, 9).TrimStart('0')}</nNF><dhEmi>{dhEmi}</dhEmi><tpNF>1</tpNF></ide>
+<ide><natOp>VENDA</natOp><serie>1</serie><nNF>{chave.Substring(25, 9).TrimStart('0')}</nNF><dhEmi>{dhEmi}</dhEmi><tpNF>{tpNF}</tpNF></ide>
 <emit><CNPJ>{cnpjEmitente}</CNPJ><xNome>EMITENTE</xNome><IE>111</IE></emit>
 <dest><CNPJ>{cnpjDestinatario}</CNPJ><xNome>DESTINATARIO</xNome><IE>222</IE></dest>
 <total><ICMSTot><vICMS>1.00</vICMS><vProd>{total}</vProd><vFrete>0.00</vFrete><vDesc>0.00</vDesc><vII>0.00</vII><vIPI>0.00</vIPI><vPIS>0.00</vPIS><vCOFINS>0.00</vCOFINS><vOutro>0.00</vOutro><vNF>{total}</vNF><vTotTrib>0.00</vTotTrib></ICMSTot></total>

@@ -121,5 +121,47 @@ namespace Importacao_XML.OracleTests
 
             Assert.Equal(new object[] { ChaveNFSe, "Integrado a movimento" }, amb.Linhas("SELECT CHAVEACESSO, STATUS_IMPORTACAO FROM LORDEVIO_NFSE").Single());
         }
+
+        // Oracle_GeraLog, no início do ciclo: uma linha por chave conferida, 5xxx presente, 1xxx ausente.
+        [Fact]
+        public void GeraLog_registra_as_chaves_presentes_e_ausentes()
+        {
+            var amb = new Ambiente();
+            amb.Config("DESABILITA_API", "1");
+
+            Oracle_ImportaDocs.Importa_Docs(amb.ConnectionString);
+
+            var log = amb.Linhas("SELECT ID, MENSAGEM FROM LORDEVIO_LOG ORDER BY ID").ToDictionary(l => System.Convert.ToInt32(l[0]), l => l[1]);
+            Assert.Equal("CHAVE CONFIGURACAO AMBIENTE OK", log[5001]);
+            Assert.Equal("Não existe chave CONEXAONFE_ID na configuração", log[1004]);
+            Assert.False(log.ContainsKey(1001));
+        }
+
+        [Fact]
+        public void TPNF_ENTRADA_importa_a_NFe_de_entrada()
+        {
+            var amb = new Ambiente();
+            amb.Config("TPNF_ENTRADA", "1");
+            amb.Serve("nfe/received", ChaveNFe, Documentos.NFe(ChaveNFe, "11111111000111", CnpjFilial, "150.50", tpNF: "0"));
+
+            Oracle_ImportaDocs.Importa_Docs(amb.ConnectionString);
+
+            Assert.Equal(new object[] { ChaveNFe, "101", 0m, 150.5m, "Fornecedor não cadastrado" },
+                amb.Linhas("SELECT CHAVEACESSO, NUMERONFE, TIPONF, VLNFTOTAL, STATUS_IMPORTACAO FROM LORDEVIO_NFE").Single());
+            Assert.Equal("1", amb.Linhas("SELECT STATUS FROM LORDEVIO_XML").Single()[0].ToString());
+        }
+
+        [Fact]
+        public void GAUTOINC_segue_o_maior_ID_da_TNFEENTRADA()
+        {
+            var amb = new Ambiente();
+            amb.Config("DESABILITA_API", "1");
+            amb.Executa("INSERT INTO TNFEENTRADA (ID, CODCOLIGADA, CHAVEACESSO) VALUES (41, 1, :C)", ("C", ChaveNFe));
+            amb.Executa("INSERT INTO GAUTOINC (CODCOLIGADA, CODSISTEMA, CODAUTOINC, VALAUTOINC) VALUES (0, 'T', 'ID', 7)");
+
+            Oracle_ImportaDocs.Importa_Docs(amb.ConnectionString);
+
+            Assert.Equal(new object[] { 42m, "importador" }, amb.Linhas("SELECT VALAUTOINC, RECMODIFIEDBY FROM GAUTOINC").Single());
+        }
     }
 }

@@ -20,5 +20,19 @@ namespace Importacao_XML.Tests
             Assert.Equal(new object[] { "35250311111111000111550010000001011000001011", 1, "P1", 2m, 10.50m }, itens[0]);
             Assert.Equal(20.25m, itens[1][4]);
         }
+
+        [Fact]
+        public void Itens_da_NFCe_servida_vao_para_LORDEVIO_NFCEITEM()
+        {
+            const string Chave = "35250311111111000111650010000002011000002011";
+            using var amb = new Ambiente();
+            amb.Config("DESABILITA_NFCE", "0");
+            amb.Config("ITEM_NFE", "1");
+            amb.Serve("nfce/received", Chave + ".xml", DocumentosUtilities.NFeComItem(Chave, "201", "11111111000111", "5.00"));
+
+            ImportaDocs.Importa_Docs(amb.ConnectionString);
+
+            Assert.Equal(new object[] { Chave, 1, "P1", 5.00m }, amb.Linhas("SELECT CHAVEACESSO, ITEM, CODPRD, VPROD FROM LORDEVIO_NFCEITEM").Single());
+        }
     }
 }

@@ -6,6 +6,7 @@ namespace Importacao_XML
     {
         public static void Importa_Docs(string constring2)
         {
+            Oracle_Atualiza_Reg.Oracle_GeraLog(constring2);
 
             var query1 = @"SELECT
                                     NVL((SELECT UPPER(VALOR) FROM LORDEVIO_CONFIG WHERE CHAVE = 'AMBIENTE'), '') AS AMBIENTE,
@@ -31,7 +32,8 @@ namespace Importacao_XML
                                     NVL(TO_NUMBER((SELECT VALOR FROM LORDEVIO_CONFIG WHERE CHAVE = 'CICLOS')), 1) AS CICLOS,
                                     NVL(TO_NUMBER((SELECT VALOR FROM LORDEVIO_CONFIG WHERE CHAVE = 'MANIFESTO')), 0) AS MANIFESTO,
                                     NVL(TO_NUMBER((SELECT VALOR FROM LORDEVIO_CONFIG WHERE CHAVE = 'EXPURGO_DIAS')), 0) AS EXPURGO_DIAS,
-                                    NVL((SELECT VALOR FROM LORDEVIO_CONFIG WHERE CHAVE = 'LIMITEITENS'), '1000') AS LIMITEITENS
+                                    NVL((SELECT VALOR FROM LORDEVIO_CONFIG WHERE CHAVE = 'LIMITEITENS'), '1000') AS LIMITEITENS,
+                                    NVL(TO_NUMBER((SELECT VALOR FROM LORDEVIO_CONFIG WHERE CHAVE = 'TPNF_ENTRADA')), 0) AS TPNF_ENTRADA
 
                                 FROM dual
                                 ";
@@ -67,6 +69,7 @@ namespace Importacao_XML
             var manifesto = dr.GetInt32(21);
             var expDias = dr.GetInt32(22);
             var limItens = dr.GetString(23);
+            var tpnfEntrada = dr.GetInt32(24);
 
             //Verifica reset
             if (resetNFE == 1)
@@ -175,6 +178,10 @@ namespace Importacao_XML
                 if (desNFE == 0)
                 {
                     Oracle.Oracle_Qive_NFe.Oracle_Importa_LordeVio_NFe(constring2);
+                    if (tpnfEntrada == 1)
+                    {
+                        Oracle.Oracle_Qive_NFe.Oracle_Importa_LordeVio_NFe_Entrada(constring2);
+                    }
                 }
 
                 if (desCTE == 0)
@@ -190,6 +197,11 @@ namespace Importacao_XML
                 if (desEventos == 0)
                 {
                     Oracle.Oracle_Qive_Eventos.Oracle_Importa_LordeVio_Eventos(constring2);
+                }
+
+                if (desTNFE == 0)
+                {
+                    Oracle_Atualiza_Reg.Oracle_Atualiza_Gautoinc(constring2);
                 }
 
                 if (desATUREG == 0)
