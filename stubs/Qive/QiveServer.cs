@@ -7,13 +7,12 @@ using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using System.Text.Encodings.Web;
 using System.Text.Json;
-using System.Xml;
 
 namespace QiveStub
 {
     // An HTTP proxy on 127.0.0.1 that only accepts "CONNECT api.arquivei.com.br:443", then plays the API itself
     // over TLS on that tunnel. GET /v1/<a>[/<b>...] lists the .xml/.json files of <folder>/<a>[/<b>...];
-    // POST appends {"method","path","body"} to <folder>/received.jsonl.
+    // POST appends {"method","path","body"} to <folder>/received.jsonl and answers with that line.
     public sealed class QiveServer : IDisposable
     {
         const string Host = "api.arquivei.com.br";
@@ -118,24 +117,7 @@ namespace QiveStub
                     int i = h.IndexOf(':');
                     if (i > 0) headers[h[..i].Trim()] = h[(i + 1)..].Trim();
                 }
-                if (headers.TryGetValue("Expect", out var ex) && ex.Equals("100-continue", StringComparison.OrdinalIgnoreCase))
-                    await tls.WriteAsync(Encoding.ASCII.GetBytes("HTTP/1.1 100 Continue\r\n\r\n"));
-                byte[] body;
-                if (headers.TryGetValue("Transfer-Encoding", out var te) && te.Contains("chunked", StringComparison.OrdinalIgnoreCase))
-                {
-                    var ms = new MemoryStream();
-                    while (true)
-                    {
-                        var size = (await r.ReadLine() ?? throw new IOException("eof in chunk")).Split(';')[0].Trim();
-                        int n = Convert.ToInt32(size, 16);
-                        if (n == 0) break;
-                        ms.Write(await r.ReadBytes(n));
-                        await r.ReadLine();
-                    }
-                    while (!string.IsNullOrEmpty(await r.ReadLine())) { }   // trailers
-                    body = ms.ToArray();
-                }
-                else body = await r.ReadBytes(headers.TryGetValue("Content-Length", out var cl) ? int.Parse(cl) : 0);
+                var body = await r.ReadBytes(headers.TryGetValue("Content-Length", out var cl) ? int.Parse(cl) : 0);
 
                 var (code, reason, json) = Handle(rl[0], rl[1], headers, body);
                 Log?.WriteLine($"{rl[0]} {rl[1]} -> {code}");
@@ -157,11 +139,6 @@ namespace QiveStub
 
         (int, string, byte[]) Handle(string method, string target, Dictionary<string, string> headers, byte[] body)
         {
-            if (target.StartsWith("https://", StringComparison.OrdinalIgnoreCase))   // absolute-form: keep the path
-            {
-                int slash = target.IndexOf('/', 8);
-                target = slash < 0 ? "/" : target[slash..];
-            }
             int q = target.IndexOf('?');
             string path = q < 0 ? target : target[..q], query = q < 0 ? "" : target[(q + 1)..];
             if (!path.StartsWith("/v1/")) return (404, "Not Found", Status(404, "Not Found"));
@@ -215,38 +192,12 @@ namespace QiveStub
                     w.WriteStartObject();
                     w.WriteString("access_key", Path.GetFileNameWithoutExtension(f));
                     w.WriteBase64String("xml", bytes);
-                    var (isEvent, eventId, eventType) = ReadEvent(bytes);
-                    if (isEvent)
-                    {
-                        w.WriteString("id", eventId ?? Path.GetFileNameWithoutExtension(f));
-                        if (eventType != null) w.WriteString("type", eventType);
-                    }
                     w.WriteEndObject();
                 }
                 w.WriteEndArray();
-                string Url(long at) => $"https://{Host}{path}?cursor={at}&limit={limit}";
-                w.WriteStartObject("page"); w.WriteString("previous", Url(cursor)); w.WriteString("next", Url(cursor + page.Length)); w.WriteEndObject();
-                w.WriteNumber("count", page.Length);
-                w.WriteStartObject("meta"); w.WriteNumber("cursor", cursor); w.WriteNumber("count", page.Length); w.WriteEndObject();
                 w.WriteEndObject();
             }
             return (200, "OK", ms.ToArray());
-        }
-
-        // For an event document (root procEventoNFe / procEventoCTe / evento): its infEvento Id and its tpEvento text.
-        static (bool, string, string) ReadEvent(byte[] xml)
-        {
-            try
-            {
-                var doc = new XmlDocument();
-                using (var ms = new MemoryStream(xml)) doc.Load(ms);
-                var root = doc.DocumentElement.LocalName;
-                if (root != "procEventoNFe" && root != "procEventoCTe" && root != "evento") return (false, null, null);
-                var inf = doc.SelectSingleNode("//*[local-name()='infEvento'][@Id]") as XmlElement;
-                var tp = doc.SelectSingleNode("//*[local-name()='tpEvento']");
-                return (true, inf?.GetAttribute("Id"), tp?.InnerText.Trim());
-            }
-            catch (XmlException) { return (false, null, null); }
         }
 
         (int, string, byte[]) Post(string path, byte[] body)
@@ -274,30 +225,8 @@ namespace QiveStub
                 }
                 if (doc == null) return (400, "Bad Request", Status(400, "Bad Request"));
 
-                var ms = new MemoryStream();
-                using (var w = new Utf8JsonWriter(ms, WriterOptions))
-                {
-                    w.WriteStartObject();
-                    w.WriteStartObject("status"); w.WriteNumber("code", 200); w.WriteString("message", "Ok"); w.WriteEndObject();
-                    var b = doc.RootElement;
-                    if (b.ValueKind == JsonValueKind.Object && b.TryGetProperty("data", out var data) && data.ValueKind == JsonValueKind.Array)
-                    {
-                        w.WriteStartArray("data");
-                        foreach (var item in data.EnumerateArray())
-                        {
-                            w.WriteStartObject();
-                            w.WritePropertyName("access_key");
-                            if (item.ValueKind == JsonValueKind.Object && item.TryGetProperty("access_key", out var k)) k.WriteTo(w); else w.WriteNullValue();
-                            w.WriteString("status", "135");
-                            w.WriteString("message", "Evento registrado e vinculado a NF-e");
-                            w.WriteEndObject();
-                        }
-                        w.WriteEndArray();
-                    }
-                    else { w.WritePropertyName("data"); b.WriteTo(w); }
-                    w.WriteEndObject();
-                }
-                return (200, "OK", ms.ToArray());
+                // The answer is a receipt: what was recorded, as recorded.
+                return (200, "OK", line.ToArray());
             }
         }
 

@@ -14,7 +14,6 @@ namespace SqlServerStub
         sealed class Meta { public string Name; public List<(string Name, Ty T)> Cols; }
         Dictionary<string, Meta> _meta;     // table metadata from sqlite_master, reloaded after DDL
         sealed class Break : Exception { }
-        sealed class Continue : Exception { }
 
         public Engine(string databaseFile)
         {
@@ -97,10 +96,9 @@ namespace SqlServerStub
                     break;
                 case WhileStatement w:
                     while (Cond(w.Predicate))
-                        try { Run(w.Statement); } catch (Break) { break; } catch (Continue) { }
+                        try { Run(w.Statement); } catch (Break) { break; }
                     break;
                 case BreakStatement: throw new Break();
-                case ContinueStatement: throw new Continue();
                 case DeclareVariableStatement d:
                     foreach (var e in d.Declarations)
                     {
@@ -130,7 +128,6 @@ namespace SqlServerStub
                     break;
                 case CreateTableStatement c: CreateTable(c); break;
                 case CreateIndexStatement c: CreateIndex(c); break;
-                case DropIndexStatement d: DropIndex(d); break;
                 case AlterTableAlterColumnStatement a:
                     // Declared types only steer this engine's conversions, and SQLite stores any type in any column: checked, then a no-op.
                     var at = TableOrNull(a.SchemaObjectName.BaseIdentifier.Value)
@@ -308,22 +305,6 @@ namespace SqlServerStub
             if (exists) Exec($"DROP INDEX {Q(sn)}");
             Exec($"CREATE {(c.Unique ? "UNIQUE " : "")}INDEX {Q(sn)} ON {Q(m.Name)} (" +
                  string.Join(", ", c.Columns.Select(x => Q(x.Column.MultiPartIdentifier.Identifiers[^1].Value) + (x.SortOrder == SortOrder.Descending ? " DESC" : ""))) + ")");
-        }
-
-        void DropIndex(DropIndexStatement d)
-        {
-            foreach (var cl in d.DropIndexClauses)
-            {
-                var (table, ix) = cl switch
-                {
-                    DropIndexClause x => (x.Object.BaseIdentifier.Value, x.Index.Value),
-                    BackwardsCompatibleDropIndexClause x => (x.Index.BaseIdentifier.Value, x.Index.ChildIdentifier.Value),
-                    _ => throw NotSupported(cl),
-                };
-                var sn = (TableOrNull(table)?.Name ?? table) + "__" + ix;
-                if (IndexExists(sn)) Exec($"DROP INDEX {Q(sn)}");
-                else if (!d.IsIfExists) throw new SqlError(3701, $"Cannot drop the index '{table}.{ix}', because it does not exist or you do not have permission.", 11);
-            }
         }
 
         Meta Table(SchemaObjectName n) => TableOrNull(n.BaseIdentifier.Value) ?? throw new SqlError(208, $"Invalid object name '{NameText(n)}'.");

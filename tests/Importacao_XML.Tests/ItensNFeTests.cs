@@ -8,7 +8,6 @@ namespace Importacao_XML.Tests
             using var amb = new Ambiente();
             amb.Config("DESABILITA_API", "1");
             amb.Config("ITEM_NFE", "1");
-            amb.Config("ATUALIZA_MD", "1");
             amb.InsereXml(1, "NFe", DocumentosUtilities.NFeComItem("35250311111111000111550010000001011000001011", "101", "11111111000111", "10.50"));
             amb.InsereXml(2, "NFe", DocumentosUtilities.NFeComItem("35250311111111000111550010000001021000001021", "102", "11111111000111", "20.25"));
 
