@@ -10,8 +10,7 @@ namespace Oracle.ManagedDataAccess.Client
 
     public sealed class OracleException : DbException
     {
-        internal OracleException(int number, string message) : base(message) { Number = number; }
-        public int Number { get; }
+        internal OracleException(string message) : base(message) { }
     }
 
     public sealed class OracleParameter
@@ -25,8 +24,7 @@ namespace Oracle.ManagedDataAccess.Client
         {
             get => typeSet ? type : Value switch
             {
-                DateTime or DateTimeOffset => OracleDbType.TimeStamp, int or short or byte => OracleDbType.Int32, long => OracleDbType.Int64,
-                decimal or double or float => OracleDbType.Decimal, _ => OracleDbType.Varchar2
+                DateTime => OracleDbType.TimeStamp, int => OracleDbType.Int32, long => OracleDbType.Int64, _ => OracleDbType.Varchar2
             };
             set { type = value; typeSet = true; }
         }
@@ -57,9 +55,8 @@ namespace Oracle.ManagedDataAccess.Client
             {
                 string key = k.Replace(" ", "").ToUpperInvariant();
                 if (key == "DATASOURCE") file = Convert.ToString(b[k], CultureInfo.InvariantCulture);
-                else if (key == "USERID") User = Convert.ToString(b[k], CultureInfo.InvariantCulture).ToUpperInvariant();
             }
-            if (string.IsNullOrWhiteSpace(file)) throw new OracleException(12154, "ORA-12154: TNS:could not resolve the connect identifier specified");
+            if (string.IsNullOrWhiteSpace(file)) throw new OracleException("ORA-12154: TNS:could not resolve the connect identifier specified");
             var sb = new SqliteConnectionStringBuilder { DataSource = file, Mode = SqliteOpenMode.ReadWriteCreate, Pooling = false, DefaultTimeout = 5 };
             var c = new SqliteConnection(sb.ToString());
             c.Open();
@@ -87,12 +84,6 @@ namespace Oracle.ManagedDataAccess.Client
         Result Run() => Engine.Run(Connection, CommandText, Parameters.List, BindByName);
         public int ExecuteNonQuery() => Run().Affected;
         public OracleDataReader ExecuteReader() => new OracleDataReader(Run(), Connection);
-        public object ExecuteScalar()
-        {
-            var r = Run();
-            if (r.Rows == null || r.Rows.Count == 0 || r.Cols.Count == 0) return null;
-            return OracleDataReader.Net(r.Rows[0][0], r.Cols[0].T);
-        }
         public void Dispose() { }
     }
 
@@ -103,7 +94,6 @@ namespace Oracle.ManagedDataAccess.Client
         internal OracleDataReader(Result res, OracleConnection c) { r = res; conn = c; if (r.Cols == null) { r.Cols = new List<OutCol>(); r.Rows = new List<object[]>(); } }
 
         public int FieldCount => r.Cols.Count;
-        public string GetName(int i) => r.Cols[i].Name;
 
         public bool Read()
         {
@@ -131,16 +121,16 @@ namespace Oracle.ManagedDataAccess.Client
         bool IsNum(int i, object v) => v is long || v is double;
         bool IsDate(int i, object v) => v is string && (r.Cols[i].T == Ty.Date || (r.Cols[i].T == Ty.Unk && OraConv.IsCanon(v)));
 
-        // ODP.NET: GetString only on character columns; GetInt32/Int64/Decimal only on NUMBER; GetDateTime only on DATE/TIMESTAMP.
+        // ODP.NET: GetString only on character columns; GetInt32/Int64 only on NUMBER; GetDateTime only on DATE/TIMESTAMP.
         public string GetString(int i) { var v = NotNull(i); if (IsNum(i, v) || r.Cols[i].T == Ty.Date) throw Cast(); return (string)v; }
-        public decimal GetDecimal(int i) { var v = NotNull(i); if (!IsNum(i, v)) throw Cast(); return OraConv.Num(v); }
+        decimal GetDecimal(int i) { var v = NotNull(i); if (!IsNum(i, v)) throw Cast(); return OraConv.Num(v); }
         public int GetInt32(int i) { var d = decimal.Truncate(GetDecimal(i)); if (d < int.MinValue || d > int.MaxValue) throw new OverflowException("Value was either too large or too small for an Int32."); return (int)d; }
         public long GetInt64(int i) { var d = decimal.Truncate(GetDecimal(i)); if (d < long.MinValue || d > long.MaxValue) throw new OverflowException("Value was either too large or too small for an Int64."); return (long)d; }
         public DateTime GetDateTime(int i) { var v = NotNull(i); if (!IsDate(i, v)) throw Cast(); return OraConv.FromCanon((string)v); }
         public bool IsDBNull(int i) => Raw(i) == null;
         public object GetValue(int i) => Net(Raw(i), r.Cols[i].T);
 
-        internal static object Net(object v, Ty t)
+        static object Net(object v, Ty t)
         {
             if (v == null) return DBNull.Value;
             if (v is long || v is double) return OraConv.Num(v);

@@ -61,7 +61,7 @@ namespace Oracle.ManagedDataAccess.Client
                 case OracleDbType.Varchar2:
                 case OracleDbType.Clob:
                     {
-                        string s = v is string str ? str : v is DateTime dt ? OraConv.Canon(dt) : Convert.ToString(v, CultureInfo.InvariantCulture);
+                        string s = v is string str ? str : Convert.ToString(v, CultureInfo.InvariantCulture);
                         if (s.Length == 0) return null;
                         if (p.OracleDbType == OracleDbType.Varchar2)
                         {
@@ -74,13 +74,12 @@ namespace Oracle.ManagedDataAccess.Client
                 case OracleDbType.Date:
                 case OracleDbType.TimeStamp:
                     if (v is DateTime d) return OraConv.Canon(d);
-                    if (v is DateTimeOffset o) return OraConv.Canon(o.LocalDateTime);
                     if (v is string ds) return ds.Length == 0 ? null : OraConv.Canon(OraConv.ParseDate(ds, OraConv.Nls));
                     throw new OraErr(932, "inconsistent datatypes: expected DATE got NUMBER");
                 default:
                     {
                         if (v is string ns && ns.Trim().Length == 0) return null;
-                        decimal d2 = v is bool bo ? (bo ? 1 : 0) : OraConv.Num(v is float or double ? Convert.ToDecimal(v, CultureInfo.InvariantCulture) : v);
+                        decimal d2 = OraConv.Num(v);
                         if (p.OracleDbType == OracleDbType.Int32 && (d2 < int.MinValue || d2 > int.MaxValue)) throw new OraErr(1438, "value larger than specified precision allowed for this column");
                         return OraConv.NumOut(p.OracleDbType == OracleDbType.Decimal ? d2 : decimal.Truncate(d2));
                     }
@@ -90,10 +89,10 @@ namespace Oracle.ManagedDataAccess.Client
 
     internal static class Engine
     {
-        static OracleException Ex(OraErr e) => new OracleException(e.Code, e.Full);
+        static OracleException Ex(OraErr e) => new OracleException(e.Full);
 
         static OracleException Pls(PlsErr e) =>
-            new OracleException(6550, string.Join("\n", e.Items.Select(x => $"ORA-06550: line {x.At?.Line ?? 1}, column {x.At?.Col ?? 1}:\n{x.Msg}")));
+            new OracleException(string.Join("\n", e.Items.Select(x => $"ORA-06550: line {x.At?.Line ?? 1}, column {x.At?.Col ?? 1}:\n{x.Msg}")));
 
         public static Result Run(OracleConnection c, string text, List<OracleParameter> ps, bool byName)
         {
@@ -107,7 +106,6 @@ namespace Oracle.ManagedDataAccess.Client
             var tr = new Translator(c.Sqlite) { BindType = bm.Type };
             if (pl) return new PlRun(c, tr, bm).Run((PBlock)st);
 
-            if (st is SNoop || st is STrx) { if (bm.Error != null) throw Ex(bm.Error); return new Result { Affected = 0 }; }
             W w; List<OutCol> cols;
             try { w = tr.Stmt(st, out cols); } catch (OraErr e) { throw Ex(e); }
             if (bm.Error != null) throw Ex(bm.Error);
@@ -115,7 +113,7 @@ namespace Oracle.ManagedDataAccess.Client
             {
                 var vals = Values(w, bm, tr, false, null);
                 if (st is SSelect) return Query(c, w, vals, cols);
-                bool ddl = st is SCreateTable || st is SCreateIndex || st is SDrop || st is SAlterAdd;
+                bool ddl = st is SCreateTable;
                 Sql(c, "BEGIN IMMEDIATE");
                 try
                 {
@@ -127,7 +125,7 @@ namespace Oracle.ManagedDataAccess.Client
                 catch { TryRollback(c); throw; }
             }
             catch (OraErr e) { throw Ex(e); }
-            catch (SqliteException e) { throw Ex(Map(e, c, st)); }
+            catch (SqliteException e) { throw Ex(Map(e, c)); }
         }
 
         internal static List<object> Values(W w, BindMap bm, Translator tr, bool plsql, Dictionary<OracleParameter, object> pre)
@@ -185,7 +183,7 @@ namespace Oracle.ManagedDataAccess.Client
         internal static void TryRollback(OracleConnection c) { try { Sql(c, "ROLLBACK"); } catch (SqliteException) { } }
 
         // A SQLite error as the Oracle error the same failure gives.
-        internal static OraErr Map(SqliteException e, OracleConnection c, St st)
+        internal static OraErr Map(SqliteException e, OracleConnection c)
         {
             string m = e.Message;
             int o = m.IndexOf("ORA-", StringComparison.Ordinal);
@@ -194,12 +192,6 @@ namespace Oracle.ManagedDataAccess.Client
                 string text = m.Substring(o + 11);
                 if (text.EndsWith("'.")) text = text.Substring(0, text.Length - 2);
                 return new OraErr(code, text);
-            }
-            var nn = System.Text.RegularExpressions.Regex.Match(m, @"NOT NULL constraint failed: (\w+)\.(\w+)");
-            if (nn.Success)
-            {
-                string col = $"(\"{c.User}\".\"{nn.Groups[1].Value.ToUpperInvariant()}\".\"{nn.Groups[2].Value.ToUpperInvariant()}\")";
-                return st is SUpdate ? new OraErr(1407, $"cannot update {col} to NULL") : new OraErr(1400, $"cannot insert NULL into {col}");
             }
             var uq = System.Text.RegularExpressions.Regex.Match(m, @"UNIQUE constraint failed: (\w+)\.");
             if (uq.Success) return new OraErr(1, $"unique constraint ({c.User}.{uq.Groups[1].Value.ToUpperInvariant()}_UK) violated");
@@ -210,31 +202,19 @@ namespace Oracle.ManagedDataAccess.Client
 
     // ---------------- PL/SQL ----------------
     internal abstract class CSt { public Tok At; }
-    internal sealed class CSql : CSt { public W W; public List<PVar> Into; public St Src; }
+    internal sealed class CSql : CSt { public W W; public List<PVar> Into; }
     internal sealed class CAssign : CSt { public PVar V; public W E; }
-    internal sealed class CIf : CSt { public List<(W Cond, List<CSt> Body)> Br = new List<(W, List<CSt>)>(); public List<CSt> Else; }
-    internal sealed class CBlock : CSt { public List<(PVar V, W Init)> Decls = new List<(PVar, W)>(); public List<CSt> Body; public List<(HashSet<string> Names, List<CSt> Body)> H = new List<(HashSet<string>, List<CSt>)>(); }
+    internal sealed class CIf : CSt { public W Cond; public List<CSt> Then, Else; }
+    internal sealed class CBlock : CSt { public List<PVar> Decls = new List<PVar>(); public List<CSt> Body; public List<(string Name, List<CSt> Body)> H = new List<(string, List<CSt>)>(); }
     internal sealed class CTrx : CSt { public bool Commit; }
-    internal sealed class CNull : CSt { }
-    internal sealed class CRaise : CSt { public string Name; }
 
     internal sealed class PlRun
     {
-        static readonly Dictionary<string, int> Named = new Dictionary<string, int>
-        {
-            ["NO_DATA_FOUND"] = 1403, ["TOO_MANY_ROWS"] = 1422, ["ZERO_DIVIDE"] = 1476, ["VALUE_ERROR"] = 6502,
-            ["INVALID_NUMBER"] = 1722, ["DUP_VAL_ON_INDEX"] = 1, ["OTHERS"] = -1
-        };
-        static readonly Dictionary<int, string> Texts = new Dictionary<int, string>
-        {
-            [1403] = "no data found", [1422] = "exact fetch returns more than requested number of rows", [1476] = "divisor is equal to zero",
-            [6502] = "PL/SQL: numeric or value error", [1722] = "invalid number", [1] = "unique constraint violated"
-        };
+        static readonly Dictionary<string, int> Named = new Dictionary<string, int> { ["NO_DATA_FOUND"] = 1403, ["OTHERS"] = -1 };
 
         readonly OracleConnection c; readonly Translator tr; readonly BindMap bm;
         readonly List<Dictionary<string, PVar>> scopes = new List<Dictionary<string, PVar>>();
         readonly Dictionary<OracleParameter, object> pre = new Dictionary<OracleParameter, object>();
-        readonly Stack<OraErr> handling = new Stack<OraErr>();
 
         public PlRun(OracleConnection conn, Translator t, BindMap b) { c = conn; tr = t; bm = b; tr.Var = Lookup; }
 
@@ -248,14 +228,14 @@ namespace Oracle.ManagedDataAccess.Client
         {
             CBlock cb;
             try { cb = Block(root); }
-            catch (PlsErr e) { throw new OracleException(6550, string.Join("\n", e.Items.Select(x => $"ORA-06550: line {x.At?.Line ?? 1}, column {x.At?.Col ?? 1}:\n{x.Msg}"))); }
-            if (bm.Error != null) throw new OracleException(bm.Error.Code, bm.Error.Full);
+            catch (PlsErr e) { throw new OracleException(string.Join("\n", e.Items.Select(x => $"ORA-06550: line {x.At?.Line ?? 1}, column {x.At?.Col ?? 1}:\n{x.Msg}"))); }
+            if (bm.Error != null) throw new OracleException(bm.Error.Full);
             try
             {
                 foreach (var kv in bm.Map)
                     if (!pre.ContainsKey(kv.Value)) pre[kv.Value] = BindMap.Value(kv.Value, true, true);
             }
-            catch (OraErr e) { throw new OracleException(e.Code, e.Full); }
+            catch (OraErr e) { throw new OracleException(e.Full); }
             Engine.Sql(c, "BEGIN IMMEDIATE");
             try
             {
@@ -265,7 +245,7 @@ namespace Oracle.ManagedDataAccess.Client
             catch (OraErr e)
             {
                 Engine.TryRollback(c);
-                throw new OracleException(e.Code, e.Full + $"\nORA-06512: at line {e.At?.Line ?? 1}");
+                throw new OracleException(e.Full + $"\nORA-06512: at line {e.At?.Line ?? 1}");
             }
             catch { Engine.TryRollback(c); throw; }
             return new Result { Affected = -1 };
@@ -280,13 +260,11 @@ namespace Oracle.ManagedDataAccess.Client
             var c = new ColInfo { Name = d.Name };
             switch (d.Type)
             {
-                case "NUMBER": c.Kind = "N"; c.Prec = d.A; c.Scale = d.A >= 0 && d.B < 0 ? 0 : d.B; break;
-                case "INTEGER": case "INT": case "PLS_INTEGER": case "BINARY_INTEGER": case "SMALLINT": c.Kind = "N"; c.Scale = 0; break;
-                case "VARCHAR2": case "VARCHAR": case "NVARCHAR2": case "CHAR":
-                    if (d.A < 0 && d.Type != "CHAR") throw new PlsErr(new List<(Tok, string)> { (d.At, "PLS-00215: String length constraints must be in range (1 .. 32767)") });
-                    c.Kind = "C"; c.Len = d.A < 0 ? 1 : d.A; c.CharSem = true; break;
-                case "DATE": case "TIMESTAMP": c.Kind = "D"; break;
-                case "CLOB": c.Kind = "L"; break;
+                case "NUMBER": c.Kind = "N"; c.Prec = d.A; c.Scale = d.A >= 0 ? 0 : -1; break;
+                case "VARCHAR2":
+                    if (d.A < 0) throw new PlsErr(new List<(Tok, string)> { (d.At, "PLS-00215: String length constraints must be in range (1 .. 32767)") });
+                    c.Kind = "C"; c.Len = d.A; c.CharSem = true; break;
+                case "DATE": c.Kind = "D"; break;
                 default: throw new PlsErr(new List<(Tok, string)> { (d.At, $"PLS-00201: identifier '{d.Type}' must be declared") });
             }
             return c;
@@ -298,17 +276,15 @@ namespace Oracle.ManagedDataAccess.Client
             scopes.Add(new Dictionary<string, PVar>());
             foreach (var d in b.Decls)
             {
-                W init = null;
-                if (d.Init != null) { try { init = tr.PlExpr(d.Init); } catch (OraErr e) { throw Err(e, d.At, false); } }
                 var v = new PVar { Name = d.Name, Type = VarType(d) };
                 scopes[^1][d.Name] = v;
-                cb.Decls.Add((v, init));
+                cb.Decls.Add(v);
             }
             cb.Body = Stmts(b.Body);
-            foreach (var (names, body) in b.Handlers)
+            foreach (var (name, body) in b.Handlers)
             {
-                foreach (var n in names) if (!Named.ContainsKey(n)) throw new PlsErr(new List<(Tok, string)> { (b.At, $"PLS-00201: identifier '{n}' must be declared") });
-                cb.H.Add((new HashSet<string>(names), Stmts(body)));
+                if (!Named.ContainsKey(name)) throw new PlsErr(new List<(Tok, string)> { (b.At, $"PLS-00201: identifier '{name}' must be declared") });
+                cb.H.Add((name, Stmts(body)));
             }
             scopes.RemoveAt(scopes.Count - 1);
             return cb;
@@ -321,11 +297,7 @@ namespace Oracle.ManagedDataAccess.Client
             switch (s)
             {
                 case PBlock b: return Block(b);
-                case PNull: return new CNull { At = s.At };
                 case STrx t: return new CTrx { At = s.At, Commit = t.Commit };
-                case PRaise r:
-                    if (r.Name != null && !Named.ContainsKey(r.Name)) throw new PlsErr(new List<(Tok, string)> { (s.At, $"PLS-00201: identifier '{r.Name}' must be declared") });
-                    return new CRaise { At = s.At, Name = r.Name };
                 case PAssign a:
                     {
                         var v = Lookup(a.Var) ?? throw Err(new OraErr(201, $"identifier '{a.Var}' must be declared", a.At) { Prefix = "PLS" }, a.At, false);
@@ -334,11 +306,8 @@ namespace Oracle.ManagedDataAccess.Client
                 case PIf f:
                     {
                         var ci = new CIf { At = s.At };
-                        foreach (var (cond, body) in f.Branches)
-                        {
-                            W w; try { w = tr.PlExpr(cond); } catch (OraErr e) { throw Err(e, f.At, false); }
-                            ci.Br.Add((w, Stmts(body)));
-                        }
+                        try { ci.Cond = tr.PlExpr(f.Cond); } catch (OraErr e) { throw Err(e, f.At, false); }
+                        ci.Then = Stmts(f.Then);
                         if (f.Else != null) ci.Else = Stmts(f.Else);
                         return ci;
                     }
@@ -346,7 +315,7 @@ namespace Oracle.ManagedDataAccess.Client
                     try
                     {
                         var w = tr.Stmt(s, out var cols);
-                        var cs = new CSql { At = s.At, W = w, Src = s };
+                        var cs = new CSql { At = s.At, W = w };
                         if (s is SSelect sel)
                         {
                             var into = ((QBlock)sel.Q).Into;
@@ -371,22 +340,17 @@ namespace Oracle.ManagedDataAccess.Client
         {
             try { Exec0(s); }
             catch (OraErr e) { e.At ??= s.At; throw; }
-            catch (SqliteException e) { var m = Engine.Map(e, c, (s as CSql)?.Src); throw new OraErr(m.Code, m.Text, s.At); }
+            catch (SqliteException e) { var m = Engine.Map(e, c); throw new OraErr(m.Code, m.Text, s.At); }
         }
 
         void Exec0(CSt s)
         {
             switch (s)
             {
-                case CNull: return;
                 case CTrx t: Engine.Sql(c, t.Commit ? "COMMIT" : "ROLLBACK"); Engine.Sql(c, "BEGIN IMMEDIATE"); return;
-                case CRaise r:
-                    if (r.Name == null) { if (handling.Count == 0) throw new PlsErr(new List<(Tok, string)> { (r.At, "PLS-00367: a RAISE statement with no exception name must be inside an exception handler") }); throw handling.Peek(); }
-                    { int code = Named[r.Name]; throw new OraErr(code, Texts[code], r.At); }
                 case CAssign a: a.V.Value = OraConv.Assign(Eval(a.E), a.V.Type, c.User, true); return;
                 case CIf f:
-                    foreach (var (cond, body) in f.Br)
-                        if (Eval(W.Wrap("CASE WHEN ", cond, " THEN 1 ELSE 0 END", Ty.Num)) is long one && one == 1) { foreach (var x in body) Exec(x); return; }
+                    if (Eval(W.Wrap("CASE WHEN ", f.Cond, " THEN 1 ELSE 0 END", Ty.Num)) is long one && one == 1) { foreach (var x in f.Then) Exec(x); return; }
                     if (f.Else != null) foreach (var x in f.Else) Exec(x);
                     return;
                 case CSql q:
@@ -405,15 +369,14 @@ namespace Oracle.ManagedDataAccess.Client
                         return;
                     }
                 case CBlock b:
-                    foreach (var (v, init) in b.Decls) v.Value = init == null ? null : OraConv.Assign(Eval(init), v.Type, c.User, true);
+                    foreach (var v in b.Decls) v.Value = null;
                     try { foreach (var x in b.Body) Exec(x); }
                     catch (OraErr e)
                     {
-                        foreach (var (names, body) in b.H)
-                            if (names.Contains("OTHERS") || names.Any(n => Named[n] == e.Code))
+                        foreach (var (name, body) in b.H)
+                            if (name == "OTHERS" || Named[name] == e.Code)
                             {
-                                handling.Push(e);
-                                try { foreach (var x in body) Exec(x); } finally { handling.Pop(); }
+                                foreach (var x in body) Exec(x);
                                 return;
                             }
                         throw;

@@ -14,7 +14,6 @@ namespace Oracle.ManagedDataAccess.Client
         public const string Nls = "YYYY/MM/DD HH24:MI:SS";
         static readonly CultureInfo Inv = CultureInfo.InvariantCulture;
         static readonly Regex CanonRx = new Regex(@"^\d{4}/\d{2}/\d{2} \d{2}:\d{2}:\d{2}$", RegexOptions.Compiled);
-        static readonly string[] Months = { "JANUARY", "FEBRUARY", "MARCH", "APRIL", "MAY", "JUNE", "JULY", "AUGUST", "SEPTEMBER", "OCTOBER", "NOVEMBER", "DECEMBER" };
 
         public static bool IsNull(object o) => o == null || o is DBNull;
         public static bool IsCanon(object o) => o is string s && CanonRx.IsMatch(s);
@@ -55,14 +54,13 @@ namespace Oracle.ManagedDataAccess.Client
 
         public static string Chr(object o) => o switch
         {
-            null => null, DBNull => null, string s => s, long or int or double or decimal => NumText(Num(o)),
-            byte[] b => Convert.ToHexString(b), _ => Convert.ToString(o, Inv)
+            null => null, DBNull => null, string s => s, long or int or double or decimal => NumText(Num(o)), _ => Convert.ToString(o, Inv)
         };
 
         public static object Null(string s) => string.IsNullOrEmpty(s) ? null : s;
 
-        // ---- date format models ----
-        static readonly string[] Elems = { "HH24", "HH12", "MONTH", "YYYY", "RRRR", "MON", "DAY", "DDD", "HH", "MM", "MI", "SS", "DD", "DY", "YY", "RR", "AM", "PM", "FM", "FX", "D" };
+        // ---- date format models (the elements of the session format and DD/MM/YYYY) ----
+        static readonly string[] Elems = { "HH24", "YYYY", "MM", "MI", "SS", "DD" };
 
         static List<(string El, string Lit)> Model(string fmt)
         {
@@ -71,7 +69,6 @@ namespace Oracle.ManagedDataAccess.Client
             while (i < u.Length)
             {
                 char c = u[i];
-                if (c == '"') { int e = u.IndexOf('"', i + 1); if (e < 0) throw new OraErr(1821, "date format not recognized"); l.Add((null, fmt.Substring(i + 1, e - i - 1))); i = e + 1; continue; }
                 if (!char.IsLetterOrDigit(c)) { l.Add((null, c.ToString())); i++; continue; }
                 var el = Elems.FirstOrDefault(x => string.CompareOrdinal(u, i, x, 0, x.Length) == 0);
                 if (el == null) throw new OraErr(1821, "date format not recognized");
@@ -83,54 +80,28 @@ namespace Oracle.ManagedDataAccess.Client
         public static DateTime ParseDate(string s, string fmt)
         {
             var now = DateTime.Now;
-            int? year = null, month = null, day = null; int hour = 0, min = 0, sec = 0; bool h12 = false, pm = false;
+            int? year = null, month = null, day = null; int hour = 0, min = 0, sec = 0;
             int p = 0;
-            foreach (var (el, lit) in Model(fmt ?? Nls))
+            foreach (var (el, lit) in Model(fmt))
             {
                 while (p < s.Length && s[p] == ' ' && (el != null || lit != " ")) p++;
                 if (p >= s.Length) break;
                 if (el == null)
                 {
-                    if (lit.Length == 1 && !char.IsLetterOrDigit(lit[0]))
-                    {
-                        if (char.IsLetter(s[p])) throw new OraErr(1861, "literal does not match format string");
-                        while (p < s.Length && !char.IsLetterOrDigit(s[p])) p++;
-                    }
-                    else
-                    {
-                        if (string.Compare(s, p, lit, 0, lit.Length, StringComparison.OrdinalIgnoreCase) != 0) throw new OraErr(1861, "literal does not match format string");
-                        p += lit.Length;
-                    }
+                    if (char.IsLetter(s[p])) throw new OraErr(1861, "literal does not match format string");
+                    while (p < s.Length && !char.IsLetterOrDigit(s[p])) p++;
                     continue;
                 }
-                if (el == "FM" || el == "FX") continue;
-                if (el == "MON" || el == "MONTH" || el == "DY" || el == "DAY" || el == "AM" || el == "PM")
-                {
-                    int b = p; while (p < s.Length && (char.IsLetter(s[p]) || s[p] == '.')) p++;
-                    string w = s.Substring(b, p - b).ToUpperInvariant().Replace(".", "");
-                    if (el == "MON" || el == "MONTH")
-                    {
-                        int m = Array.FindIndex(Months, x => x == w || (w.Length == 3 && x.StartsWith(w)));
-                        if (m < 0) throw new OraErr(1843, "not a valid month");
-                        month = m + 1;
-                    }
-                    else if (el == "AM" || el == "PM") { if (w != "AM" && w != "PM") throw new OraErr(1855, "AM/A.M. or PM/P.M. required"); pm = w == "PM"; }
-                    continue;
-                }
-                int width = el switch { "YYYY" or "RRRR" => 4, "DDD" => 3, "D" => 1, _ => 2 };
+                int width = el == "YYYY" ? 4 : 2;
                 int st = p; while (p < s.Length && p - st < width && char.IsDigit(s[p])) p++;
                 if (p == st) throw new OraErr(1858, "a non-numeric character was found where a numeric was expected");
-                int v = int.Parse(s.Substring(st, p - st), Inv); int nd = p - st;
+                int v = int.Parse(s.Substring(st, p - st), Inv);
                 switch (el)
                 {
                     case "YYYY": year = v; break;
-                    case "RRRR": year = nd <= 2 ? RR(v, now) : v; break;
-                    case "YY": year = now.Year / 100 * 100 + v; break;
-                    case "RR": year = RR(v, now); break;
                     case "MM": month = v; break;
                     case "DD": day = v; break;
                     case "HH24": hour = v; break;
-                    case "HH": case "HH12": hour = v; h12 = true; break;
                     case "MI": min = v; break;
                     case "SS": sec = v; break;
                 }
@@ -142,82 +113,10 @@ namespace Oracle.ManagedDataAccess.Client
             if (mo < 1 || mo > 12) throw new OraErr(1843, "not a valid month");
             if (d < 1 || d > 31) throw new OraErr(1847, "day of month must be between 1 and last day of month");
             if (d > DateTime.DaysInMonth(y, mo)) throw new OraErr(1839, "date not valid for month specified");
-            if (h12) { if (hour < 1 || hour > 12) throw new OraErr(1849, "hour must be between 1 and 12"); hour = hour % 12 + (pm ? 12 : 0); }
             if (hour > 23) throw new OraErr(1850, "hour must be between 0 and 23");
             if (min > 59) throw new OraErr(1851, "minutes must be between 0 and 59");
             if (sec > 59) throw new OraErr(1852, "seconds must be between 0 and 59");
             return new DateTime(y, mo, d, hour, min, sec);
-        }
-
-        static int RR(int v, DateTime now)
-        {
-            int c = now.Year / 100 * 100, yy = now.Year % 100;
-            if (v < 50) return yy < 50 ? c + v : c + 100 + v;
-            return yy < 50 ? c - 100 + v : c + v;
-        }
-
-        public static string FormatDate(DateTime d, string fmt)
-        {
-            var sb = new StringBuilder(); bool fm = false;
-            foreach (var (el, lit) in Model(fmt))
-            {
-                if (el == null) { sb.Append(lit); continue; }
-                string P(int v, int w) => fm ? v.ToString(Inv) : v.ToString(Inv).PadLeft(w, '0');
-                string Name(string n, int pad) => fm ? n : n.PadRight(pad);
-                switch (el)
-                {
-                    case "FM": fm = !fm; break;
-                    case "FX": break;
-                    case "YYYY": case "RRRR": sb.Append(P(d.Year, 4)); break;
-                    case "YY": case "RR": sb.Append(P(d.Year % 100, 2)); break;
-                    case "MM": sb.Append(P(d.Month, 2)); break;
-                    case "MON": sb.Append(Months[d.Month - 1].Substring(0, 3)); break;
-                    case "MONTH": sb.Append(Name(Months[d.Month - 1], 9)); break;
-                    case "DD": sb.Append(P(d.Day, 2)); break;
-                    case "DDD": sb.Append(P(d.DayOfYear, 3)); break;
-                    case "D": sb.Append(((int)d.DayOfWeek + 1).ToString(Inv)); break;
-                    case "DY": sb.Append(d.DayOfWeek.ToString().Substring(0, 3).ToUpperInvariant()); break;
-                    case "DAY": sb.Append(Name(d.DayOfWeek.ToString().ToUpperInvariant(), 9)); break;
-                    case "HH24": sb.Append(P(d.Hour, 2)); break;
-                    case "HH": case "HH12": sb.Append(P(d.Hour % 12 == 0 ? 12 : d.Hour % 12, 2)); break;
-                    case "MI": sb.Append(P(d.Minute, 2)); break;
-                    case "SS": sb.Append(P(d.Second, 2)); break;
-                    case "AM": case "PM": sb.Append(d.Hour < 12 ? "AM" : "PM"); break;
-                }
-            }
-            return sb.ToString();
-        }
-
-        // ---- number format models (9 0 . , D G FM) ----
-        static (int Int, int Frac) NumModel(string fmt)
-        {
-            string f = fmt.ToUpperInvariant().Replace("FM", "").Replace("$", "");
-            int dot = f.IndexOfAny(new[] { '.', 'D' });
-            string ip = dot < 0 ? f : f.Substring(0, dot), fp = dot < 0 ? "" : f.Substring(dot + 1);
-            if (f.Any(c => "90.,DGS".IndexOf(c) < 0)) throw new OraErr(1481, "invalid number format model");
-            return (ip.Count(c => c == '9' || c == '0'), fp.Count(c => c == '9' || c == '0'));
-        }
-
-        public static decimal ToNumber(object v, string fmt)
-        {
-            if (fmt == null) return Num(v);
-            string s = (Chr(v) ?? "").Trim();
-            var (mi, mf) = NumModel(fmt);
-            var m = Regex.Match(s, @"^([+-]?)(\d*)(?:\.(\d*))?$");
-            if (!m.Success || m.Groups[2].Value.TrimStart('0').Length > mi || m.Groups[3].Value.Length > mf) throw new OraErr(1722, "invalid number");
-            return Num(s);
-        }
-
-        public static string FormatNum(decimal d, string fmt)
-        {
-            var (mi, mf) = NumModel(fmt);
-            bool fm = fmt.ToUpperInvariant().Contains("FM");
-            string s = Math.Round(Math.Abs(d), mf, MidpointRounding.AwayFromZero).ToString("F" + mf, Inv);
-            string ip = s.Split('.')[0];
-            if (ip == "0" && !fmt.Contains('0')) ip = "";
-            if (ip.Length > mi) return new string('#', fmt.Length + 1);
-            string r = (d < 0 ? "-" : "") + ip + (mf > 0 ? "." + s.Split('.')[1] : "");
-            return fm ? r : r.PadLeft(fmt.Length + 1);
         }
 
         // ---- assignment of a value to a column or PL/SQL variable of a given type ----
@@ -294,12 +193,10 @@ namespace Oracle.ManagedDataAccess.Client
             catch (OverflowException) { throw new OraErr(1426, "numeric overflow"); }
         }
 
-        static DateTime DateArg(object v) => IsCanon(v) ? FromCanon((string)v) : v is string s ? ParseDate(s, Nls) : throw new OraErr(932, "inconsistent datatypes: expected DATE got NUMBER");
-
         public static void Register(SqliteConnection cn, string user)
         {
             cn.CreateFunction("ORA_SYSDATE", () => Canon(DateTime.Now), false);
-            cn.CreateFunction<object, object, object>("ORA_TO_NUMBER", (v, f) => IsNull(v) ? null : NumOut(ToNumber(v, O(f) as string)), true);
+            cn.CreateFunction<object, object>("ORA_TO_NUMBER", v => IsNull(v) ? null : NumOut(Num(v)), true);
             cn.CreateFunction<object, object, object>("ORA_TO_DATE", (v, f) =>
             {
                 if (IsNull(v)) return null;
@@ -307,25 +204,7 @@ namespace Oracle.ManagedDataAccess.Client
                 if (IsNull(f) && IsCanon(v)) return v;
                 return Canon(ParseDate((string)v, O(f) as string ?? Nls));
             }, true);
-            cn.CreateFunction<object, object, string, object>("ORA_TO_CHAR", (v, f, h) =>
-            {
-                if (IsNull(v)) return null;
-                string fmt = O(f) as string;
-                if (IsDateArg(v, h[0]) && v is string ds) return fmt == null ? ds : Null(FormatDate(FromCanon(ds), fmt));
-                if (v is long || v is double || h[0] == 'N') return fmt == null ? NumText(Num(v)) : FormatNum(Num(v), fmt);
-                return v;
-            }, true);
             cn.CreateFunction<string, object, object, string, object>("ORA_ARITH", (op, l, r, h) => Arith(op, O(l), O(r), h), true);
-            cn.CreateFunction<object, object>("ORA_NEG", v => IsNull(v) ? null : NumOut(-Num(v)), true);
-            cn.CreateFunction<object, object>("ORA_ABS", v => IsNull(v) ? null : NumOut(Math.Abs(Num(v))), true);
-            cn.CreateFunction<object, object>("ORA_FLOOR", v => IsNull(v) ? null : NumOut(Math.Floor(Num(v))), true);
-            cn.CreateFunction<object, object>("ORA_CEIL", v => IsNull(v) ? null : NumOut(Math.Ceiling(Num(v))), true);
-            cn.CreateFunction<object, object, object>("ORA_MOD", (a, b) =>
-            {
-                if (IsNull(a) || IsNull(b)) return null;
-                decimal x = Num(a), y = Num(b);
-                return NumOut(y == 0 ? x : x - y * decimal.Truncate(x / y));
-            }, true);
             cn.CreateFunction<object, object, object>("ORA_CONCAT", (a, b) => Null((Chr(O(a)) ?? "") + (Chr(O(b)) ?? "")), true);
             cn.CreateFunction<object, object, object, object>("ORA_SUBSTR", (s0, p0, l0) =>
             {
@@ -337,16 +216,6 @@ namespace Oracle.ManagedDataAccess.Client
                 if (!IsNull(l0)) { int l = Int(l0); if (l < 1) return null; len = Math.Min(len, l); }
                 return Null(s.Substring(start, len));
             }, true);
-            cn.CreateFunction<object, object, object, object, object>("ORA_INSTR", (s0, t0, p0, n0) =>
-            {
-                if (IsNull(s0) || IsNull(t0)) return null;
-                string s = Chr(s0), t = Chr(t0); int p = IsNull(p0) ? 1 : Int(p0), n = IsNull(n0) ? 1 : Int(n0);
-                if (p == 0) return 0L;
-                int idx = -1;
-                if (p > 0) { int from = p - 1; for (int k = 0; k < n; k++) { if (from > s.Length) { idx = -1; break; } idx = s.IndexOf(t, from, StringComparison.Ordinal); if (idx < 0) break; from = idx + 1; } }
-                else { int from = s.Length + p; for (int k = 0; k < n; k++) { if (from < 0) { idx = -1; break; } idx = s.LastIndexOf(t, from, StringComparison.Ordinal); if (idx < 0) break; from = idx - 1; } }
-                return (long)(idx + 1);
-            }, true);
             cn.CreateFunction<object, object, object, object>("ORA_REPLACE", (s0, a0, b0) =>
             {
                 if (IsNull(s0)) return null;
@@ -354,33 +223,13 @@ namespace Oracle.ManagedDataAccess.Client
                 return Null(string.IsNullOrEmpty(a) ? s : s.Replace(a, b, StringComparison.Ordinal));
             }, true);
             cn.CreateFunction<object, object>("ORA_UPPER", v => IsNull(v) ? null : Chr(v).ToUpperInvariant(), true);
-            cn.CreateFunction<object, object>("ORA_LOWER", v => IsNull(v) ? null : Chr(v).ToLowerInvariant(), true);
-            cn.CreateFunction<object, object>("ORA_TRIM", v => IsNull(v) ? null : Null(Chr(v).Trim(' ')), true);
-            cn.CreateFunction<object, object, object>("ORA_LTRIM", (v, c) => IsNull(v) ? null : Null(Chr(v).TrimStart((Chr(O(c)) ?? " ").ToCharArray())), true);
-            cn.CreateFunction<object, object, object>("ORA_RTRIM", (v, c) => IsNull(v) ? null : Null(Chr(v).TrimEnd((Chr(O(c)) ?? " ").ToCharArray())), true);
-            cn.CreateFunction<object, object>("ORA_LENGTH", v => IsNull(v) ? null : (object)(long)Chr(v).Length, true);
-            cn.CreateFunction<object, object, object, object>("ORA_LPAD", (v, n, c) => Pad(v, n, c, true), true);
-            cn.CreateFunction<object, object, object, object>("ORA_RPAD", (v, n, c) => Pad(v, n, c, false), true);
-            cn.CreateFunction<object, object, string, object>("ORA_ROUND", (v, n, h) =>
+            cn.CreateFunction<object, object, object>("ORA_ROUND", (v, n) =>
             {
                 if (IsNull(v)) return null;
-                if (IsDateArg(v, h[0])) { var d = DateArg(v); return Canon(d.Date.AddDays(d.Hour >= 12 ? 1 : 0)); }
                 int k = IsNull(n) ? 0 : Int(n); decimal x = Num(v);
                 if (k >= 0) return NumOut(Math.Round(x, Math.Min(k, 28), MidpointRounding.AwayFromZero));
                 decimal f = (decimal)Math.Pow(10, -k); return NumOut(Math.Round(x / f, MidpointRounding.AwayFromZero) * f);
             }, true);
-            cn.CreateFunction<object, object, string, object>("ORA_TRUNC", (v, n, h) =>
-            {
-                if (IsNull(v)) return null;
-                if (IsDateArg(v, h[0]))
-                {
-                    var d = DateArg(v); string f = (Chr(O(n)) ?? "DD").ToUpperInvariant();
-                    return Canon(f is "YYYY" or "YEAR" or "YY" or "RRRR" ? new DateTime(d.Year, 1, 1) : f is "MM" or "MON" or "MONTH" ? new DateTime(d.Year, d.Month, 1) : d.Date);
-                }
-                int k = IsNull(n) ? 0 : Int(n); decimal x = Num(v), m = (decimal)Math.Pow(10, k);
-                return NumOut(decimal.Truncate(x * m) / m);
-            }, true);
-            cn.CreateFunction<object, object, object>("ORA_ADD_MONTHS", (d, n) => IsNull(d) || IsNull(n) ? null : Canon(DateArg(d).AddMonths(Int(n))), true);
             cn.CreateFunction<object, object, object>("ORA_STRING_TO_RAW", (s, cs) =>
             {
                 if (IsNull(s)) return null;
@@ -394,18 +243,6 @@ namespace Oracle.ManagedDataAccess.Client
                 return O(v);
             }, false);
             cn.CreateFunction<object, string, object>("ORA_ASSIGN", (v, d) => Assign(O(v), Desc(d), user), true);
-        }
-
-        static object Pad(object v, object n0, object c0, bool left)
-        {
-            if (IsNull(v) || IsNull(n0)) return null;
-            string s = Chr(v), c = IsNull(c0) ? " " : Chr(c0); int n = Int(n0);
-            if (n <= 0 || c.Length == 0) return null;
-            if (s.Length >= n) return s.Substring(0, n);
-            var sb = new StringBuilder();
-            while (sb.Length < n - s.Length) sb.Append(c);
-            string pad = sb.ToString().Substring(0, n - s.Length);
-            return left ? pad + s : s + pad;
         }
     }
 }

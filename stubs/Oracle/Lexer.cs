@@ -3,18 +3,18 @@ using System.Text;
 
 namespace Oracle.ManagedDataAccess.Client
 {
-    internal enum TK { Ident, QIdent, Str, Num, Bind, Op, Bad, End }
+    internal enum TK { Ident, Str, Num, Bind, Op, Bad, End }
 
     internal sealed class Tok
     {
         public TK K;
         public string S;     // identifiers: upper case; strings: content; binds: name (upper); ops: the operator
-        public int Pos, Line, Col;
+        public int Line, Col;
         public bool Is(string kw) => K == TK.Ident && S == kw;
         public bool IsOp(string op) => K == TK.Op && S == op;
         public string Show => K switch
         {
-            TK.End => "end-of-file", TK.Str => "'" + S + "'", TK.Bind => ":" + S, TK.QIdent => "\"" + S + "\"", _ => S
+            TK.End => "end-of-file", TK.Str => "'" + S + "'", TK.Bind => ":" + S, _ => S
         };
     }
 
@@ -28,7 +28,7 @@ namespace Oracle.ManagedDataAccess.Client
 
     internal static class Lexer
     {
-        static readonly string[] Ops2 = { "||", "<>", "!=", "^=", "~=", "<=", ">=", ":=", "=>", "..", "**" };
+        static readonly string[] Ops2 = { "||", "<>", ">=", ":=" };
 
         public static List<Tok> Lex(string s)
         {
@@ -43,19 +43,11 @@ namespace Oracle.ManagedDataAccess.Client
                     if (c == '\n') { line++; lineStart = i + 1; i++; }
                     else if (char.IsWhiteSpace(c)) i++;
                     else if (c == '-' && i + 1 < s.Length && s[i + 1] == '-') { while (i < s.Length && s[i] != '\n') i++; }
-                    else if (c == '/' && i + 1 < s.Length && s[i + 1] == '*')
-                    {
-                        int e = s.IndexOf("*/", i + 2, StringComparison.Ordinal);
-                        int end = e < 0 ? s.Length : e + 2;
-                        for (int k = i; k < end; k++) if (s[k] == '\n') { line++; lineStart = k + 1; }
-                        i = end;
-                    }
                     else break;
                 }
-                var t = new Tok { Pos = i, Line = line, Col = i - lineStart + 1 };
+                var t = new Tok { Line = line, Col = i - lineStart + 1 };
                 if (i >= s.Length) { t.K = TK.End; t.S = ""; r.Add(t); return r; }
                 char ch = s[i];
-                if ((ch == 'N' || ch == 'n') && i + 1 < s.Length && s[i + 1] == '\'') { i++; ch = '\''; }
                 if (ch == '\'')
                 {
                     var sb = new StringBuilder(); i++;
@@ -68,24 +60,14 @@ namespace Oracle.ManagedDataAccess.Client
                     }
                     t.K = TK.Str; t.S = sb.ToString();
                 }
-                else if (ch == '"')
-                {
-                    int e = s.IndexOf('"', i + 1);
-                    if (e < 0) throw new OraErr(1740, "missing double quote in identifier", t);
-                    t.K = TK.QIdent; t.S = s.Substring(i + 1, e - i - 1); i = e + 1;
-                }
                 else if (char.IsLetter(ch))
                 {
                     int b = i; while (i < s.Length && (char.IsLetterOrDigit(s[i]) || s[i] == '_' || s[i] == '$' || s[i] == '#')) i++;
                     t.K = TK.Ident; t.S = s.Substring(b, i - b).ToUpperInvariant();
                 }
-                else if (char.IsDigit(ch) || (ch == '.' && i + 1 < s.Length && char.IsDigit(s[i + 1])))
+                else if (char.IsDigit(ch))
                 {
                     int b = i; while (i < s.Length && char.IsDigit(s[i])) i++;
-                    if (i < s.Length && s[i] == '.' && !(i + 1 < s.Length && s[i + 1] == '.')) { i++; while (i < s.Length && char.IsDigit(s[i])) i++; }
-                    if (i < s.Length && (s[i] == 'e' || s[i] == 'E') && i + 1 < s.Length &&
-                        (char.IsDigit(s[i + 1]) || ((s[i + 1] == '+' || s[i + 1] == '-') && i + 2 < s.Length && char.IsDigit(s[i + 2]))))
-                    { i += 2; while (i < s.Length && char.IsDigit(s[i])) i++; }
                     t.K = TK.Num; t.S = s.Substring(b, i - b);
                 }
                 else if (ch == ':' && i + 1 < s.Length && (char.IsLetterOrDigit(s[i + 1]) || s[i + 1] == '_'))
@@ -97,7 +79,7 @@ namespace Oracle.ManagedDataAccess.Client
                 {
                     string two = i + 1 < s.Length ? s.Substring(i, 2) : null;
                     if (two != null && Array.IndexOf(Ops2, two) >= 0) { t.K = TK.Op; t.S = two; i += 2; }
-                    else if ("(),;.+-*/=<>%@".IndexOf(ch) >= 0) { t.K = TK.Op; t.S = ch.ToString(); i++; }
+                    else if ("(),;.+-*/=<>".IndexOf(ch) >= 0) { t.K = TK.Op; t.S = ch.ToString(); i++; }
                     else { t.K = TK.Bad; t.S = ch.ToString(); i++; }
                 }
                 r.Add(t);

@@ -6,7 +6,7 @@ namespace Oracle.ManagedDataAccess.Client
 {
     internal enum Ty { Unk, Num, Chr, Date }
 
-    // A column (or PL/SQL variable) type. Kind: N number, C varchar2/char, L clob, D date, B binary, "" unknown.
+    // A column (or PL/SQL variable) type. Kind: N number, C varchar2, L clob, D date, "" unknown.
     internal sealed class ColInfo
     {
         public string Name, Table, Kind = ""; public int Len = -1, Prec = -1, Scale = -1; public bool CharSem;
@@ -25,13 +25,10 @@ namespace Oracle.ManagedDataAccess.Client
                 var args = d.Substring(p + 1).TrimEnd(')', ' ').Split(',');
                 int.TryParse(args[0].Trim(), out a); if (args.Length > 1 && int.TryParse(args[1].Trim(), out var bb)) b = bb;
             }
-            if (bas.Contains("CLOB") || bas == "TEXT" || bas == "LONG") c.Kind = "L";
-            else if (bas.Contains("CHAR")) { c.Kind = "C"; c.Len = a; c.CharSem = bas.StartsWith("N"); }
-            else if (bas.Contains("DATE") || bas.Contains("TIME")) c.Kind = "D";
-            else if (bas == "NUMBER" || bas == "DECIMAL" || bas == "NUMERIC") { c.Kind = "N"; c.Prec = a; c.Scale = a >= 0 && b < 0 ? 0 : b; }
-            else if (bas.Contains("INT")) { c.Kind = "N"; c.Scale = 0; }
-            else if (bas.Contains("FLOA") || bas.Contains("REAL") || bas.Contains("DOUB")) c.Kind = "N";
-            else if (bas.Contains("BLOB") || bas.Contains("RAW")) c.Kind = "B";
+            if (bas == "CLOB") c.Kind = "L";
+            else if (bas == "VARCHAR2") { c.Kind = "C"; c.Len = a; }
+            else if (bas == "DATE") c.Kind = "D";
+            else if (bas == "NUMBER") { c.Kind = "N"; c.Prec = a; c.Scale = a >= 0 && b < 0 ? 0 : b; }
             return c;
         }
     }
@@ -61,7 +58,7 @@ namespace Oracle.ManagedDataAccess.Client
     internal sealed class Translator
     {
         sealed class Src { public string Qual; public List<ColInfo> Cols; public Dictionary<string, ColInfo> By; }
-        sealed class Scope { public Scope Up; public List<Src> Srcs = new List<Src>(); public List<OutCol> Sel; }
+        sealed class Scope { public Scope Up; public List<Src> Srcs = new List<Src>(); }
 
         readonly SqliteConnection cn;
         readonly Dictionary<string, TableInfo> cache = new Dictionary<string, TableInfo>(StringComparer.OrdinalIgnoreCase);
@@ -113,9 +110,6 @@ namespace Oracle.ManagedDataAccess.Client
                 case SUpdate up: return Update(up);
                 case SDelete del: return Delete(del);
                 case SCreateTable ct: return CreateTable(ct);
-                case SCreateIndex ci: return CreateIndex(ci);
-                case SDrop dr: return Drop(dr);
-                case SAlterAdd al: return AlterAdd(al);
             }
             throw new InvalidOperationException("stand-in: statement kind not translatable: " + s.GetType().Name);
         }
@@ -126,13 +120,12 @@ namespace Oracle.ManagedDataAccess.Client
         {
             var ti = NeedTable(s.Table, s.TableTok);
             var targets = new List<ColInfo>();
-            if (s.Cols == null) targets.AddRange(ti.Cols);
-            else foreach (var (n, at) in s.Cols)
-                {
-                    if (!ti.By.TryGetValue(n, out var c)) throw E(904, $"\"{n}\": invalid identifier", at);
-                    if (targets.Contains(c)) throw E(957, "duplicate column name", at);
-                    targets.Add(c);
-                }
+            foreach (var (n, at) in s.Cols)
+            {
+                if (!ti.By.TryGetValue(n, out var c)) throw E(904, $"\"{n}\": invalid identifier", at);
+                if (targets.Contains(c)) throw E(957, "duplicate column name", at);
+                targets.Add(c);
+            }
             var w = new W().A("INSERT INTO " + Q(ti.Name) + " (" + string.Join(", ", targets.Select(c => Q(c.Name))) + ") ");
             if (s.Values != null)
             {
@@ -159,7 +152,7 @@ namespace Oracle.ManagedDataAccess.Client
             return w.A(" FROM (").A(q).A(")");
         }
 
-        static W Assign(W v, ColInfo c) => c.Kind == "" || c.Kind == "B" ? v : W.Wrap("ORA_ASSIGN(", v, ", '" + c.Desc.Replace("'", "''") + "')", c.T);
+        static W Assign(W v, ColInfo c) => c.Kind == "" ? v : W.Wrap("ORA_ASSIGN(", v, ", '" + c.Desc.Replace("'", "''") + "')", c.T);
 
         Src TargetSrc(TableInfo ti, string alias) => new Src { Qual = alias ?? ti.Name, Cols = ti.Cols, By = ti.By };
 
@@ -198,18 +191,11 @@ namespace Oracle.ManagedDataAccess.Client
             switch (c.Type)
             {
                 case "NUMBER": return c.A < 0 ? "NUMBER" : c.B < 0 ? $"NUMBER({a})" : $"NUMBER({a},{c.B})";
-                case "DECIMAL": case "NUMERIC": case "DEC": return c.A < 0 ? "NUMBER(38)" : c.B < 0 ? $"NUMBER({a})" : $"NUMBER({a},{c.B})";
-                case "INTEGER": case "INT": case "SMALLINT": return "NUMBER(38)";
-                case "FLOAT": case "REAL": case "BINARY_DOUBLE": case "BINARY_FLOAT": return "FLOAT";
-                case "VARCHAR2": case "VARCHAR": case "NVARCHAR2":
+                case "VARCHAR2":
                     if (a == null) throw E(906, "missing left parenthesis", at);
-                    return (c.CharSem || c.Type == "NVARCHAR2" ? "NVARCHAR2(" : "VARCHAR2(") + a + ")";
-                case "CHAR": case "NCHAR": return (c.CharSem || c.Type == "NCHAR" ? "NCHAR(" : "CHAR(") + (a ?? "1") + ")";
-                case "CLOB": case "NCLOB": case "LONG": return "CLOB";
+                    return "VARCHAR2(" + a + ")";
+                case "CLOB": return "CLOB";
                 case "DATE": return "DATE";
-                case "TIMESTAMP": return "TIMESTAMP";
-                case "BLOB": return "BLOB";
-                case "RAW": return "RAW(" + (a ?? "2000") + ")";
             }
             throw E(902, "invalid datatype", at);
         }
@@ -219,69 +205,16 @@ namespace Oracle.ManagedDataAccess.Client
             string d = Decl(c, at);
             var sb = new StringBuilder(Q(c.Name) + " " + d);
             if (d.Contains("CHAR")) sb.Append(" COLLATE BINARY");
-            if (c.NotNull) sb.Append(" NOT NULL");
             if (c.Pk) sb.Append(" PRIMARY KEY");
-            if (c.Unique) sb.Append(" UNIQUE");
-            if (c.Default != null)
-            {
-                if (c.Default is ESysdate) sb.Append(" DEFAULT (strftime('%Y/%m/%d %H:%M:%S','now','localtime'))");
-                else
-                {
-                    var w = X(c.Default, new Scope());
-                    if (w.P.Count > 0) throw E(1036, "illegal variable name/number", at);
-                    sb.Append(" DEFAULT (").Append(w.S).Append(')');
-                }
-            }
             return sb.ToString();
         }
 
         W CreateTable(SCreateTable s)
         {
-            if (Table(s.Name) != null || IndexExists(s.Name)) throw E(955, "name is already used by an existing object", s.At);
+            if (Table(s.Name) != null) throw E(955, "name is already used by an existing object", s.At);
             var parts = s.Cols.Select(c => ColSql(c, s.At)).ToList();
-            foreach (var (kind, cols) in s.Keys)
-            {
-                foreach (var c in cols) if (!s.Cols.Any(x => x.Name == c)) throw E(904, $"\"{c}\": invalid identifier", s.At);
-                parts.Add((kind == "PRIMARY" ? "PRIMARY KEY (" : "UNIQUE (") + string.Join(", ", cols.Select(Q)) + ")");
-            }
-            if (s.Cols.Count(c => c.Pk) + s.Keys.Count(k => k.Kind == "PRIMARY") > 1) throw E(2260, "table can have only one primary key", s.At);
+            if (s.Cols.Count(c => c.Pk) > 1) throw E(2260, "table can have only one primary key", s.At);
             return W.Of("CREATE TABLE " + Q(s.Name) + " (" + string.Join(", ", parts) + ")");
-        }
-
-        bool IndexExists(string name)
-        {
-            using var cmd = cn.CreateCommand();
-            cmd.CommandText = "SELECT count(*) FROM sqlite_master WHERE type = 'index' AND name = $n COLLATE NOCASE";
-            cmd.Parameters.AddWithValue("$n", name);
-            return Convert.ToInt64(cmd.ExecuteScalar()) > 0;
-        }
-
-        W CreateIndex(SCreateIndex s)
-        {
-            if (IndexExists(s.Name) || Table(s.Name) != null) throw E(955, "name is already used by an existing object", s.At);
-            var ti = NeedTable(s.Table, s.At);
-            foreach (var (c, _) in s.Cols) if (!ti.By.ContainsKey(c)) throw E(904, $"\"{c}\": invalid identifier", s.At);
-            return W.Of("CREATE " + (s.Unique ? "UNIQUE " : "") + "INDEX " + Q(s.Name) + " ON " + Q(ti.Name) + " (" +
-                        string.Join(", ", s.Cols.Select(c => Q(ti.By[c.Col].Name) + (c.Desc ? " DESC" : ""))) + ")");
-        }
-
-        W Drop(SDrop s)
-        {
-            if (s.Kind == "TABLE") return W.Of("DROP TABLE " + Q(NeedTable(s.Name, s.At).Name));
-            if (!IndexExists(s.Name)) throw E(1418, "specified index does not exist", s.At);
-            return W.Of("DROP INDEX " + Q(s.Name));
-        }
-
-        W AlterAdd(SAlterAdd s)
-        {
-            var ti = NeedTable(s.Table, s.At);
-            var parts = new List<string>();
-            foreach (var c in s.Cols)
-            {
-                if (ti.By.ContainsKey(c.Name)) throw E(1430, "column being added already exists in table", s.At);
-                parts.Add("ALTER TABLE " + Q(ti.Name) + " ADD COLUMN " + ColSql(c, s.At));
-            }
-            return W.Of(string.Join(";\n", parts));
         }
 
         // ---------------- queries ----------------
@@ -290,41 +223,23 @@ namespace Oracle.ManagedDataAccess.Client
         {
             if (q is QSet set)
             {
-                var l = Member(set.L, up, out cols, force);
-                var r = Member(set.R, up, out var rc, force);
+                var l = Query(set.L, up, out cols, force);
+                var r = Query(set.R, up, out var rc, force);
                 if (rc.Count != cols.Count) throw E(1789, "query block has incorrect number of result columns", set.R.At);
-                var w = new W().A(l).A(" " + (set.Op == "MINUS" ? "EXCEPT" : set.Op) + " ").A(r);
-                if (set.OrderBy != null) w.A(OrderBy(set.OrderBy, new Scope { Up = up, Sel = cols }, cols, true));
-                return w;
+                return new W().A(l).A(" " + set.Op + " ").A(r);
             }
             var b = (QBlock)q;
             var sc = new Scope { Up = up };
             var from = new W();
             // sources first: the select list refers to them
-            var subs = new List<W>();
             foreach (var f in b.From)
             {
-                if (f.Sub != null)
-                {
-                    var sw = Query(f.Sub, up, out var scols);
-                    var by = new Dictionary<string, ColInfo>(StringComparer.OrdinalIgnoreCase);
-                    var cl = new List<ColInfo>();
-                    foreach (var oc in scols) { var ci = new ColInfo { Name = oc.Name, Kind = oc.T == Ty.Num ? "N" : oc.T == Ty.Chr ? "C" : oc.T == Ty.Date ? "D" : "" }; cl.Add(ci); by[oc.Name] = ci; }
-                    sc.Srcs.Add(new Src { Qual = f.Alias ?? "", Cols = cl, By = by });
-                    subs.Add(sw);
-                }
-                else if (string.Equals(f.Table, "DUAL", StringComparison.OrdinalIgnoreCase) && Table("DUAL") == null)
+                if (string.Equals(f.Table, "DUAL", StringComparison.OrdinalIgnoreCase) && Table("DUAL") == null)
                 {
                     var ci = new ColInfo { Name = "DUMMY", Kind = "C", Len = 1 };
                     sc.Srcs.Add(new Src { Qual = f.Alias ?? "DUAL", Cols = new List<ColInfo> { ci }, By = new Dictionary<string, ColInfo>(StringComparer.OrdinalIgnoreCase) { ["DUMMY"] = ci } });
-                    subs.Add(null);
                 }
-                else
-                {
-                    var ti = NeedTable(f.Table, f.At);
-                    sc.Srcs.Add(TargetSrc(ti, f.Alias));
-                    subs.Add(null);
-                }
+                else sc.Srcs.Add(TargetSrc(NeedTable(f.Table, f.At), f.Alias));
             }
             // select list
             cols = new List<OutCol>();
@@ -333,19 +248,6 @@ namespace Oracle.ManagedDataAccess.Client
             foreach (var it in b.Items)
             {
                 if (items.S.Length > 0) items.A(", ");
-                if (it.E is EStar st)
-                {
-                    var srcs = st.Qual == null ? sc.Srcs : sc.Srcs.Where(x => string.Equals(x.Qual, st.Qual, StringComparison.OrdinalIgnoreCase)).ToList();
-                    if (srcs.Count == 0) throw E(904, $"\"{st.Qual}\": invalid identifier", st.At);
-                    bool first = true;
-                    foreach (var s in srcs) foreach (var c in s.Cols)
-                        {
-                            if (!first) items.A(", "); first = false;
-                            items.A(Q(s.Qual) + "." + Q(c.Name) + " AS " + Q(force ? "_C" + k : c.Name.ToUpperInvariant()));
-                            cols.Add(new OutCol { Name = c.Name.ToUpperInvariant(), T = c.T }); k++;
-                        }
-                    continue;
-                }
                 var w = X(it.E, sc);
                 string name = it.Alias ?? (it.E is EId id ? id.Parts[id.Parts.Count - 1] : "EXPR" + k);
                 items.A(w).A(" AS " + Q(force ? "_C" + k : name));
@@ -354,9 +256,8 @@ namespace Oracle.ManagedDataAccess.Client
             for (int n = 0; n < b.From.Count; n++)
             {
                 var f = b.From[n]; var src = sc.Srcs[n];
-                if (n > 0) from.A(f.Join == null ? ", " : f.Join == "INNER" ? " JOIN " : " " + f.Join + " JOIN ");
-                if (subs[n] != null) from.A("(").A(subs[n]).A(")" + (src.Qual.Length > 0 ? " AS " + Q(src.Qual) : ""));
-                else if (src.Cols.Count == 1 && src.Cols[0].Name == "DUMMY" && string.Equals(f.Table, "DUAL", StringComparison.OrdinalIgnoreCase) && Table("DUAL") == null)
+                if (n > 0) from.A(" JOIN ");
+                if (src.Cols.Count == 1 && src.Cols[0].Name == "DUMMY" && string.Equals(f.Table, "DUAL", StringComparison.OrdinalIgnoreCase) && Table("DUAL") == null)
                     from.A("(SELECT 'X' AS \"DUMMY\") AS " + Q(src.Qual));
                 else from.A(Q(Table(f.Table).Name) + " AS " + Q(src.Qual));
                 if (f.On != null) from.A(" ON ").A(Cond(f.On, sc));
@@ -365,42 +266,18 @@ namespace Oracle.ManagedDataAccess.Client
             if (check) res.A("1"); else res.A(items);
             res.A(" FROM ").A(from);
             if (b.Where != null) res.A(" WHERE ").A(Cond(b.Where, sc));
-            if (b.GroupBy != null) { res.A(" GROUP BY "); for (int n = 0; n < b.GroupBy.Count; n++) { if (n > 0) res.A(", "); res.A(X(b.GroupBy[n], sc)); } }
-            if (b.Having != null) res.A(" HAVING ").A(Cond(b.Having, sc));
-            if (b.OrderBy != null && !check) { sc.Sel = cols; res.A(OrderBy(b.OrderBy, sc, cols, false)); }
+            if (b.OrderBy != null && !check) res.A(OrderBy(b.OrderBy, sc));
             if (check) res.A(" LIMIT 1 OFFSET 1");
             return res;
         }
 
-        W Member(Query q, Scope up, out List<OutCol> cols, bool force)
-        {
-            var w = Query(q, up, out cols, force);
-            return q.OrderBy != null || q is QSet ? W.Wrap("SELECT * FROM (", w, ")", Ty.Unk) : w;
-        }
-
-        W OrderBy(List<OrderItem> items, Scope sc, List<OutCol> cols, bool compound)
+        W OrderBy(List<Ex> items, Scope sc)
         {
             var w = new W().A(" ORDER BY ");
             for (int n = 0; n < items.Count; n++)
             {
-                var o = items[n];
                 if (n > 0) w.A(", ");
-                if (o.E is ELit lit && lit.Num != null)
-                {
-                    int pos = (int)decimal.Parse(lit.Num, System.Globalization.CultureInfo.InvariantCulture);
-                    if (pos < 1 || pos > cols.Count) throw E(1785, "ORDER BY item must be the number of a SELECT-list expression", o.E.At);
-                    w.A(pos.ToString());
-                }
-                else if (compound)
-                {
-                    int idx = o.E is EId id && id.Parts.Count == 1 ? cols.FindIndex(c => string.Equals(c.Name, id.Parts[0], StringComparison.OrdinalIgnoreCase)) : -1;
-                    if (idx < 0) throw E(1785, "ORDER BY item must be the number of a SELECT-list expression", o.E.At);
-                    w.A((idx + 1).ToString());
-                }
-                else w.A(X(o.E, sc));
-                w.A(o.Desc ? " DESC" : " ASC");
-                int nulls = o.Nulls != 0 ? o.Nulls : (o.Desc ? 1 : 2);   // Oracle: NULLs sort as the largest value
-                w.A(nulls == 1 ? " NULLS FIRST" : " NULLS LAST");
+                w.A(X(items[n], sc)).A(" ASC NULLS LAST");   // Oracle: NULLs sort as the largest value
             }
             return w;
         }
@@ -409,10 +286,8 @@ namespace Oracle.ManagedDataAccess.Client
         {
             switch (e)
             {
-                case EFn f: return f.Name is "COUNT" or "SUM" or "AVG" or "MAX" or "MIN" || f.Args.Any(HasAgg);
-                case EUn u: return HasAgg(u.A);
+                case EFn f: return f.Name == "MAX" || f.Args.Any(HasAgg);
                 case EBin b: return HasAgg(b.L) || HasAgg(b.R);
-                case ECase c: return (c.Operand != null && HasAgg(c.Operand)) || c.Whens.Any(x => HasAgg(x.When) || HasAgg(x.Then)) || (c.Else != null && HasAgg(c.Else));
                 default: return false;
             }
         }
@@ -428,22 +303,13 @@ namespace Oracle.ManagedDataAccess.Client
             {
                 case ELit l:
                     if (l.IsNull) return W.Of("NULL");
-                    if (l.Num != null) return W.Of(l.Num.StartsWith(".") ? "0" + l.Num : l.Num, Ty.Num);
-                    if (l.IsDate)
-                    {
-                        DateTime d;
-                        try { d = OraConv.ParseDate(l.Str, "YYYY-MM-DD HH24:MI:SS"); } catch (OraErr x) { x.At = l.At; throw; }
-                        return W.Of("'" + OraConv.Canon(d) + "'", Ty.Date);
-                    }
+                    if (l.Num != null) return W.Of(l.Num, Ty.Num);
                     return W.Of("'" + l.Str.Replace("'", "''") + "'", Ty.Chr);
                 case EBind b: { var w = new W { T = BindType(b) }; return w.Param(new PSrc { Bind = b }); }
                 case EId id: return Ident(id, sc);
                 case ESysdate: return W.Of("ORA_SYSDATE()", Ty.Date);
                 case EFn f: return Fn(f, sc);
-                case EUn u:
-                    if (u.Op == "NOT") return W.Wrap("(NOT ", X(u.A, sc), ")", Ty.Unk);
-                    if (u.Op == "+") return X(u.A, sc);
-                    return W.Wrap("ORA_NEG(", X(u.A, sc), ")", Ty.Num);
+                case ENot u: return W.Wrap("(NOT ", X(u.A, sc), ")", Ty.Unk);
                 case EBin b:
                     {
                         if (b.Op == "AND" || b.Op == "OR") return new W().A("(").A(X(b.L, sc)).A(" " + b.Op + " ").A(X(b.R, sc)).A(")");
@@ -459,13 +325,7 @@ namespace Oracle.ManagedDataAccess.Client
                         Coerce(ref l, ref r, b.At);
                         return new W().A("(").A(l).A(" " + b.Op + " ").A(r).A(")");
                     }
-                case ELike lk:
-                    {
-                        var a = X(lk.A, sc); if (a.T == Ty.Num || a.T == Ty.Date) a = W.Wrap("ORA_TO_CHAR(", a, ", NULL, '" + H(a.T) + "')", Ty.Chr);
-                        var w = new W().A("(").A(a).A(lk.Not ? " NOT LIKE " : " LIKE ").A(X(lk.P, sc));
-                        if (lk.Esc != null) w.A(" ESCAPE ").A(X(lk.Esc, sc));
-                        return w.A(")");
-                    }
+                case ELike lk: return new W().A("(").A(X(lk.A, sc)).A(" LIKE ").A(X(lk.P, sc)).A(")");
                 case EIsNull n: return new W().A("(").A(X(n.A, sc)).A(n.Not ? " IS NOT NULL)" : " IS NULL)");
                 case EIn i:
                     {
@@ -484,36 +344,16 @@ namespace Oracle.ManagedDataAccess.Client
                         for (int k = 0; k < items.Count; k++) { if (k > 0) w.A(", "); w.A(items[k]); }
                         return w.A("))");
                     }
-                case EBetween bt:
-                    {
-                        var a = X(bt.A, sc); var lo = X(bt.Lo, sc); var hi = X(bt.Hi, sc);
-                        var a2 = a; Coerce(ref a, ref lo, bt.At); Coerce(ref a2, ref hi, bt.At);
-                        if (a2.T != a.T) a = a2;
-                        return new W().A("(").A(a).A(bt.Not ? " NOT BETWEEN " : " BETWEEN ").A(lo).A(" AND ").A(hi).A(")");
-                    }
                 case EExists ex: return new W().A("EXISTS (").A(Query(ex.Q, sc, out _)).A(")");
                 case ESub sq:
                     {
                         var body = Query(sq.Q, sc, out var qc);
                         if (qc.Count > 1) throw E(913, "too many values", sq.Q.At);
-                        bool oneRow = sq.Q is QBlock qb && qb.GroupBy == null && qb.Items.Count == 1 && HasAgg(qb.Items[0].E);
+                        bool oneRow = sq.Q is QBlock qb && qb.Items.Count == 1 && HasAgg(qb.Items[0].E);
                         if (oneRow || sq.Q is not QBlock) return W.Wrap("(", body, ")", qc[0].T);
                         var chk = Query(sq.Q, sc, out _, check: true);
                         return new W { T = qc[0].T }.A("ORA_SCALAR((").A(chk).A("), (").A(body).A("))");
                     }
-                case ECase c:
-                    {
-                        var w = new W().A("CASE");
-                        if (c.Operand != null) w.A(" ").A(X(c.Operand, sc));
-                        foreach (var (wh, th) in c.Whens)
-                        {
-                            var tw = X(th, sc); if (w.T == Ty.Unk) w.T = tw.T;
-                            w.A(" WHEN ").A(X(wh, sc)).A(" THEN ").A(tw);
-                        }
-                        if (c.Else != null) { var ew = X(c.Else, sc); if (w.T == Ty.Unk) w.T = ew.T; w.A(" ELSE ").A(ew); }
-                        return w.A(" END");
-                    }
-                case EStar st: throw E(936, "missing expression", st.At);
             }
             throw new InvalidOperationException("stand-in: expression kind not translatable: " + e.GetType().Name);
         }
@@ -524,8 +364,8 @@ namespace Oracle.ManagedDataAccess.Client
         // character against date converts it to DATE with the session format.
         static void Coerce(ref W l, ref W r, Tok at)
         {
-            if (l.T == Ty.Num && r.T == Ty.Chr) r = W.Wrap("ORA_TO_NUMBER(", r, ", NULL)", Ty.Num);
-            else if (l.T == Ty.Chr && r.T == Ty.Num) l = W.Wrap("ORA_TO_NUMBER(", l, ", NULL)", Ty.Num);
+            if (l.T == Ty.Num && r.T == Ty.Chr) r = W.Wrap("ORA_TO_NUMBER(", r, ")", Ty.Num);
+            else if (l.T == Ty.Chr && r.T == Ty.Num) l = W.Wrap("ORA_TO_NUMBER(", l, ")", Ty.Num);
             else if (l.T == Ty.Date && r.T == Ty.Chr) r = W.Wrap("ORA_TO_DATE(", r, ", NULL)", Ty.Date);
             else if (l.T == Ty.Chr && r.T == Ty.Date) l = W.Wrap("ORA_TO_DATE(", l, ", NULL)", Ty.Date);
             else if ((l.T == Ty.Date && r.T == Ty.Num) || (l.T == Ty.Num && r.T == Ty.Date))
@@ -546,12 +386,7 @@ namespace Oracle.ManagedDataAccess.Client
                             if (hit != null) throw E(918, "column ambiguously defined", id.At);
                             hit = src; col = c;
                         }
-                    if (hit != null) return W.Of((hit.Qual.Length > 0 ? Q(hit.Qual) + "." : "") + Q(col.Name), col.T);
-                    if (s.Sel != null)
-                    {
-                        int k = s.Sel.FindIndex(x => string.Equals(x.Name, p[0], StringComparison.OrdinalIgnoreCase));
-                        if (k >= 0) return W.Of(Q(s.Sel[k].Name), s.Sel[k].T);
-                    }
+                    if (hit != null) return W.Of(Q(hit.Qual) + "." + Q(col.Name), col.T);
                 }
                 var v = Var?.Invoke(p[0]);
                 if (v != null) { var w = new W { T = v.Type.T }; return w.Param(new PSrc { Var = v }); }
@@ -572,13 +407,8 @@ namespace Oracle.ManagedDataAccess.Client
 
         static readonly Dictionary<string, (int Min, int Max, string Fn, Ty T)> Fns = new Dictionary<string, (int, int, string, Ty)>
         {
-            ["SUBSTR"] = (2, 3, "ORA_SUBSTR", Ty.Chr), ["INSTR"] = (2, 4, "ORA_INSTR", Ty.Num), ["REPLACE"] = (2, 3, "ORA_REPLACE", Ty.Chr),
-            ["UPPER"] = (1, 1, "ORA_UPPER", Ty.Chr), ["LOWER"] = (1, 1, "ORA_LOWER", Ty.Chr), ["TRIM"] = (1, 1, "ORA_TRIM", Ty.Chr),
-            ["LTRIM"] = (1, 2, "ORA_LTRIM", Ty.Chr), ["RTRIM"] = (1, 2, "ORA_RTRIM", Ty.Chr), ["LENGTH"] = (1, 1, "ORA_LENGTH", Ty.Num),
-            ["LPAD"] = (2, 3, "ORA_LPAD", Ty.Chr), ["RPAD"] = (2, 3, "ORA_RPAD", Ty.Chr), ["CONCAT"] = (2, 2, "ORA_CONCAT", Ty.Chr),
-            ["MOD"] = (2, 2, "ORA_MOD", Ty.Num), ["FLOOR"] = (1, 1, "ORA_FLOOR", Ty.Num), ["CEIL"] = (1, 1, "ORA_CEIL", Ty.Num),
-            ["ABS"] = (1, 1, "ORA_ABS", Ty.Num), ["ADD_MONTHS"] = (2, 2, "ORA_ADD_MONTHS", Ty.Date),
-            ["TO_NUMBER"] = (1, 2, "ORA_TO_NUMBER", Ty.Num), ["TO_DATE"] = (1, 2, "ORA_TO_DATE", Ty.Date),
+            ["SUBSTR"] = (2, 3, "ORA_SUBSTR", Ty.Chr), ["REPLACE"] = (2, 3, "ORA_REPLACE", Ty.Chr), ["UPPER"] = (1, 1, "ORA_UPPER", Ty.Chr),
+            ["TO_NUMBER"] = (1, 1, "ORA_TO_NUMBER", Ty.Num), ["TO_DATE"] = (1, 2, "ORA_TO_DATE", Ty.Date),
             ["UTL_I18N.STRING_TO_RAW"] = (1, 2, "ORA_STRING_TO_RAW", Ty.Chr),
         };
 
@@ -589,59 +419,21 @@ namespace Oracle.ManagedDataAccess.Client
             List<W> A() => f.Args.Select(a => X(a, sc)).ToList();
             switch (n)
             {
-                case "COUNT":
-                    if (f.Star) return W.Of("COUNT(*)", Ty.Num);
-                    Argc(1, 1); return W.Wrap("COUNT(" + (f.Distinct ? "DISTINCT " : ""), X(f.Args[0], sc), ")", Ty.Num);
-                case "SUM": case "AVG": case "MAX": case "MIN":
-                    {
-                        Argc(1, 1); var a = X(f.Args[0], sc);
-                        if ((n == "SUM" || n == "AVG") && a.T == Ty.Chr) a = W.Wrap("ORA_TO_NUMBER(", a, ", NULL)", Ty.Num);
-                        return W.Wrap(n + "(" + (f.Distinct ? "DISTINCT " : ""), a, ")", n == "MAX" || n == "MIN" ? a.T : Ty.Num);
-                    }
+                case "MAX": { Argc(1, 1); var a = X(f.Args[0], sc); return W.Wrap("MAX(", a, ")", a.T); }
                 case "NVL":
                     {
                         Argc(2, 2); var a = A(); var l = a[0]; var r = a[1];
-                        if (l.T == Ty.Num && r.T == Ty.Chr) r = W.Wrap("ORA_TO_NUMBER(", r, ", NULL)", Ty.Num);
+                        if (l.T == Ty.Num && r.T == Ty.Chr) r = W.Wrap("ORA_TO_NUMBER(", r, ")", Ty.Num);
                         else if (l.T == Ty.Date && r.T == Ty.Chr) r = W.Wrap("ORA_TO_DATE(", r, ", NULL)", Ty.Date);
                         return new W { T = l.T != Ty.Unk ? l.T : r.T }.A("IFNULL(").A(l).A(", ").A(r).A(")");
                     }
-                case "NVL2":
-                    { Argc(3, 3); var a = A(); return new W { T = a[1].T != Ty.Unk ? a[1].T : a[2].T }.A("CASE WHEN ").A(a[0]).A(" IS NOT NULL THEN ").A(a[1]).A(" ELSE ").A(a[2]).A(" END"); }
-                case "COALESCE": case "GREATEST": case "LEAST":
-                    {
-                        if (f.Args.Count < (n == "COALESCE" ? 2 : 1)) throw E(938, "not enough arguments for function", f.At);
-                        var a = A(); var w = new W { T = a[0].T }.A(n == "COALESCE" ? "COALESCE(" : n == "GREATEST" ? "MAX(" : "MIN(");
-                        if (a.Count == 1) w.A(a[0]).A(", ").A(a[0]);
-                        else for (int k = 0; k < a.Count; k++) { if (k > 0) w.A(", "); w.A(a[k]); }
-                        return w.A(")");
-                    }
                 case "NULLIF": { Argc(2, 2); var a = A(); return new W { T = a[0].T }.A("NULLIF(").A(a[0]).A(", ").A(a[1]).A(")"); }
-                case "DECODE":
-                    {
-                        if (f.Args.Count < 3) throw E(938, "not enough arguments for function", f.At);
-                        var w = new W().A("CASE");
-                        int k = 1;
-                        for (; k + 1 < f.Args.Count; k += 2)
-                        {
-                            var th = X(f.Args[k + 1], sc); if (w.T == Ty.Unk) w.T = th.T;
-                            w.A(" WHEN ").A(X(f.Args[0], sc)).A(" IS ").A(X(f.Args[k], sc)).A(" THEN ").A(th);
-                        }
-                        if (k < f.Args.Count) w.A(" ELSE ").A(X(f.Args[k], sc));
-                        return w.A(" END");
-                    }
-                case "TO_CHAR":
+                case "ROUND":
                     {
                         Argc(1, 2); var a = A();
-                        var w = new W { T = Ty.Chr }.A("ORA_TO_CHAR(").A(a[0]).A(", ");
+                        var w = new W { T = Ty.Num }.A("ORA_ROUND(").A(a[0]).A(", ");
                         if (a.Count > 1) w.A(a[1]); else w.A("NULL");
-                        return w.A(", '" + H(a[0].T) + "')");
-                    }
-                case "ROUND": case "TRUNC":
-                    {
-                        Argc(1, 2); var a = A();
-                        var w = new W { T = a[0].T == Ty.Date ? Ty.Date : a[0].T == Ty.Unk ? Ty.Unk : Ty.Num }.A("ORA_" + n + "(").A(a[0]).A(", ");
-                        if (a.Count > 1) w.A(a[1]); else w.A("NULL");
-                        return w.A(", '" + H(a[0].T) + "')");
+                        return w.A(")");
                     }
             }
             if (Fns.TryGetValue(n, out var d))
