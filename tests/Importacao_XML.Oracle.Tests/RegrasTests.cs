@@ -90,7 +90,6 @@ namespace Importacao_XML.OracleTests
             Assert.Empty(amb.Linhas("SELECT ID FROM LORDEVIO_NFE UNION ALL SELECT ID FROM LORDEVIO_NFSE"));
             Assert.Equal(new[] { "CTe" }, amb.Linhas("SELECT TIPO FROM LORDEVIO_XML").Select(l => l[0]));
         }
-    
 
         // A alíquota é o valor sobre o serviço em %, com duas casas: 8.13 / 1250.00 = 0,6504% fica 0.65.
         [Fact]

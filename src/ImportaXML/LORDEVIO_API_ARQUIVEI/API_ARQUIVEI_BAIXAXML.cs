@@ -16,7 +16,6 @@ namespace Importacao_XML.LORDEVIO_API_ARQUIVEI
         private const string URL_ARQUIVEI = "https://api.arquivei.com.br";
 
         // Cursor por TIPO como no port Oracle: MAX(ID) do TIPO; cada item recebe ID = cursor e o cursor avança.
-        // Documento já expurgado (LORDEVIO_EXPXML, TIPO NFE / NFSE / CTE, comparado sem caixa como em ExpXML) não é gravado de novo.
         private const string CURSOR_XML = "ISNULL((SELECT MAX(ID) FROM LORDEVIO_XML WHERE TIPO = @TIPO), 0)";
 
         // ---------------------------------------------------------------- Downloads de XML
@@ -48,6 +47,7 @@ namespace Importacao_XML.LORDEVIO_API_ARQUIVEI
                     {
                         // ID = posição do documento no fluxo da API; o cursor avança mesmo para item sem xml.
                         // Base64 inválido é registrado e pulado; erro de banco aborta a página (o próximo ciclo retoma de MAX(ID)).
+                        // Documento já expurgado (LORDEVIO_EXPXML, TIPO NFE / NFSE / CTE, comparado sem caixa como em ExpXML) não é gravado de novo.
                         string xmlTexto = null;
                         if (item.TryGetProperty("xml", out var xmlProp) && xmlProp.ValueKind == JsonValueKind.String)
                         {
