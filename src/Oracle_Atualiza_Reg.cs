@@ -1241,7 +1241,7 @@ namespace Importacao_XML
                                           DATAERRO DATE;
                                           DATAACERTO DATE;
                                         BEGIN
-                                          SELECT NVL((SELECT 5007 FROM LORDEVIO_CONFIG WHERE CHAVE = 'AMBIENTE' AND VALOR IN ('CONEXAONFE', 'ARQUIVEI')), 1007) INTO ID FROM DUAL;
+                                          SELECT NVL((SELECT 5007 FROM LORDEVIO_CONFIG WHERE CHAVE = 'AMBIENTE' AND VALOR IN ('CONEXAONFE', 'ARQUIVEI', 'QIVE')), 1007) INTO ID FROM DUAL;
   
                                           IF ID = 1007 THEN
                                             MENSAGEM := 'Não existe valor válido na configuração da chave AMBIENTE';

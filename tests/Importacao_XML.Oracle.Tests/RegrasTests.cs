@@ -134,6 +134,8 @@ namespace Importacao_XML.OracleTests
             Assert.Equal("CHAVE CONFIGURACAO AMBIENTE OK", log[5001]);
             Assert.Equal("Não existe chave CONEXAONFE_ID na configuração", log[1004]);
             Assert.False(log.ContainsKey(1001));
+            Assert.True(log.ContainsKey(5007));
+            Assert.False(log.ContainsKey(1007));
         }
 
         [Fact]
