@@ -89,9 +89,9 @@ namespace Oracle.ManagedDataAccess.Client
 
     internal static class Engine
     {
-        static OracleException Ex(OraErr e) => new OracleException(e.Full);
+        internal static OracleException Ex(OraErr e) => new OracleException(e.Full);
 
-        static OracleException Pls(PlsErr e) =>
+        internal static OracleException Pls(PlsErr e) =>
             new OracleException(string.Join("\n", e.Items.Select(x => $"ORA-06550: line {x.At?.Line ?? 1}, column {x.At?.Col ?? 1}:\n{x.Msg}")));
 
         public static Result Run(OracleConnection c, string text, List<OracleParameter> ps, bool byName)
@@ -228,14 +228,14 @@ namespace Oracle.ManagedDataAccess.Client
         {
             CBlock cb;
             try { cb = Block(root); }
-            catch (PlsErr e) { throw new OracleException(string.Join("\n", e.Items.Select(x => $"ORA-06550: line {x.At?.Line ?? 1}, column {x.At?.Col ?? 1}:\n{x.Msg}"))); }
-            if (bm.Error != null) throw new OracleException(bm.Error.Full);
+            catch (PlsErr e) { throw Engine.Pls(e); }
+            if (bm.Error != null) throw Engine.Ex(bm.Error);
             try
             {
                 foreach (var kv in bm.Map)
                     if (!pre.ContainsKey(kv.Value)) pre[kv.Value] = BindMap.Value(kv.Value, true, true);
             }
-            catch (OraErr e) { throw new OracleException(e.Full); }
+            catch (OraErr e) { throw Engine.Ex(e); }
             Engine.Sql(c, "BEGIN IMMEDIATE");
             try
             {
