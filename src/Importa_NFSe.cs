@@ -3,6 +3,7 @@ using System.Data.SqlClient;
 using System.Xml;
 using System.IO;
 using  System.Net;
+using System.Security;
 namespace Importacao_XML
 {
     class Importa_NFSe
@@ -30,9 +31,9 @@ namespace Importacao_XML
             foreach (var file in paths)
             {
                 XmlDocument xmlDoc = new XmlDocument();
-                xmlDoc.Load(file);
                 try
                 {
+                    xmlDoc.Load(file);
                     XmlElement raiz = xmlDoc.DocumentElement;
                     if (raiz.Name == "NFe")
                     {
@@ -108,7 +109,7 @@ namespace Importacao_XML
                         string DESCRICAO_SERVICO                            = "";
                         if (xmlDoc.SelectSingleNode("//Discriminacao") is XmlNode Discriminacao)
                             DESCRICAO_SERVICO                               = Discriminacao.InnerText;
-                        DESCRICAO_SERVICO                                   = WebUtility.HtmlDecode(DESCRICAO_SERVICO);
+                        DESCRICAO_SERVICO                                   = SecurityElement.Escape(WebUtility.HtmlDecode(DESCRICAO_SERVICO));
 
                         string ITEM_CODIGOSERVICO                           = "";
                         if (xmlDoc.SelectSingleNode("//CodigoServico") is XmlNode CodigoServico_NE1)
@@ -141,14 +142,14 @@ namespace Importacao_XML
                         string NOME_FANTASIA_PRESTADOR                      = "";
                         if (xmlDoc.SelectSingleNode("//RazaoSocialPrestador") is XmlNode RazaoSocialPrestador_NE2)
                             NOME_FANTASIA_PRESTADOR                         = RazaoSocialPrestador_NE2.InnerText;
-                        NOME_FANTASIA_PRESTADOR                             = WebUtility.HtmlDecode(NOME_FANTASIA_PRESTADOR);
+                        NOME_FANTASIA_PRESTADOR                             = SecurityElement.Escape(WebUtility.HtmlDecode(NOME_FANTASIA_PRESTADOR));
                         string NOME_PRESTADOR                               = NOME_FANTASIA_PRESTADOR;
 
                         string ENDERECO_PRESTADOR                           = "";
                         XmlNode EnderecoPrestador_TipoLogradouro            = xmlDoc.SelectSingleNode("//EnderecoPrestador/TipoLogradouro");
                         XmlNode EnderecoPrestador_Logradouro                = xmlDoc.SelectSingleNode("//EnderecoPrestador/Logradouro");
                         ENDERECO_PRESTADOR                                  = EnderecoPrestador_TipoLogradouro?.InnerText +" "+EnderecoPrestador_Logradouro?.InnerText;
-                        ENDERECO_PRESTADOR                                  = WebUtility.HtmlDecode(ENDERECO_PRESTADOR);
+                        ENDERECO_PRESTADOR                                  = SecurityElement.Escape(WebUtility.HtmlDecode(ENDERECO_PRESTADOR));
 
                         string NUMERO_PRESTADOR                             = "";
                         if (xmlDoc.SelectSingleNode("//EnderecoPrestador/NumeroEndereco") is XmlNode EnderecoPrestador_NumeroEndereco)
@@ -156,11 +157,11 @@ namespace Importacao_XML
 
                         string CEP_PRESTADOR                                = "";
                         if (xmlDoc.SelectSingleNode("//EnderecoPrestador/ComplementoEndereco") is XmlNode EnderecoPrestador_ComplementoEndereco)
-                            CEP_PRESTADOR                                   = EnderecoPrestador_ComplementoEndereco.InnerText;
+                            CEP_PRESTADOR                                   = SecurityElement.Escape(EnderecoPrestador_ComplementoEndereco.InnerText);
 
                         string BAIRRO_PRESTADOR                             = "";
                         if (xmlDoc.SelectSingleNode("//EnderecoPrestador/Bairro") is XmlNode EnderecoPrestador_Bairro)
-                            BAIRRO_PRESTADOR                                = EnderecoPrestador_Bairro.InnerText;
+                            BAIRRO_PRESTADOR                                = SecurityElement.Escape(EnderecoPrestador_Bairro.InnerText);
 
                         string MUNICIPIO_PRESTADOR                          = RETENCAO_ISS;
                         string UF_PRESTADOR                                 = "";
@@ -182,12 +183,12 @@ namespace Importacao_XML
                         string NOME_TOMADOR                                 = "";
                           if (xmlDoc.SelectSingleNode("//RazaoSocialTomador") is XmlNode RazaoSocialTomador_NE2)
                              NOME_TOMADOR                                   = RazaoSocialTomador_NE2.InnerText;
-                        NOME_TOMADOR                                        = WebUtility.HtmlDecode(NOME_TOMADOR);
+                        NOME_TOMADOR                                        = SecurityElement.Escape(WebUtility.HtmlDecode(NOME_TOMADOR));
 
                         string ENDERECO_TOMADOR                             = "";
                         if (xmlDoc.SelectSingleNode("//EnderecoTomador/Logradouro") is XmlNode EnderecoTomador_Logradouro)
                             ENDERECO_TOMADOR                                = EnderecoTomador_Logradouro.InnerText;
-                        ENDERECO_TOMADOR                                    = WebUtility.HtmlDecode(ENDERECO_TOMADOR);
+                        ENDERECO_TOMADOR                                    = SecurityElement.Escape(WebUtility.HtmlDecode(ENDERECO_TOMADOR));
 
                         string NUMERO_TOMADOR                               = "";
                         if (xmlDoc.SelectSingleNode("//EnderecoTomador/NumeroEndereco") is XmlNode EnderecoTomador_NumeroEndereco)
@@ -197,7 +198,7 @@ namespace Importacao_XML
 
                         string BAIRRO_TOMADOR                               = "";
                         if (xmlDoc.SelectSingleNode("//EnderecoTomador/Bairro") is XmlNode EnderecoTomador_Bairro)
-                            BAIRRO_TOMADOR                                  = EnderecoTomador_Bairro.InnerText;
+                            BAIRRO_TOMADOR                                  = SecurityElement.Escape(EnderecoTomador_Bairro.InnerText);
 
                         string MUNICIPIO_TOMADOR                            = "";
                         if (xmlDoc.SelectSingleNode("//EnderecoTomador/Cidade") is XmlNode EnderecoTomador_Cidade)
@@ -591,7 +592,7 @@ namespace Importacao_XML
                             if (destino_xml == 1)
                             {
                                 string destinationPath = Path.Combine(diretorio_destino, Path.GetFileName(file));
-                                File.Move(file, destinationPath);                              
+                                File.Move(file, destinationPath, true);                              
                             }
                             else if (destino_xml == 0)
                             {
@@ -607,7 +608,7 @@ namespace Importacao_XML
                 {
 
                     string SQLErro = @"INSERT INTO LORDEVIO_LOG (ID,DATAHORA,MENSAGEM,RECCREATEDBY,RECCREATEDON,RECMODIFIEDBY,RECMODIFIEDON) 
-                                                SELECT ((SELECT 1+ ISNULL((SELECT MAX(ID) FROM LORDEVIO_LOG),0))
+                                                SELECT ((SELECT 1+ ISNULL((SELECT MAX(ID) FROM LORDEVIO_LOG),0)))
                                                       ,@DATAHORA
                                                       ,@MENSAGEM
                                                       ,@RECCREATEDBY
@@ -622,6 +623,7 @@ namespace Importacao_XML
                     cmdErro.Parameters.AddWithValue("@RECCREATEDON", DateTime.Now.ToString("yyyy/MM/dd HH:mm:ss"));
                     cmdErro.Parameters.AddWithValue("@RECMODIFIEDBY", "importador");
                     cmdErro.Parameters.AddWithValue("@RECMODIFIEDON", DateTime.Now.ToString("yyyy/MM/dd HH:mm:ss"));
+                    cmdErro.ExecuteNonQuery();
                 }
 
             }
@@ -652,9 +654,9 @@ namespace Importacao_XML
             foreach (var file in paths)
             {
                 XmlDocument xmlDoc = new XmlDocument();
-                xmlDoc.Load(file);
                 try
                 {
+                    xmlDoc.Load(file);
                     XmlElement raiz = xmlDoc.DocumentElement;
                     if (raiz.Name == "Nfse")
                     {
@@ -764,7 +766,7 @@ namespace Importacao_XML
                             if (destino_xml == 1)
                             {
                                 string destinationPath = Path.Combine(diretorio_destino, Path.GetFileName(file));
-                                File.Move(file, destinationPath);
+                                File.Move(file, destinationPath, true);
                             }
                             else if (destino_xml == 0)
                             {
@@ -780,7 +782,7 @@ namespace Importacao_XML
                 {
 
                     string SQLErro = @"INSERT INTO LORDEVIO_LOG (ID,DATAHORA,MENSAGEM,RECCREATEDBY,RECCREATEDON,RECMODIFIEDBY,RECMODIFIEDON) 
-                                                SELECT ((SELECT 1+ ISNULL((SELECT MAX(ID) FROM LORDEVIO_LOG),0))
+                                                SELECT ((SELECT 1+ ISNULL((SELECT MAX(ID) FROM LORDEVIO_LOG),0)))
                                                       ,@DATAHORA
                                                       ,@MENSAGEM
                                                       ,@RECCREATEDBY
@@ -795,6 +797,7 @@ namespace Importacao_XML
                     cmdErro.Parameters.AddWithValue("@RECCREATEDON", DateTime.Now.ToString("yyyy/MM/dd HH:mm:ss"));
                     cmdErro.Parameters.AddWithValue("@RECMODIFIEDBY", "importador");
                     cmdErro.Parameters.AddWithValue("@RECMODIFIEDON", DateTime.Now.ToString("yyyy/MM/dd HH:mm:ss"));
+                    cmdErro.ExecuteNonQuery();
                 }
             }
             sqlconn.Close();

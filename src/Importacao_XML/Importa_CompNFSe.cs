@@ -3,6 +3,7 @@ using System.Data.SqlClient;
 using System.IO;
 using System.Xml;
 using System.Net;
+using System.Security;
 using System.Dynamic;
 using System.Globalization;
 
@@ -30,9 +31,9 @@ namespace Importacao_XML
             foreach (var arquivo in arquivos)
             {
                 XmlDocument doc = new XmlDocument();
-                doc.Load(arquivo);
                 try
                 {
+                    doc.Load(arquivo);
                     // DECLARAÇÕES DAS VARIÁVEIS
                     //NOTA FISCAL
                     XmlElement xsdRoot = doc.DocumentElement;
@@ -166,7 +167,7 @@ namespace Importacao_XML
                     string _disServiceo = "";
                     XmlNode discriminacao = doc.SelectSingleNode("//InfNfse/DeclaracaoPrestacaoServico/InfDeclaracaoPrestacaoServico/Servico/Discriminacao");
                     _disServiceo = discriminacao == null? null : discriminacao.InnerText;
-                    _disServiceo = WebUtility.HtmlDecode(_disServiceo);
+                    _disServiceo = SecurityElement.Escape(WebUtility.HtmlDecode(_disServiceo));
 
                     string _CodigoItemListaServico = "";
                     XmlNode itemListaServico = doc.SelectSingleNode("//InfNfse/DeclaracaoPrestacaoServico/InfDeclaracaoPrestacaoServico/Servico/ItemListaServico");
@@ -180,8 +181,8 @@ namespace Importacao_XML
 
                     string _alItemListaServico = "";
                     XmlNode aliquota = doc.SelectSingleNode("//InfNfse/DeclaracaoPrestacaoServico/InfDeclaracaoPrestacaoServico/Servico/Valores/Aliquota");
-                    _alItemListaServico = aliquota == null? null : aliquota.InnerText;
-                    _alItemListaServico = (double.Parse(_alItemListaServico)/100).ToString("0.00", CultureInfo.InvariantCulture);
+                    _alItemListaServico = aliquota == null? "0" : aliquota.InnerText;
+                    _alItemListaServico = (double.Parse(_alItemListaServico, CultureInfo.InvariantCulture)/100).ToString("0.00", CultureInfo.InvariantCulture);
 
                     string _vlBaseCalculo = "";
                     XmlNode baseCalculo = doc.SelectSingleNode("//InfNfse/ValoresNfse/BaseCalculo");
@@ -205,17 +206,17 @@ namespace Importacao_XML
                     string _rSocialPrest = "";
                     XmlNode razaoSocial = doc.SelectSingleNode("//InfNfse/PrestadorServico/RazaoSocial");
                     _rSocialPrest = razaoSocial == null? null : razaoSocial.InnerText;
-                    _rSocialPrest = WebUtility.HtmlDecode(_rSocialPrest);
+                    _rSocialPrest = SecurityElement.Escape(WebUtility.HtmlDecode(_rSocialPrest));
 
                     string _nFantasiaPrest = "";
                     XmlNode nomeFantasia = doc.SelectSingleNode("//InfNfse/PrestadorServico/NomeFantasia");
                     _nFantasiaPrest = nomeFantasia == null? null : nomeFantasia.InnerText;
-                    _nFantasiaPrest = WebUtility.HtmlDecode(_nFantasiaPrest);
+                    _nFantasiaPrest = SecurityElement.Escape(WebUtility.HtmlDecode(_nFantasiaPrest));
 
                     string  _endPrest = "";
                     XmlNode endPrest = doc.SelectSingleNode("//InfNfse/PrestadorServico/Endereco/Endereco");
                     _endPrest = endPrest == null? null : endPrest.InnerText;
-                    _endPrest = WebUtility.HtmlDecode(_endPrest);
+                    _endPrest = SecurityElement.Escape(WebUtility.HtmlDecode(_endPrest));
 
                     string _nPrest = "";
                     XmlNode nPrest = doc.SelectSingleNode("//InfNfse/PrestadorServico/Endereco/Numero");
@@ -225,7 +226,7 @@ namespace Importacao_XML
 
                     string _bPrest = "";
                     XmlNode bPrest = doc.SelectSingleNode("//InfNfse/PrestadorServico/Endereco/Bairro");
-                    _bPrest = bPrest == null? null : bPrest.InnerText;
+                    _bPrest = bPrest == null? null : SecurityElement.Escape(bPrest.InnerText);
                     string _cMunPrest1 = _cMunPrest;
                     string _ufPrest = "";
                     XmlNode cPrest = doc.SelectSingleNode("//InfNfse/PrestadorServico/Endereco/Uf");
@@ -242,7 +243,7 @@ namespace Importacao_XML
                     string _emailPrest = "";
                     XmlNode _emailPrest1 = doc.SelectSingleNode("//InfNfse/PrestadorServico/Contato/Email");
                     _emailPrest = _emailPrest1 == null? null : _emailPrest1.InnerText;
-                    _emailPrest = WebUtility.HtmlDecode(_emailPrest);
+                    _emailPrest = SecurityElement.Escape(WebUtility.HtmlDecode(_emailPrest));
 
                     // Tomador de Serviço	
                     string _cnpjTom = "";
@@ -256,12 +257,12 @@ namespace Importacao_XML
                     string _rSocialTom = "";
                     XmlNode rSocialTom = doc.SelectSingleNode("//InfNfse/DeclaracaoPrestacaoServico/InfDeclaracaoPrestacaoServico/Tomador/RazaoSocial");
                     _rSocialTom = rSocialTom == null? null : rSocialTom.InnerText;
-                    _rSocialTom = WebUtility.HtmlDecode(_rSocialTom);
+                    _rSocialTom = SecurityElement.Escape(WebUtility.HtmlDecode(_rSocialTom));
 
                     string _endTom = "";
                     XmlNode _endTom1 = doc.SelectSingleNode("//InfNfse/DeclaracaoPrestacaoServico/InfDeclaracaoPrestacaoServico/Tomador/Endereco/Endereco");
                     _endTom = _endTom1 == null? null : _endTom1.InnerText;
-                    _endTom = WebUtility.HtmlDecode(_endTom);
+                    _endTom = SecurityElement.Escape(WebUtility.HtmlDecode(_endTom));
 
                     string _nTom = "";
                     XmlNode _nTom1 = doc.SelectSingleNode("//InfNfse/DeclaracaoPrestacaoServico/InfDeclaracaoPrestacaoServico/Tomador/Endereco/Numero");
@@ -269,11 +270,11 @@ namespace Importacao_XML
 
                     string _cTom = "";
                     XmlNode _cTom1 = doc.SelectSingleNode("//InfNfse/DeclaracaoPrestacaoServico/InfDeclaracaoPrestacaoServico/Tomador/Endereco/Complemento");
-                    _cTom = _cTom1 == null? null : _cTom1.InnerText;
+                    _cTom = _cTom1 == null? null : SecurityElement.Escape(_cTom1.InnerText);
 
                     string _bTom = "";
                     XmlNode _bTom1 = doc.SelectSingleNode("//InfNfse/DeclaracaoPrestacaoServico/InfDeclaracaoPrestacaoServico/Tomador/Endereco/Bairro");
-                    _bTom = _bTom1 == null? null : _bTom1.InnerText;
+                    _bTom = _bTom1 == null? null : SecurityElement.Escape(_bTom1.InnerText);
 
                     string _cMunTom = "";
                     XmlNode _cMunTom1 = doc.SelectSingleNode("//InfNfse/DeclaracaoPrestacaoServico/InfDeclaracaoPrestacaoServico/Tomador/Endereco/CodigoMunicipio");
@@ -351,7 +352,7 @@ namespace Importacao_XML
                     string _alINSS = "0";
 
                     
-                    string _aliquotaServicos = (Convert.ToDouble(_vlISS) / Convert.ToDouble(_vlServicos)).ToString("0.00", CultureInfo.InvariantCulture);
+                    string _aliquotaServicos = (Convert.ToDouble(_vlISS, CultureInfo.InvariantCulture) / Convert.ToDouble(_vlServicos, CultureInfo.InvariantCulture)).ToString("0.00", CultureInfo.InvariantCulture);
 
                     string _cExISS = "";
                     XmlNode _cExISS1 = doc.SelectSingleNode("//InfNfse/DeclaracaoPrestacaoServico/InfDeclaracaoPrestacaoServico/Servico/ExigibilidadeISS");
@@ -685,7 +686,7 @@ namespace Importacao_XML
                             if (DESTINO_XML == 1)
                             {
                                 var newFilePath = Path.Combine(DIRETORIO_DESTINO, Path.GetFileName(arquivo));
-                                File.Move(arquivo, newFilePath);
+                                File.Move(arquivo, newFilePath, true);
                             } 
                             else if (DESTINO_XML == 0)
                             {
@@ -701,7 +702,7 @@ namespace Importacao_XML
                 {
 
                     string INSERT_LOG = @"INSERT INTO LORDEVIO_LOG (ID,DATAHORA,MENSAGEM,RECCREATEDBY,RECCREATEDON,RECMODIFIEDBY,RECMODIFIEDON) 
-                                                SELECT ((SELECT 1+ ISNULL((SELECT MAX(ID) FROM LORDEVIO_LOG),0))
+                                                SELECT ((SELECT 1+ ISNULL((SELECT MAX(ID) FROM LORDEVIO_LOG),0)))
                                                       ,@DATAHORA
                                                       ,@MENSAGEM
                                                       ,@RECCREATEDBY
@@ -716,6 +717,7 @@ namespace Importacao_XML
                             cmd3.Parameters.AddWithValue("@RECCREATEDON", DateTime.Now.ToString("yyyy/MM/dd HH:mm:ss"));
                             cmd3.Parameters.AddWithValue("@RECMODIFIEDBY", "importador");
                             cmd3.Parameters.AddWithValue("@RECMODIFIEDON", DateTime.Now.ToString("yyyy/MM/dd HH:mm:ss"));
+                            cmd3.ExecuteNonQuery();
                 }
             }
             cn1.Close();

@@ -31,9 +31,9 @@ namespace Importacao_XML
             foreach (var xmlFile in arquivos)
             {
                 XmlDocument doc = new XmlDocument();
-                doc.Load(xmlFile);
                 try
                 {
+                    doc.Load(xmlFile);
                     {
                         XmlElement root = doc.DocumentElement;
 
@@ -279,7 +279,7 @@ namespace Importacao_XML
                                 if (destino == 1)
                                 {
                                     string destinoArquivei = Path.Combine(diretorioDestino, Path.GetFileName(xmlFile));
-                                    File.Move(xmlFile, destinoArquivei);
+                                    File.Move(xmlFile, destinoArquivei, true);
                                 }
                                 else if (destino == 0)
                                 {
@@ -290,8 +290,27 @@ namespace Importacao_XML
                         }
                     }
                 }
-                catch (Exception)
+                catch (Exception ex)
                 {
+                    //Gerar log de erro
+                    string comandoSql_log =
+                                             @"INSERT INTO LORDEVIO_LOG (ID,DATAHORA,MENSAGEM,RECCREATEDBY,RECCREATEDON,RECMODIFIEDBY,RECMODIFIEDON) 
+                                                SELECT ((SELECT 1+ ISNULL((SELECT MAX(ID) FROM LORDEVIO_LOG),0)))
+                                                      ,@DATAHORA
+                                                      ,@MENSAGEM
+                                                      ,@RECCREATEDBY
+                                                      ,@RECCREATEDON
+                                                      ,@RECMODIFIEDBY
+                                                      ,@RECMODIFIEDON";
+                    SqlCommand cmd_log = new SqlCommand(comandoSql_log, conn);
+                    cmd_log.Parameters.AddWithValue("@ID", xmlFile);
+                    cmd_log.Parameters.AddWithValue("@DATAHORA", DateTime.Now.ToString("yyyy/MM/dd HH:mm:ss"));
+                    cmd_log.Parameters.AddWithValue("@MENSAGEM", "Erro ao incluir registro CTe em LORDEVIO_CTE " + ex.Message);
+                    cmd_log.Parameters.AddWithValue("@RECCREATEDBY", "importador");
+                    cmd_log.Parameters.AddWithValue("@RECCREATEDON", DateTime.Now.ToString("yyyy/MM/dd HH:mm:ss"));
+                    cmd_log.Parameters.AddWithValue("@RECMODIFIEDBY", "importador");
+                    cmd_log.Parameters.AddWithValue("@RECMODIFIEDON", DateTime.Now.ToString("yyyy/MM/dd HH:mm:ss"));
+                    cmd_log.ExecuteNonQuery();
                 }
             }//Fim do For
 
@@ -322,9 +341,9 @@ namespace Importacao_XML
             foreach (var xmlFile in arquivos)
             {
                 XmlDocument doc = new XmlDocument();
-                doc.Load(xmlFile);
                 try
                 {
+                    doc.Load(xmlFile);
                     {
                         XmlElement root = doc.DocumentElement;
 
@@ -591,7 +610,7 @@ namespace Importacao_XML
                                 if (destino == 1)
                                 {
                                     string destinoArquivei = Path.Combine(diretorioDestino, Path.GetFileName(xmlFile));
-                                    File.Move(xmlFile, destinoArquivei);
+                                    File.Move(xmlFile, destinoArquivei, true);
                                 }
                                 else if (destino == 0)
                                 {
@@ -607,7 +626,7 @@ namespace Importacao_XML
                     //Gerar log de erro
                     string comandoSql_log =
                                              @"INSERT INTO LORDEVIO_LOG (ID,DATAHORA,MENSAGEM,RECCREATEDBY,RECCREATEDON,RECMODIFIEDBY,RECMODIFIEDON) 
-                                                SELECT ((SELECT 1+ ISNULL((SELECT MAX(ID) FROM LORDEVIO_LOG),0))
+                                                SELECT ((SELECT 1+ ISNULL((SELECT MAX(ID) FROM LORDEVIO_LOG),0)))
                                                       ,@DATAHORA
                                                       ,@MENSAGEM
                                                       ,@RECCREATEDBY
@@ -622,6 +641,7 @@ namespace Importacao_XML
                     cmd_log.Parameters.AddWithValue("@RECCREATEDON", DateTime.Now.ToString("yyyy/MM/dd HH:mm:ss"));
                     cmd_log.Parameters.AddWithValue("@RECMODIFIEDBY", "importador");
                     cmd_log.Parameters.AddWithValue("@RECMODIFIEDON", DateTime.Now.ToString("yyyy/MM/dd HH:mm:ss"));
+                    cmd_log.ExecuteNonQuery();
                 }
             }//Fim do For
 

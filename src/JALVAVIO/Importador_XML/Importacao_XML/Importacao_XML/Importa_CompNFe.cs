@@ -46,10 +46,10 @@ namespace Importacao_XML
             foreach(string file in files)
             {
                 XmlDocument doc = new XmlDocument();
-                doc.Load(file);
 
                 try
                 {
+                    doc.Load(file);
                     XmlElement root = doc.DocumentElement;
                     if (root.Name == "CompNfe")
                     {
@@ -135,8 +135,8 @@ namespace Importacao_XML
 
                         var alItemListaServico = "";
                         XmlNode alItemListaServicoNode = doc.SelectSingleNode("//Nfe/InfNFe/ValoresNfe/Aliquota");
-                        alItemListaServico = alItemListaServicoNode != null ? alItemListaServicoNode.InnerText : "";
-                        alItemListaServico = (double.Parse(alItemListaServico) / 10.0).ToString("0.00", System.Globalization.CultureInfo.InvariantCulture);
+                        alItemListaServico = alItemListaServicoNode != null ? alItemListaServicoNode.InnerText : "0";
+                        alItemListaServico = (double.Parse(alItemListaServico, System.Globalization.CultureInfo.InvariantCulture) / 10.0).ToString("0.00", System.Globalization.CultureInfo.InvariantCulture);
 
                         string vlBaseCalculo = "";
                         XmlNode vlBaseCalculoNode = doc.SelectSingleNode("//Nfe/InfNFe/ValoresNfe/BaseCalculo");
@@ -680,7 +680,7 @@ namespace Importacao_XML
                             if (DESTINO_XML == 1)
                             {
                                 string destinoPath = Path.Combine(DIRETORIO_DESTINO, Path.GetFileName(file));
-                                System.IO.File.Move(file, destinoPath);
+                                System.IO.File.Move(file, destinoPath, true);
                             }
                             else if (DESTINO_XML == 0)
                             {
@@ -693,7 +693,7 @@ namespace Importacao_XML
                 catch (Exception erro)
                 {
                     string consulta = "INSERT INTO LORDEVIO_LOG (ID,DATAHORA,MENSAGEM,RECCREATEDBY,RECCREATEDON,RECMODIFIEDBY,RECMODIFIEDON) " +
-                                      "SELECT ((SELECT 1+ ISNULL((SELECT MAX(ID) FROM LORDEVIO_LOG),0))" +
+                                      "SELECT ((SELECT 1+ ISNULL((SELECT MAX(ID) FROM LORDEVIO_LOG),0)))" +
                                             "      ,@DATAHORA" +
                                             "      ,@MENSAGEM" +
                                             "      ,@RECCREATEDBY" +
@@ -710,6 +710,7 @@ namespace Importacao_XML
                     comandoLog.Parameters.AddWithValue("@RECCREATEDON", DateTime.Now.ToString("yyyy/MM/dd HH:mm:ss"));
                     comandoLog.Parameters.AddWithValue("@RECMODIFIEDBY", "importador");
                     comandoLog.Parameters.AddWithValue("@RECMODIFIEDON", DateTime.Now.ToString("yyyy/MM/dd HH:mm:ss"));
+                    comandoLog.ExecuteNonQuery();
                 }
             }
            

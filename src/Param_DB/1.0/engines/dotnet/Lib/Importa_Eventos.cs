@@ -32,9 +32,9 @@ namespace Importacao_XML
                 foreach (string file in files)
                 {
                     XmlDocument xmlData = new XmlDocument();
-                    xmlData.Load(file);
                     try
                     {
+                        xmlData.Load(file);
                         XmlElement root = xmlData.DocumentElement;
 
                         if (root.Name == "procEventoNFe")
@@ -47,7 +47,7 @@ namespace Importacao_XML
                             string DESCEVENTO = xmlData.GetElementsByTagName("descEvento")[0].InnerText;
                             XmlNodeList xJustNodes = xmlData.GetElementsByTagName("xJust");
                             XmlNodeList xCorrecaoNodes = xmlData.GetElementsByTagName("xCorrecao");
-                            string JUSTIFICATIVA = xJustNodes.Count > 0 ? xJustNodes[0].InnerText : xCorrecaoNodes[0].InnerText;
+                            string JUSTIFICATIVA = xJustNodes.Count > 0 ? xJustNodes[0].InnerText : xCorrecaoNodes.Count > 0 ? xCorrecaoNodes[0].InnerText : "";
                             XmlNodeList xEventoNodes = xmlData.GetElementsByTagName("xEvento");
                             string EVENTO = xEventoNodes.Count > 0 ? xEventoNodes[0].InnerText : "";
                             XmlNodeList CNPJDestNodes = xmlData.GetElementsByTagName("CNPJDest");
@@ -129,7 +129,7 @@ namespace Importacao_XML
                                 if (DESTINO_XML == 1)
                                 {
                                     string destFile = System.IO.Path.Combine(DIRETORIO_DESTINO, System.IO.Path.GetFileName(file));
-                                    System.IO.File.Move(file, destFile);
+                                    System.IO.File.Move(file, destFile, true);
                                 }
                                 else if (DESTINO_XML == 0)
                                 {
@@ -142,7 +142,7 @@ namespace Importacao_XML
                     catch (Exception e)
                     {
                         string sql_log = @"INSERT INTO LORDEVIO_LOG (ID,DATAHORA,MENSAGEM,RECCREATEDBY,RECCREATEDON,RECMODIFIEDBY,RECMODIFIEDON) 
-                                                SELECT ((SELECT 1+ ISNULL((SELECT MAX(ID) FROM LORDEVIO_LOG),0))
+                                                SELECT ((SELECT 1+ ISNULL((SELECT MAX(ID) FROM LORDEVIO_LOG),0)))
                                                       ,@DATAHORA
                                                       ,@MENSAGEM
                                                       ,@RECCREATEDBY
@@ -159,6 +159,7 @@ namespace Importacao_XML
                             command3.Parameters.AddWithValue("@RECCREATEDON", DateTime.Now.ToString("yyyy/MM/dd HH:mm:ss"));
                             command3.Parameters.AddWithValue("@RECMODIFIEDBY", "importador");
                             command3.Parameters.AddWithValue("@RECMODIFIEDON", DateTime.Now.ToString("yyyy/MM/dd HH:mm:ss"));
+                            command3.ExecuteNonQuery();
                         }
                     }
                 }

@@ -36,7 +36,7 @@ namespace Importacao_XML
                 catch (Exception ex)
                 {
                     string sql_log = @"INSERT INTO LORDEVIO_LOG (ID,DATAHORA,MENSAGEM,RECCREATEDBY,RECCREATEDON,RECMODIFIEDBY,RECMODIFIEDON) 
-                                                SELECT ((SELECT 1+ ISNULL((SELECT MAX(ID) FROM LORDEVIO_LOG),0))
+                                                SELECT ((SELECT 1+ ISNULL((SELECT MAX(ID) FROM LORDEVIO_LOG),0)))
                                                       ,@DATAHORA
                                                       ,@MENSAGEM
                                                       ,@RECCREATEDBY
@@ -53,6 +53,7 @@ namespace Importacao_XML
                         command2.Parameters.AddWithValue("@RECCREATEDON", DateTime.Now.ToString("yyyy/MM/dd HH:mm:ss"));
                         command2.Parameters.AddWithValue("@RECMODIFIEDBY", "importador");
                         command2.Parameters.AddWithValue("@RECMODIFIEDON", DateTime.Now.ToString("yyyy/MM/dd HH:mm:ss"));
+                        command2.ExecuteNonQuery();
                     }
                 }
 
@@ -62,9 +63,9 @@ namespace Importacao_XML
                 foreach (string file in files)
                 {
                     XmlDocument xmlData = new XmlDocument();
-                    xmlData.Load(file);
                     try
                     {
+                        xmlData.Load(file);
                         XmlElement root = xmlData.DocumentElement;
 
                         if (root.Name == "nfeProc")
@@ -199,10 +200,31 @@ namespace Importacao_XML
                                     try
                                     {
                                         string destFile = System.IO.Path.Combine(DIRETORIO_DESTINO, System.IO.Path.GetFileName(file));
-                                        System.IO.File.Move(file, destFile);
+                                        System.IO.File.Move(file, destFile, true);
                                     }
-                                    catch (Exception)
-                                    { }
+                                    catch (Exception ex)
+                                    {
+                                        string sql_log = @"INSERT INTO LORDEVIO_LOG (ID,DATAHORA,MENSAGEM,RECCREATEDBY,RECCREATEDON,RECMODIFIEDBY,RECMODIFIEDON) 
+                                                SELECT ((SELECT 1+ ISNULL((SELECT MAX(ID) FROM LORDEVIO_LOG),0)))
+                                                      ,@DATAHORA
+                                                      ,@MENSAGEM
+                                                      ,@RECCREATEDBY
+                                                      ,@RECCREATEDON
+                                                      ,@RECMODIFIEDBY
+                                                      ,@RECMODIFIEDON";
+
+                                        using (SqlCommand cmd3 = new SqlCommand(sql_log, connection))
+                                        {
+                                            cmd3.Parameters.AddWithValue("@ID", file);
+                                            cmd3.Parameters.AddWithValue("@DATAHORA", DateTime.Now.ToString("yyyy/MM/dd HH:mm:ss"));
+                                            cmd3.Parameters.AddWithValue("@MENSAGEM", "Erro ao mover arquivo " + ex.Message);
+                                            cmd3.Parameters.AddWithValue("@RECCREATEDBY", "importador");
+                                            cmd3.Parameters.AddWithValue("@RECCREATEDON", DateTime.Now.ToString("yyyy/MM/dd HH:mm:ss"));
+                                            cmd3.Parameters.AddWithValue("@RECMODIFIEDBY", "importador");
+                                            cmd3.Parameters.AddWithValue("@RECMODIFIEDON", DateTime.Now.ToString("yyyy/MM/dd HH:mm:ss"));
+                                            cmd3.ExecuteNonQuery();
+                                        }
+                                    }
                                 }
                                 else if (DESTINO_XML == 0)
                                 {
@@ -215,7 +237,7 @@ namespace Importacao_XML
                     catch (Exception e)
                     {
                         string sql_log = @"INSERT INTO LORDEVIO_LOG (ID,DATAHORA,MENSAGEM,RECCREATEDBY,RECCREATEDON,RECMODIFIEDBY,RECMODIFIEDON) 
-                                                SELECT ((SELECT 1+ ISNULL((SELECT MAX(ID) FROM LORDEVIO_LOG),0))
+                                                SELECT ((SELECT 1+ ISNULL((SELECT MAX(ID) FROM LORDEVIO_LOG),0)))
                                                       ,@DATAHORA
                                                       ,@MENSAGEM
                                                       ,@RECCREATEDBY
@@ -232,6 +254,7 @@ namespace Importacao_XML
                             cmd2.Parameters.AddWithValue("@RECCREATEDON", DateTime.Now.ToString("yyyy/MM/dd HH:mm:ss"));
                             cmd2.Parameters.AddWithValue("@RECMODIFIEDBY", "importador");
                             cmd2.Parameters.AddWithValue("@RECMODIFIEDON", DateTime.Now.ToString("yyyy/MM/dd HH:mm:ss"));
+                            cmd2.ExecuteNonQuery();
                         }
                     }
                 }
