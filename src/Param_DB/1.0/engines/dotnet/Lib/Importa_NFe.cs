@@ -202,29 +202,8 @@ namespace Importacao_XML
                                         string destFile = System.IO.Path.Combine(DIRETORIO_DESTINO, System.IO.Path.GetFileName(file));
                                         System.IO.File.Move(file, destFile, true);
                                     }
-                                    catch (Exception ex)
-                                    {
-                                        string sql_log = @"INSERT INTO LORDEVIO_LOG (ID,DATAHORA,MENSAGEM,RECCREATEDBY,RECCREATEDON,RECMODIFIEDBY,RECMODIFIEDON) 
-                                                SELECT ((SELECT 1+ ISNULL((SELECT MAX(ID) FROM LORDEVIO_LOG),0)))
-                                                      ,@DATAHORA
-                                                      ,@MENSAGEM
-                                                      ,@RECCREATEDBY
-                                                      ,@RECCREATEDON
-                                                      ,@RECMODIFIEDBY
-                                                      ,@RECMODIFIEDON";
-
-                                        using (SqlCommand cmd3 = new SqlCommand(sql_log, connection))
-                                        {
-                                            cmd3.Parameters.AddWithValue("@ID", file);
-                                            cmd3.Parameters.AddWithValue("@DATAHORA", DateTime.Now.ToString("yyyy/MM/dd HH:mm:ss"));
-                                            cmd3.Parameters.AddWithValue("@MENSAGEM", "Erro ao mover arquivo " + ex.Message);
-                                            cmd3.Parameters.AddWithValue("@RECCREATEDBY", "importador");
-                                            cmd3.Parameters.AddWithValue("@RECCREATEDON", DateTime.Now.ToString("yyyy/MM/dd HH:mm:ss"));
-                                            cmd3.Parameters.AddWithValue("@RECMODIFIEDBY", "importador");
-                                            cmd3.Parameters.AddWithValue("@RECMODIFIEDON", DateTime.Now.ToString("yyyy/MM/dd HH:mm:ss"));
-                                            cmd3.ExecuteNonQuery();
-                                        }
-                                    }
+                                    catch (Exception)
+                                    { }
                                 }
                                 else if (DESTINO_XML == 0)
                                 {
