@@ -490,7 +490,7 @@ namespace Importacao_XML
                                               AND EXISTS (
                                                   SELECT 1 
                                                   FROM LORDEVIO_NFE 
-                                                  WHERE chaveacesso = SUBSTR(UTL_I18N.STRING_TO_RAW(lordevio_xml.XML_TEXTO), 130, 44));
+                                                  WHERE chaveacesso = SUBSTR(lordevio_xml.XML_TEXTO, 130, 44));
                                             COMMIT; END;";
 
             using (OracleCommand myCommand = new OracleCommand(SQLString, OracleCn))
@@ -507,7 +507,7 @@ namespace Importacao_XML
                                               AND EXISTS (
                                                   SELECT 1 
                                                   FROM LORDEVIO_CTE 
-                                                  WHERE chaveacesso = SUBSTR(UTL_I18N.STRING_TO_RAW(lordevio_xml.XML_TEXTO), 144, 44));
+                                                  WHERE chaveacesso = SUBSTR(lordevio_xml.XML_TEXTO, 144, 44));
                                             COMMIT; END;";
 
             using (OracleCommand myCommand = new OracleCommand(SQLString, OracleCn))
@@ -524,7 +524,7 @@ namespace Importacao_XML
                                               AND EXISTS (
                                                   SELECT 1 
                                                   FROM LORDEVIO_CTE 
-                                                  WHERE chaveacesso = SUBSTR(UTL_I18N.STRING_TO_RAW(lordevio_xml.XML_TEXTO), 130, 44));
+                                                  WHERE chaveacesso = SUBSTR(lordevio_xml.XML_TEXTO, 130, 44));
                                             COMMIT; END;";
 
             using (OracleCommand myCommand = new OracleCommand(SQLString, OracleCn))
@@ -541,7 +541,7 @@ namespace Importacao_XML
                                               AND EXISTS (
                                                   SELECT 1 
                                                   FROM LORDEVIO_NFE 
-                                                  WHERE chaveacesso = SUBSTR(UTL_I18N.STRING_TO_RAW(lordevio_xml.XML_TEXTO), 87, 44));
+                                                  WHERE chaveacesso = SUBSTR(lordevio_xml.XML_TEXTO, 87, 44));
                                                 COMMIT; END;";
 
             using (OracleCommand myCommand = new OracleCommand(SQLString, OracleCn))

@@ -29,13 +29,13 @@ namespace Importacao_XML.Oracle
 				String dtainicio = (DateTime.Parse(dbreader.GetString(2))).ToString("yyyy/MM/dd HH:mm:ss");
 
 				XmlDocument doc = new XmlDocument();
-				doc.LoadXml(XmlTexto);
 
 				var namespaceManager = new XmlNamespaceManager(doc.NameTable);
 				namespaceManager.AddNamespace("nfe", "http://www.portalfiscal.inf.br/nfe");
 
 				try
 				{
+					doc.LoadXml(XmlTexto);
 					XmlElement root = doc.DocumentElement;
 					string chaveacesso = "";
 					if (root.Name == "nfeProc")
@@ -124,7 +124,7 @@ namespace Importacao_XML.Oracle
 						String tiponf = (tiponf_node != null) ? tiponf_node.InnerText : null;
 
 						if (tiponf == null) { tiponf = ""; }
-						string vloutros = (doc.GetElementsByTagName("vOutro"))[0].InnerText;
+						string vloutros = doc.SelectSingleNode("/nfe:nfeProc/nfe:NFe/nfe:infNFe/nfe:total/nfe:ICMSTot/nfe:vOutro", namespaceManager).InnerText;
 						string reccreatedby = "importador";
 						string reccreatedon = (DateTime.Now).ToString("yyyy/MM/dd HH:mm:ss");
 						string recmodifiedby = "importador";
@@ -252,7 +252,19 @@ namespace Importacao_XML.Oracle
 				}
 				catch (Exception ex)
 				{
-					/* Pega as exceptions, que tentarem evitar um programa qualquer fazer essa leitura, portanto apenas ignora */
+					/* Pega as exceptions, que tentarem evitar um programa qualquer fazer essa leitura, e as registra no LORDEVIO_LOG */
+					var connectionerro = new OracleConnection(constring);
+					connectionerro.Open();
+					string queryinsertlog = @"BEGIN
+                                        INSERT INTO LORDEVIO_LOG (ID, DATAHORA, MENSAGEM)
+                                        VALUES ((SELECT NVL(MAX(ID), 0) + 1 FROM LORDEVIO_LOG), SYSDATE, 'Problema na rotina Oracle_Qive_NFe.Oracle_Importa_LordeVio_NFe ' || :MENSAGEM);
+
+                                        COMMIT;
+                                    END;";
+					var cmderro = new OracleCommand(queryinsertlog, connectionerro);
+					cmderro.Parameters.Add("@MENSAGEM", OracleDbType.Varchar2).Value = ex.Message;
+					cmderro.ExecuteNonQuery();
+					connectionerro.Close();
 				}
 			}
 			squery = @"BEGIN
@@ -293,13 +305,13 @@ namespace Importacao_XML.Oracle
 				String dtainicio = (DateTime.Parse(dbreader.GetString(2))).ToString("yyyy/MM/dd HH:mm:ss");
 
 				XmlDocument doc = new XmlDocument();
-				doc.LoadXml(XmlTexto);
 
 				var namespaceManager = new XmlNamespaceManager(doc.NameTable);
 				namespaceManager.AddNamespace("nfe", "http://www.portalfiscal.inf.br/nfe");
 
 				try
 				{
+					doc.LoadXml(XmlTexto);
 					XmlElement root = doc.DocumentElement;
 					string chaveacesso = "";
 					if (root.Name == "nfeProc")
@@ -388,7 +400,7 @@ namespace Importacao_XML.Oracle
 						String tiponf = (tiponf_node != null) ? tiponf_node.InnerText : null;
 
 						if (tiponf == null) { tiponf = ""; }
-						string vloutros = (doc.GetElementsByTagName("vOutro"))[0].InnerText;
+						string vloutros = doc.SelectSingleNode("/nfe:nfeProc/nfe:NFe/nfe:infNFe/nfe:total/nfe:ICMSTot/nfe:vOutro", namespaceManager).InnerText;
 						string reccreatedby = "importador";
 						string reccreatedon = (DateTime.Now).ToString("yyyy/MM/dd HH:mm:ss");
 						string recmodifiedby = "importador";
@@ -516,7 +528,19 @@ namespace Importacao_XML.Oracle
 				}
 				catch (Exception ex)
 				{
-					/* Pega as exceptions, que tentarem evitar um programa qualquer fazer essa leitura, portanto apenas ignora */
+					/* Pega as exceptions, que tentarem evitar um programa qualquer fazer essa leitura, e as registra no LORDEVIO_LOG */
+					var connectionerro = new OracleConnection(constring);
+					connectionerro.Open();
+					string queryinsertlog = @"BEGIN
+                                        INSERT INTO LORDEVIO_LOG (ID, DATAHORA, MENSAGEM)
+                                        VALUES ((SELECT NVL(MAX(ID), 0) + 1 FROM LORDEVIO_LOG), SYSDATE, 'Problema na rotina Oracle_Qive_NFe.Oracle_Importa_LordeVio_NFe_Entrada ' || :MENSAGEM);
+
+                                        COMMIT;
+                                    END;";
+					var cmderro = new OracleCommand(queryinsertlog, connectionerro);
+					cmderro.Parameters.Add("@MENSAGEM", OracleDbType.Varchar2).Value = ex.Message;
+					cmderro.ExecuteNonQuery();
+					connectionerro.Close();
 				}
 			}
 			squery = @"BEGIN

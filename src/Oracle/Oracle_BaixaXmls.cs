@@ -66,7 +66,7 @@ namespace Importacao_XML.Oracle
                         string RecModifiedOn = DateTime.Now.ToString("yyyy/MM/dd HH:mm:ss");
 
                         // Abrir conexão com o banco Oracle
-                        var oracleConnection = new OracleConnection(constring);
+                        using var oracleConnection = new OracleConnection(constring);
                         oracleConnection.Open();
 
 
@@ -159,7 +159,7 @@ namespace Importacao_XML.Oracle
                         string RecModifiedOn = DateTime.Now.ToString("yyyy/MM/dd HH:mm:ss");
 
                         // Abrir conexão com o banco Oracle
-                        var oracleConnection = new OracleConnection(constring);
+                        using var oracleConnection = new OracleConnection(constring);
                         oracleConnection.Open();
 
                         // Query com sintaxe corrigida para Oracle
@@ -250,7 +250,7 @@ namespace Importacao_XML.Oracle
                         string RecModifiedOn = DateTime.Now.ToString("yyyy/MM/dd HH:mm:ss");
 
                         // Abrir conexão com o banco Oracle
-                        var oracleConnection = new OracleConnection(constring);
+                        using var oracleConnection = new OracleConnection(constring);
                         oracleConnection.Open();
 
                         // Query com sintaxe corrigida para Oracle
@@ -341,7 +341,7 @@ namespace Importacao_XML.Oracle
                         string RecModifiedOn = DateTime.Now.ToString("yyyy/MM/dd HH:mm:ss");
 
                         // Abrir conexão com o banco Oracle
-                        var oracleConnection = new OracleConnection(constring);
+                        using var oracleConnection = new OracleConnection(constring);
                         oracleConnection.Open();
 
                         // Query com sintaxe corrigida para Oracle
@@ -468,7 +468,7 @@ namespace Importacao_XML.Oracle
                                 WHERE 
                                     A.STATUS <> 2";
 
-            var connection = new OracleConnection(constring);
+            using var connection = new OracleConnection(constring);
             connection.Open();
 
             var command = new OracleCommand(query, connection);

@@ -164,5 +164,74 @@ namespace Importacao_XML.OracleTests
 
             Assert.Equal(new object[] { 42m, "importador" }, amb.Linhas("SELECT VALAUTOINC, RECMODIFIEDBY FROM GAUTOINC").Single());
         }
+    
+
+        // Um XML truncado de cada tipo, baixado antes do documento bom: o bom é importado e recebe status, o truncado vai para o LORDEVIO_LOG.
+        [Fact]
+        public void XML_malformado_nao_para_a_importacao_e_fica_no_log()
+        {
+            var amb = new Ambiente();
+            amb.Serve("nfe/received", "0", "<nfeProc><NFe>");
+            amb.Serve("nfe/received", ChaveNFe, Documentos.NFe(ChaveNFe, "11111111000111", CnpjFilial, "150.50"));
+            amb.Serve("cte/taker", "0", "<cteProc><CTe>");
+            amb.Serve("cte/taker", ChaveCTe, Documentos.CTe(ChaveCTe, "55555555000155", CnpjFilial, "80.00"));
+            amb.Serve("nfse/received", "0", "<CompNfse><Nfse>");
+            amb.Serve("nfse/received", "44444444000144301", Documentos.NFSe("301", "44444444000144", CnpjFilial, "500.00"));
+            amb.Serve("events/nfe", "0", "<procEventoNFe><evento>");
+            amb.Serve("events/nfe", ChaveNFe, Documentos.Cancelamento(ChaveNFe));
+
+            Oracle_ImportaDocs.Importa_Docs(amb.ConnectionString);
+
+            Assert.Equal(new[] { "CTe 0 0", "CTe 1 1", "NFSe 0 0", "NFSe 1 1", "NFe 0 0", "NFe 1 1", "events 0 0", "events 1 1" },
+                amb.Linhas("SELECT TIPO, ID, STATUS FROM LORDEVIO_XML ORDER BY TIPO, ID").Select(l => l[0] + " " + l[1] + " " + l[2]));
+            Assert.Equal(4, amb.Linhas("SELECT ID FROM LORDEVIO_LOG WHERE MENSAGEM LIKE 'Problema na rotina Oracle_Qive_%'").Count);
+        }
+
+        // NFS-e ABRASF 2.02: descontos nas colunas certas; optante do Simples e tipo do RPS no XML gerado.
+        [Fact]
+        public void NFSe_grava_descontos_simples_nacional_e_tipo_do_RPS()
+        {
+            var amb = new Ambiente();
+            amb.Serve("nfse/received", "44444444000144301", Documentos.NFSe("301", "44444444000144", CnpjFilial, "500.00")
+                .Replace("</Aliquota>", "</Aliquota><DescontoIncondicionado>10.00</DescontoIncondicionado><DescontoCondicionado>5.00</DescontoCondicionado>")
+                .Replace("</Tomador>", "</Tomador><OptanteSimplesNacional>1</OptanteSimplesNacional>"));
+
+            Oracle_ImportaDocs.Importa_Docs(amb.ConnectionString);
+
+            var nfse = amb.Linhas("SELECT DESCONTOCONDICIONADO, DESCONTOINCONDICIONADO, XML_TEXTO FROM LORDEVIO_NFSE").Single();
+            Assert.Equal(new object[] { 5m, 10m }, nfse.Take(2));
+            Assert.Contains("<simplesNac>1</simplesNac>", (string)nfse[2]);
+            Assert.Contains("<Tipo>1</Tipo>", (string)nfse[2]);
+        }
+
+        // O tomador 4 identificado por CPF não derruba o CT-e; VLOUTROS é o vOutro do total da NF-e, não o do item.
+        [Fact]
+        public void CTe_com_tomador_CPF_e_NFe_com_vOutro_no_item()
+        {
+            var amb = new Ambiente();
+            amb.Serve("nfe/received", ChaveNFe, Documentos.NFe(ChaveNFe, "11111111000111", CnpjFilial, "150.50")
+                .Replace("<vOutro>0.00</vOutro>", "<vOutro>7.00</vOutro>").Replace("<total>", "<det nItem=\"1\"><prod><vOutro>5.00</vOutro></prod></det><total>"));
+            amb.Serve("cte/taker", ChaveCTe, Documentos.CTe(ChaveCTe, "55555555000155", CnpjFilial, "80.00")
+                .Replace("<toma3><toma>3</toma></toma3>", "<toma4><toma>4</toma><CPF>12345678909</CPF><xNome>TOMADOR PF</xNome></toma4>"));
+
+            Oracle_ImportaDocs.Importa_Docs(amb.ConnectionString);
+
+            Assert.Equal(7m, amb.Linhas("SELECT VLOUTROS FROM LORDEVIO_NFE").Single()[0]);
+            Assert.Equal(new object[] { ChaveCTe, 4m, "TOMADOR PF" }, amb.Linhas("SELECT CHAVEACESSO, TOMA3, NOME_DEST FROM LORDEVIO_CTE").Single());
+        }
+
+        // A mesma NF-e baixada duas vezes (XML a partir de <nfeProc): a segunda linha do LORDEVIO_XML é achada pela chave no texto e marcada processada.
+        [Fact]
+        public void NFe_baixada_duas_vezes_tem_as_duas_linhas_do_XML_processadas()
+        {
+            var amb = new Ambiente();
+            var xml = Documentos.NFe(ChaveNFe, "11111111000111", CnpjFilial, "150.50");
+            amb.Serve("nfe/received", ChaveNFe, xml.Substring(xml.IndexOf("<nfeProc")));
+            amb.Serve("nfe/received", ChaveNFe + "-2", xml.Substring(xml.IndexOf("<nfeProc")));
+
+            Oracle_ImportaDocs.Importa_Docs(amb.ConnectionString);
+
+            Assert.Equal(new[] { "NFe 1", "NFe 1" }, amb.Linhas("SELECT TIPO, STATUS FROM LORDEVIO_XML").Select(l => l[0] + " " + l[1]));
+        }
     }
 }

@@ -35,13 +35,13 @@ namespace Importacao_XML.Oracle
 
 
                 XmlDocument xmlDoc = new XmlDocument();
-                xmlDoc.LoadXml(xmlText);
 
                 XmlNamespaceManager ns = new XmlNamespaceManager(xmlDoc.NameTable);
                 ns.AddNamespace("cte", "http://www.portalfiscal.inf.br/cte");
 
                 try
                 {
+                    xmlDoc.LoadXml(xmlText);
                     XmlElement root = xmlDoc.DocumentElement;
                     if (root.Name == "cteProc")
                     {
@@ -224,7 +224,7 @@ namespace Importacao_XML.Oracle
                             aux = 4;
 
                             XmlNode cnpjNode = toma4Nodes[0]["CNPJ"];
-                            cnpjToma4 = cnpjNode.InnerText;
+                            cnpjToma4 = cnpjNode?.InnerText ?? "";
 
                             XmlNode nomeNode = toma4Nodes[0]["xNome"];
                             nomeToma4 = nomeNode.InnerText;
@@ -325,8 +325,20 @@ namespace Importacao_XML.Oracle
 
 
                 }
-                catch (Exception)
+                catch (Exception ex)
                 {
+                    var connectionerro = new OracleConnection(constring);
+                    connectionerro.Open();
+                    string queryinsertlog = @"BEGIN
+                                        INSERT INTO LORDEVIO_LOG (ID, DATAHORA, MENSAGEM)
+                                        VALUES ((SELECT NVL(MAX(ID), 0) + 1 FROM LORDEVIO_LOG), SYSDATE, 'Problema na rotina Oracle_Qive_CTe.Oracle_Importa_LordeVio_CTe ' || :MENSAGEM);
+
+                                        COMMIT;
+                                    END;";
+                    var cmderro = new OracleCommand(queryinsertlog, connectionerro);
+                    cmderro.Parameters.Add("@MENSAGEM", OracleDbType.Varchar2).Value = ex.Message;
+                    cmderro.ExecuteNonQuery();
+                    connectionerro.Close();
                 }
             }
 

@@ -32,15 +32,15 @@ namespace Importacao_XML.Oracle
                 string DataInicio = System.DateTime.Parse(reader.GetString(2)).ToString("yyyy/MM/dd HH:mm:ss");
 
                 XmlDocument xmlDocument = new XmlDocument();
-                xmlDocument.LoadXml(xml);
                 try
                 {
+                    xmlDocument.LoadXml(xml);
 
                     XmlElement rootNode = xmlDocument.DocumentElement;
 
                     if (rootNode.Name == "procEventoNFe")
                     {
-                        OracleConnection connection2 = new OracleConnection(constring);
+                        using OracleConnection connection2 = new OracleConnection(constring);
                         connection2.Open();
 
 
@@ -133,7 +133,18 @@ namespace Importacao_XML.Oracle
                 }
                 catch (Exception e)
                 {
+                    var connectionerro = new OracleConnection(constring);
+                    connectionerro.Open();
+                    string queryinsertlog = @"BEGIN
+                                        INSERT INTO LORDEVIO_LOG (ID, DATAHORA, MENSAGEM)
+                                        VALUES ((SELECT NVL(MAX(ID), 0) + 1 FROM LORDEVIO_LOG), SYSDATE, 'Problema na rotina Oracle_Qive_Eventos.Oracle_Importa_LordeVio_Eventos ' || :MENSAGEM);
 
+                                        COMMIT;
+                                    END;";
+                    var cmderro = new OracleCommand(queryinsertlog, connectionerro);
+                    cmderro.Parameters.Add("@MENSAGEM", OracleDbType.Varchar2).Value = e.Message;
+                    cmderro.ExecuteNonQuery();
+                    connectionerro.Close();
                 }
             }
 

@@ -43,10 +43,10 @@ namespace Importacao_XML.Oracle
                 int tamanho = reader.GetInt32(4);
 
                 XmlDocument doc1 = new XmlDocument();
-                doc1.LoadXml(xmlT);
 
                 try
                 {
+                    doc1.LoadXml(xmlT);
                     System.Xml.XmlElement xroot = doc1.DocumentElement;
 
                     if (xroot.Name == "CompNfse")
@@ -89,9 +89,9 @@ namespace Importacao_XML.Oracle
 
                             // Converter data para o formato correto
                             dataEmissao = DateTime.Parse(dataEmissao).ToString("yyyy/MM/dd HH:mm:ss");
-                            string regimaEspeciaTributacao = doc1.SelectSingleNode("//ns:InfNfse/ns:DeclaracaoPrestacaoServico/ns:RegimeEspecialTributacao", nsmgr)?.InnerText ?? "";
-                            string simplesNacional = doc1.SelectSingleNode("//ns:InfNfse/ns:DeclaracaoPrestacaoServico/ns:OptanteSimplesNacional", nsmgr)?.InnerText ?? "0";
-                            string incentivadorCultural = doc1.SelectSingleNode("//ns:InfNfse/ns:DeclaracaoPrestacaoServico/ns:IncentivoFiscal", nsmgr)?.InnerText ?? "";
+                            string regimaEspeciaTributacao = doc1.SelectSingleNode("//ns:InfNfse/ns:DeclaracaoPrestacaoServico/ns:InfDeclaracaoPrestacaoServico/ns:RegimeEspecialTributacao", nsmgr)?.InnerText ?? "";
+                            string simplesNacional = doc1.SelectSingleNode("//ns:InfNfse/ns:DeclaracaoPrestacaoServico/ns:InfDeclaracaoPrestacaoServico/ns:OptanteSimplesNacional", nsmgr)?.InnerText ?? "0";
+                            string incentivadorCultural = doc1.SelectSingleNode("//ns:InfNfse/ns:DeclaracaoPrestacaoServico/ns:InfDeclaracaoPrestacaoServico/ns:IncentivoFiscal", nsmgr)?.InnerText ?? "";
                             string statusrps = doc1.SelectSingleNode("//ns:InfNfse/ns:DeclaracaoPrestacaoServico/ns:InfDeclaracaoPrestacaoServico/ns:Rps/ns:Status", nsmgr)?.InnerText ?? "";
                             string dtCompetencia = doc1.SelectSingleNode("//ns:InfNfse/ns:DeclaracaoPrestacaoServico/ns:InfDeclaracaoPrestacaoServico/ns:Competencia", nsmgr)?.InnerText;
                             string item_vlItem = doc1.SelectSingleNode("//ns:InfNfse/ns:DeclaracaoPrestacaoServico/ns:InfDeclaracaoPrestacaoServico/ns:Servico/ns:Valores/ns:ValorServicos", nsmgr)?.InnerText ?? "0";
@@ -249,8 +249,8 @@ namespace Importacao_XML.Oracle
                                 item_vlItem = vLiquid;
                             }
 
-                            string descCond = doc1.SelectSingleNode("//ns:InfNfse/ns:DeclaracaoPrestacaoServico/ns:InfDeclaracaoPrestacaoServico/ns:Servico/ns:Valores/ns:DescontoIncondicionado", nsmgr)?.InnerText ?? "0";
-                            string descIncond = doc1.SelectSingleNode("//ns:InfNfse/ns:DeclaracaoPrestacaoServico/ns:InfDeclaracaoPrestacaoServico/ns:Servico/ns:Valores/ns:DescontoCondicionado", nsmgr)?.InnerText ?? "0";
+                            string descCond = doc1.SelectSingleNode("//ns:InfNfse/ns:DeclaracaoPrestacaoServico/ns:InfDeclaracaoPrestacaoServico/ns:Servico/ns:Valores/ns:DescontoCondicionado", nsmgr)?.InnerText ?? "0";
+                            string descIncond = doc1.SelectSingleNode("//ns:InfNfse/ns:DeclaracaoPrestacaoServico/ns:InfDeclaracaoPrestacaoServico/ns:Servico/ns:Valores/ns:DescontoIncondicionado", nsmgr)?.InnerText ?? "0";
                             string itemListaServi = doc1.SelectSingleNode("//ns:InfNfse/ns:DeclaracaoPrestacaoServico/ns:InfDeclaracaoPrestacaoServico/ns:Servico/ns:ItemListaServico", nsmgr)?.InnerText ?? "0";
                             string cnae = doc1.SelectSingleNode("//ns:InfNfse/ns:DeclaracaoPrestacaoServico/ns:InfDeclaracaoPrestacaoServico/ns:Servico/ns:CodigoCnae", nsmgr)?.InnerText ?? "0";
                             string cTributMun = doc1.SelectSingleNode("//ns:InfNfse/ns:DeclaracaoPrestacaoServico/ns:InfDeclaracaoPrestacaoServico/ns:Servico/ns:CodigoTributacaoMunicipio", nsmgr)?.InnerText ?? "0";
@@ -381,8 +381,8 @@ namespace Importacao_XML.Oracle
                                 $@"                               <outrasRet>{EscapeXml(outrasRet)}</outrasRet>" +
                                 $@"                               <baseCalculo>{EscapeXml(baseCalc)}</baseCalculo>" +
                                 $@"                               <vliquiNFSe>{EscapeXml(vLiquidoNFse)}</vliquiNFSe>" +
-                                $@"                               <descIncond>{EscapeXml(descCond)}</descIncond>" +
-                                $@"                               <descCond>{EscapeXml(descIncond)}</descCond>" +
+                                $@"                               <descIncond>{EscapeXml(descIncond)}</descIncond>" +
+                                $@"                               <descCond>{EscapeXml(descCond)}</descCond>" +
                                 $@"                               <itemListaServ>{EscapeXml(itemListaServi)}</itemListaServ>" +
                                 $@"                               <cnae>{EscapeXml(cnae)}</cnae>" +
                                 $@"                               <cTributMun>{EscapeXml(cTributMun)}</cTributMun>" +
@@ -437,7 +437,7 @@ namespace Importacao_XML.Oracle
                                 $@"                                       <IdentificacaoRps>" +
                                 $@"                                           <Numero>{EscapeXml(numeroRps)}</Numero>" +
                                 $@"                                           <Serie>{EscapeXml(serieRPS)}</Serie>" +
-                                $@"                                           <Tipo>{EscapeXml(dtEmis2)}</Tipo>" +
+                                $@"                                           <Tipo>{EscapeXml(tipoRps)}</Tipo>" +
                                 $@"                                       </IdentificacaoRps>" +
                                 $@"                                       <DataEmissaoRps>{EscapeXml(dataEmiss)}</DataEmissaoRps>" +
                                 $@"                                       <NaturezaOperacao/>" +
@@ -594,6 +594,18 @@ namespace Importacao_XML.Oracle
                 }
                 catch (Exception error)
                 {
+                    var connectionerro = new OracleConnection(constring);
+                    connectionerro.Open();
+                    string queryinsertlog = @"BEGIN
+                                        INSERT INTO LORDEVIO_LOG (ID, DATAHORA, MENSAGEM)
+                                        VALUES ((SELECT NVL(MAX(ID), 0) + 1 FROM LORDEVIO_LOG), SYSDATE, 'Problema na rotina Oracle_Qive_NFSe.Oracle_Importa_LordeVio_NFse ' || :MENSAGEM);
+
+                                        COMMIT;
+                                    END;";
+                    var cmderro = new OracleCommand(queryinsertlog, connectionerro);
+                    cmderro.Parameters.Add("@MENSAGEM", OracleDbType.Varchar2).Value = error.Message;
+                    cmderro.ExecuteNonQuery();
+                    connectionerro.Close();
                 }
             }
 

@@ -39,10 +39,10 @@ namespace Importacao_XML
                                 ";
 
 
-            OracleConnection DBconn1 = new OracleConnection(constring2);
+            using OracleConnection DBconn1 = new OracleConnection(constring2);
             DBconn1.Open();
-            OracleCommand CmdSQL1 = new OracleCommand(query1, DBconn1);
-            OracleDataReader dr = CmdSQL1.ExecuteReader();
+            using OracleCommand CmdSQL1 = new OracleCommand(query1, DBconn1);
+            using OracleDataReader dr = CmdSQL1.ExecuteReader();
 
             dr.Read();
             var ambiente = dr.GetString(0);
