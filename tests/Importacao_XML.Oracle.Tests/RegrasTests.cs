@@ -164,7 +164,6 @@ namespace Importacao_XML.OracleTests
 
             Assert.Equal(new object[] { 42m, "importador" }, amb.Linhas("SELECT VALAUTOINC, RECMODIFIEDBY FROM GAUTOINC").Single());
         }
-    
 
         // Um XML truncado de cada tipo, baixado antes do documento bom: o bom é importado e recebe status, o truncado vai para o LORDEVIO_LOG.
         [Fact]
