@@ -10,10 +10,10 @@ namespace Importacao_XML
         public string autenticacao_conexaoNFe(string constring)
         {
             string sql = "SELECT VALOR FROM LORDEVIO_CONFIG WHERE CHAVE = 'CONEXAONFE_ID'";
-            SqlConnection conn = new SqlConnection(constring);
+            using SqlConnection conn = new SqlConnection(constring);
             conn.Open();
             SqlCommand cmd = new SqlCommand(sql, conn);
-            SqlDataReader dr = cmd.ExecuteReader();
+            using SqlDataReader dr = cmd.ExecuteReader();
             dr.Read();
             string id_conexaonfe = dr.GetString(0);
 

@@ -94,7 +94,7 @@ namespace Importacao_XML
                 catch (Exception e)
                 {
                     String sql_update_erro = @"INSERT INTO LORDEVIO_LOG (ID,DATAHORA,MENSAGEM,RECCREATEDBY,RECCREATEDON,RECMODIFIEDBY,RECMODIFIEDON) 
-                                                SELECT ((SELECT 1+ ISNULL((SELECT MAX(ID) FROM LORDEVIO_LOG),0))
+                                                SELECT (SELECT 1+ ISNULL((SELECT MAX(ID) FROM LORDEVIO_LOG),0))
                                                       ,@DATAHORA
                                                       ,@MENSAGEM
                                                       ,@RECCREATEDBY
@@ -105,11 +105,12 @@ namespace Importacao_XML
                     SqlCommand cmd_update_erro = new SqlCommand(sql_update_erro, conn);
                     cmd_update_erro.Parameters.AddWithValue("@ID", "");
                     cmd_update_erro.Parameters.AddWithValue("@DATAHORA", DateTime.Now.ToString("yyyy/MM/dd HH:mm:ss"));
-                    cmd_update_erro.Parameters.AddWithValue("@MENSAGEM", "Erro ao incluir registro CTe em LORDEVIO_CTE ID=" + e.Message);
+                    cmd_update_erro.Parameters.AddWithValue("@MENSAGEM", "Erro ao incluir registro ConexaoNFe em LORDEVIO_XML ID=" + e.Message);
                     cmd_update_erro.Parameters.AddWithValue("@RECCREATEDBY", "importador");
                     cmd_update_erro.Parameters.AddWithValue("@RECCREATEDON", DateTime.Now.ToString("yyyy/MM/dd HH:mm:ss"));
                     cmd_update_erro.Parameters.AddWithValue("@RECMODIFIEDBY", "importador");
                     cmd_update_erro.Parameters.AddWithValue("@RECMODIFIEDON", DateTime.Now.ToString("yyyy/MM/dd HH:mm:ss"));
+                    cmd_update_erro.ExecuteNonQuery();
                 }
             }
             conn.Close();

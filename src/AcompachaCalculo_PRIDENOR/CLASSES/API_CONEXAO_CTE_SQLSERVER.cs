@@ -50,7 +50,7 @@ namespace Importacao_XML
                     if (root.Name == "cteProc")
                     {
                         int papel = 3;
-                        SqlConnection conn_insert = new SqlConnection(constring);
+                        using SqlConnection conn_insert = new SqlConnection(constring);
                         conn_insert.Open();
                         XmlNode xmlData = xmlCte.SelectSingleNode("//cte:cteProc/cte:protCTe/cte:infProt/cte:chCTe", nsmgr);
                         string chaveacesso = (xmlData != null ? xmlData.InnerText : "");
@@ -367,7 +367,25 @@ namespace Importacao_XML
                         conn_insert.Close();
                     }
                 }
-                catch (Exception) {
+                catch (Exception e) {
+                    using SqlConnection conn_log = new SqlConnection(constring);
+                    conn_log.Open();
+                    string log = @"INSERT INTO LORDEVIO_LOG (ID,DATAHORA,MENSAGEM,RECCREATEDBY,RECCREATEDON,RECMODIFIEDBY,RECMODIFIEDON)
+                                                SELECT (SELECT 1+ ISNULL((SELECT MAX(ID) FROM LORDEVIO_LOG),0))
+                                                      ,@DATAHORA
+                                                      ,@MENSAGEM
+                                                      ,@RECCREATEDBY
+                                                      ,@RECCREATEDON
+                                                      ,@RECMODIFIEDBY
+                                                      ,@RECMODIFIEDON";
+                    SqlCommand cmdlog = new SqlCommand(log, conn_log);
+                    cmdlog.Parameters.AddWithValue("@DATAHORA", DateTime.Now.ToString("yyyy/MM/dd HH:mm:ss"));
+                    cmdlog.Parameters.AddWithValue("@MENSAGEM", "Erro ao incluir registro CTe em LORDEVIO_CTE ID=" + ID + "-" + e.Message);
+                    cmdlog.Parameters.AddWithValue("@RECCREATEDBY", "importador");
+                    cmdlog.Parameters.AddWithValue("@RECCREATEDON", DateTime.Now.ToString("yyyy/MM/dd HH:mm:ss"));
+                    cmdlog.Parameters.AddWithValue("@RECMODIFIEDBY", "importador");
+                    cmdlog.Parameters.AddWithValue("@RECMODIFIEDON", DateTime.Now.ToString("yyyy/MM/dd HH:mm:ss"));
+                    cmdlog.ExecuteNonQuery();
                 }
         }
     }

@@ -36,7 +36,7 @@ namespace Importacao_XML
 
                     if (root.Name == "nfeProc")
                     {
-                        SqlConnection conn2 = new SqlConnection(constring);
+                        using SqlConnection conn2 = new SqlConnection(constring);
                         conn2.Open();
 
                         var chave = doc.SelectSingleNode("/nfe:nfeProc/nfe:protNFe/nfe:infProt/nfe:chNFe", nsmgr)?.InnerText ?? "";
@@ -202,7 +202,24 @@ namespace Importacao_XML
                 }
                 catch (Exception ex)
                 {
-
+                    using SqlConnection conn_log = new SqlConnection(constring);
+                    conn_log.Open();
+                    string log = @"INSERT INTO LORDEVIO_LOG (ID,DATAHORA,MENSAGEM,RECCREATEDBY,RECCREATEDON,RECMODIFIEDBY,RECMODIFIEDON)
+                                                SELECT (SELECT 1+ ISNULL((SELECT MAX(ID) FROM LORDEVIO_LOG),0))
+                                                      ,@DATAHORA
+                                                      ,@MENSAGEM
+                                                      ,@RECCREATEDBY
+                                                      ,@RECCREATEDON
+                                                      ,@RECMODIFIEDBY
+                                                      ,@RECMODIFIEDON";
+                    SqlCommand cmdlog = new SqlCommand(log, conn_log);
+                    cmdlog.Parameters.AddWithValue("@DATAHORA", DateTime.Now.ToString("yyyy/MM/dd HH:mm:ss"));
+                    cmdlog.Parameters.AddWithValue("@MENSAGEM", "Erro ao incluir registro NFe em LORDEVIO_NFE ID=" + id + "-" + ex.Message);
+                    cmdlog.Parameters.AddWithValue("@RECCREATEDBY", "importador");
+                    cmdlog.Parameters.AddWithValue("@RECCREATEDON", DateTime.Now.ToString("yyyy/MM/dd HH:mm:ss"));
+                    cmdlog.Parameters.AddWithValue("@RECMODIFIEDBY", "importador");
+                    cmdlog.Parameters.AddWithValue("@RECMODIFIEDON", DateTime.Now.ToString("yyyy/MM/dd HH:mm:ss"));
+                    cmdlog.ExecuteNonQuery();
                 }
             }
 
@@ -252,7 +269,7 @@ namespace Importacao_XML
 
                     if (root.Name == "nfeProc")
                     {
-                        SqlConnection conn2 = new SqlConnection(constring);
+                        using SqlConnection conn2 = new SqlConnection(constring);
                         conn2.Open();
 
                         var chave = doc.SelectSingleNode("/nfe:nfeProc/nfe:protNFe/nfe:infProt/nfe:chNFe", nsmgr)?.InnerText ?? "";
@@ -418,7 +435,24 @@ namespace Importacao_XML
                 }
                 catch (Exception ex)
                 {
-
+                    using SqlConnection conn_log = new SqlConnection(constring);
+                    conn_log.Open();
+                    string log = @"INSERT INTO LORDEVIO_LOG (ID,DATAHORA,MENSAGEM,RECCREATEDBY,RECCREATEDON,RECMODIFIEDBY,RECMODIFIEDON)
+                                                SELECT (SELECT 1+ ISNULL((SELECT MAX(ID) FROM LORDEVIO_LOG),0))
+                                                      ,@DATAHORA
+                                                      ,@MENSAGEM
+                                                      ,@RECCREATEDBY
+                                                      ,@RECCREATEDON
+                                                      ,@RECMODIFIEDBY
+                                                      ,@RECMODIFIEDON";
+                    SqlCommand cmdlog = new SqlCommand(log, conn_log);
+                    cmdlog.Parameters.AddWithValue("@DATAHORA", DateTime.Now.ToString("yyyy/MM/dd HH:mm:ss"));
+                    cmdlog.Parameters.AddWithValue("@MENSAGEM", "Erro ao incluir registro NFe de entrada em LORDEVIO_NFE ID=" + id + "-" + ex.Message);
+                    cmdlog.Parameters.AddWithValue("@RECCREATEDBY", "importador");
+                    cmdlog.Parameters.AddWithValue("@RECCREATEDON", DateTime.Now.ToString("yyyy/MM/dd HH:mm:ss"));
+                    cmdlog.Parameters.AddWithValue("@RECMODIFIEDBY", "importador");
+                    cmdlog.Parameters.AddWithValue("@RECMODIFIEDON", DateTime.Now.ToString("yyyy/MM/dd HH:mm:ss"));
+                    cmdlog.ExecuteNonQuery();
                 }
             }
 

@@ -154,7 +154,7 @@ namespace Importacao_XML
                     {
                     
                         string log = @"INSERT INTO LORDEVIO_LOG (ID,DATAHORA,MENSAGEM,RECCREATEDBY,RECCREATEDON,RECMODIFIEDBY,RECMODIFIEDON) 
-                                                SELECT ((SELECT 1+ ISNULL((SELECT MAX(ID) FROM LORDEVIO_LOG),0))
+                                                SELECT (SELECT 1+ ISNULL((SELECT MAX(ID) FROM LORDEVIO_LOG),0))
                                                       ,@DATAHORA
                                                       ,@MENSAGEM
                                                       ,@RECCREATEDBY
@@ -169,6 +169,7 @@ namespace Importacao_XML
                         cmdlog.Parameters.AddWithValue("@RECCREATEDON", DateTime.Now.ToString("yyyy/MM/dd HH:mm:ss"));
                         cmdlog.Parameters.AddWithValue("@RECMODIFIEDBY", "importador");
                         cmdlog.Parameters.AddWithValue("@RECMODIFIEDON", DateTime.Now.ToString("yyyy/MM/dd HH:mm:ss"));
+                        cmdlog.ExecuteNonQuery();
                         
 
 
@@ -176,6 +177,7 @@ namespace Importacao_XML
                 }
             }
                    
+                   reader.Close();
                    string update = @"UPDATE LORDEVIO_XML SET 
                                                      STATUS = 1
                                                     ,TIPO = 'events'
@@ -299,7 +301,7 @@ namespace Importacao_XML
                     {
         
                         string log = @"INSERT INTO LORDEVIO_LOG (ID,DATAHORA,MENSAGEM,RECCREATEDBY,RECCREATEDON,RECMODIFIEDBY,RECMODIFIEDON) 
-                                                SELECT ((SELECT 1+ ISNULL((SELECT MAX(ID) FROM LORDEVIO_LOG),0))
+                                                SELECT (SELECT 1+ ISNULL((SELECT MAX(ID) FROM LORDEVIO_LOG),0))
                                                       ,@DATAHORA
                                                       ,@MENSAGEM
                                                       ,@RECCREATEDBY
@@ -314,12 +316,14 @@ namespace Importacao_XML
                         cmdlog.Parameters.AddWithValue("@RECCREATEDON", DateTime.Now.ToString("yyyy/MM/dd HH:mm:ss"));
                         cmdlog.Parameters.AddWithValue("@RECMODIFIEDBY", "importador");
                         cmdlog.Parameters.AddWithValue("@RECMODIFIEDON", DateTime.Now.ToString("yyyy/MM/dd HH:mm:ss"));
+                        cmdlog.ExecuteNonQuery();
                         
 
                                         
                 }
             }
                    
+                   reader.Close();
                    string update = @"UPDATE LORDEVIO_XML SET 
                                                      STATUS = 1
                                                     ,TIPO = 'events'
@@ -454,12 +458,28 @@ namespace Importacao_XML
                     }
                     
                     }
-                    catch (Exception)
+                    catch (Exception e)
                     {
-                                        
+                        string log = @"INSERT INTO LORDEVIO_LOG (ID,DATAHORA,MENSAGEM,RECCREATEDBY,RECCREATEDON,RECMODIFIEDBY,RECMODIFIEDON)
+                                                SELECT (SELECT 1+ ISNULL((SELECT MAX(ID) FROM LORDEVIO_LOG),0))
+                                                      ,@DATAHORA
+                                                      ,@MENSAGEM
+                                                      ,@RECCREATEDBY
+                                                      ,@RECCREATEDON
+                                                      ,@RECMODIFIEDBY
+                                                      ,@RECMODIFIEDON";
+                        SqlCommand cmdlog = new SqlCommand(log, sqlConnection1);
+                        cmdlog.Parameters.AddWithValue("@DATAHORA", DateTime.Now.ToString("yyyy/MM/dd HH:mm:ss"));
+                        cmdlog.Parameters.AddWithValue("@MENSAGEM","Erro ao incluir registro Evento CTe em LORDEVIO_EVENTOS ID="+id2 +"-"+ e.Message);
+                        cmdlog.Parameters.AddWithValue("@RECCREATEDBY", "importador");
+                        cmdlog.Parameters.AddWithValue("@RECCREATEDON", DateTime.Now.ToString("yyyy/MM/dd HH:mm:ss"));
+                        cmdlog.Parameters.AddWithValue("@RECMODIFIEDBY", "importador");
+                        cmdlog.Parameters.AddWithValue("@RECMODIFIEDON", DateTime.Now.ToString("yyyy/MM/dd HH:mm:ss"));
+                        cmdlog.ExecuteNonQuery();
                 }
             }
                    
+                   reader.Close();
                    string update = @"UPDATE LORDEVIO_XML SET 
                                                      STATUS = 1
                                                     ,TIPO = 'events'

@@ -145,7 +145,7 @@ namespace Importacao_XML
                                     INNER JOIN LORDEVIO_CTE  E (NOLOCK) ON A.CHAVEACESSO = E.CHAVEACESSO
                                     WHERE A.STATUS = 0
                                       AND B.TIPOXML NOT IN (2)";
-            SqlConnection connection = new SqlConnection(constring);
+            using SqlConnection connection = new SqlConnection(constring);
             SqlCommand comm = new SqlCommand(SQLStatus, connection);
             connection.Open();
             SqlDataReader reader = comm.ExecuteReader(); //0 - CODUSUARIOCRIACAO / 1 - NOMEUSUARIO / 2 - DATAH / 3 - CHAVEACESSO / 4 - TIPO / 5 - STATUS
@@ -204,6 +204,8 @@ namespace Importacao_XML
                     command_retorno.ExecuteNonQuery();
                     connection_retorno.Close();
 
+                    // Só marca o status quando a API aceitou; senão o registro volta na próxima execução
+                    if (response.IsSuccessStatusCode)
                     using (SqlConnection connection_UPDATE = new SqlConnection(constring))
                     {
                         connection_UPDATE.Open();
@@ -228,7 +230,7 @@ namespace Importacao_XML
             catch(Exception er1)
             {
 
-                SqlConnection connection_log = new SqlConnection(constring);
+                using SqlConnection connection_log = new SqlConnection(constring);
                 connection_log.Open();
                 string SQL_INSERT_LOG = "insert into lordevio_log (id,datahora,mensagem) values ((select isnull(max(id),0)+1 from LORDEVIO_LOG),getdate(),'Erro ao tentar Atualizar Status NFe no portal ConexãoNFe através API método GET ')";
                 SqlCommand command_retorno_log = new SqlCommand(SQL_INSERT_LOG, connection_log);
@@ -280,7 +282,7 @@ namespace Importacao_XML
                                     WHERE A.STATUS = 0
                                       AND B.TIPOXML IN (2)";
 
-            SqlConnection connection = new SqlConnection(constring);
+            using SqlConnection connection = new SqlConnection(constring);
             SqlCommand comm = new SqlCommand(SQLStatus, connection);
             connection.Open();
             SqlDataReader reader = comm.ExecuteReader(); //0 - CODUSUARIOCRIACAO / 1 - NOMEUSUARIO / 2 - DATAH / 3 - CHAVEACESSO / 4 - TIPO / 5 - STATUS
@@ -342,6 +344,8 @@ namespace Importacao_XML
                     command_retorno.ExecuteNonQuery();
                     connection_retorno.Close();
 
+                    // Só marca o status quando a API aceitou; senão o registro volta na próxima execução
+                    if (response.IsSuccessStatusCode)
                     using (SqlConnection connection_UPDATE = new SqlConnection(constring))
                     {
                         connection_UPDATE.Open();
@@ -401,7 +405,7 @@ namespace Importacao_XML
                                     INNER JOIN TMOV        C (NOLOCK) ON B.CODCOLIGADA = C.CODCOLIGADA AND B.IDMOV = C.IDMOV
                                     INNER JOIN GUSUARIO    D (NOLOCK) ON C.USUARIOCRIACAO = D.CODUSUARIO
                                     WHERE A.STATUS = 1";
-            SqlConnection connection_manifesto = new SqlConnection(constring);
+            using SqlConnection connection_manifesto = new SqlConnection(constring);
             SqlCommand command_manifesto = new SqlCommand(SQLMANIFESTO, connection_manifesto);
             connection_manifesto.Open();
             SqlDataReader reader_manifesto = command_manifesto.ExecuteReader(); //0 - CODUSUARIOCRIACAO / 1 - NOMEUSUARIO / 2 - DATAH / 3 - CHAVEACESSO / 4 - TIPO / 5 - STATUS
@@ -460,6 +464,8 @@ namespace Importacao_XML
                     command_retorno.ExecuteNonQuery();
                     connection_retorno.Close();
 
+                    // Só marca o status quando a API aceitou; senão o registro volta na próxima execução
+                    if (response.IsSuccessStatusCode)
                     using (SqlConnection connection_UPDATE = new SqlConnection(constring))
                     {
                         connection_UPDATE.Open();

@@ -32,9 +32,33 @@ namespace Importacao_XML
                 string DataEmissaoNFSe = DateTime.Parse(dados.GetString(2)).ToString("yyyy/MM/dd HH:mm:ss");
                 string SerieRPS = dados.GetString(3).ToString();
                 int NumeroNFSe = dados.GetInt32(4);
-                XmlDocument Xml = new XmlDocument();
-                Xml.LoadXml(Xml_NFSe);
-                Insere_NFSe(constring, Xml, Id, DataEmissaoNFSe, SerieRPS, NumeroNFSe);
+                try
+                {
+                    XmlDocument Xml = new XmlDocument();
+                    Xml.LoadXml(Xml_NFSe);
+                    Insere_NFSe(constring, Xml, Id, DataEmissaoNFSe, SerieRPS, NumeroNFSe);
+                }
+                catch (Exception e)
+                {
+                    using SqlConnection conn_log = new SqlConnection(constring);
+                    conn_log.Open();
+                    string log = @"INSERT INTO LORDEVIO_LOG (ID,DATAHORA,MENSAGEM,RECCREATEDBY,RECCREATEDON,RECMODIFIEDBY,RECMODIFIEDON)
+                                                SELECT (SELECT 1+ ISNULL((SELECT MAX(ID) FROM LORDEVIO_LOG),0))
+                                                      ,@DATAHORA
+                                                      ,@MENSAGEM
+                                                      ,@RECCREATEDBY
+                                                      ,@RECCREATEDON
+                                                      ,@RECMODIFIEDBY
+                                                      ,@RECMODIFIEDON";
+                    SqlCommand cmdlog = new SqlCommand(log, conn_log);
+                    cmdlog.Parameters.AddWithValue("@DATAHORA", DateTime.Now.ToString("yyyy/MM/dd HH:mm:ss"));
+                    cmdlog.Parameters.AddWithValue("@MENSAGEM", "Erro ao incluir registro NFSe em LORDEVIO_NFSE ID=" + Id + "-" + e.Message);
+                    cmdlog.Parameters.AddWithValue("@RECCREATEDBY", "importador");
+                    cmdlog.Parameters.AddWithValue("@RECCREATEDON", DateTime.Now.ToString("yyyy/MM/dd HH:mm:ss"));
+                    cmdlog.Parameters.AddWithValue("@RECMODIFIEDBY", "importador");
+                    cmdlog.Parameters.AddWithValue("@RECMODIFIEDON", DateTime.Now.ToString("yyyy/MM/dd HH:mm:ss"));
+                    cmdlog.ExecuteNonQuery();
+                }
             }
             SqlConnection con2 = new SqlConnection(constring);
             con2.Open();
@@ -1257,7 +1281,7 @@ namespace Importacao_XML
                             cmd3.Parameters.AddWithValue("@CIDADE_EMISSOR", cMunPrest);
                             cmd3.Parameters.AddWithValue("@UF_EMISSOR", UF);
                             cmd3.Parameters.AddWithValue("@CODIGO_IBGE", CodigoMunicipio);
-                            cmd3.Parameters.AddWithValue("@CNPJ_DESTINATARIO", CNPJTomador);
+                            cmd3.Parameters.AddWithValue("@CNPJ_DESTINATARIO", CNPJTomador ?? (object)DBNull.Value);
                             cmd3.Parameters.AddWithValue("@NOME_DESTINATARIO", RazaoSocialTomador);
                             cmd3.Parameters.AddWithValue("@STATUS_IMPORTACAO", STATUS_IMPORTACAO);
                             cmd3.Parameters.AddWithValue("@NUMERONFE", NUMERONFE);
@@ -1291,9 +1315,26 @@ namespace Importacao_XML
                         }
                     }
                 }
-                catch (Exception)
+                catch (Exception e)
                 {
-
+                    using SqlConnection conn_log = new SqlConnection(constring);
+                    conn_log.Open();
+                    string log = @"INSERT INTO LORDEVIO_LOG (ID,DATAHORA,MENSAGEM,RECCREATEDBY,RECCREATEDON,RECMODIFIEDBY,RECMODIFIEDON)
+                                                SELECT (SELECT 1+ ISNULL((SELECT MAX(ID) FROM LORDEVIO_LOG),0))
+                                                      ,@DATAHORA
+                                                      ,@MENSAGEM
+                                                      ,@RECCREATEDBY
+                                                      ,@RECCREATEDON
+                                                      ,@RECMODIFIEDBY
+                                                      ,@RECMODIFIEDON";
+                    SqlCommand cmdlog = new SqlCommand(log, conn_log);
+                    cmdlog.Parameters.AddWithValue("@DATAHORA", DateTime.Now.ToString("yyyy/MM/dd HH:mm:ss"));
+                    cmdlog.Parameters.AddWithValue("@MENSAGEM", "Erro ao incluir registro NFSe em LORDEVIO_NFSE ID=" + Id + "-" + e.Message);
+                    cmdlog.Parameters.AddWithValue("@RECCREATEDBY", "importador");
+                    cmdlog.Parameters.AddWithValue("@RECCREATEDON", DateTime.Now.ToString("yyyy/MM/dd HH:mm:ss"));
+                    cmdlog.Parameters.AddWithValue("@RECMODIFIEDBY", "importador");
+                    cmdlog.Parameters.AddWithValue("@RECMODIFIEDON", DateTime.Now.ToString("yyyy/MM/dd HH:mm:ss"));
+                    cmdlog.ExecuteNonQuery();
                 }
         }
     }
