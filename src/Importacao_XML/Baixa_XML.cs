@@ -105,7 +105,7 @@ namespace Importacao_XML
                     SqlCommand cmd_update_erro = new SqlCommand(sql_update_erro, conn);
                     cmd_update_erro.Parameters.AddWithValue("@ID", "");
                     cmd_update_erro.Parameters.AddWithValue("@DATAHORA", DateTime.Now.ToString("yyyy/MM/dd HH:mm:ss"));
-                    cmd_update_erro.Parameters.AddWithValue("@MENSAGEM", "Erro ao incluir registro ConexaoNFe em LORDEVIO_XML ID=" + e.Message);
+                    cmd_update_erro.Parameters.AddWithValue("@MENSAGEM", "Erro ao incluir registro CTe em LORDEVIO_CTE ID=" + e.Message);
                     cmd_update_erro.Parameters.AddWithValue("@RECCREATEDBY", "importador");
                     cmd_update_erro.Parameters.AddWithValue("@RECCREATEDON", DateTime.Now.ToString("yyyy/MM/dd HH:mm:ss"));
                     cmd_update_erro.Parameters.AddWithValue("@RECMODIFIEDBY", "importador");
