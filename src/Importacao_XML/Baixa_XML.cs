@@ -94,7 +94,7 @@ namespace Importacao_XML
                 catch (Exception e)
                 {
                     String sql_update_erro = @"INSERT INTO LORDEVIO_LOG (ID,DATAHORA,MENSAGEM,RECCREATEDBY,RECCREATEDON,RECMODIFIEDBY,RECMODIFIEDON) 
-                                                SELECT ((SELECT 1+ ISNULL((SELECT MAX(ID) FROM LORDEVIO_LOG),0))
+                                                SELECT (SELECT 1+ ISNULL((SELECT MAX(ID) FROM LORDEVIO_LOG),0))
                                                       ,@DATAHORA
                                                       ,@MENSAGEM
                                                       ,@RECCREATEDBY
@@ -110,6 +110,7 @@ namespace Importacao_XML
                     cmd_update_erro.Parameters.AddWithValue("@RECCREATEDON", DateTime.Now.ToString("yyyy/MM/dd HH:mm:ss"));
                     cmd_update_erro.Parameters.AddWithValue("@RECMODIFIEDBY", "importador");
                     cmd_update_erro.Parameters.AddWithValue("@RECMODIFIEDON", DateTime.Now.ToString("yyyy/MM/dd HH:mm:ss"));
+                    cmd_update_erro.ExecuteNonQuery();
                 }
             }
             conn.Close();
