@@ -227,6 +227,7 @@ namespace Importacao_XML
                                     IF @@ROWCOUNT = 0 BREAK;
                                 END";
 
+            reader.Close();
             using (SqlCommand updateCommand = new SqlCommand(updateProcessed, connection))
             {
                 updateCommand.ExecuteNonQuery();
@@ -256,13 +257,13 @@ namespace Importacao_XML
                 string xmlTexto = reader.GetString(0);
                 string id = reader.GetSqlInt64(1).ToString();
                 string dataInicio = DateTime.Parse(reader.GetString(2)).ToString("yyyy/MM/dd HH:mm:ss");
-                XmlDocument xmlDoc = new XmlDocument();
-                xmlDoc.LoadXml(Convertxml(xmlTexto));
-                XmlNamespaceManager nsmgr = new XmlNamespaceManager(xmlDoc.NameTable);
-                nsmgr.AddNamespace("nfe", "http://www.portalfiscal.inf.br/nfe");
                 // Processamento de cada registro XML em Xml e insert na tabela final
                 try
                 {
+                    XmlDocument xmlDoc = new XmlDocument();
+                    xmlDoc.LoadXml(Convertxml(xmlTexto));
+                    XmlNamespaceManager nsmgr = new XmlNamespaceManager(xmlDoc.NameTable);
+                    nsmgr.AddNamespace("nfe", "http://www.portalfiscal.inf.br/nfe");
                     // Antes de processar o XML
                     xmlTexto = Convertxml(xmlTexto);
 
@@ -467,6 +468,7 @@ namespace Importacao_XML
                                     IF @@ROWCOUNT = 0 BREAK;
                                 END";
 
+            reader.Close();
             using (SqlCommand updateCommand = new SqlCommand(updateProcessed, connection))
             {
                 updateCommand.ExecuteNonQuery();
@@ -947,6 +949,7 @@ namespace Importacao_XML
                                     IF @@ROWCOUNT = 0 BREAK;
                                 END";
 
+            reader.Close();
             using (SqlCommand updateCommand = new SqlCommand(updateProcessed, connection))
             {
                 updateCommand.ExecuteNonQuery();

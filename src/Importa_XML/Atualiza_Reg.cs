@@ -2008,7 +2008,7 @@ namespace Importacao_XML
         #region Reset Registro
         public static void ResetNFE(string constring)
         {
-            SqlConnection sqlConn = new SqlConnection(constring);
+            using SqlConnection sqlConn = new SqlConnection(constring);
             sqlConn.Open();
             string sqlString = @"
                                     begin tran
@@ -2032,7 +2032,7 @@ namespace Importacao_XML
         }
         public static void ResetNFSe(string constring)
         {
-            SqlConnection sqlConn = new SqlConnection(constring);
+            using SqlConnection sqlConn = new SqlConnection(constring);
             sqlConn.Open();
             string sqlString = @"
                                     begin tran
@@ -2054,7 +2054,7 @@ namespace Importacao_XML
         }
         public static void ResetCTe(string constring)
         {
-            SqlConnection sqlConn = new SqlConnection(constring);
+            using SqlConnection sqlConn = new SqlConnection(constring);
             sqlConn.Open();
             string sqlString = @"
                                     begin tran
@@ -2077,7 +2077,7 @@ namespace Importacao_XML
         {
             try
             {
-                SqlConnection sqlConn = new SqlConnection(constring);
+                using SqlConnection sqlConn = new SqlConnection(constring);
                 sqlConn.Open();
                 string sqlString = @"
                                     begin tran
@@ -2097,7 +2097,7 @@ namespace Importacao_XML
         }
         public static void ResetXML(string constring)
         {
-            SqlConnection sqlConn = new SqlConnection(constring);
+            using SqlConnection sqlConn = new SqlConnection(constring);
             sqlConn.Open();
             string sqlString = @"
                                     begin tran
@@ -2113,7 +2113,7 @@ namespace Importacao_XML
         }
         public static void ResetTNFEENTRADA(string constring)
         {
-            SqlConnection sqlConn = new SqlConnection(constring);
+            using SqlConnection sqlConn = new SqlConnection(constring);
             sqlConn.Open();
             string sqlString = @"
                                     begin tran
@@ -2132,7 +2132,7 @@ namespace Importacao_XML
         }
         public static void ResetAPI(string constring)
         {
-            SqlConnection sqlConn = new SqlConnection(constring);
+            using SqlConnection sqlConn = new SqlConnection(constring);
             sqlConn.Open();
             string sqlString = @"
                                     begin tran
@@ -2155,7 +2155,7 @@ namespace Importacao_XML
         public static void GeraLog(string constring)
         {
 
-            SqlConnection sqlConn = new SqlConnection(constring);
+            using SqlConnection sqlConn = new SqlConnection(constring);
             sqlConn.Open();
 
             string sqlString = "DELETE FROM LORDEVIO_LOG";

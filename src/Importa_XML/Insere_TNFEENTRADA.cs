@@ -136,7 +136,7 @@ namespace Importacao_XML
                 // Registra o erro em LORDEVIO_LOG e segue (como os demais importadores)
                 try
                 {
-                    SqlConnection connection_log = new SqlConnection(constring);
+                    using SqlConnection connection_log = new SqlConnection(constring);
                     connection_log.Open();
                     string SQL_INSERT_LOG = @"INSERT INTO LORDEVIO_LOG (ID,DATAHORA,MENSAGEM,RECCREATEDBY,RECCREATEDON,RECMODIFIEDBY,RECMODIFIEDON)
                                               SELECT ISNULL((SELECT MAX(ID) FROM LORDEVIO_LOG),0)+1, GETDATE(), @MENSAGEM, @RECCREATEDBY, @RECCREATEDON, @RECMODIFIEDBY, @RECMODIFIEDON";

@@ -61,11 +61,11 @@ namespace Importacao_XML
 
 ";
 
-            SqlConnection myConnection = new SqlConnection(constring2);
+            using SqlConnection myConnection = new SqlConnection(constring2);
             myConnection.Open();
 
-            SqlCommand myCommand = new SqlCommand(strSQL, myConnection);
-            SqlDataReader myReader = myCommand.ExecuteReader();
+            using SqlCommand myCommand = new SqlCommand(strSQL, myConnection);
+            using SqlDataReader myReader = myCommand.ExecuteReader();
 
             myReader.Read();
 

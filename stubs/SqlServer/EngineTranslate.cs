@@ -84,6 +84,7 @@ namespace SqlServerStub
                 case NullLiteral: return ("NULL", Ty.Null);
                 case VariableReference v: return Variable(v.Name);
                 case GlobalVariableExpression g when Eq(g.Name, "@@ROWCOUNT"): return Variable("@@ROWCOUNT");
+                case GlobalVariableExpression g when Eq(g.Name, "@@TRANCOUNT"): return (_tran.ToString(), Ty.Int);
                 case ColumnReferenceExpression c when c.ColumnType == ColumnType.Regular:
                     {
                         var (src, col, t) = Resolve(c.MultiPartIdentifier.Identifiers, sc);

@@ -52,5 +52,23 @@ namespace Importacao_XML.Tests
                          Fornecedores(amb).Select(f => f.Split(' ')[0]));
             Assert.All(amb.Linhas("SELECT STATUS FROM LORDEVIO_CADFOR"), l => Assert.Equal(1, Convert.ToInt32(l[0])));
         }
+
+        // O último código de fornecedor do RM fora do formato letra + número: cada cadastro falha, é desfeito e vai para LORDEVIO_LOG.
+        [Fact]
+        public void Erro_no_cadastro_vai_para_LORDEVIO_LOG()
+        {
+            using var amb = Novo();
+            amb.Executa("UPDATE FCFO SET CODCFO = '01.001'");
+            amb.InsereXml(1, "NFe", Documentos.NFe("35250311111111000111550010000001011000001011", "101", "11111111000111", Filial, "10.00"));
+            amb.InsereXml(1, "NFSe", Documentos.NFSe("401", "66666666000166", Filial, "1000.00"));
+            amb.InsereXml(1, "CTe", Documentos.CTe("35250355555555000155570010000003011000003011", "301", "55555555000155", Filial, "80.00"));
+            amb.InsereXml(2, "CTe", Documentos.CTe("35250312121212000112570010000003021000003021", "302", "12121212000112", "45454545000145", "80.00"));
+
+            ImportaDocs.Importa_Docs(amb.ConnectionString);
+
+            Assert.Equal(1, amb.Valor("SELECT COUNT(*) FROM FCFO"));
+            Assert.Equal(new[] { "CTe (remetente)", "CTe", "NFe", "NFSe" }, amb.Linhas("SELECT MENSAGEM FROM LORDEVIO_LOG WHERE MENSAGEM LIKE 'Erro ao cadastrar%' ORDER BY ID DESC")
+                .Select(l => l[0].ToString()["Erro ao cadastrar fornecedor de ".Length..l[0].ToString().IndexOf(" em FCFO")]));
+        }
     }
 }

@@ -51,6 +51,19 @@ namespace Importacao_XML.Tests
             Assert.Equal("0", Config(amb, chave));
         }
 
+        // Cada passo devolve a sua conexão ao pool: ciclos seguidos com RESETNFE cabem num pool de 3.
+        [Fact]
+        public void Ciclos_seguidos_nao_esgotam_o_pool()
+        {
+            using var amb = new Ambiente();
+            amb.Config("DESABILITA_API", "1");
+            for (int i = 0; i < 4; i++)
+            {
+                amb.Config("RESETNFE", "1");
+                ImportaDocs.Importa_Docs(amb.ConnectionString + ";Max Pool Size=3;Connect Timeout=3");
+            }
+        }
+
         [Fact]
         public void RESETTNFE_e_RESETAPI_apagam_o_que_o_importador_criou()
         {

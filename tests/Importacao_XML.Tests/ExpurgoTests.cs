@@ -51,7 +51,7 @@ namespace Importacao_XML.Tests
             Assert.Equal(new[] { "CTe", "NFe" }, amb.Linhas("SELECT TIPO FROM LORDEVIO_XML ORDER BY TIPO").Select(l => l[0]));
         }
 
-        // O cursor da API recua ao MAX(ID) que sobrou: o documento expurgado não é gravado de novo, o servido depois dele sim.
+        // O cursor da API parte do MAX(ID) que sobrou e pula as posições expurgadas: o documento expurgado não é gravado de novo, o servido depois dele sim.
         [Fact]
         public void Documento_expurgado_nao_volta_da_API()
         {
@@ -69,6 +69,23 @@ namespace Importacao_XML.Tests
 
             Assert.Equal(new[] { "0", "2" }, amb.Linhas("SELECT ID FROM LORDEVIO_XML ORDER BY ID").Select(l => l[0].ToString()));
             Assert.Equal(new[] { "0", "2" }, amb.Linhas("SELECT ID FROM LORDEVIO_NFSE ORDER BY ID").Select(l => l[0].ToString()));
+        }
+
+        // Uma página inteira (50) de posições expurgadas não prende o cursor.
+        [Fact]
+        public void Pagina_toda_expurgada_nao_prende_o_cursor()
+        {
+            using var amb = new Ambiente();
+            for (int i = 0; i < 50; i++)
+            {
+                amb.Serve("nfse/received", $"{i:D3}.xml", "<expurgado/>");
+                amb.Executa("INSERT INTO LORDEVIO_EXPXML (TIPO, ID) VALUES ('NFSE', @ID)", ("@ID", (long)i));
+            }
+            amb.Serve("nfse/received", "050.xml", Documentos.NFSe("450", "66666666000166", Filial, "1000.00"));
+
+            ImportaDocs.Importa_Docs(amb.ConnectionString);
+
+            Assert.Equal(new object[] { 50L, "NFSe" }, amb.Linhas("SELECT ID, TIPO FROM LORDEVIO_XML").SingleOrDefault());
         }
     }
 }

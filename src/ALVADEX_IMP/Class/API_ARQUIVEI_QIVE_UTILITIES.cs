@@ -71,6 +71,7 @@ namespace Importacao_XML.LORDEVIO_API_ARQUIVEI
                                             WHERE r.STATUS = 0 and r.tipo = 'utilities'
                                               AND JSON_VALUE(d.value, '$.document_type') = 'electricity'
                                               AND JSON_VALUE(d.value, '$.electricity.access_key') IS NOT NULL
+                                              AND NOT EXISTS (SELECT 1 FROM LORDEVIO_ELETRO WHERE ID_DOCUMENTO = JSON_VALUE(d.value, '$.id'))
                                               ;
 
     /*-----------------------------------------*/
@@ -99,7 +100,8 @@ namespace Importacao_XML.LORDEVIO_API_ARQUIVEI
                                                 OUTER APPLY OPENJSON(d.value, '$.electricity.items') i
                                                 WHERE r.STATUS = 0 and r.tipo = 'utilities'
                                                   AND JSON_VALUE(d.value, '$.document_type') = 'electricity'
-                                                  AND i.value IS NOT NULL;
+                                                  AND i.value IS NOT NULL
+                                                  AND NOT EXISTS (SELECT 1 FROM LORDEVIO_ELETRO_ITEM WHERE ID_DOCUMENTO = JSON_VALUE(d.value, '$.id'));
 
     /*-----------------------------------------*/
     /*-- TELECOM*/
@@ -150,7 +152,8 @@ namespace Importacao_XML.LORDEVIO_API_ARQUIVEI
                                             FROM LORDEVIO_XML r
                                             CROSS APPLY OPENJSON(r.XML_TEXTO, '$.data') d
                                             WHERE r.STATUS = 0 and r.tipo = 'utilities'
-                                              AND JSON_VALUE(d.value, '$.document_type') = 'telecom';
+                                              AND JSON_VALUE(d.value, '$.document_type') = 'telecom'
+                                              AND NOT EXISTS (SELECT 1 FROM LORDEVIO_TELECOM WHERE ID = JSON_VALUE(d.value, '$.id'));
 
     /*-----------------------------------------*/
     /*-- TELECOM ITEMS*/
@@ -163,7 +166,7 @@ namespace Importacao_XML.LORDEVIO_API_ARQUIVEI
                                             ID,
                                             ID_DOCUMENTO,
                                             DESCRICAO,
-                                            QUANTIDADE,
+                                            VALOR,
 	                                        RECCREATEDBY,
 	                                        RECCREATEDON
                                         )
@@ -179,7 +182,8 @@ namespace Importacao_XML.LORDEVIO_API_ARQUIVEI
                                         OUTER APPLY OPENJSON(d.value, '$.telecom.items') i
                                         WHERE r.STATUS = 0 and r.tipo = 'utilities'
                                           AND JSON_VALUE(d.value, '$.document_type') = 'telecom'
-                                          AND i.value IS NOT NULL;
+                                          AND i.value IS NOT NULL
+                                          AND NOT EXISTS (SELECT 1 FROM LORDEVIO_TELECOM_ITEM WHERE ID_DOCUMENTO = JSON_VALUE(d.value, '$.id'));
 
     /*-----------------------------------------*/
     /*-- GENERIC (BÁSICO)*/
@@ -208,7 +212,8 @@ namespace Importacao_XML.LORDEVIO_API_ARQUIVEI
                                         FROM LORDEVIO_XML r
                                         CROSS APPLY OPENJSON(r.XML_TEXTO, '$.data') d
                                         WHERE r.STATUS = 0 and r.tipo = 'utilities'
-                                          AND JSON_VALUE(d.value, '$.document_type') = 'generic';
+                                          AND JSON_VALUE(d.value, '$.document_type') = 'generic'
+                                          AND NOT EXISTS (SELECT 1 FROM LORDEVIO_GENERIC WHERE ID_DOCUMENTO = JSON_VALUE(d.value, '$.id'));
 
     /*-----------------------------------------*/
     /*-- LATAM (MÍNIMO)*/
@@ -235,7 +240,8 @@ namespace Importacao_XML.LORDEVIO_API_ARQUIVEI
                                         FROM LORDEVIO_XML r
                                         CROSS APPLY OPENJSON(r.XML_TEXTO, '$.data') d
                                         WHERE r.STATUS = 0 and r.tipo = 'utilities'
-                                          AND JSON_VALUE(d.value, '$.document_type') = 'latam';
+                                          AND JSON_VALUE(d.value, '$.document_type') = 'latam'
+                                          AND NOT EXISTS (SELECT 1 FROM LORDEVIO_LATAM WHERE ID_DOCUMENTO = JSON_VALUE(d.value, '$.id'));
 
     /*-----------------------------------------*/
     /*-- MARCAR COMO PROCESSADO*/
@@ -254,9 +260,14 @@ namespace Importacao_XML.LORDEVIO_API_ARQUIVEI
                         cmd2.ExecuteNonQuery();
                     }
                 }
-                catch (Exception)
+                catch (Exception ex)
                 {
-
+                    using SqlConnection connection_log = new SqlConnection(constring);
+                    connection_log.Open();
+                    SqlCommand command_log = new SqlCommand(@"INSERT INTO LORDEVIO_LOG (ID,DATAHORA,MENSAGEM,RECCREATEDBY,RECCREATEDON,RECMODIFIEDBY,RECMODIFIEDON)
+                                                              SELECT ISNULL((SELECT MAX(ID) FROM LORDEVIO_LOG),0)+1, GETDATE(), @MENSAGEM, 'importador', GETDATE(), 'importador', GETDATE()", connection_log);
+                    command_log.Parameters.AddWithValue("@MENSAGEM", "Erro ao importar utilities de LORDEVIO_XML: " + ex.Message);
+                    command_log.ExecuteNonQuery();
                 }
 
             }

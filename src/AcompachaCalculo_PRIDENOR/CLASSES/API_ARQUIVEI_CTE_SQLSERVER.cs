@@ -17,10 +17,10 @@ namespace Importacao_XML
 
             // Lê todos os registros pendentes e fecha o reader antes dos inserts
             List<string[]> registros = new List<string[]>();
-            SqlConnection conn = new SqlConnection(constring);
+            using SqlConnection conn = new SqlConnection(constring);
             SqlCommand command = new SqlCommand(query_Cte, conn);
             conn.Open();
-            SqlDataReader reader = command.ExecuteReader();
+            using SqlDataReader reader = command.ExecuteReader();
             while (reader.Read())
             {
                 string textoXml = reader.GetString(0);

@@ -16,7 +16,12 @@ namespace Importacao_XML.LORDEVIO_API_ARQUIVEI
         private const string URL_ARQUIVEI = "https://api.arquivei.com.br";
 
         // Cursor por TIPO como no port Oracle: MAX(ID) do TIPO; cada item recebe ID = cursor e o cursor avança.
-        private const string CURSOR_XML = "ISNULL((SELECT MAX(ID) FROM LORDEVIO_XML WHERE TIPO = @TIPO), 0)";
+        // As posições logo depois do MAX(ID) já expurgadas (LORDEVIO_EXPXML), que não são gravadas de novo, são puladas até a última delas.
+        private const string CURSOR_XML = @"(SELECT CASE WHEN MIN(P.ID) > 0 THEN MIN(P.ID) - 1 ELSE 0 END
+                                             FROM (SELECT ISNULL(MAX(ID), -1) + 1 AS ID FROM LORDEVIO_XML WHERE TIPO = @TIPO
+                                                   UNION ALL SELECT ID + 1 FROM LORDEVIO_EXPXML WHERE TIPO = @TIPO) P
+                                             WHERE P.ID > ISNULL((SELECT MAX(ID) FROM LORDEVIO_XML WHERE TIPO = @TIPO), -1)
+                                               AND NOT EXISTS (SELECT 1 FROM LORDEVIO_EXPXML WHERE TIPO = @TIPO AND ID = P.ID))";
 
         // ---------------------------------------------------------------- Downloads de XML
 

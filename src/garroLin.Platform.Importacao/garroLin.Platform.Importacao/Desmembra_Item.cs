@@ -18,9 +18,9 @@ namespace Importacao_XML
             myConnection.Open();
             SqlDataReader myReader = myCommand.ExecuteReader();
           
-            try
+            while (myReader.Read())
             {
-                while (myReader.Read())
+                try
                 {
 
                     string xml = myReader.GetString(0);
@@ -33,9 +33,7 @@ namespace Importacao_XML
                     if ((root.Name == "nfeProc"))
                     {
 
-                        SqlConnection myConnection2;
-
-                        myConnection2 = new SqlConnection(constring);
+                        using SqlConnection myConnection2 = new SqlConnection(constring);
                         myConnection2.Open();
 
                         var nsManager = new XmlNamespaceManager(doc.NameTable);
@@ -1792,11 +1790,17 @@ namespace Importacao_XML
                     } //FIM DO RADIO
 
 
-                } //FIM DO WHILE DO SELECT DOS XMLs
-            }
-            catch (Exception)
-            {
-            }
+                }
+                catch (Exception ex)
+                {
+                    using SqlConnection connection_log = new SqlConnection(constring);
+                    connection_log.Open();
+                    SqlCommand command_log = new SqlCommand(@"INSERT INTO LORDEVIO_LOG (ID,DATAHORA,MENSAGEM,RECCREATEDBY,RECCREATEDON,RECMODIFIEDBY,RECMODIFIEDON)
+                                                              SELECT ISNULL((SELECT MAX(ID) FROM LORDEVIO_LOG),0)+1, GETDATE(), @MENSAGEM, 'importador', GETDATE(), 'importador', GETDATE()", connection_log);
+                    command_log.Parameters.AddWithValue("@MENSAGEM", "Erro ao incluir itens da NFe em LORDEVIO_NFEITEM: " + ex.Message);
+                    command_log.ExecuteNonQuery();
+                }
+            } //FIM DO WHILE DO SELECT DOS XMLs
 
             myConnection.Close();
 
@@ -1818,9 +1822,9 @@ namespace Importacao_XML
             myConnection.Open();
             SqlDataReader myReader = myCommand.ExecuteReader();
 
-            try
+            while (myReader.Read())
             {
-                while (myReader.Read())
+                try
                 {
                     string xml = myReader.GetString(0);
                     xml = LimparXmlNFCe(xml);
@@ -1832,9 +1836,7 @@ namespace Importacao_XML
                     if ((root.Name == "nfeProc"))
                     {
 
-                        SqlConnection myConnection2;
-
-                        myConnection2 = new SqlConnection(constring);
+                        using SqlConnection myConnection2 = new SqlConnection(constring);
                         myConnection2.Open();
 
                         var nsManager = new XmlNamespaceManager(doc.NameTable);
@@ -1954,7 +1956,7 @@ namespace Importacao_XML
                                                     @reccreatedon
                                                     
 
-                                                    WHERE NOT EXISTS (SELECT 1 FROM LORDEVIO_NFEITEM WHERE CHAVEACESSO = @chNFe and ITEM = @item)
+                                                    WHERE NOT EXISTS (SELECT 1 FROM LORDEVIO_NFCEITEM WHERE CHAVEACESSO = @chNFe and ITEM = @item)
                                                     ";
 
 
@@ -1998,11 +2000,17 @@ namespace Importacao_XML
                     } //FIM DO RADIO
 
 
-                } //FIM DO WHILE DO SELECT DOS XMLs
-            }
-            catch (Exception)
-            {
-            }
+                }
+                catch (Exception ex)
+                {
+                    using SqlConnection connection_log = new SqlConnection(constring);
+                    connection_log.Open();
+                    SqlCommand command_log = new SqlCommand(@"INSERT INTO LORDEVIO_LOG (ID,DATAHORA,MENSAGEM,RECCREATEDBY,RECCREATEDON,RECMODIFIEDBY,RECMODIFIEDON)
+                                                              SELECT ISNULL((SELECT MAX(ID) FROM LORDEVIO_LOG),0)+1, GETDATE(), @MENSAGEM, 'importador', GETDATE(), 'importador', GETDATE()", connection_log);
+                    command_log.Parameters.AddWithValue("@MENSAGEM", "Erro ao incluir itens da NFCe em LORDEVIO_NFCEITEM: " + ex.Message);
+                    command_log.ExecuteNonQuery();
+                }
+            } //FIM DO WHILE DO SELECT DOS XMLs
 
             myConnection.Close();
         }

@@ -26,10 +26,10 @@ namespace Importacao_XML
 
             // Lê todos os registros pendentes e fecha o reader antes dos inserts
             List<object[]> registros = new List<object[]>();
-            SqlConnection condados = new SqlConnection(constring);
+            using SqlConnection condados = new SqlConnection(constring);
             SqlCommand comandodados = new SqlCommand(querydados, condados);
             condados.Open();
-            SqlDataReader dados = comandodados.ExecuteReader();
+            using SqlDataReader dados = comandodados.ExecuteReader();
             while (dados.Read())
             {
                 string Xml_NFSe = dados.GetString(0);
@@ -59,7 +59,7 @@ namespace Importacao_XML
             }
 
             // Marca como processados somente os registros de NFSe que chegaram em LORDEVIO_NFSE
-            SqlConnection con2 = new SqlConnection(constring);
+            using SqlConnection con2 = new SqlConnection(constring);
             con2.Open();
             string query = @"UPDATE X SET X.STATUS = 1
                              FROM LORDEVIO_XML X

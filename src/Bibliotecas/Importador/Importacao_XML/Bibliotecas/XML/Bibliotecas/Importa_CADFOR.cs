@@ -549,7 +549,7 @@ namespace Importacao_XML
         /************************************************** FCFO ************************************************/
         public static void FCFO_NFSe(string constring)
         {
-            SqlConnection con = new SqlConnection(constring);
+            using SqlConnection con = new SqlConnection(constring);
             con.Open();
 
             string Sql = @"
@@ -701,7 +701,11 @@ COMMIT
             }
             catch (Exception ex)
             {
-                
+                SqlCommand cmdLog = new SqlCommand(@"IF @@TRANCOUNT > 0 ROLLBACK
+                                                     INSERT INTO LORDEVIO_LOG (ID,DATAHORA,MENSAGEM,RECCREATEDBY,RECCREATEDON,RECMODIFIEDBY,RECMODIFIEDON)
+                                                     SELECT ISNULL((SELECT MAX(ID) FROM LORDEVIO_LOG),0)+1, GETDATE(), @MENSAGEM, 'importador', GETDATE(), 'importador', GETDATE()", con);
+                cmdLog.Parameters.AddWithValue("@MENSAGEM", "Erro ao cadastrar fornecedor de NFSe em FCFO: " + ex.Message);
+                cmdLog.ExecuteNonQuery();
             }
             
         }
@@ -709,7 +713,7 @@ COMMIT
 
         public static void FCFO_NFe(string constring)
         {
-            SqlConnection con = new SqlConnection(constring);
+            using SqlConnection con = new SqlConnection(constring);
             con.Open();
 
             string Sql = @"
@@ -861,7 +865,11 @@ COMMIT
             }
             catch (Exception ex)
             {
-
+                SqlCommand cmdLog = new SqlCommand(@"IF @@TRANCOUNT > 0 ROLLBACK
+                                                     INSERT INTO LORDEVIO_LOG (ID,DATAHORA,MENSAGEM,RECCREATEDBY,RECCREATEDON,RECMODIFIEDBY,RECMODIFIEDON)
+                                                     SELECT ISNULL((SELECT MAX(ID) FROM LORDEVIO_LOG),0)+1, GETDATE(), @MENSAGEM, 'importador', GETDATE(), 'importador', GETDATE()", con);
+                cmdLog.Parameters.AddWithValue("@MENSAGEM", "Erro ao cadastrar fornecedor de NFe em FCFO: " + ex.Message);
+                cmdLog.ExecuteNonQuery();
             }
 
         }
@@ -871,7 +879,7 @@ COMMIT
 
         public static void FCFO_CTe(string constring)
         {
-            SqlConnection con = new SqlConnection(constring);
+            using SqlConnection con = new SqlConnection(constring);
             con.Open();
 
             string Sql = @"
@@ -1023,7 +1031,11 @@ COMMIT
             }
             catch (Exception ex)
             {
-
+                SqlCommand cmdLog = new SqlCommand(@"IF @@TRANCOUNT > 0 ROLLBACK
+                                                     INSERT INTO LORDEVIO_LOG (ID,DATAHORA,MENSAGEM,RECCREATEDBY,RECCREATEDON,RECMODIFIEDBY,RECMODIFIEDON)
+                                                     SELECT ISNULL((SELECT MAX(ID) FROM LORDEVIO_LOG),0)+1, GETDATE(), @MENSAGEM, 'importador', GETDATE(), 'importador', GETDATE()", con);
+                cmdLog.Parameters.AddWithValue("@MENSAGEM", "Erro ao cadastrar fornecedor de CTe em FCFO: " + ex.Message);
+                cmdLog.ExecuteNonQuery();
             }
 
         }
@@ -1032,7 +1044,7 @@ COMMIT
 
         public static void FCFO_CTe_Remet(string constring)
         {
-            SqlConnection con = new SqlConnection(constring);
+            using SqlConnection con = new SqlConnection(constring);
             con.Open();
 
             string Sql = @"
@@ -1184,7 +1196,11 @@ COMMIT
             }
             catch (Exception ex)
             {
-
+                SqlCommand cmdLog = new SqlCommand(@"IF @@TRANCOUNT > 0 ROLLBACK
+                                                     INSERT INTO LORDEVIO_LOG (ID,DATAHORA,MENSAGEM,RECCREATEDBY,RECCREATEDON,RECMODIFIEDBY,RECMODIFIEDON)
+                                                     SELECT ISNULL((SELECT MAX(ID) FROM LORDEVIO_LOG),0)+1, GETDATE(), @MENSAGEM, 'importador', GETDATE(), 'importador', GETDATE()", con);
+                cmdLog.Parameters.AddWithValue("@MENSAGEM", "Erro ao cadastrar fornecedor de CTe (remetente) em FCFO: " + ex.Message);
+                cmdLog.ExecuteNonQuery();
             }
 
         }
