@@ -7,14 +7,14 @@ namespace Importacao_XML
 {
     public class ImportaDocs
     {
-        public static void Importa_Docs(string constring2)
+        public static void Importa_Docs(string constring)
         {
 
             //Cria chaves primarias
-            Atualiza_Reg.Cria_Chaves(constring2);
+            Atualiza_Reg.Cria_Chaves(constring);
 
             //Cria TableLog para padronizar o local de log
-            Atualiza_Reg.GeraLog(constring2);
+            Atualiza_Reg.GeraLog(constring);
 
             String strSQL = @"SELECT
                                 ISNULL((SELECT UPPER(VALOR) FROM LORDEVIO_CONFIG WHERE CHAVE='AMBIENTE'),'') AS AMBIENTE
@@ -61,7 +61,7 @@ namespace Importacao_XML
 
 ";
 
-            using SqlConnection myConnection = new SqlConnection(constring2);
+            using SqlConnection myConnection = new SqlConnection(constring);
             myConnection.Open();
 
             using SqlCommand myCommand = new SqlCommand(strSQL, myConnection);
@@ -117,28 +117,28 @@ namespace Importacao_XML
             int DESABILITA_EVENTOS_NFSE = myReader.GetInt32(37);
 
 
-            if (RESETNFE == 1) { Atualiza_Reg.ResetNFE(constring2); }
-            if (RESETNFSE == 1) { Atualiza_Reg.ResetNFSe(constring2); }
-            if (RESETCTE == 1) { Atualiza_Reg.ResetCTe(constring2); }
+            if (RESETNFE == 1) { Atualiza_Reg.ResetNFE(constring); }
+            if (RESETNFSE == 1) { Atualiza_Reg.ResetNFSe(constring); }
+            if (RESETCTE == 1) { Atualiza_Reg.ResetCTe(constring); }
 
 
-            if (RESETTNFE == 1) { Atualiza_Reg.ResetTNFEENTRADA(constring2); }
-            if (RESETAPI == 1) { Atualiza_Reg.ResetAPI(constring2); }
+            if (RESETTNFE == 1) { Atualiza_Reg.ResetTNFEENTRADA(constring); }
+            if (RESETAPI == 1) { Atualiza_Reg.ResetAPI(constring); }
 
             if (RESETALL == 1)
             {
-                Atualiza_Reg.ResetNFE(constring2);
-                Atualiza_Reg.ResetNFSe(constring2);
-                Atualiza_Reg.ResetCTe(constring2);
-                Atualiza_Reg.ResetEventos(constring2);
-                Atualiza_Reg.ResetXML(constring2);
-                Atualiza_Reg.ResetTNFEENTRADA(constring2);
+                Atualiza_Reg.ResetNFE(constring);
+                Atualiza_Reg.ResetNFSe(constring);
+                Atualiza_Reg.ResetCTe(constring);
+                Atualiza_Reg.ResetEventos(constring);
+                Atualiza_Reg.ResetXML(constring);
+                Atualiza_Reg.ResetTNFEENTRADA(constring);
             }
 
             if (ATUSTATS == 1)
             {
-                Atualiza_Reg.Atualiza_Stats(constring2);
-                Atualiza_Reg.Atualiza_Idx(constring2);
+                Atualiza_Reg.Atualiza_Stats(constring);
+                Atualiza_Reg.Atualiza_Idx(constring);
             }
             if (ATUSTATS == 2)
             {
@@ -146,7 +146,7 @@ namespace Importacao_XML
                 TimeSpan diferenca = DateTime.Now - dataConvertida;
                 if (diferenca.TotalDays > 7.0)
                 {
-                    Atualiza_Reg.Atualiza_Idx(constring2);
+                    Atualiza_Reg.Atualiza_Idx(constring);
                     dataConvertida = DateTime.Now;
                 }
             }
@@ -157,57 +157,57 @@ namespace Importacao_XML
                     CICLOS *= 5;
                     for (int tipo = 0; tipo < CICLOS; tipo++)
                     {
-                        Integra.integra(constring2);
+                        Integra.integra(constring);
                     }
                 }
 
                 if (DESABILITA_NFE == 0)
                 {
-                    API_CONEXAO_NFE_SQLSERVER.Importa_LORDEVIO_NFe(constring2);
+                    API_CONEXAO_NFE_SQLSERVER.Importa_LORDEVIO_NFe(constring);
                     if (TPNF_ENTRADA == 1)
                     {
-                        API_CONEXAO_NFE_SQLSERVER.Importa_LORDEVIO_NFe_Entrada(constring2);
+                        API_CONEXAO_NFE_SQLSERVER.Importa_LORDEVIO_NFe_Entrada(constring);
                     }
                 }
                 if (DESABILITA_CTE == 0)
                 {
-                    API_CONEXAO_CTE_SQLSERVER.Importa_LordeVio_CTe(constring2);
+                    API_CONEXAO_CTE_SQLSERVER.Importa_LordeVio_CTe(constring);
                 }
 
                 if (DESABILITA_NFSE == 0)
                 {
-                    API_CONEXAO_NFSE_SQLSERVER.Importa_LordeVio_NFSe(constring2);
+                    API_CONEXAO_NFSE_SQLSERVER.Importa_LordeVio_NFSe(constring);
                 }
 
                 if (DESABILITA_EVENTOS == 0)
                 {
-                    API_CONEXAO_EVENTOS_SQLSERVER.Importa_LordeVio_Eventos(constring2);
-                    API_CONEXAO_EVENTOS_SQLSERVER.Importa_LordeVio_Eventos_Cancel_NFSe(constring2);
-                    API_CONEXAO_EVENTOS_SQLSERVER.Importa_Evento_Cte(constring2);
+                    API_CONEXAO_EVENTOS_SQLSERVER.Importa_LordeVio_Eventos(constring);
+                    API_CONEXAO_EVENTOS_SQLSERVER.Importa_LordeVio_Eventos_Cancel_NFSe(constring);
+                    API_CONEXAO_EVENTOS_SQLSERVER.Importa_Evento_Cte(constring);
                 }
 
                 if (DESABILITA_TNFEENTRADA == 0)
                 {
-                    Insere_TNFEENTRADA.Insere_TNFEENTRADA_NFE(constring2);
-                    Insere_TNFEENTRADA.Insere_TNFEENTRADA_NFSE(constring2);
-                    Insere_TNFEENTRADA.Insere_TNFEENTRADA_CTE(constring2);
-                    Atualiza_Reg.Atualiza_Gautoinc(constring2);
+                    Insere_TNFEENTRADA.Insere_TNFEENTRADA_NFE(constring);
+                    Insere_TNFEENTRADA.Insere_TNFEENTRADA_NFSE(constring);
+                    Insere_TNFEENTRADA.Insere_TNFEENTRADA_CTE(constring);
+                    Atualiza_Reg.Atualiza_Gautoinc(constring);
                 }
 
                 if (DESABILITA_ATUREG == 0)
                 {
-                    Atualiza_Reg.Atualiza_Registros(constring2);
+                    Atualiza_Reg.Atualiza_Registros(constring);
                 }
 
                 if (DESABILITA_STATUS == 0)
                 {
-                    AtualizaStatus_ConexaoNFe.atualiza_lordevio_api(constring2);
-                    AtualizaStatus_ConexaoNFe.atualizastatus_conexaonfe(constring2);
-                    AtualizaStatus_ConexaoNFe.atualizastatus_conexaonfse(constring2);
+                    AtualizaStatus_ConexaoNFe.atualiza_lordevio_api(constring);
+                    AtualizaStatus_ConexaoNFe.atualizastatus_conexaonfe(constring);
+                    AtualizaStatus_ConexaoNFe.atualizastatus_conexaonfse(constring);
                 }
                 if (MANIFESTO_CONEXAONFE == 1)
                 {
-                    AtualizaStatus_ConexaoNFe.manifesto(constring2);
+                    AtualizaStatus_ConexaoNFe.manifesto(constring);
                 }
             }
             else if (AMBIENTE == "ARQUIVEI" || AMBIENTE == "QIVE" || AMBIENTE == "DEV")
@@ -216,156 +216,156 @@ namespace Importacao_XML
                 {
                     if (DESABILITA_API == 0)
                     {
-                        if (DESABILITA_NFE == 0) { API_ARQUIVEI_BAIXAXML.Baixa_NFe_Arquivei_API(constring2); }
-                        if (DESABILITA_CTE == 0) { API_ARQUIVEI_BAIXAXML.Baixa_CTe_Arquivei_API(constring2); }
-                        if (DESABILITA_NFSE == 0) { API_ARQUIVEI_BAIXAXML.Baixa_NFSe_Arquivei_API(constring2); }
-                        if (DESABILITA_EVENTOS == 0) { API_ARQUIVEI_BAIXAXML.Baixa_Eventos_NFe_Arquivei_API(constring2); }
-                        if (DESABILITA_EVENTOS_CTE == 0) { API_ARQUIVEI_BAIXAXML.Baixa_Eventos_CTe_Arquivei_API(constring2); }
-                        if (DESABILITA_EVENTOS_NFSE == 0) { API_ARQUIVEI_BAIXAXML.Baixa_Eventos_NFSe_Arquivei_API(constring2); }
-                        if (DESABILITA_NFCE == 0) { API_ARQUIVEI_BAIXAXML.Baixa_NFCe_Arquivei_API(constring2); }
+                        if (DESABILITA_NFE == 0) { API_ARQUIVEI_BAIXAXML.Baixa_NFe_Arquivei_API(constring); }
+                        if (DESABILITA_CTE == 0) { API_ARQUIVEI_BAIXAXML.Baixa_CTe_Arquivei_API(constring); }
+                        if (DESABILITA_NFSE == 0) { API_ARQUIVEI_BAIXAXML.Baixa_NFSe_Arquivei_API(constring); }
+                        if (DESABILITA_EVENTOS == 0) { API_ARQUIVEI_BAIXAXML.Baixa_Eventos_NFe_Arquivei_API(constring); }
+                        if (DESABILITA_EVENTOS_CTE == 0) { API_ARQUIVEI_BAIXAXML.Baixa_Eventos_CTe_Arquivei_API(constring); }
+                        if (DESABILITA_EVENTOS_NFSE == 0) { API_ARQUIVEI_BAIXAXML.Baixa_Eventos_NFSe_Arquivei_API(constring); }
+                        if (DESABILITA_NFCE == 0) { API_ARQUIVEI_BAIXAXML.Baixa_NFCe_Arquivei_API(constring); }
                     }
                 }
                 if (DESABILITA_NFE == 0)
                 {
-                    API_ARQUIVEI_NFE_SQLSERVER.Importa_LordeVio_NFe(constring2);
+                    API_ARQUIVEI_NFE_SQLSERVER.Importa_LordeVio_NFe(constring);
                     if (TPNF_ENTRADA == 1)
                     {
-                        API_ARQUIVEI_NFE_SQLSERVER.Importa_LordeVio_NFe_Entrada(constring2);
+                        API_ARQUIVEI_NFE_SQLSERVER.Importa_LordeVio_NFe_Entrada(constring);
                     }
                     if (DESABILITA_TRIBUTO_NFE == 0)
                     {
-                        API_ARQUIVEI_NFE_SQLSERVER.Importa_LORDEVIO_TRIBUTO_NFE(constring2);
+                        API_ARQUIVEI_NFE_SQLSERVER.Importa_LORDEVIO_TRIBUTO_NFE(constring);
                     }
                 }
 
                 if (DESABILITA_UTILITIES == 0)
                 {
-                    API_ARQUIVEI_BAIXAXML.Baixa_Utilities_API(constring2);
-                    API_QIVE_UTILITIES.Importa_LORDEVIO_Utilities(constring2);
+                    API_ARQUIVEI_BAIXAXML.Baixa_Utilities_API(constring);
+                    API_QIVE_UTILITIES.Importa_LORDEVIO_Utilities(constring);
                 }
 
                 if (DESABILITA_NFCE == 0)
                 {
-                    API_ARQUIVEI_NFE_SQLSERVER.Importa_LordeVio_NFCe(constring2);
+                    API_ARQUIVEI_NFE_SQLSERVER.Importa_LordeVio_NFCe(constring);
                 }
 
                 if (DESABILITA_CTE == 0)
                 {
-                    API_ARQUIVEI_CTE_SQLSERVER.Importa_LordeVio_CTe(constring2);
+                    API_ARQUIVEI_CTE_SQLSERVER.Importa_LordeVio_CTe(constring);
                 }
 
                 if (DESABILITA_NFSE == 0)
                 {
-                    API_ARQUIVEI_NFSE_SQLSERVER.Importa_LordeVio_NFse(constring2);
+                    API_ARQUIVEI_NFSE_SQLSERVER.Importa_LordeVio_NFse(constring);
                 }
 
                 if (DESABILITA_EVENTOS == 0)
                 {
-                    API_ARQUIVEI_EVENTOS_SQLSERVER.Importa_LordeVio_Eventos(constring2);
+                    API_ARQUIVEI_EVENTOS_SQLSERVER.Importa_LordeVio_Eventos(constring);
                 }
                 if (DESABILITA_EVENTOS_NFSE == 0)
                 {
-                    API_ARQUIVEI_EVENTOS_SQLSERVER.Importa_LordeVio_Eventos_NFSe(constring2);
+                    API_ARQUIVEI_EVENTOS_SQLSERVER.Importa_LordeVio_Eventos_NFSe(constring);
                 }
                 if (DESABILITA_EVENTOS_CTE == 0)
                 {
-                    API_ARQUIVEI_EVENTOS_SQLSERVER.Importa_LordeVio_Eventos_CTe(constring2);
+                    API_ARQUIVEI_EVENTOS_SQLSERVER.Importa_LordeVio_Eventos_CTe(constring);
                 }
 
                 if (DESABILITA_TNFEENTRADA == 0)
                 {
-                    Insere_TNFEENTRADA.Insere_TNFEENTRADA_NFE(constring2);
-                    Insere_TNFEENTRADA.Insere_TNFEENTRADA_CTE(constring2);
-                    Insere_TNFEENTRADA.Insere_TNFEENTRADA_NFSE(constring2);
-                    Atualiza_Reg.Atualiza_Gautoinc(constring2);
+                    Insere_TNFEENTRADA.Insere_TNFEENTRADA_NFE(constring);
+                    Insere_TNFEENTRADA.Insere_TNFEENTRADA_CTE(constring);
+                    Insere_TNFEENTRADA.Insere_TNFEENTRADA_NFSE(constring);
+                    Atualiza_Reg.Atualiza_Gautoinc(constring);
                 }
 
                 if (DESABILITA_ATUREG == 0)
                 {
-                    Atualiza_Reg.Atualiza_Registros(constring2);
+                    Atualiza_Reg.Atualiza_Registros(constring);
                 }
 
                 if (DESABILITA_STATUS == 0)
                 {
-                    API_ARQUIVEI_BAIXAXML.atualiza_lordevio_api(constring2);
+                    API_ARQUIVEI_BAIXAXML.atualiza_lordevio_api(constring);
                 }
                 if (ATUALIZA_STATUS_PORTAL == 1)
                 {
-                    API_ARQUIVEI_BAIXAXML.flagerp_nfe(constring2);
-                    API_ARQUIVEI_BAIXAXML.flagerp_nfse(constring2);
-                    API_ARQUIVEI_BAIXAXML.flagerp_cte(constring2);
+                    API_ARQUIVEI_BAIXAXML.flagerp_nfe(constring);
+                    API_ARQUIVEI_BAIXAXML.flagerp_nfse(constring);
+                    API_ARQUIVEI_BAIXAXML.flagerp_cte(constring);
                 }
 
                 if (FLAG_ERP == 1)
                 {
-                    API_ARQUIVEI_BAIXAXML.atualiza_lordevio_api_tnfeentrada(constring2);
-                    API_ARQUIVEI_BAIXAXML.flagerp_nfe_tnfeentrada(constring2);
-                    API_ARQUIVEI_BAIXAXML.flagerp_nfse_tnfeentrada(constring2);
-                    API_ARQUIVEI_BAIXAXML.flagerp_cte_tnfeentrada(constring2);
+                    API_ARQUIVEI_BAIXAXML.atualiza_lordevio_api_tnfeentrada(constring);
+                    API_ARQUIVEI_BAIXAXML.flagerp_nfe_tnfeentrada(constring);
+                    API_ARQUIVEI_BAIXAXML.flagerp_nfse_tnfeentrada(constring);
+                    API_ARQUIVEI_BAIXAXML.flagerp_cte_tnfeentrada(constring);
                 }
 
                 if (MANIFESTO == 1)
                 {
-                    API_ARQUIVEI_BAIXAXML.manifesto_arquivei_nfe(constring2);
+                    API_ARQUIVEI_BAIXAXML.manifesto_arquivei_nfe(constring);
                 }
                 else if (MANIFESTO == 2)
                 {
-                    API_ARQUIVEI_BAIXAXML.manifesto_arquivei_nfe2(constring2);
+                    API_ARQUIVEI_BAIXAXML.manifesto_arquivei_nfe2(constring);
                 }
                 if (MANIFESTO_210220 == 1)
                 {
-                    API_ARQUIVEI_BAIXAXML.manifesto_arquivei_nfe_210220(constring2);
+                    API_ARQUIVEI_BAIXAXML.manifesto_arquivei_nfe_210220(constring);
                 }
                 if (MANIFESTO_210240 == 1)
                 {
-                    API_ARQUIVEI_BAIXAXML.manifesto_arquivei_nfe_210240(constring2);
+                    API_ARQUIVEI_BAIXAXML.manifesto_arquivei_nfe_210240(constring);
                 }
             }
 
 
             if (CADFOR_AUTO == 1)
             {
-                Importa_CADFOR.Cadfor_NFe(constring2);
-                Importa_CADFOR.Cadfor_NFSe(constring2);
-                Importa_CADFOR.Cadfor_CTe(constring2);
-                Importa_CADFOR.FCFO_NFSe(constring2);
-                Importa_CADFOR.FCFO_NFe(constring2);
-                Importa_CADFOR.FCFO_CTe(constring2);
-                Importa_CADFOR.FCFO_CTe_Remet(constring2);
+                Importa_CADFOR.Cadfor_NFe(constring);
+                Importa_CADFOR.Cadfor_NFSe(constring);
+                Importa_CADFOR.Cadfor_CTe(constring);
+                Importa_CADFOR.FCFO_NFSe(constring);
+                Importa_CADFOR.FCFO_NFe(constring);
+                Importa_CADFOR.FCFO_CTe(constring);
+                Importa_CADFOR.FCFO_CTe_Remet(constring);
             }
 
             if (ITEM_NFE == 1)
             {
-                Desmembra_Item.Importa_Item(constring2, LIMITEITENS);
-                Desmembra_Item.Importa_Item_NFCe(constring2, LIMITEITENS);
+                Desmembra_Item.Importa_Item(constring, LIMITEITENS);
+                Desmembra_Item.Importa_Item_NFCe(constring, LIMITEITENS);
             }
 
             if (EXPURGO_DIAS > 0)
             {
-                Atualiza_Reg.ExpXML(constring2);
+                Atualiza_Reg.ExpXML(constring);
             }
             if (ATUALIZA_MD == 1)
             {
-                Atualiza_Reg.Atualiza_MD(constring2);
+                Atualiza_Reg.Atualiza_MD(constring);
             }
         }
 
         //Bollets
 
-        public static void Baixa_Boleto_NFe(string constring2)
+        public static void Baixa_Boleto_NFe(string constring)
         {
-            API_ARQUIVEI_BAIXAXML.Boleto_NFe(constring2);
+            API_ARQUIVEI_BAIXAXML.Boleto_NFe(constring);
         }
 
-        public static void Baixa_Boleto_NFSe(string constring2)
+        public static void Baixa_Boleto_NFSe(string constring)
         {
-            API_ARQUIVEI_BAIXAXML.Boleto_NFSe(constring2);
+            API_ARQUIVEI_BAIXAXML.Boleto_NFSe(constring);
         }
 
-        public static void Baixa_Utilities(string constring2)
+        public static void Baixa_Utilities(string constring)
         {
-            API_ARQUIVEI_BAIXAXML.Baixa_Utilities_API(constring2);
-            API_QIVE_UTILITIES.Importa_LORDEVIO_Utilities(constring2);
+            API_ARQUIVEI_BAIXAXML.Baixa_Utilities_API(constring);
+            API_QIVE_UTILITIES.Importa_LORDEVIO_Utilities(constring);
         }
     }
 }

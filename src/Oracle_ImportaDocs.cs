@@ -4,9 +4,9 @@ namespace Importacao_XML
 { 
     public class Oracle_ImportaDocs
     {
-        public static void Importa_Docs(string constring2)
+        public static void Importa_Docs(string constring)
         {
-            Oracle_Atualiza_Reg.Oracle_GeraLog(constring2);
+            Oracle_Atualiza_Reg.Oracle_GeraLog(constring);
 
             var query1 = @"SELECT
                                     NVL((SELECT UPPER(VALOR) FROM LORDEVIO_CONFIG WHERE CHAVE = 'AMBIENTE'), '') AS AMBIENTE,
@@ -39,7 +39,7 @@ namespace Importacao_XML
                                 ";
 
 
-            using OracleConnection DBconn1 = new OracleConnection(constring2);
+            using OracleConnection DBconn1 = new OracleConnection(constring);
             DBconn1.Open();
             using OracleCommand CmdSQL1 = new OracleCommand(query1, DBconn1);
             using OracleDataReader dr = CmdSQL1.ExecuteReader();
@@ -74,37 +74,37 @@ namespace Importacao_XML
             //Verifica reset
             if (resetNFE == 1)
             {
-                Oracle_Atualiza_Reg.Oracle_ResetNFE(constring2);
+                Oracle_Atualiza_Reg.Oracle_ResetNFE(constring);
             }
 
             if (resetNFSE == 1)
             {
-                Oracle_Atualiza_Reg.Oracle_ResetNFSe(constring2);
+                Oracle_Atualiza_Reg.Oracle_ResetNFSe(constring);
             }
 
             if (resetCTE == 1)
             {
-                Oracle_Atualiza_Reg.Oracle_ResetCTe(constring2);
+                Oracle_Atualiza_Reg.Oracle_ResetCTe(constring);
             }
 
             if (resetTNFE == 1)
             {
-                Oracle_Atualiza_Reg.Oracle_ResetTNFEENTRADA(constring2);
+                Oracle_Atualiza_Reg.Oracle_ResetTNFEENTRADA(constring);
             }
 
             if (resetAPI == 1)
             {
-                Oracle_Atualiza_Reg.Oracle_ResetAPI(constring2);
+                Oracle_Atualiza_Reg.Oracle_ResetAPI(constring);
             }
 
             if (resetAll == 1)
             {
-                Oracle_Atualiza_Reg.Oracle_ResetNFE(constring2);
-                Oracle_Atualiza_Reg.Oracle_ResetNFSe(constring2);
-                Oracle_Atualiza_Reg.Oracle_ResetCTe(constring2);
-                Oracle_Atualiza_Reg.Oracle_ResetEventos(constring2);
-                Oracle_Atualiza_Reg.Oracle_ResetXML(constring2);
-                Oracle_Atualiza_Reg.Oracle_ResetTNFEENTRADA(constring2);
+                Oracle_Atualiza_Reg.Oracle_ResetNFE(constring);
+                Oracle_Atualiza_Reg.Oracle_ResetNFSe(constring);
+                Oracle_Atualiza_Reg.Oracle_ResetCTe(constring);
+                Oracle_Atualiza_Reg.Oracle_ResetEventos(constring);
+                Oracle_Atualiza_Reg.Oracle_ResetXML(constring);
+                Oracle_Atualiza_Reg.Oracle_ResetTNFEENTRADA(constring);
             }
 
             if (ambiente == "CONEXAONFE")
@@ -116,47 +116,47 @@ namespace Importacao_XML
                     ciclos *= 5;
                     for (int i = 0; i < ciclos; i++)
                     {
-                        Importacao_XML.Integra.integra(constring2);
+                        Importacao_XML.Integra.integra(constring);
                     }
                 }
 
                 if (desNFE == 0)
                 {
-                    API_CONEXAO_NFE_SQLSERVER.Importa_LORDEVIO_NFe(constring2);
+                    API_CONEXAO_NFE_SQLSERVER.Importa_LORDEVIO_NFe(constring);
                 }
 
                 if (desCTE == 0)
                 {
-                    API_CONEXAO_CTE_SQLSERVER.Importa_LordeVio_CTe(constring2);
+                    API_CONEXAO_CTE_SQLSERVER.Importa_LordeVio_CTe(constring);
                 }
 
                 if (desNFSE == 0)
                 {
-                    API_CONEXAO_NFSE_SQLSERVER.Importa_LordeVio_NFSe(constring2);
+                    API_CONEXAO_NFSE_SQLSERVER.Importa_LordeVio_NFSe(constring);
                 }
 
                 if (desEventos == 0)
                 {
-                    API_CONEXAO_EVENTOS_SQLSERVER.Importa_LordeVio_Eventos(constring2);
-                    API_CONEXAO_EVENTOS_SQLSERVER.Importa_LordeVio_Eventos_Cancel_NFSe(constring2);
-                    API_CONEXAO_EVENTOS_SQLSERVER.Importa_Evento_Cte(constring2);
+                    API_CONEXAO_EVENTOS_SQLSERVER.Importa_LordeVio_Eventos(constring);
+                    API_CONEXAO_EVENTOS_SQLSERVER.Importa_LordeVio_Eventos_Cancel_NFSe(constring);
+                    API_CONEXAO_EVENTOS_SQLSERVER.Importa_Evento_Cte(constring);
                 }
 
                 if (desATUREG == 0)
                 {
-                    Atualiza_Reg.Atualiza_Registros(constring2);
+                    Atualiza_Reg.Atualiza_Registros(constring);
                 }
 
                 if (desStatus == 0)
                 {
-                    AtualizaStatus_ConexaoNFe.atualiza_lordevio_api(constring2);
-                    AtualizaStatus_ConexaoNFe.atualizastatus_conexaonfe(constring2);
-                    AtualizaStatus_ConexaoNFe.atualizastatus_conexaonfse(constring2);
+                    AtualizaStatus_ConexaoNFe.atualiza_lordevio_api(constring);
+                    AtualizaStatus_ConexaoNFe.atualizastatus_conexaonfe(constring);
+                    AtualizaStatus_ConexaoNFe.atualizastatus_conexaonfse(constring);
                 }
 
                 if (manifestoConexao == 1)
                 {
-                    AtualizaStatus_ConexaoNFe.manifesto(constring2);
+                    AtualizaStatus_ConexaoNFe.manifesto(constring);
 
                 }
 
@@ -168,80 +168,80 @@ namespace Importacao_XML
                 {
                     for (int i = 0; i < ciclos; i++)
                     {
-                        Oracle.Oracle_BaixaXmls.Oracle_Baixa_NFe_Arquivei_API(constring2);
-                        Oracle.Oracle_BaixaXmls.Oracle_Baixa_CTe_Arquivei_API(constring2);
-                        Oracle.Oracle_BaixaXmls.Oracle_Baixa_NFSe_Arquivei_API(constring2);
-                        Oracle.Oracle_BaixaXmls.Oracle_Baixa_Eventos_Arquivei_API(constring2);
+                        Oracle.Oracle_BaixaXmls.Oracle_Baixa_NFe_Arquivei_API(constring);
+                        Oracle.Oracle_BaixaXmls.Oracle_Baixa_CTe_Arquivei_API(constring);
+                        Oracle.Oracle_BaixaXmls.Oracle_Baixa_NFSe_Arquivei_API(constring);
+                        Oracle.Oracle_BaixaXmls.Oracle_Baixa_Eventos_Arquivei_API(constring);
                     }
                 }
 
                 if (desNFE == 0)
                 {
-                    Oracle.Oracle_Qive_NFe.Oracle_Importa_LordeVio_NFe(constring2);
+                    Oracle.Oracle_Qive_NFe.Oracle_Importa_LordeVio_NFe(constring);
                     if (tpnfEntrada == 1)
                     {
-                        Oracle.Oracle_Qive_NFe.Oracle_Importa_LordeVio_NFe_Entrada(constring2);
+                        Oracle.Oracle_Qive_NFe.Oracle_Importa_LordeVio_NFe_Entrada(constring);
                     }
                 }
 
                 if (desCTE == 0)
                 {
-                    Oracle.Oracle_Qive_CTe.Oracle_Importa_LordeVio_CTe(constring2);
+                    Oracle.Oracle_Qive_CTe.Oracle_Importa_LordeVio_CTe(constring);
                 }
 
                 if (desNFSE == 0)
                 {
-                    Oracle.Oracle_Qive_NFSe.Oracle_Importa_LordeVio_NFse(constring2);
+                    Oracle.Oracle_Qive_NFSe.Oracle_Importa_LordeVio_NFse(constring);
                 }
 
                 if (desEventos == 0)
                 {
-                    Oracle.Oracle_Qive_Eventos.Oracle_Importa_LordeVio_Eventos(constring2);
+                    Oracle.Oracle_Qive_Eventos.Oracle_Importa_LordeVio_Eventos(constring);
                 }
 
                 if (desTNFE == 0)
                 {
-                    Oracle_Atualiza_Reg.Oracle_Atualiza_Gautoinc(constring2);
+                    Oracle_Atualiza_Reg.Oracle_Atualiza_Gautoinc(constring);
                 }
 
                 if (desATUREG == 0)
                 {
-                    Oracle_Atualiza_Reg.Oracle_Atualiza_Registros(constring2);
+                    Oracle_Atualiza_Reg.Oracle_Atualiza_Registros(constring);
                 }
 
                 if (desStatus == 0)
                 {
-                    Oracle.Oracle_BaixaXmls.Oracle_atualiza_lordevio_api(constring2);
+                    Oracle.Oracle_BaixaXmls.Oracle_atualiza_lordevio_api(constring);
                 }
 
                 if (manifesto == 1)
                 {
-                    Oracle.Oracle_BaixaXmls.Oracle_manifesto_arquivei_nfe(constring2);
+                    Oracle.Oracle_BaixaXmls.Oracle_manifesto_arquivei_nfe(constring);
                 }
 
             }
 
             if (CadforAuto == 1)
             {
-                Importa_CADFOR.Cadfor_NFe(constring2);
-                Importa_CADFOR.Cadfor_NFSe(constring2);
-                Importa_CADFOR.Cadfor_CTe(constring2);
-                Importa_CADFOR.FCFO_NFSe(constring2);
-                Importa_CADFOR.FCFO_NFe(constring2);
-                Importa_CADFOR.FCFO_CTe(constring2);
-                Importa_CADFOR.FCFO_CTe_Remet(constring2);
+                Importa_CADFOR.Cadfor_NFe(constring);
+                Importa_CADFOR.Cadfor_NFSe(constring);
+                Importa_CADFOR.Cadfor_CTe(constring);
+                Importa_CADFOR.FCFO_NFSe(constring);
+                Importa_CADFOR.FCFO_NFe(constring);
+                Importa_CADFOR.FCFO_CTe(constring);
+                Importa_CADFOR.FCFO_CTe_Remet(constring);
 
             }
 
             if (itemNFE == 1)
             {
-                Desmembra_Item.Importa_Item(constring2, limItens);
+                Desmembra_Item.Importa_Item(constring, limItens);
             }
 
 
             if (expDias > 0)
             {
-                Oracle_Atualiza_Reg.Oracle_ExpXML(constring2);
+                Oracle_Atualiza_Reg.Oracle_ExpXML(constring);
             }
 
 
