@@ -10,7 +10,7 @@ namespace Importacao_XML
         public static void Importa_Docs(string constring)
         {
 
-            //Cria chaves primarias
+            //Cria em LORDEVIO_CONFIG as chaves de configuração que faltam
             Atualiza_Reg.Cria_Chaves(constring);
 
             //Cria TableLog para padronizar o local de log
@@ -147,7 +147,6 @@ namespace Importacao_XML
                 if (diferenca.TotalDays > 7.0)
                 {
                     Atualiza_Reg.Atualiza_Idx(constring);
-                    dataConvertida = DateTime.Now;
                 }
             }
             if (AMBIENTE == "CONEXAONFE")
@@ -155,7 +154,7 @@ namespace Importacao_XML
                 if (DESABILITA_API == 0)
                 {
                     CICLOS *= 5;
-                    for (int tipo = 0; tipo < CICLOS; tipo++)
+                    for (int ciclo = 0; ciclo < CICLOS; ciclo++)
                     {
                         Integra.integra(constring);
                     }
@@ -212,7 +211,7 @@ namespace Importacao_XML
             }
             else if (AMBIENTE == "ARQUIVEI" || AMBIENTE == "QIVE" || AMBIENTE == "DEV")
             {
-                for (int tipo = 0; tipo < CICLOS; tipo++)
+                for (int ciclo = 0; ciclo < CICLOS; ciclo++)
                 {
                     if (DESABILITA_API == 0)
                     {
