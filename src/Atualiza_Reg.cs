@@ -262,17 +262,15 @@ namespace Importacao_XML
         #region Atualizar Registros
         public static void Atualiza_Registros(string constring)
         {
-            string desc = "Filial não cadastrada";
-            string desc2 = "Fornecedor não cadastrado";
-            string desc3 = "Importado TNFEENTRADA";
-            string desc4 = "Evento de Cancelamento";
-            string desc5 = "Integrado a movimento";
-            string desc6 = "Manifesto Confirmado";
-            string desc7 = "Transportadora não cadastrada";
+            string statusFilialNaoCadastrada = "Filial não cadastrada";
+            string statusFornecedorNaoCadastrado = "Fornecedor não cadastrado";
+            string statusImportadoTNFEENTRADA = "Importado TNFEENTRADA";
+            string statusEventoCancelamento = "Evento de Cancelamento";
+            string statusIntegradoMovimento = "Integrado a movimento";
+            string statusManifestoConfirmado = "Manifesto Confirmado";
+            string statusTransportadoraNaoCadastrada = "Transportadora não cadastrada";
             string recmodifiedby = "importador";
             string recmodifiedon = System.DateTime.Now.ToString("yyyy/MM/dd HH:mm:ss");
-            string recreatedby = "importador";
-            string recreatedon = System.DateTime.Now.ToString("yyyy/MM/dd HH:mm:ss");
 
             SqlConnection sqlConn = new SqlConnection(constring);
             sqlConn.Open();
@@ -307,7 +305,7 @@ namespace Importacao_XML
 
                 using (SqlCommand cmd = new SqlCommand(sqlString, sqlConn))
                 {
-                    cmd.Parameters.AddWithValue("@Status", desc2);
+                    cmd.Parameters.AddWithValue("@Status", statusFornecedorNaoCadastrado);
                     cmd.Parameters.AddWithValue("@recmodifiedby", recmodifiedby);
                     cmd.Parameters.AddWithValue("@recmodifiedon", recmodifiedon);
                     cmd.ExecuteNonQuery();
@@ -353,7 +351,7 @@ namespace Importacao_XML
 
                 using (SqlCommand cmd = new SqlCommand(sqlString, sqlConn3))
                 {
-                    cmd.Parameters.AddWithValue("@Status", desc2);
+                    cmd.Parameters.AddWithValue("@Status", statusFornecedorNaoCadastrado);
                     cmd.Parameters.AddWithValue("@recmodifiedby", recmodifiedby);
                     cmd.Parameters.AddWithValue("@recmodifiedon", recmodifiedon);
                     cmd.ExecuteNonQuery();
@@ -395,7 +393,7 @@ namespace Importacao_XML
 
                 using (SqlCommand cmd = new SqlCommand(sqlString, sqlConn2))
                 {
-                    cmd.Parameters.AddWithValue("@Status", desc7);
+                    cmd.Parameters.AddWithValue("@Status", statusTransportadoraNaoCadastrada);
                     cmd.Parameters.AddWithValue("@recmodifiedby", recmodifiedby);
                     cmd.Parameters.AddWithValue("@recmodifiedon", recmodifiedon);
                     cmd.ExecuteNonQuery();
@@ -425,7 +423,7 @@ namespace Importacao_XML
 
                 using (SqlCommand cmd = new SqlCommand(sqlString, sqlConn4))
                 {
-                    cmd.Parameters.AddWithValue("@Status", desc3);
+                    cmd.Parameters.AddWithValue("@Status", statusImportadoTNFEENTRADA);
                     cmd.Parameters.AddWithValue("@recmodifiedby", recmodifiedby);
                     cmd.Parameters.AddWithValue("@recmodifiedon", recmodifiedon);
                     cmd.ExecuteNonQuery();
@@ -456,7 +454,7 @@ namespace Importacao_XML
                                             ";
 
                 SqlCommand cmd = new SqlCommand(sqlString, sqlConn5);
-                cmd.Parameters.AddWithValue("@Status", desc3);
+                cmd.Parameters.AddWithValue("@Status", statusImportadoTNFEENTRADA);
                 cmd.Parameters.AddWithValue("@recmodifiedby", recmodifiedby);
                 cmd.Parameters.AddWithValue("@recmodifiedon", recmodifiedon);
                 cmd.ExecuteNonQuery();
@@ -486,7 +484,7 @@ namespace Importacao_XML
 
                 using (SqlCommand cmd = new SqlCommand(sqlString, sqlConn6))
                 {
-                    cmd.Parameters.AddWithValue("@Status", desc3);
+                    cmd.Parameters.AddWithValue("@Status", statusImportadoTNFEENTRADA);
                     cmd.Parameters.AddWithValue("@recmodifiedby", recmodifiedby);
                     cmd.Parameters.AddWithValue("@recmodifiedon", recmodifiedon);
                     cmd.ExecuteNonQuery();
@@ -542,7 +540,7 @@ namespace Importacao_XML
 
                 using (SqlCommand cmd = new SqlCommand(sqlString, sqlConn7))
                 {
-                    cmd.Parameters.AddWithValue("@Status", desc4);
+                    cmd.Parameters.AddWithValue("@Status", statusEventoCancelamento);
                     cmd.Parameters.AddWithValue("@recmodifiedby", recmodifiedby);
                     cmd.Parameters.AddWithValue("@recmodifiedon", recmodifiedon);
                     cmd.ExecuteNonQuery();
@@ -569,7 +567,7 @@ namespace Importacao_XML
 
                     using (SqlCommand cmd = new SqlCommand(sqlString3, sqlConn7))
                     {
-                        cmd.Parameters.AddWithValue("@Status", desc4);
+                        cmd.Parameters.AddWithValue("@Status", statusEventoCancelamento);
                         cmd.Parameters.AddWithValue("@recmodifiedby", recmodifiedby);
                         cmd.Parameters.AddWithValue("@recmodifiedon", recmodifiedon);
                         cmd.ExecuteNonQuery();
@@ -601,7 +599,7 @@ namespace Importacao_XML
 
                     using (SqlCommand cmd = new SqlCommand(sqlString2, sqlConn7))
                     {
-                        cmd.Parameters.AddWithValue("@Status", desc4);
+                        cmd.Parameters.AddWithValue("@Status", statusEventoCancelamento);
                         cmd.Parameters.AddWithValue("@recmodifiedby", recmodifiedby);
                         cmd.Parameters.AddWithValue("@recmodifiedon", recmodifiedon);
                         cmd.ExecuteNonQuery();
@@ -646,7 +644,7 @@ namespace Importacao_XML
 
                 using (SqlCommand cmd = new SqlCommand(sqlString4, sqlConn7))
                 {
-                    cmd.Parameters.AddWithValue("@Status", desc4);
+                    cmd.Parameters.AddWithValue("@Status", statusEventoCancelamento);
                     cmd.Parameters.AddWithValue("@recmodifiedby", recmodifiedby);
                     cmd.Parameters.AddWithValue("@recmodifiedon", recmodifiedon);
                     cmd.ExecuteNonQuery();
@@ -690,7 +688,7 @@ namespace Importacao_XML
 
                 using (SqlCommand cmd = new SqlCommand(sqlString, sqlConn11))
                 {
-                    cmd.Parameters.AddWithValue("@Status", desc4);
+                    cmd.Parameters.AddWithValue("@Status", statusEventoCancelamento);
                     cmd.Parameters.AddWithValue("@recmodifiedby", recmodifiedby);
                     cmd.Parameters.AddWithValue("@recmodifiedon", recmodifiedon);
                     cmd.ExecuteNonQuery();
@@ -778,7 +776,7 @@ namespace Importacao_XML
 
                 using (SqlCommand cmd = new SqlCommand(sqlString, sqlConn13))
                 {
-                    cmd.Parameters.AddWithValue("@Status", desc5);
+                    cmd.Parameters.AddWithValue("@Status", statusIntegradoMovimento);
                     cmd.Parameters.AddWithValue("@recmodifiedby", recmodifiedby);
                     cmd.Parameters.AddWithValue("@recmodifiedon", recmodifiedon);
                     cmd.ExecuteNonQuery();
@@ -817,7 +815,7 @@ namespace Importacao_XML
 
                 using (SqlCommand cmd = new SqlCommand(sqlString, sqlConn2a))
                 {
-                    cmd.Parameters.AddWithValue("@Status", desc5);
+                    cmd.Parameters.AddWithValue("@Status", statusIntegradoMovimento);
                     cmd.Parameters.AddWithValue("@recmodifiedby", recmodifiedby);
                     cmd.Parameters.AddWithValue("@recmodifiedon", recmodifiedon);
                     cmd.ExecuteNonQuery();
@@ -856,7 +854,7 @@ namespace Importacao_XML
 
                 using (SqlCommand cmd = new SqlCommand(sqlString, sqlConn2b))
                 {
-                    cmd.Parameters.AddWithValue("@Status", desc5);
+                    cmd.Parameters.AddWithValue("@Status", statusIntegradoMovimento);
                     cmd.Parameters.AddWithValue("@recmodifiedby", recmodifiedby);
                     cmd.Parameters.AddWithValue("@recmodifiedon", recmodifiedon);
                     cmd.ExecuteNonQuery();
@@ -901,7 +899,7 @@ namespace Importacao_XML
 
                 using (SqlCommand cmd = new SqlCommand(sqlString, sqlConn14))
                 {
-                    cmd.Parameters.AddWithValue("@Status", desc);
+                    cmd.Parameters.AddWithValue("@Status", statusFilialNaoCadastrada);
                     cmd.Parameters.AddWithValue("@recmodifiedby", recmodifiedby);
                     cmd.Parameters.AddWithValue("@recmodifiedon", recmodifiedon);
                     cmd.ExecuteNonQuery();
@@ -935,7 +933,7 @@ namespace Importacao_XML
 
                 using (SqlCommand cmd = new SqlCommand(sqlString, sqlConn15))
                 {
-                    cmd.Parameters.AddWithValue("@Status", desc);
+                    cmd.Parameters.AddWithValue("@Status", statusFilialNaoCadastrada);
                     cmd.Parameters.AddWithValue("@recmodifiedby", recmodifiedby);
                     cmd.Parameters.AddWithValue("@recmodifiedon", recmodifiedon);
                     cmd.ExecuteNonQuery();
@@ -973,7 +971,7 @@ namespace Importacao_XML
 
                     using (SqlCommand cmd = new SqlCommand(sqlString, sqlConn16))
                     {
-                        cmd.Parameters.AddWithValue("@Status", desc);
+                        cmd.Parameters.AddWithValue("@Status", statusFilialNaoCadastrada);
                         cmd.Parameters.AddWithValue("@recmodifiedby", recmodifiedby);
                         cmd.Parameters.AddWithValue("@recmodifiedon", recmodifiedon);
                         cmd.ExecuteNonQuery();
@@ -1002,7 +1000,7 @@ namespace Importacao_XML
 
                     using (SqlCommand cmd = new SqlCommand(sqlString, sqlConn18))
                     {
-                        cmd.Parameters.AddWithValue("@Status", desc);
+                        cmd.Parameters.AddWithValue("@Status", statusFilialNaoCadastrada);
                         cmd.Parameters.AddWithValue("@recmodifiedby", recmodifiedby);
                         cmd.Parameters.AddWithValue("@recmodifiedon", recmodifiedon);
                         cmd.ExecuteNonQuery();
@@ -1032,7 +1030,7 @@ namespace Importacao_XML
 
                     using (SqlCommand cmd = new SqlCommand(sqlString, sqlConn19))
                     {
-                        cmd.Parameters.AddWithValue("@Status", desc);
+                        cmd.Parameters.AddWithValue("@Status", statusFilialNaoCadastrada);
                         cmd.Parameters.AddWithValue("@recmodifiedby", recmodifiedby);
                         cmd.Parameters.AddWithValue("@recmodifiedon", recmodifiedon);
                         cmd.ExecuteNonQuery();
@@ -1062,7 +1060,7 @@ namespace Importacao_XML
 
                     using (SqlCommand cmd = new SqlCommand(sqlString, sqlConn20))
                     {
-                        cmd.Parameters.AddWithValue("@Status", desc);
+                        cmd.Parameters.AddWithValue("@Status", statusFilialNaoCadastrada);
                         cmd.Parameters.AddWithValue("@recmodifiedby", recmodifiedby);
                         cmd.Parameters.AddWithValue("@recmodifiedon", recmodifiedon);
                         cmd.ExecuteNonQuery();
@@ -1093,7 +1091,7 @@ namespace Importacao_XML
 
                 using (SqlCommand cmd = new SqlCommand(sqlString, sqlConn17))
                 {
-                    cmd.Parameters.AddWithValue("@Status", desc6);
+                    cmd.Parameters.AddWithValue("@Status", statusManifestoConfirmado);
                     cmd.Parameters.AddWithValue("@recmodifiedby", recmodifiedby);
                     cmd.Parameters.AddWithValue("@recmodifiedon", recmodifiedon);
                     cmd.ExecuteNonQuery();
@@ -1124,7 +1122,7 @@ namespace Importacao_XML
 
                 using (SqlCommand cmd = new SqlCommand(sqlString, sqlConn16a))
                 {
-                    cmd.Parameters.AddWithValue("@Status", desc6);
+                    cmd.Parameters.AddWithValue("@Status", statusManifestoConfirmado);
                     cmd.Parameters.AddWithValue("@recmodifiedby", recmodifiedby);
                     cmd.Parameters.AddWithValue("@recmodifiedon", recmodifiedon);
                     cmd.ExecuteNonQuery();
