@@ -5,7 +5,6 @@ namespace Importacao_XML
 {
     public static class LogHelper
     {
-        private static int coderro = 0;
         private static string reccreatedby = "importador";
         private static string reccreatedon => DateTime.Now.ToString("yyyy/MM/dd HH:mm:ss");
         private static string recmodifiedby = "importador";
