@@ -13,7 +13,7 @@ namespace Importacao_XML
             //Cria em LORDEVIO_CONFIG as chaves de configuração que faltam
             Atualiza_Reg.Cria_Chaves(constring);
 
-            //Cria TableLog para padronizar o local de log
+            //Limpa LORDEVIO_LOG e registra nela a verificação das chaves de configuração
             Atualiza_Reg.GeraLog(constring);
 
             String strSQL = @"SELECT
