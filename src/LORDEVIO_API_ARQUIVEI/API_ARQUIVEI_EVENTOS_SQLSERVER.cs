@@ -29,8 +29,8 @@ namespace Importacao_XML.LORDEVIO_API_ARQUIVEI
 
                 String id = Convert.ToString(reader.GetSqlInt64(1));
 
-                String dataemissaoevt = reader.GetString(2);
-                dataemissaoevt = DateTime.Parse(dataemissaoevt).ToString("yyyy/MM/dd HH:mm:ss");
+                String dataInicio = reader.GetString(2);
+                dataInicio = DateTime.Parse(dataInicio).ToString("yyyy/MM/dd HH:mm:ss");
 
                 try
                 {
@@ -133,7 +133,7 @@ namespace Importacao_XML.LORDEVIO_API_ARQUIVEI
                                 cmdInsert.Parameters.AddWithValue("@DATACRIACAO", dataCriacao);
                                 cmdInsert.Parameters.AddWithValue("@XML_TEXTO", xml_texto);
                                 cmdInsert.Parameters.AddWithValue("@ID", id);
-                                cmdInsert.Parameters.AddWithValue("@DATAEMISSAOEVT", dataemissaoevt);
+                                cmdInsert.Parameters.AddWithValue("@DATAEMISSAOEVT", dataInicio);
                                 cmdInsert.Parameters.AddWithValue("@RECCREATEDBY", reccreatedby);
                                 cmdInsert.Parameters.AddWithValue("@RECCREATEDON", DateTime.Now.ToString("yyyy/MM/dd HH:mm:ss"));
 
@@ -165,9 +165,9 @@ namespace Importacao_XML.LORDEVIO_API_ARQUIVEI
 
                                     IF @@ROWCOUNT = 0 BREAK;
                                 END";
-            using (SqlCommand chaveCmd = new SqlCommand(sqlupdate, conexaodb))
+            using (SqlCommand updateCmd = new SqlCommand(sqlupdate, conexaodb))
             {
-                chaveCmd.ExecuteNonQuery();
+                updateCmd.ExecuteNonQuery();
             }
             conexaodb.Close();
         }
@@ -191,8 +191,8 @@ namespace Importacao_XML.LORDEVIO_API_ARQUIVEI
 
                 String id = Convert.ToString(reader.GetSqlInt64(1));
 
-                String dataemissaoevt = reader.GetString(2);
-                dataemissaoevt = DateTime.Parse(dataemissaoevt).ToString("yyyy/MM/dd HH:mm:ss");
+                String dataInicio = reader.GetString(2);
+                dataInicio = DateTime.Parse(dataInicio).ToString("yyyy/MM/dd HH:mm:ss");
 
                 try
                 {
@@ -304,9 +304,9 @@ namespace Importacao_XML.LORDEVIO_API_ARQUIVEI
 
                                     IF @@ROWCOUNT = 0 BREAK;
                                 END";
-            using (SqlCommand chaveCmd = new SqlCommand(sqlupdate, conexaodb))
+            using (SqlCommand updateCmd = new SqlCommand(sqlupdate, conexaodb))
             {
-                chaveCmd.ExecuteNonQuery();
+                updateCmd.ExecuteNonQuery();
             }
             conexaodb.Close();
         }
@@ -330,8 +330,8 @@ namespace Importacao_XML.LORDEVIO_API_ARQUIVEI
 
                 long id = reader.GetInt64(1);
 
-                String dataemissaoevt = reader.GetString(2);
-                dataemissaoevt = DateTime.Parse(dataemissaoevt).ToString("yyyy/MM/dd HH:mm:ss");
+                String dataInicio = reader.GetString(2);
+                dataInicio = DateTime.Parse(dataInicio).ToString("yyyy/MM/dd HH:mm:ss");
 
                 try
                 {
@@ -429,7 +429,7 @@ namespace Importacao_XML.LORDEVIO_API_ARQUIVEI
                                 cmdInsert.Parameters.AddWithValue("@DATAAUTORIZACAO", datautorizacao);
                                 cmdInsert.Parameters.AddWithValue("@DATACRIACAO", dataCriacao);
                                 cmdInsert.Parameters.AddWithValue("@ID", id);
-                                cmdInsert.Parameters.AddWithValue("@DATAEMISSAOEVT", dataemissaoevt);
+                                cmdInsert.Parameters.AddWithValue("@DATAEMISSAOEVT", dataInicio);
                                 cmdInsert.Parameters.AddWithValue("@RECCREATEDBY", reccreatedby);
                                 cmdInsert.Parameters.AddWithValue("@RECCREATEDON", DateTime.Now.ToString("yyyy/MM/dd HH:mm:ss"));
 
@@ -463,9 +463,9 @@ namespace Importacao_XML.LORDEVIO_API_ARQUIVEI
 
                                     IF @@ROWCOUNT = 0 BREAK;
                                 END";
-                using (SqlCommand chaveCmd = new SqlCommand(sqlupdate, conexaodb))
+                using (SqlCommand updateCmd = new SqlCommand(sqlupdate, conexaodb))
                 {
-                    chaveCmd.ExecuteNonQuery();
+                    updateCmd.ExecuteNonQuery();
                 }
             }
             catch (Exception erroAtualizaID) {
