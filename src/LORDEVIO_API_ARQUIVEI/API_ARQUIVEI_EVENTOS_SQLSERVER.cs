@@ -55,7 +55,6 @@ namespace Importacao_XML.LORDEVIO_API_ARQUIVEI
                         DateTime data_evento = Convert.ToDateTime(dhEvento);
                         String descEvento = xmlgeral.SelectSingleNode("//nfe:descEvento", ns)?.InnerText ?? "";
                         String xMotivo = xmlgeral.SelectSingleNode("//nfe:xMotivo", ns)?.InnerText ?? "";
-                        String evento = xmlgeral.SelectSingleNode("//nfe:xEvento", ns)?.InnerText ?? "";
                         String tpEvento = xmlgeral.SelectSingleNode("//nfe:tpEvento", ns)?.InnerText ?? "";
                         String CNPJDest = xmlgeral.SelectSingleNode("//nfe:CNPJDest", ns)?.InnerText ?? "";
 
@@ -67,10 +66,7 @@ namespace Importacao_XML.LORDEVIO_API_ARQUIVEI
                         string reccreatedby = "importador";
 
 
-                        string RecModifiedOn = DateTime.Now.ToString("yyyy/MM/dd HH:mm:ss");
-                        string recmodifiedby = "importador";
 
-                        string RecCreatedOn = DateTime.Now.ToString("yyyy/MM/dd HH:mm:ss");
 
 
                         using (SqlConnection conn = new SqlConnection(constring))
@@ -227,10 +223,7 @@ namespace Importacao_XML.LORDEVIO_API_ARQUIVEI
                         string reccreatedby = "importador";
 
 
-                        string RecModifiedOn = DateTime.Now.ToString("yyyy/MM/dd HH:mm:ss");
-                        string recmodifiedby = "importador";
 
-                        string RecCreatedOn = DateTime.Now.ToString("yyyy/MM/dd HH:mm:ss");
 
 
                         using (SqlConnection conn = new SqlConnection(constring))
@@ -356,7 +349,6 @@ namespace Importacao_XML.LORDEVIO_API_ARQUIVEI
                         DateTime data_evento = Convert.ToDateTime(dhEvento);
                         String descEvento = xmlgeral.SelectSingleNode("//cte:descEvento", ns)?.InnerText ?? "";
                         String xMotivo = xmlgeral.SelectSingleNode("//cte:xMotivo", ns)?.InnerText ?? "";
-                        String evento = xmlgeral.SelectSingleNode("//cte:xEvento", ns)?.InnerText ?? "";
                         String tpEvento = xmlgeral.SelectSingleNode("//cte:tpEvento", ns)?.InnerText ?? "";
                         String CNPJDest = xmlgeral.SelectSingleNode("//cte:CNPJDest", ns)?.InnerText ?? "";
 
@@ -368,10 +360,7 @@ namespace Importacao_XML.LORDEVIO_API_ARQUIVEI
                         string reccreatedby = "importador";
 
 
-                        string RecModifiedOn = DateTime.Now.ToString("yyyy/MM/dd HH:mm:ss");
-                        string recmodifiedby = "importador";
 
-                        string RecCreatedOn = DateTime.Now.ToString("yyyy/MM/dd HH:mm:ss");
 
 
                         using (SqlConnection conn = new SqlConnection(constring))
