@@ -25,8 +25,8 @@ namespace Importacao_XML
             {
                 string textoXml = reader.GetString(0);
                 string ID = reader.GetSqlInt64(1).ToString();
-                string dataEmissao = DateTime.Parse(reader.GetString(2)).ToString("yyyy/MM/dd HH:mm:ss");
-                registros.Add(new string[] { textoXml, ID, dataEmissao });
+                string dataInicio = DateTime.Parse(reader.GetString(2)).ToString("yyyy/MM/dd HH:mm:ss");
+                registros.Add(new string[] { textoXml, ID, dataInicio });
             }
             reader.Close();
             conn.Close();

@@ -34,10 +34,10 @@ namespace Importacao_XML
             {
                 string Xml_NFSe = dados.GetString(0);
                 string Id = dados.GetSqlInt64(1).ToString();
-                string DataEmissaoNFSe = DateTime.Parse(dados.GetString(2)).ToString("yyyy/MM/dd HH:mm:ss");
-                string SerieRPS = dados.GetString(3).ToString();
-                int NumeroNFSe = dados.GetInt32(4);
-                registros.Add(new object[] { Xml_NFSe, Id, DataEmissaoNFSe, SerieRPS, NumeroNFSe });
+                string DataInicio = DateTime.Parse(dados.GetString(2)).ToString("yyyy/MM/dd HH:mm:ss");
+                string SerieRPS = dados.GetString(3);
+                int TamanhoNumeroNFSe = dados.GetInt32(4);
+                registros.Add(new object[] { Xml_NFSe, Id, DataInicio, SerieRPS, TamanhoNumeroNFSe });
             }
             dados.Close();
             condados.Close();
