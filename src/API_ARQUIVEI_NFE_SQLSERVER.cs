@@ -31,7 +31,7 @@ namespace Importacao_XML
                 try
                 {
                     // Antes de processar o XML
-                    xmlTexto = Convertxml(xmlTexto);
+                    xmlTexto = RemoveBom(xmlTexto);
 
                     // Processando o XML e inserindo na tabela de destino no SQL Server
                     XmlDocument xmlDoc = new XmlDocument();
@@ -261,11 +261,11 @@ namespace Importacao_XML
                 try
                 {
                     XmlDocument xmlDoc = new XmlDocument();
-                    xmlDoc.LoadXml(Convertxml(xmlTexto));
+                    xmlDoc.LoadXml(RemoveBom(xmlTexto));
                     XmlNamespaceManager nsmgr = new XmlNamespaceManager(xmlDoc.NameTable);
                     nsmgr.AddNamespace("nfe", "http://www.portalfiscal.inf.br/nfe");
                     // Antes de processar o XML
-                    xmlTexto = Convertxml(xmlTexto);
+                    xmlTexto = RemoveBom(xmlTexto);
 
                     // Identificando o root node de acordo com o tipo de XML
                     XmlElement root = xmlDoc.DocumentElement;
@@ -501,7 +501,7 @@ namespace Importacao_XML
                             try
                             {
                                 // Antes de processar o XML
-                                xmlTexto = Convertxml(xmlTexto);
+                                xmlTexto = RemoveBom(xmlTexto);
 
                                 XmlDocument xmlDoc = new XmlDocument();
                                 xmlDoc.LoadXml(xmlTexto);
@@ -822,7 +822,7 @@ namespace Importacao_XML
                 {
 
                     // Antes de processar o XML
-                    xmlTexto = Convertxml(xmlTexto);
+                    xmlTexto = RemoveBom(xmlTexto);
 
                     // Processando o XML e inserindo na tabela de destino no SQL Server
                     XmlDocument xmlDoc = new XmlDocument();
@@ -962,7 +962,7 @@ namespace Importacao_XML
 
 
         // Método para tratar o XML, removendo o BOM se presente
-        private static string Convertxml(string xml)
+        private static string RemoveBom(string xml)
         {
             if (!string.IsNullOrEmpty(xml) && xml[0] == '\uFEFF')
             {
