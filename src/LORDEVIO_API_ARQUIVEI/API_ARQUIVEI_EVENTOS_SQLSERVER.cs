@@ -29,8 +29,8 @@ namespace Importacao_XML.LORDEVIO_API_ARQUIVEI
 
                 String id = Convert.ToString(reader.GetSqlInt64(1));
 
-                String dataemissaoevt = reader.GetString(2);
-                dataemissaoevt = DateTime.Parse(dataemissaoevt).ToString("yyyy/MM/dd HH:mm:ss");
+                String dataInicio = reader.GetString(2);
+                dataInicio = DateTime.Parse(dataInicio).ToString("yyyy/MM/dd HH:mm:ss");
 
                 try
                 {
@@ -55,7 +55,6 @@ namespace Importacao_XML.LORDEVIO_API_ARQUIVEI
                         DateTime data_evento = Convert.ToDateTime(dhEvento);
                         String descEvento = xmlgeral.SelectSingleNode("//nfe:descEvento", ns)?.InnerText ?? "";
                         String xMotivo = xmlgeral.SelectSingleNode("//nfe:xMotivo", ns)?.InnerText ?? "";
-                        String evento = xmlgeral.SelectSingleNode("//nfe:xEvento", ns)?.InnerText ?? "";
                         String tpEvento = xmlgeral.SelectSingleNode("//nfe:tpEvento", ns)?.InnerText ?? "";
                         String CNPJDest = xmlgeral.SelectSingleNode("//nfe:CNPJDest", ns)?.InnerText ?? "";
 
@@ -67,10 +66,7 @@ namespace Importacao_XML.LORDEVIO_API_ARQUIVEI
                         string reccreatedby = "importador";
 
 
-                        string RecModifiedOn = DateTime.Now.ToString("yyyy/MM/dd HH:mm:ss");
-                        string recmodifiedby = "importador";
 
-                        string RecCreatedOn = DateTime.Now.ToString("yyyy/MM/dd HH:mm:ss");
 
 
                         using (SqlConnection conn = new SqlConnection(constring))
@@ -133,7 +129,7 @@ namespace Importacao_XML.LORDEVIO_API_ARQUIVEI
                                 cmdInsert.Parameters.AddWithValue("@DATACRIACAO", dataCriacao);
                                 cmdInsert.Parameters.AddWithValue("@XML_TEXTO", xml_texto);
                                 cmdInsert.Parameters.AddWithValue("@ID", id);
-                                cmdInsert.Parameters.AddWithValue("@DATAEMISSAOEVT", dataemissaoevt);
+                                cmdInsert.Parameters.AddWithValue("@DATAEMISSAOEVT", dataInicio);
                                 cmdInsert.Parameters.AddWithValue("@RECCREATEDBY", reccreatedby);
                                 cmdInsert.Parameters.AddWithValue("@RECCREATEDON", DateTime.Now.ToString("yyyy/MM/dd HH:mm:ss"));
 
@@ -165,9 +161,9 @@ namespace Importacao_XML.LORDEVIO_API_ARQUIVEI
 
                                     IF @@ROWCOUNT = 0 BREAK;
                                 END";
-            using (SqlCommand chaveCmd = new SqlCommand(sqlupdate, conexaodb))
+            using (SqlCommand updateCmd = new SqlCommand(sqlupdate, conexaodb))
             {
-                chaveCmd.ExecuteNonQuery();
+                updateCmd.ExecuteNonQuery();
             }
             conexaodb.Close();
         }
@@ -191,8 +187,8 @@ namespace Importacao_XML.LORDEVIO_API_ARQUIVEI
 
                 String id = Convert.ToString(reader.GetSqlInt64(1));
 
-                String dataemissaoevt = reader.GetString(2);
-                dataemissaoevt = DateTime.Parse(dataemissaoevt).ToString("yyyy/MM/dd HH:mm:ss");
+                String dataInicio = reader.GetString(2);
+                dataInicio = DateTime.Parse(dataInicio).ToString("yyyy/MM/dd HH:mm:ss");
 
                 try
                 {
@@ -227,10 +223,7 @@ namespace Importacao_XML.LORDEVIO_API_ARQUIVEI
                         string reccreatedby = "importador";
 
 
-                        string RecModifiedOn = DateTime.Now.ToString("yyyy/MM/dd HH:mm:ss");
-                        string recmodifiedby = "importador";
 
-                        string RecCreatedOn = DateTime.Now.ToString("yyyy/MM/dd HH:mm:ss");
 
 
                         using (SqlConnection conn = new SqlConnection(constring))
@@ -304,9 +297,9 @@ namespace Importacao_XML.LORDEVIO_API_ARQUIVEI
 
                                     IF @@ROWCOUNT = 0 BREAK;
                                 END";
-            using (SqlCommand chaveCmd = new SqlCommand(sqlupdate, conexaodb))
+            using (SqlCommand updateCmd = new SqlCommand(sqlupdate, conexaodb))
             {
-                chaveCmd.ExecuteNonQuery();
+                updateCmd.ExecuteNonQuery();
             }
             conexaodb.Close();
         }
@@ -330,8 +323,8 @@ namespace Importacao_XML.LORDEVIO_API_ARQUIVEI
 
                 long id = reader.GetInt64(1);
 
-                String dataemissaoevt = reader.GetString(2);
-                dataemissaoevt = DateTime.Parse(dataemissaoevt).ToString("yyyy/MM/dd HH:mm:ss");
+                String dataInicio = reader.GetString(2);
+                dataInicio = DateTime.Parse(dataInicio).ToString("yyyy/MM/dd HH:mm:ss");
 
                 try
                 {
@@ -356,7 +349,6 @@ namespace Importacao_XML.LORDEVIO_API_ARQUIVEI
                         DateTime data_evento = Convert.ToDateTime(dhEvento);
                         String descEvento = xmlgeral.SelectSingleNode("//cte:descEvento", ns)?.InnerText ?? "";
                         String xMotivo = xmlgeral.SelectSingleNode("//cte:xMotivo", ns)?.InnerText ?? "";
-                        String evento = xmlgeral.SelectSingleNode("//cte:xEvento", ns)?.InnerText ?? "";
                         String tpEvento = xmlgeral.SelectSingleNode("//cte:tpEvento", ns)?.InnerText ?? "";
                         String CNPJDest = xmlgeral.SelectSingleNode("//cte:CNPJDest", ns)?.InnerText ?? "";
 
@@ -368,10 +360,7 @@ namespace Importacao_XML.LORDEVIO_API_ARQUIVEI
                         string reccreatedby = "importador";
 
 
-                        string RecModifiedOn = DateTime.Now.ToString("yyyy/MM/dd HH:mm:ss");
-                        string recmodifiedby = "importador";
 
-                        string RecCreatedOn = DateTime.Now.ToString("yyyy/MM/dd HH:mm:ss");
 
 
                         using (SqlConnection conn = new SqlConnection(constring))
@@ -429,7 +418,7 @@ namespace Importacao_XML.LORDEVIO_API_ARQUIVEI
                                 cmdInsert.Parameters.AddWithValue("@DATAAUTORIZACAO", datautorizacao);
                                 cmdInsert.Parameters.AddWithValue("@DATACRIACAO", dataCriacao);
                                 cmdInsert.Parameters.AddWithValue("@ID", id);
-                                cmdInsert.Parameters.AddWithValue("@DATAEMISSAOEVT", dataemissaoevt);
+                                cmdInsert.Parameters.AddWithValue("@DATAEMISSAOEVT", dataInicio);
                                 cmdInsert.Parameters.AddWithValue("@RECCREATEDBY", reccreatedby);
                                 cmdInsert.Parameters.AddWithValue("@RECCREATEDON", DateTime.Now.ToString("yyyy/MM/dd HH:mm:ss"));
 
@@ -463,9 +452,9 @@ namespace Importacao_XML.LORDEVIO_API_ARQUIVEI
 
                                     IF @@ROWCOUNT = 0 BREAK;
                                 END";
-                using (SqlCommand chaveCmd = new SqlCommand(sqlupdate, conexaodb))
+                using (SqlCommand updateCmd = new SqlCommand(sqlupdate, conexaodb))
                 {
-                    chaveCmd.ExecuteNonQuery();
+                    updateCmd.ExecuteNonQuery();
                 }
             }
             catch (Exception erroAtualizaID) {
