@@ -53,12 +53,12 @@ namespace Importacao_XML
 
 
 
-                    XmlNode NOMENode = doc.SelectSingleNode("//nfe:infNFe/nfe:emit/nfe:xNome", ns);
-                    string nome = NOMENode != null ? NOMENode.InnerText : "";
+                    XmlNode RAZAOSOCIALNode = doc.SelectSingleNode("//nfe:infNFe/nfe:emit/nfe:xNome", ns);
+                    string razaosocial = RAZAOSOCIALNode != null ? RAZAOSOCIALNode.InnerText : "";
 
 
                     XmlNode NOMEFANTASIANode = doc.SelectSingleNode("//nfe:infNFe/nfe:emit/nfe:xFant", ns);
-                    string nomefantasia = NOMEFANTASIANode != null ? NOMEFANTASIANode.InnerText : nome;
+                    string nomefantasia = NOMEFANTASIANode != null ? NOMEFANTASIANode.InnerText : razaosocial;
 
 
 
@@ -152,7 +152,7 @@ namespace Importacao_XML
 
                     cmd.Parameters.AddWithValue("@CNPJCPF", cnpjcpf);
                     cmd.Parameters.AddWithValue("@NOME", nomefantasia);
-                    cmd.Parameters.AddWithValue("@RAZAOSOCIAL", nome);
+                    cmd.Parameters.AddWithValue("@RAZAOSOCIAL", razaosocial);
                     cmd.Parameters.AddWithValue("@LOGRADOURO", logradouro);
                     cmd.Parameters.AddWithValue("@NUMERO", numero);
                     cmd.Parameters.AddWithValue("@COMPLEMENTO", complemento);
@@ -218,11 +218,11 @@ namespace Importacao_XML
                     XmlNode IMNode = doc.SelectSingleNode("//InfNfse/PrestadorServico/IdentificacaoPrestador/InscricaoMunicipal");
                     string im = IMNode != null ? IMNode.InnerText : "";
 
-                    XmlNode NOMENode = doc.SelectSingleNode("//InfNfse/PrestadorServico/RazaoSocial");
-                    string nome = NOMENode != null ? NOMENode.InnerText : "";
+                    XmlNode RAZAOSOCIALNode = doc.SelectSingleNode("//InfNfse/PrestadorServico/RazaoSocial");
+                    string razaosocial = RAZAOSOCIALNode != null ? RAZAOSOCIALNode.InnerText : "";
 
                     XmlNode NOMEFANTASIANode = doc.SelectSingleNode("//InfNfse/PrestadorServico/NomeFantasia");
-                    string nomefantasia = NOMEFANTASIANode != null ? NOMEFANTASIANode.InnerText : nome;
+                    string nomefantasia = NOMEFANTASIANode != null ? NOMEFANTASIANode.InnerText : razaosocial;
 
 
 
@@ -324,7 +324,7 @@ namespace Importacao_XML
                     cmd.Parameters.AddWithValue("@CNPJCPF", cnpjcpf);
                     cmd.Parameters.AddWithValue("@IM", im);
                     cmd.Parameters.AddWithValue("@NOME", nomefantasia);
-                    cmd.Parameters.AddWithValue("@RAZAOSOCIAL", nome);
+                    cmd.Parameters.AddWithValue("@RAZAOSOCIAL", razaosocial);
                     cmd.Parameters.AddWithValue("@LOGRADOURO", logradouro);
                     cmd.Parameters.AddWithValue("@NUMERO", numero);
                     cmd.Parameters.AddWithValue("@COMPLEMENTO", complemento);
@@ -397,12 +397,12 @@ namespace Importacao_XML
 
 
 
-                    XmlNode NOMENode = doc.SelectSingleNode("//cte:infCte/cte:emit/cte:xNome", ns);
-                    string nome = NOMENode != null ? NOMENode.InnerText : "";
+                    XmlNode RAZAOSOCIALNode = doc.SelectSingleNode("//cte:infCte/cte:emit/cte:xNome", ns);
+                    string razaosocial = RAZAOSOCIALNode != null ? RAZAOSOCIALNode.InnerText : "";
 
 
                     XmlNode NOMEFANTASIANode = doc.SelectSingleNode("//cte:infCte/cte:emit/cte:xNomeFantasia", ns);
-                    string nomefantasia = NOMEFANTASIANode != null ? NOMEFANTASIANode.InnerText : nome;
+                    string nomefantasia = NOMEFANTASIANode != null ? NOMEFANTASIANode.InnerText : razaosocial;
 
 
 
@@ -503,7 +503,7 @@ namespace Importacao_XML
                     cmd.Parameters.AddWithValue("@CNPJCPF", cnpjcpf);
                     cmd.Parameters.AddWithValue("@IE", ie);
                     cmd.Parameters.AddWithValue("@NOME", nomefantasia);
-                    cmd.Parameters.AddWithValue("@RAZAOSOCIAL", nome);
+                    cmd.Parameters.AddWithValue("@RAZAOSOCIAL", razaosocial);
                     cmd.Parameters.AddWithValue("@LOGRADOURO", logradouro);
                     cmd.Parameters.AddWithValue("@NUMERO", numero);
                     cmd.Parameters.AddWithValue("@COMPLEMENTO", complemento);
