@@ -373,8 +373,6 @@ namespace Importacao_XML
                 XmlDocument doc = new XmlDocument();
                 doc.LoadXml(RemoveBom(xml));
 
-                xml = RemoveBom(xml);
-
                 XmlElement root = doc.DocumentElement;
 
                 if (root.Name == "cteProc")
