@@ -35,10 +35,8 @@ namespace Importacao_XML.Oracle
                 string xmlT = reader.GetString(0);
                 string id = reader.GetInt64(1).ToString();
 
-                DateTime dtv = DateTime.Parse(reader.GetString(2));
-
-                string dataIni = dtv.ToString("yyyy/MM/dd HH:mm:ss");
-                string serieRpsConfig = reader.GetString(3).ToString();
+                string dataIni = DateTime.Parse(reader.GetString(2)).ToString("yyyy/MM/dd HH:mm:ss");
+                string serieRpsConfig = reader.GetString(3);
 
                 int tamanho = reader.GetInt32(4);
 
@@ -54,7 +52,7 @@ namespace Importacao_XML.Oracle
                         using (OracleConnection con2 = new OracleConnection(constring))
                         {
                             con2.Open();
-                            var queryXML = "";
+                            var queryInsert = "";
 
                             // =================
                             // STATUS
@@ -70,8 +68,7 @@ namespace Importacao_XML.Oracle
                             XmlNamespaceManager nsmgr = new XmlNamespaceManager(doc1.NameTable);
                             nsmgr.AddNamespace("ns", "http://www.abrasf.org.br/nfse.xsd");
 
-                            string nfd = doc1.SelectSingleNode("//ns:InfNfse/ns:Numero", nsmgr)?.InnerText ?? "0";
-                            string numeroRps = nfd;
+                            string numeroRps = doc1.SelectSingleNode("//ns:InfNfse/ns:Numero", nsmgr)?.InnerText ?? "0";
 
                             // Ajuste do número da NFS-e de acordo com o tamanho passado pela tabela
                             numeroRps = numeroRps.PadLeft(tamanho, '0');
@@ -137,9 +134,9 @@ namespace Importacao_XML.Oracle
 
 
                             string item_baseCalc = doc1.SelectSingleNode("//ns:InfNfse/ns:DeclaracaoPrestacaoServico/ns:InfDeclaracaoPrestacaoServico/ns:Servico/ns:Valores/ns:ValorServicos", nsmgr)?.InnerText ?? "";
-                            string valNfse = doc1.SelectSingleNode("//ns:InfNfse/ns:ValoresNfse/ns:ValorIss", nsmgr)?.InnerText ?? "0";
-                            Decimal VlIss = Convert.ToDecimal(valNfse);
-                            string itemvlIssRet = valNfse;
+                            string vlIssNfse = doc1.SelectSingleNode("//ns:InfNfse/ns:ValoresNfse/ns:ValorIss", nsmgr)?.InnerText ?? "0";
+                            Decimal VlIss = Convert.ToDecimal(vlIssNfse);
+                            string itemvlIssRet = vlIssNfse;
                             string item_cTributMun = doc1.SelectSingleNode("//ns:InfNfse/ns:DeclaracaoPrestacaoServico/ns:InfDeclaracaoPrestacaoServico/ns:Servico/ns:CodigoTributacaoMunicipio", nsmgr)?.InnerText ?? "";
 
                             string prest_cpfCnpj = doc1.SelectSingleNode("//ns:InfNfse/ns:PrestadorServico/ns:IdentificacaoPrestador/ns:CpfCnpj/ns:Cnpj", nsmgr)?.InnerText ?? "";
@@ -282,9 +279,7 @@ namespace Importacao_XML.Oracle
 
                             string dtEmis = doc1.SelectSingleNode("//ns:InfNfse/ns:DataEmissao", nsmgr)?.InnerText ?? "0";
                             string dtEmis2 = doc1.SelectSingleNode("//ns:InfNfse/ns:DataEmissao", nsmgr)?.InnerText ?? "0";
-                            string dataEmiss = "";
-                            string dataEmis = doc1.SelectSingleNode("//ns:InfNfse/ns:DeclaracaoPrestacaoServico/ns:InfDeclaracaoPrestacaoServico/ns:Rps/ns:DataEmissao", nsmgr)?.InnerText ?? "0";
-                            dataEmiss = dataEmis;
+                            string dataEmissaoRps = doc1.SelectSingleNode("//ns:InfNfse/ns:DeclaracaoPrestacaoServico/ns:InfDeclaracaoPrestacaoServico/ns:Rps/ns:DataEmissao", nsmgr)?.InnerText ?? "0";
                             string optanteSimples = doc1.SelectSingleNode("//ns:InfNfse/ns:DeclaracaoPrestacaoServico/ns:InfDeclaracaoPrestacaoServico/ns:OptanteSimplesNacional", nsmgr)?.InnerText ?? "0";
                             string incentivador = doc1.SelectSingleNode("//ns:InfNfse/ns:DeclaracaoPrestacaoServico/ns:InfDeclaracaoPrestacaoServico/ns:IncentivoFiscal", nsmgr)?.InnerText ?? "0";
                             string competenci = doc1.SelectSingleNode("//ns:InfNfse/ns:DeclaracaoPrestacaoServico/ns:InfDeclaracaoPrestacaoServico/ns:Competencia", nsmgr)?.InnerText ?? "0";
@@ -322,7 +317,7 @@ namespace Importacao_XML.Oracle
                                 $@"                               <unItemListaServico/>" +
                                 $@"                               <cItemListaServico/>" +
                                 $@"                               <vlBaseCalculo>{EscapeXml(item_baseCalc)}</vlBaseCalculo>" +
-                                $@"                               <vlISS>{EscapeXml(valNfse)}</vlISS>" +
+                                $@"                               <vlISS>{EscapeXml(vlIssNfse)}</vlISS>" +
                                 $@"                               <cTributMun>{EscapeXml(item_cTributMun)}</cTributMun>" +
                                 $@"                           </item>" +
                                 $@"                           <prestador>" +
@@ -439,7 +434,7 @@ namespace Importacao_XML.Oracle
                                 $@"                                           <Serie>{EscapeXml(serieRPS)}</Serie>" +
                                 $@"                                           <Tipo>{EscapeXml(tipoRps)}</Tipo>" +
                                 $@"                                       </IdentificacaoRps>" +
-                                $@"                                       <DataEmissaoRps>{EscapeXml(dataEmiss)}</DataEmissaoRps>" +
+                                $@"                                       <DataEmissaoRps>{EscapeXml(dataEmissaoRps)}</DataEmissaoRps>" +
                                 $@"                                       <NaturezaOperacao/>" +
                                 $@"                                       <OptanteSimplesNacional>{EscapeXml(optanteSimples)}</OptanteSimplesNacional>" +
                                 $@"                                       <IncentivadorCultural>{EscapeXml(incentivador)}</IncentivadorCultural>" +
@@ -513,7 +508,7 @@ namespace Importacao_XML.Oracle
 
 
 
-                            queryXML = @"BEGIN
+                            queryInsert = @"BEGIN
                      INSERT INTO LORDEVIO_NFSE (
                           CHAVEACESSO, CNPJ_EMISSOR, NOME_EMISSOR, IE_EMISSOR, IM_EMISSOR, CIDADE_EMISSOR,
                           UF_EMISSOR, CODIGO_IBGE, CNPJ_DESTINATARIO, NOME_DESTINATARIO, STATUS_IMPORTACAO,
@@ -547,7 +542,7 @@ namespace Importacao_XML.Oracle
                    COMMIT;
                    END;";
 
-                            var cmd2 = new OracleCommand(queryXML, con2);
+                            var cmd2 = new OracleCommand(queryInsert, con2);
                             cmd2.BindByName = true;
 
                             cmd2.Parameters.Add("CHAVEACESSO", OracleDbType.Varchar2).Value = prest_cpfCnpj + (numeroValido);
@@ -568,7 +563,7 @@ namespace Importacao_XML.Oracle
                             cmd2.Parameters.Add("SERIERPS", OracleDbType.Varchar2).Value = serieRPS;
                             cmd2.Parameters.Add("CODIGOSERVICO", OracleDbType.Varchar2).Value = item_itensLisSer;
                             cmd2.Parameters.Add("VLSERVICOS", OracleDbType.Decimal).Value = item_vlItem;
-                            cmd2.Parameters.Add("VLISS", OracleDbType.Decimal).Value = valNfse;
+                            cmd2.Parameters.Add("VLISS", OracleDbType.Decimal).Value = vlIssNfse;
                             cmd2.Parameters.Add("VLPIS", OracleDbType.Decimal).Value = vlPIS;
                             cmd2.Parameters.Add("VLCOFINS", OracleDbType.Decimal).Value = vlCOFINS;
                             cmd2.Parameters.Add("VLCSLL", OracleDbType.Decimal).Value = vlCSLL;
