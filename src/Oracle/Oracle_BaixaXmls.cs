@@ -39,9 +39,8 @@ namespace Importacao_XML.Oracle
 
                 // API Arquivei
                 var response = client.DownloadString("https://api.arquivei.com.br/v1/nfe/received?cursor=" + cursor + "&limit=50");
-                var json = response;
 
-                JsonDocument doc = JsonDocument.Parse(json);
+                JsonDocument doc = JsonDocument.Parse(response);
                 var chave = "access_key";
                 var xml = "xml";
 
@@ -132,9 +131,8 @@ namespace Importacao_XML.Oracle
 
                 // API Arquivei
                 var response = client.DownloadString("https://api.arquivei.com.br/v1/nfse/received?cursor=" + cursor + "&limit=50");
-                var json = response;
 
-                JsonDocument doc = JsonDocument.Parse(json);
+                JsonDocument doc = JsonDocument.Parse(response);
                 var chave = "access_key";
                 var xml = "xml";
 
@@ -223,9 +221,8 @@ namespace Importacao_XML.Oracle
 
                 // API Arquivei
                 var response = client.DownloadString("https://api.arquivei.com.br/v1/cte/taker?cursor=" + cursor + "&limit=50");
-                var json = response;
 
-                JsonDocument doc = JsonDocument.Parse(json);
+                JsonDocument doc = JsonDocument.Parse(response);
                 var chave = "access_key";
                 var xml = "xml";
 
@@ -314,9 +311,8 @@ namespace Importacao_XML.Oracle
 
                 // API Arquivei
                 var response = client.DownloadString("https://api.arquivei.com.br/v1/events/nfe?cursor=" + cursor + "&limit=50");
-                var json = response;
 
-                JsonDocument doc = JsonDocument.Parse(json);
+                JsonDocument doc = JsonDocument.Parse(response);
                 var chave = "access_key";
                 var xml = "xml";
 
@@ -488,9 +484,6 @@ namespace Importacao_XML.Oracle
                 // Retorno da API
                 string apicreateresult = "";
 
-                string apiKey = api_key;
-                string apiID = api_id;
-
                 // URL da API
                 string url = "https://api.arquivei.com.br/v1/nfe/manifest/sync";
 
@@ -509,8 +502,8 @@ namespace Importacao_XML.Oracle
                 using (HttpClient httpClient = new HttpClient())
                 {
                     // Adicionando os cabeçalhos necessários
-                    httpClient.DefaultRequestHeaders.Add("X-API-ID", apiID);
-                    httpClient.DefaultRequestHeaders.Add("X-API-KEY", apiKey);
+                    httpClient.DefaultRequestHeaders.Add("X-API-ID", api_id);
+                    httpClient.DefaultRequestHeaders.Add("X-API-KEY", api_key);
 
                     // Criando o conteúdo da requisição
                     var content = new StringContent(jsonBody, Encoding.UTF8, "application/json");
