@@ -46,7 +46,7 @@ namespace Importacao_XML.Oracle
                     if (root.Name == "cteProc")
                     {
 
-                        int aux = 3;
+                        int grupoTomador = 3;
 
                         string chCTe = xmlDoc.SelectSingleNode("//cte:cteProc/cte:protCTe/cte:infProt/cte:chCTe", ns)?.InnerText ?? "";
                         string toma3 = xmlDoc.SelectSingleNode("//cte:cteProc/cte:CTe/cte:infCte/cte:ide/cte:toma3/cte:toma", ns)?.InnerText ?? "";
@@ -213,7 +213,7 @@ namespace Importacao_XML.Oracle
 
 
                         XmlNodeList toma3Nodes = xmlDoc.GetElementsByTagName("toma3");
-                        var Toma3 = toma3Nodes.Count > 0 ? toma3Nodes[0].InnerText : "";
+                        var toma3Texto = toma3Nodes.Count > 0 ? toma3Nodes[0].InnerText : "";
 
                         XmlNodeList toma4Nodes = xmlDoc.GetElementsByTagName("toma4");
                         string cnpjToma4 = "";
@@ -221,7 +221,7 @@ namespace Importacao_XML.Oracle
 
                         if (toma4Nodes.Count > 0)
                         {
-                            aux = 4;
+                            grupoTomador = 4;
 
                             XmlNode cnpjNode = toma4Nodes[0]["CNPJ"];
                             cnpjToma4 = cnpjNode?.InnerText ?? "";
