@@ -158,7 +158,7 @@ namespace Importacao_XML
             string chaveAcesso = reader.GetString(3);
             string tipo = reader.GetString(4);
             int status_bd = reader.GetInt32(5);
-            string file_name = "";
+            string retorno = "";
 
             timestamp = timestamp.AddHours(3);
             //converter timestamp para milis
@@ -181,7 +181,7 @@ namespace Importacao_XML
                 var content = new StringContent(body, Encoding.UTF8, "application/json");
                 var response = client.PutAsync($"https://api.conexaonfe.com.br/v1/dfes-lancamento-erp/{chaveAcesso}", content).Result;
 
-                    file_name = "Atualiza Status: " + response.Content.ReadAsStringAsync().Result;
+                    retorno = "Atualiza Status: " + response.Content.ReadAsStringAsync().Result;
 
                     //Insere na tabela de RETORNO_API
                     SqlConnection connection_retorno = new SqlConnection(constring);
@@ -196,7 +196,7 @@ namespace Importacao_XML
                                         ,@RECMODIFIEDON";
                     SqlCommand command_retorno = new SqlCommand(SQL_INSERT, connection_retorno);
                     command_retorno.Parameters.AddWithValue("@CHAVEACESSO", chaveAcesso);
-                    command_retorno.Parameters.AddWithValue("@RETORNO", file_name);
+                    command_retorno.Parameters.AddWithValue("@RETORNO", retorno);
                     command_retorno.Parameters.AddWithValue("@RECCREATEDBY", criadoPor);
                     command_retorno.Parameters.AddWithValue("@RECCREATEDON", dataCriado);
                     command_retorno.Parameters.AddWithValue("@RECMODIFIEDBY", modificadoPor);
@@ -298,7 +298,7 @@ namespace Importacao_XML
             string numeroNfse = reader.GetString(6);
             string codigoVerificacao = reader.GetString(7);
             string cnpjPrestador = reader.GetString(8);
-            string file_name = "";
+            string retorno = "";
 
             timestamp = timestamp.AddHours(3);
             //converter timestamp para milis
@@ -322,7 +322,7 @@ namespace Importacao_XML
 
                 var content = new StringContent(body, Encoding.UTF8, "application/json");
                 var response = client.PutAsync($"https://api.conexaonfe.com.br/v1/dfes-lancamento-erp/nfse", content).Result;
-                    file_name = "Atualiza status: " + response.Content.ReadAsStringAsync().Result;
+                    retorno = "Atualiza status: " + response.Content.ReadAsStringAsync().Result;
                     //Insere na tabela de RETORNO_API
                     SqlConnection connection_retorno = new SqlConnection(constring);
                     connection_retorno.Open();
@@ -336,7 +336,7 @@ namespace Importacao_XML
                                         ,@RECMODIFIEDON";
                     SqlCommand command_retorno = new SqlCommand(SQL_INSERT, connection_retorno);
                     command_retorno.Parameters.AddWithValue("@CHAVEACESSO", chaveAcesso);
-                    command_retorno.Parameters.AddWithValue("@RETORNO", file_name);
+                    command_retorno.Parameters.AddWithValue("@RETORNO", retorno);
                     command_retorno.Parameters.AddWithValue("@RECCREATEDBY", criadoPor);
                     command_retorno.Parameters.AddWithValue("@RECCREATEDON", dataCriado);
                     command_retorno.Parameters.AddWithValue("@RECMODIFIEDBY", modificadoPor);
@@ -418,7 +418,7 @@ namespace Importacao_XML
             string chaveAcesso = reader_manifesto.GetString(3);
             string tipo = reader_manifesto.GetString(4);
             int status_bd = reader_manifesto.GetInt32(5);
-            string file_name = "";
+            string retorno = "";
 
             timestamp = timestamp.AddHours(3);
             //converter timestamp para milis
@@ -442,7 +442,7 @@ namespace Importacao_XML
                 var content = new StringContent(body, Encoding.UTF8, "application/json");
                 var response = client.PostAsync($"https://api.conexaonfe.com.br/v1/manifesto", content).Result;
 
-                        file_name = "Manifesto: " + response.Content.ReadAsStringAsync().Result;
+                        retorno = "Manifesto: " + response.Content.ReadAsStringAsync().Result;
                     //Insere na tabela de RETORNO_API
                     SqlConnection connection_retorno = new SqlConnection(constring);
                     connection_retorno.Open();
@@ -456,7 +456,7 @@ namespace Importacao_XML
                                         ,@RECMODIFIEDON";
                     SqlCommand command_retorno = new SqlCommand(SQL_INSERT, connection_retorno);
                     command_retorno.Parameters.AddWithValue("@CHAVEACESSO", chaveAcesso);
-                    command_retorno.Parameters.AddWithValue("@RETORNO", file_name);
+                    command_retorno.Parameters.AddWithValue("@RETORNO", retorno);
                     command_retorno.Parameters.AddWithValue("@RECCREATEDBY", criadoPor);
                     command_retorno.Parameters.AddWithValue("@RECCREATEDON", dataCriado);
                     command_retorno.Parameters.AddWithValue("@RECMODIFIEDBY", modificadoPor);
