@@ -48,9 +48,6 @@ namespace Importacao_XML
                         string RECMODIFIEDBY = "importador";
                         string RECMODIFIEDON = DateTime.Now.ToString("yyyy/MM/dd HH:mm:ss");
 
-                        String ID = arquivo;
-                        String ultimo_codigo = codigo_api;
-
                         String sql_insert = @"INSERT INTO LORDEVIO_XML (                ID
                                                                                 ,TIPO
                                                                                 ,XML_TEXTO
