@@ -44,7 +44,7 @@ namespace Importacao_XML
 
                         var cnpjemi = doc.SelectSingleNode("/nfe:nfeProc/nfe:NFe/nfe:infNFe/nfe:emit/nfe:CNPJ", nsmgr)?.InnerText ?? "";
                         var nomeemi = doc.SelectSingleNode("/nfe:nfeProc/nfe:NFe/nfe:infNFe/nfe:emit/nfe:xNome", nsmgr)?.InnerText ?? "";
-                        var destemi = doc.SelectSingleNode("/nfe:nfeProc/nfe:NFe/nfe:infNFe/nfe:emit/nfe:IE", nsmgr)?.InnerText ?? "";
+                        var ieemi = doc.SelectSingleNode("/nfe:nfeProc/nfe:NFe/nfe:infNFe/nfe:emit/nfe:IE", nsmgr)?.InnerText ?? "";
 
                         var cnpj_d = doc.SelectSingleNode("/nfe:nfeProc/nfe:NFe/nfe:infNFe/nfe:dest/nfe:CNPJ", nsmgr)?.InnerText ?? "EX";
                         var destinatario = doc.SelectSingleNode("/nfe:nfeProc/nfe:NFe/nfe:infNFe/nfe:dest/nfe:xNome", nsmgr)?.InnerText ?? "";
@@ -56,9 +56,9 @@ namespace Importacao_XML
                         var tipo = doc.SelectSingleNode("/nfe:nfeProc/nfe:NFe/nfe:infNFe/nfe:ide/nfe:tpNF", nsmgr)?.InnerText ?? "";
                         var natop = doc.SelectSingleNode("/nfe:nfeProc/nfe:NFe/nfe:infNFe/nfe:ide/nfe:natOp", nsmgr)?.InnerText ?? "";
 
-                        var vemit = doc.SelectSingleNode("/nfe:nfeProc/nfe:NFe/nfe:infNFe/nfe:ide/nfe:dhEmi", nsmgr)?.InnerText ?? doc.SelectSingleNode("/nfe:nfeProc/nfe:NFe/nfe:infNFe/nfe:ide/nfe:dEmi", nsmgr)?.InnerText ;
+                        var dhemi = doc.SelectSingleNode("/nfe:nfeProc/nfe:NFe/nfe:infNFe/nfe:ide/nfe:dhEmi", nsmgr)?.InnerText ?? doc.SelectSingleNode("/nfe:nfeProc/nfe:NFe/nfe:infNFe/nfe:ide/nfe:dEmi", nsmgr)?.InnerText ;
 
-                        var emitidono = DateTime.Parse(vemit).ToString("yyyy/MM/dd HH:mm:ss");
+                        var emitidono = DateTime.Parse(dhemi).ToString("yyyy/MM/dd HH:mm:ss");
 
                         var datacriacao = DateTime.Now.ToString("yyyy/MM/dd HH:mm:ss");
 
@@ -166,7 +166,7 @@ namespace Importacao_XML
                         insert_command.Parameters.AddWithValue("@PROTOCOLO", protocolo);
                         insert_command.Parameters.AddWithValue("@CNPJ_EMISSOR", cnpjemi);
                         insert_command.Parameters.AddWithValue("@NOME_EMISSOR", nomeemi);
-                        insert_command.Parameters.AddWithValue("@IE_EMISSOR", destemi);
+                        insert_command.Parameters.AddWithValue("@IE_EMISSOR", ieemi);
                         insert_command.Parameters.AddWithValue("@CNPJ_DESTINATARIO", cnpj_d);
                         insert_command.Parameters.AddWithValue("@NOME_DESTINATARIO",destinatario);
                         insert_command.Parameters.AddWithValue("@STATUS_IMPORTACAO", statusimportacao);
@@ -227,12 +227,12 @@ namespace Importacao_XML
             SqlConnection conn1 = new SqlConnection(constring);
             conn1.Open();
 
-            string u = @"UPDATE LORDEVIO_XML SET 
+            string update = @"UPDATE LORDEVIO_XML SET 
                                                      STATUS = 1
                                                     ,TIPO = 'NFe'
                                                    
                                                 WHERE  STATUS = 0 AND ID IN (SELECT ID FROM LORDEVIO_NFE)";
-            SqlCommand upd = new SqlCommand(u, conn1);
+            SqlCommand upd = new SqlCommand(update, conn1);
             upd.ExecuteNonQuery();
 
             conn1.Close();
@@ -277,7 +277,7 @@ namespace Importacao_XML
 
                         var cnpjemi = doc.SelectSingleNode("/nfe:nfeProc/nfe:NFe/nfe:infNFe/nfe:emit/nfe:CNPJ", nsmgr)?.InnerText ?? "";
                         var nomeemi = doc.SelectSingleNode("/nfe:nfeProc/nfe:NFe/nfe:infNFe/nfe:emit/nfe:xNome", nsmgr)?.InnerText ?? "";
-                        var destemi = doc.SelectSingleNode("/nfe:nfeProc/nfe:NFe/nfe:infNFe/nfe:emit/nfe:IE", nsmgr)?.InnerText ?? "";
+                        var ieemi = doc.SelectSingleNode("/nfe:nfeProc/nfe:NFe/nfe:infNFe/nfe:emit/nfe:IE", nsmgr)?.InnerText ?? "";
 
                         var cnpj_d = doc.SelectSingleNode("/nfe:nfeProc/nfe:NFe/nfe:infNFe/nfe:dest/nfe:CNPJ", nsmgr)?.InnerText ?? "EX";
                         var destinatario = doc.SelectSingleNode("/nfe:nfeProc/nfe:NFe/nfe:infNFe/nfe:dest/nfe:xNome", nsmgr)?.InnerText ?? "";
@@ -289,9 +289,9 @@ namespace Importacao_XML
                         var tipo = doc.SelectSingleNode("/nfe:nfeProc/nfe:NFe/nfe:infNFe/nfe:ide/nfe:tpNF", nsmgr)?.InnerText ?? "";
                         var natop = doc.SelectSingleNode("/nfe:nfeProc/nfe:NFe/nfe:infNFe/nfe:ide/nfe:natOp", nsmgr)?.InnerText ?? "";
 
-                        var vemit = doc.SelectSingleNode("/nfe:nfeProc/nfe:NFe/nfe:infNFe/nfe:ide/nfe:dhEmi", nsmgr)?.InnerText ?? doc.SelectSingleNode("/nfe:nfeProc/nfe:NFe/nfe:infNFe/nfe:ide/nfe:dEmi", nsmgr)?.InnerText;
+                        var dhemi = doc.SelectSingleNode("/nfe:nfeProc/nfe:NFe/nfe:infNFe/nfe:ide/nfe:dhEmi", nsmgr)?.InnerText ?? doc.SelectSingleNode("/nfe:nfeProc/nfe:NFe/nfe:infNFe/nfe:ide/nfe:dEmi", nsmgr)?.InnerText;
 
-                        var emitidono = DateTime.Parse(vemit).ToString("yyyy/MM/dd HH:mm:ss");
+                        var emitidono = DateTime.Parse(dhemi).ToString("yyyy/MM/dd HH:mm:ss");
 
                         var datacriacao = DateTime.Now.ToString("yyyy/MM/dd HH:mm:ss");
 
@@ -399,7 +399,7 @@ namespace Importacao_XML
                         insert_command.Parameters.AddWithValue("@PROTOCOLO", protocolo);
                         insert_command.Parameters.AddWithValue("@CNPJ_EMISSOR", cnpjemi);
                         insert_command.Parameters.AddWithValue("@NOME_EMISSOR", nomeemi);
-                        insert_command.Parameters.AddWithValue("@IE_EMISSOR", destemi);
+                        insert_command.Parameters.AddWithValue("@IE_EMISSOR", ieemi);
                         insert_command.Parameters.AddWithValue("@CNPJ_DESTINATARIO", cnpj_d);
                         insert_command.Parameters.AddWithValue("@NOME_DESTINATARIO", destinatario);
                         insert_command.Parameters.AddWithValue("@STATUS_IMPORTACAO", statusimportacao);
@@ -460,12 +460,12 @@ namespace Importacao_XML
             SqlConnection conn1 = new SqlConnection(constring);
             conn1.Open();
 
-            string u = @"UPDATE LORDEVIO_XML SET 
+            string update = @"UPDATE LORDEVIO_XML SET 
                                                      STATUS = 1
                                                     ,TIPO = 'NFe'
                                                    
                                                 WHERE  STATUS = 0 AND ID IN (SELECT ID FROM LORDEVIO_NFE)";
-            SqlCommand upd = new SqlCommand(u, conn1);
+            SqlCommand upd = new SqlCommand(update, conn1);
             upd.ExecuteNonQuery();
 
             conn1.Close();
