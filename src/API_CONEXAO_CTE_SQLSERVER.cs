@@ -19,8 +19,8 @@ namespace Importacao_XML
             {
                 string textoXml = reader.GetString(0);
                 string ID = reader.GetSqlInt64(1).ToString();
-                string dataEmissao = DateTime.Parse(reader.GetString(2)).ToString("yyyy/MM/dd HH:mm:ss");
-                Insere_CTe(constring, textoXml, ID, dataEmissao);
+                string dataInicio = DateTime.Parse(reader.GetString(2)).ToString("yyyy/MM/dd HH:mm:ss");
+                Insere_CTe(constring, textoXml, ID, dataInicio);
             }
             conn.Close();
             SqlConnection conn_UPDATE = new SqlConnection(constring);
@@ -37,7 +37,7 @@ namespace Importacao_XML
 
         // Parse e insert de um CT-e (cteProc) em LORDEVIO_CTE; usado também por API_ARQUIVEI_CTE_SQLSERVER.
         // statusImportacaoInicial: STATUS_IMPORTACAO dos registros novos (null = "Cliente não cadastrado").
-        internal static void Insere_CTe(string constring, string textoXml, string ID, string dataEmissao, string statusImportacaoInicial = null)
+        internal static void Insere_CTe(string constring, string textoXml, string ID, string dataInicio, string statusImportacaoInicial = null)
         {
                 try {
                     XmlDocument xmlCte = new XmlDocument();
@@ -96,7 +96,7 @@ namespace Importacao_XML
                         xmlData = xmlCte.SelectSingleNode("//cte:cteProc/cte:CTe/cte:infCte/cte:ide/cte:UFFim", nsmgr);
                         string ufDestino = (xmlData != null ? xmlData.InnerText : "");
                         xmlData = xmlCte.SelectSingleNode("//cte:cteProc/cte:CTe/cte:infCte/cte:compl/cte:xObs", nsmgr);
-                        string inf_docs = (xmlData != null ? xmlData.InnerText : "");
+                        string observacao = (xmlData != null ? xmlData.InnerText : "");
 
                         xmlData = xmlCte.SelectSingleNode("//cte:cteProc/cte:CTe/cte:infCte/cte:emit/cte:CNPJ", nsmgr);
                         string cnpj_transp = (xmlData != null ? xmlData.InnerText : "");
@@ -190,8 +190,8 @@ namespace Importacao_XML
                         string produtoPredominante = (xListProdPred.Count > 0 ? xListProdPred[0].InnerText : "0");
                         XmlNodeList xListUniCarga = xmlCte.GetElementsByTagName("cUnid");
                         string unidadeMedida = (xListUniCarga.Count > 0 ? xListUniCarga[0].InnerText : "0");
-                        XmlNodeList xListTipMer = xmlCte.GetElementsByTagName("tpMed");
-                        string tipoMercadoria = (xListTipMer.Count > 0 ? xListTipMer[0].InnerText : "0");
+                        XmlNodeList xListTpMed = xmlCte.GetElementsByTagName("tpMed");
+                        string tipoMedida = (xListTpMed.Count > 0 ? xListTpMed[0].InnerText : "0");
                         XmlNodeList xListQtCarga = xmlCte.GetElementsByTagName("qCarga");
                         string qCarga = (xListQtCarga.Count > 0 ? xListQtCarga[0].InnerText : "0");
                         XmlNodeList xListRNTRC = xmlCte.GetElementsByTagName("RNTRC");
@@ -333,7 +333,7 @@ namespace Importacao_XML
                         command_insert.Parameters.AddWithValue("@UF_INI", ufOrigem);
                         command_insert.Parameters.AddWithValue("@MUNIC_FIM", munDestino);
                         command_insert.Parameters.AddWithValue("@UF_FIM", ufDestino);
-                        command_insert.Parameters.AddWithValue("@OBS", inf_docs);
+                        command_insert.Parameters.AddWithValue("@OBS", observacao);
                         command_insert.Parameters.AddWithValue("@CNPJ_TRANSP", cnpj_transp);
                         command_insert.Parameters.AddWithValue("@NOME_TRANSP", nome_transp);
                         command_insert.Parameters.AddWithValue("@CNPJ_REMET", cnpj_remet);
@@ -350,7 +350,7 @@ namespace Importacao_XML
                         command_insert.Parameters.AddWithValue("@VTCARGA", valorCarga);
                         command_insert.Parameters.AddWithValue("@PRODUTO", produtoPredominante);
                         command_insert.Parameters.AddWithValue("@UNIDADE", unidadeMedida);
-                        command_insert.Parameters.AddWithValue("@TPMED", tipoMercadoria);
+                        command_insert.Parameters.AddWithValue("@TPMED", tipoMedida);
                         command_insert.Parameters.AddWithValue("@QTD_CARGA", qCarga);
                         command_insert.Parameters.AddWithValue("@RNTRC", RNTRC);
                         command_insert.Parameters.AddWithValue("@TOMA3", toma3);
@@ -358,7 +358,7 @@ namespace Importacao_XML
                         command_insert.Parameters.AddWithValue("@STATUS_IMPORTACAO", statusImportacao);
                         command_insert.Parameters.AddWithValue("@XML_TEXTO", textoXml);
                         command_insert.Parameters.AddWithValue("@ID", ID);
-                        command_insert.Parameters.AddWithValue("@DATAEMISSAOCTE", dataEmissao);
+                        command_insert.Parameters.AddWithValue("@DATAEMISSAOCTE", dataInicio);
                         command_insert.Parameters.AddWithValue("@RECCREATEDBY", usuario);
                         command_insert.Parameters.AddWithValue("@RECCREATEDON", data);
                         command_insert.Parameters.AddWithValue("@RECMODIFIEDBY", usuario);
