@@ -29,14 +29,14 @@ namespace Importacao_XML
             {
                 string Xml_NFSe = dados.GetString(0);
                 string Id = dados.GetSqlInt64(1).ToString();
-                string DataEmissaoNFSe = DateTime.Parse(dados.GetString(2)).ToString("yyyy/MM/dd HH:mm:ss");
+                string DataInicio = DateTime.Parse(dados.GetString(2)).ToString("yyyy/MM/dd HH:mm:ss");
                 string SerieRPS = dados.GetString(3).ToString();
-                int NumeroNFSe = dados.GetInt32(4);
+                int TamanhoNumeroNFSe = dados.GetInt32(4);
                 try
                 {
                     XmlDocument Xml = new XmlDocument();
                     Xml.LoadXml(Xml_NFSe);
-                    Insere_NFSe(constring, Xml, Id, DataEmissaoNFSe, SerieRPS, NumeroNFSe);
+                    Insere_NFSe(constring, Xml, Id, DataInicio, SerieRPS, TamanhoNumeroNFSe);
                 }
                 catch (Exception e)
                 {
@@ -74,7 +74,7 @@ namespace Importacao_XML
         }
 
         // Parse e insert de uma NFS-e (raiz Nfse, sem namespace) em LORDEVIO_NFSE; usado também por API_ARQUIVEI_NFSE_SQLSERVER.
-        internal static void Insere_NFSe(string constring, XmlDocument Xml, string Id, string DataEmissaoNFSe, string SerieRPS, int NumeroNFSe)
+        internal static void Insere_NFSe(string constring, XmlDocument Xml, string Id, string DataInicio, string SerieRPS, int TamanhoNumeroNFSe)
         {
                 try
                 {
@@ -117,7 +117,7 @@ namespace Importacao_XML
                             // Localiza o nó Numero
                             var Numero = Xml.GetElementsByTagName("Numero");
                             string NUMERONFE = Numero[0].InnerText;
-                            NUMERONFE = NUMERONFE.PadLeft(NumeroNFSe,'0');
+                            NUMERONFE = NUMERONFE.PadLeft(TamanhoNumeroNFSe,'0');
                             // Localiza o nó DataEmissao
                             var DataEmissao = Xml.GetElementsByTagName("DataEmissao");
                             string DATAEMISSAO = DataEmissao[0].InnerText;
@@ -805,7 +805,7 @@ namespace Importacao_XML
                                 nnf = "0";
                             }
                             nnfse = nnf;
-                            nnfse = nnfse.PadLeft(NumeroNFSe, '0');
+                            nnfse = nnfse.PadLeft(TamanhoNumeroNFSe, '0');
                             string cVerificaNFSe = "";
                             // Localiza o nó CodigoVerificacao
                             XmlNode CVFNode = Xml.SelectSingleNode("//InfNfse/CodigoVerificacao");
@@ -878,7 +878,7 @@ namespace Importacao_XML
                                 vss3 = "0";
                             }
                             vlServicos3 = vss3;
-                            string nnse2 = "";
+                            string cMunGerador = "";
                             // Localiza o nó CodigoMunicipio
                             XmlNode CMUNINode = Xml.SelectSingleNode("//InfNfse/OrgaoGerador/CodigoMunicipio");
                             string cmuni = CMUNINode != null ? CMUNINode.InnerText : null;
@@ -886,8 +886,8 @@ namespace Importacao_XML
                             {
                                 cmuni = "0";
                             }
-                            nnse2 = cmuni;
-                            string nuse2 = "";
+                            cMunGerador = cmuni;
+                            string ufGerador = "";
                             // Localiza o nó Uf
                             XmlNode UFMUNINode = Xml.SelectSingleNode("//InfNfse/OrgaoGerador/Uf");
                             string ufmuni = UFMUNINode != null ? UFMUNINode.InnerText : null;
@@ -895,7 +895,7 @@ namespace Importacao_XML
                             {
                                 ufmuni = "0";
                             }
-                            nuse2 = ufmuni;
+                            ufGerador = ufmuni;
 
 
                             var ITEMLST = Xml.GetElementsByTagName("ItemListaServico");
@@ -1161,8 +1161,8 @@ namespace Importacao_XML
                                 "                                           </Contato>" +
                                 "                                       </TomadorServico>" +
                                 "                                       <OrgaoGerador>" +
-                                "                                           <CodigoMunicipio>" + nnse2 + "</CodigoMunicipio>" +
-                                "                                           <Uf>" + nuse2 + "</Uf>" +
+                                "                                           <CodigoMunicipio>" + cMunGerador + "</CodigoMunicipio>" +
+                                "                                           <Uf>" + ufGerador + "</Uf>" +
                                 "                                       </OrgaoGerador>" +
                                 "                                   </InfNfse>" +
                                 "                               </Nfse>" +
@@ -1306,7 +1306,7 @@ namespace Importacao_XML
                             cmd3.Parameters.AddWithValue("@CODIGOVERIFICACAO", CodigoVerificacao);
                             cmd3.Parameters.AddWithValue("@XML_TEXTO", NEOGRIDBRNFSEXML);
                             cmd3.Parameters.AddWithValue("@ID", Id);
-                            cmd3.Parameters.AddWithValue("@DATAEMISSAONFSE", DataEmissaoNFSe);
+                            cmd3.Parameters.AddWithValue("@DATAEMISSAONFSE", DataInicio);
                             cmd3.Parameters.AddWithValue("@RECCREATEDBY", RECCREATEDBY);
                             cmd3.Parameters.AddWithValue("@RECCREATEDON", RECCREATEDON);
                             cmd3.Parameters.AddWithValue("@RECMODIFIEDBY", RECMODIFIEDBY);
