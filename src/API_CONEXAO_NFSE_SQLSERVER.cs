@@ -252,23 +252,23 @@ namespace Importacao_XML
                             cTribut = CTMNode != null ? CTMNode.InnerText : null;
                             string cMunPrest = "";
                             // Localiza o nó CodigoMunicipio
-                            XmlNode PATHNode = Xml.SelectSingleNode("//InfNfse/PrestadorServico/Endereco/CodigoMunicipio");
-                            string path = PATHNode != null ? PATHNode.InnerText : null;
-                            if (path == null)
+                            XmlNode CMunPrestNode = Xml.SelectSingleNode("//InfNfse/PrestadorServico/Endereco/CodigoMunicipio");
+                            string cMunPrestTag = CMunPrestNode != null ? CMunPrestNode.InnerText : null;
+                            if (cMunPrestTag == null)
                             {
-                                path = "";
+                                cMunPrestTag = "";
                             }
-                            cMunPrest = path;
+                            cMunPrest = cMunPrestTag;
                         
                             string alItemListaServico = "";
                             // Localiza o nó Aliquota
                             XmlNode AISNode = Xml.SelectSingleNode("//InfNfse/ValoresNfse/Aliquota");
-                            string ais = AISNode != null ? AISNode.InnerText : null;
-                            if (ais == null)
+                            string aliq = AISNode != null ? AISNode.InnerText : null;
+                            if (aliq == null)
                             {
-                                ais = "0";
+                                aliq = "0";
                             }
-                            alItemListaServico = ais;
+                            alItemListaServico = aliq;
                             if (alItemListaServico.Equals(".0"))
                             {
                                 alItemListaServico = "0.00";
@@ -324,12 +324,12 @@ namespace Importacao_XML
                             string cTributMun = "";
                             // Localiza o nó CodigoTributacaoMunicipio
                             XmlNode CALNode = Xml.SelectSingleNode("//InfNfse/DeclaracaoPrestacaoServico/InfDeclaracaoPrestacaoServico/Servico/CodigoTributacaoMunicipio");
-                            string cal = CALNode != null ? CALNode.InnerText : null;
-                            if (cal == null)
+                            string codTribMun = CALNode != null ? CALNode.InnerText : null;
+                            if (codTribMun == null)
                             {
-                                cal = "";
+                                codTribMun = "";
                             }
-                            cTributMun = cal;
+                            cTributMun = codTribMun;
 
                             string cnpjPrest = "";
                             // Localiza o nó CpfCnpj
@@ -645,23 +645,23 @@ namespace Importacao_XML
                             vlCSLL = vcsll;
                             string issRet = "";
                             // Localiza o nó Iss Retido
-                            XmlNode VISSNode = Xml.SelectSingleNode("//InfNfse/DeclaracaoPrestacaoServico/InfDeclaracaoPrestacaoServico/Servico/IssRetido");
-                            string vischaracte = VISSNode != null ? VISSNode.InnerText : null;
-                            if (vischaracte == null)
+                            XmlNode ISSRETNode = Xml.SelectSingleNode("//InfNfse/DeclaracaoPrestacaoServico/InfDeclaracaoPrestacaoServico/Servico/IssRetido");
+                            string issRetidoTag = ISSRETNode != null ? ISSRETNode.InnerText : null;
+                            if (issRetidoTag == null)
                             {
-                                vischaracte = "0";
+                                issRetidoTag = "0";
                             }
-                            issRet = vischaracte;
+                            issRet = issRetidoTag;
                             if (issRet == "true") { issRet = "1"; } else { issRet = "2"; }
                             string vlISS2 = "";
                             // Localiza o nó Iss
                             XmlNode VISSNode2 = Xml.SelectSingleNode("//InfNfse/DeclaracaoPrestacaoServico/InfDeclaracaoPrestacaoServico/Servico/Valores/ValorIss");
-                            string vischaract = VISSNode2 != null ? VISSNode2.InnerText : null;
-                            if (vischaract == null)
+                            string vlIssTag = VISSNode2 != null ? VISSNode2.InnerText : null;
+                            if (vlIssTag == null)
                             {
-                                vischaract = "0";
+                                vlIssTag = "0";
                             }
-                            vlISS2 = vischaract;
+                            vlISS2 = vlIssTag;
                             string outrasRet = "";
                             // Localiza o nó OutrasRetencoes
                             XmlNode ORNode = Xml.SelectSingleNode("//InfNfse/DeclaracaoPrestacaoServico/InfDeclaracaoPrestacaoServico/Servico/Valores/OutrasRetencoes");
@@ -684,12 +684,12 @@ namespace Importacao_XML
                             string vliquiNFSe = "";
                             // Localiza o nó ValorLiquidoNFSe
                             XmlNode VLQF2Node = Xml.SelectSingleNode("//InfNfse/ValoresNfse/ValorLiquidoNfse");
-                            string vlqf2Tag = VLQF2Node != null ? VLQF2Node.InnerText : null;
-                            if (vlqf2Tag == null)
+                            string vlLiquidoTag = VLQF2Node != null ? VLQF2Node.InnerText : null;
+                            if (vlLiquidoTag == null)
                             {
-                                vlqf2Tag = "0";
+                                vlLiquidoTag = "0";
                             }
-                            vliquiNFSe = vlqf2Tag;
+                            vliquiNFSe = vlLiquidoTag;
                             string descIncond = "";
                             // Localiza o nó DescontoIncondicionado
                             XmlNode VDSCNode = Xml.SelectSingleNode("//InfNfse/DeclaracaoPrestacaoServico/InfDeclaracaoPrestacaoServico/Servico/Valores/DescontoIncondicionado");
@@ -720,12 +720,12 @@ namespace Importacao_XML
                             string cnae = "";
                             // Localiza o nó CodigoCnae
                             XmlNode CNode = Xml.SelectSingleNode("//InfNfse/DeclaracaoPrestacaoServico/InfDeclaracaoPrestacaoServico/Servico/CodigoCnae");
-                            string c = CNode != null ? CNode.InnerText : null;
-                            if (c == null)
+                            string cnaeTag = CNode != null ? CNode.InnerText : null;
+                            if (cnaeTag == null)
                             {
-                                c = "0";
+                                cnaeTag = "0";
                             }
-                            cnae = c;
+                            cnae = cnaeTag;
                             string cTributMun2 = "";
                             // Localiza o nó CodigoTributacaoMunicipio
                             XmlNode CTMNode2 = Xml.SelectSingleNode("//InfNfse/DeclaracaoPrestacaoServico/InfDeclaracaoPrestacaoServico/Servico/CodigoTributacaoMunicipio");
@@ -909,12 +909,12 @@ namespace Importacao_XML
                             string VALORLIQUIDO = "";
                             // Localiza o nó ValorLiquidoNFSe
                             XmlNode VLQFNode = Xml.SelectSingleNode("//InfNfse/ValoresNfse/ValorLiquidoNfse");
-                            string vlqf = VLQFNode != null ? VLQFNode.InnerText : null;
-                            if (vlqf == null)
+                            string vlLiquido = VLQFNode != null ? VLQFNode.InnerText : null;
+                            if (vlLiquido == null)
                             {
-                                vlqf = "0";
+                                vlLiquido = "0";
                             }
-                            VALORLIQUIDO = vlqf;
+                            VALORLIQUIDO = vlLiquido;
                             //BUSCA A ALIQUOTA DO SERVICO
                             var ALIQSERV = Xml.GetElementsByTagName("AliquotaServico");
                             string ALIQUOTA = ALIQSERV.Count > 0 ? ALIQSERV[0].InnerText : "0.00";
