@@ -116,7 +116,7 @@ namespace Importacao_XML
             string access_token = autenticacao_conexaoNFe.autenticacao_conexaoNFe(constring);
 
             //ATUALIZA STATUS NO PORTAL CONEXAONFe
-            string status = "true";
+            string flagErp = "true";
 
             string SQLStatus = @"SELECT TOP 200 C.USUARIOCRIACAO 
                                    ,D.NOME
@@ -170,7 +170,7 @@ namespace Importacao_XML
                 client.DefaultRequestHeaders.Add("Authorization", "Bearer " + access_token);
 
                 var body = "{" +
-                           "\"flagErp\": " + status +
+                           "\"flagErp\": " + flagErp +
                            ",\"codUsuarioErp\": " + "\"" + codUsuarioErp + "\"" +
                            ",\"nomeUsuarioErp\": " + "\"" + nomeUsuarioErp + "\"" +
                            ",\"data\": " + "\"" + timestamp_conversao + "\"" +
@@ -263,7 +263,7 @@ namespace Importacao_XML
             string access_token = autenticacao_conexaoNFe.autenticacao_conexaoNFe(constring);
 
             //ATUALIZA STATUS NO PORTAL CONEXAONFSe
-            string status = "true";
+            string flagErp = "true";
 
             string SQLStatus = @"SELECT TOP 5 C.USUARIOCRIACAO 
                                    ,D.NOME
@@ -310,7 +310,7 @@ namespace Importacao_XML
                 client.DefaultRequestHeaders.Add("Authorization", "Bearer " + access_token);
 
                 var body = "{" +
-                           "\"flagErp\": " + status +
+                           "\"flagErp\": " + flagErp +
                            ",\"codUsuarioErp\": " + "\"" + codUsuarioErp + "\"" +
                            ",\"nomeUsuarioErp\": " + "\"" + nomeUsuarioErp + "\"" +
                            ",\"data\": " + "\"" + timestamp_conversao + "\"" +
