@@ -262,8 +262,8 @@ namespace Importacao_XML
                         
                             string alItemListaServico = "";
                             // Localiza o nó Aliquota
-                            XmlNode AISNode = Xml.SelectSingleNode("//InfNfse/ValoresNfse/Aliquota");
-                            string aliq = AISNode != null ? AISNode.InnerText : null;
+                            XmlNode ALIQNode = Xml.SelectSingleNode("//InfNfse/ValoresNfse/Aliquota");
+                            string aliq = ALIQNode != null ? ALIQNode.InnerText : null;
                             if (aliq == null)
                             {
                                 aliq = "0";
@@ -323,8 +323,8 @@ namespace Importacao_XML
                             vlISS = vis;
                             string cTributMun = "";
                             // Localiza o nó CodigoTributacaoMunicipio
-                            XmlNode CALNode = Xml.SelectSingleNode("//InfNfse/DeclaracaoPrestacaoServico/InfDeclaracaoPrestacaoServico/Servico/CodigoTributacaoMunicipio");
-                            string codTribMun = CALNode != null ? CALNode.InnerText : null;
+                            XmlNode CodTribMunNode = Xml.SelectSingleNode("//InfNfse/DeclaracaoPrestacaoServico/InfDeclaracaoPrestacaoServico/Servico/CodigoTributacaoMunicipio");
+                            string codTribMun = CodTribMunNode != null ? CodTribMunNode.InnerText : null;
                             if (codTribMun == null)
                             {
                                 codTribMun = "";
@@ -683,8 +683,8 @@ namespace Importacao_XML
 
                             string vliquiNFSe = "";
                             // Localiza o nó ValorLiquidoNFSe
-                            XmlNode VLQF2Node = Xml.SelectSingleNode("//InfNfse/ValoresNfse/ValorLiquidoNfse");
-                            string vlLiquidoTag = VLQF2Node != null ? VLQF2Node.InnerText : null;
+                            XmlNode VLIQ2Node = Xml.SelectSingleNode("//InfNfse/ValoresNfse/ValorLiquidoNfse");
+                            string vlLiquidoTag = VLIQ2Node != null ? VLIQ2Node.InnerText : null;
                             if (vlLiquidoTag == null)
                             {
                                 vlLiquidoTag = "0";
@@ -908,8 +908,8 @@ namespace Importacao_XML
                             //BUSCA VALOR LIQUIDO (VALOR SOMENTE VALORSERVICOS MENOS AS RETENÇÕES)
                             string VALORLIQUIDO = "";
                             // Localiza o nó ValorLiquidoNFSe
-                            XmlNode VLQFNode = Xml.SelectSingleNode("//InfNfse/ValoresNfse/ValorLiquidoNfse");
-                            string vlLiquido = VLQFNode != null ? VLQFNode.InnerText : null;
+                            XmlNode VLIQNode = Xml.SelectSingleNode("//InfNfse/ValoresNfse/ValorLiquidoNfse");
+                            string vlLiquido = VLIQNode != null ? VLIQNode.InnerText : null;
                             if (vlLiquido == null)
                             {
                                 vlLiquido = "0";
