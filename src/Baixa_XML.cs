@@ -90,7 +90,7 @@ namespace Importacao_XML
 
                 catch (Exception e)
                 {
-                    String sql_update_erro = @"INSERT INTO LORDEVIO_LOG (ID,DATAHORA,MENSAGEM,RECCREATEDBY,RECCREATEDON,RECMODIFIEDBY,RECMODIFIEDON) 
+                    String sql_insert_log = @"INSERT INTO LORDEVIO_LOG (ID,DATAHORA,MENSAGEM,RECCREATEDBY,RECCREATEDON,RECMODIFIEDBY,RECMODIFIEDON) 
                                                 SELECT (SELECT 1+ ISNULL((SELECT MAX(ID) FROM LORDEVIO_LOG),0))
                                                       ,@DATAHORA
                                                       ,@MENSAGEM
@@ -99,15 +99,15 @@ namespace Importacao_XML
                                                       ,@RECMODIFIEDBY
                                                       ,@RECMODIFIEDON";
 
-                    SqlCommand cmd_update_erro = new SqlCommand(sql_update_erro, conn);
-                    cmd_update_erro.Parameters.AddWithValue("@ID", "");
-                    cmd_update_erro.Parameters.AddWithValue("@DATAHORA", DateTime.Now.ToString("yyyy/MM/dd HH:mm:ss"));
-                    cmd_update_erro.Parameters.AddWithValue("@MENSAGEM", "Erro ao incluir registro CTe em LORDEVIO_CTE ID=" + e.Message);
-                    cmd_update_erro.Parameters.AddWithValue("@RECCREATEDBY", "importador");
-                    cmd_update_erro.Parameters.AddWithValue("@RECCREATEDON", DateTime.Now.ToString("yyyy/MM/dd HH:mm:ss"));
-                    cmd_update_erro.Parameters.AddWithValue("@RECMODIFIEDBY", "importador");
-                    cmd_update_erro.Parameters.AddWithValue("@RECMODIFIEDON", DateTime.Now.ToString("yyyy/MM/dd HH:mm:ss"));
-                    cmd_update_erro.ExecuteNonQuery();
+                    SqlCommand cmd_insert_log = new SqlCommand(sql_insert_log, conn);
+                    cmd_insert_log.Parameters.AddWithValue("@ID", "");
+                    cmd_insert_log.Parameters.AddWithValue("@DATAHORA", DateTime.Now.ToString("yyyy/MM/dd HH:mm:ss"));
+                    cmd_insert_log.Parameters.AddWithValue("@MENSAGEM", "Erro ao incluir registro CTe em LORDEVIO_CTE ID=" + e.Message);
+                    cmd_insert_log.Parameters.AddWithValue("@RECCREATEDBY", "importador");
+                    cmd_insert_log.Parameters.AddWithValue("@RECCREATEDON", DateTime.Now.ToString("yyyy/MM/dd HH:mm:ss"));
+                    cmd_insert_log.Parameters.AddWithValue("@RECMODIFIEDBY", "importador");
+                    cmd_insert_log.Parameters.AddWithValue("@RECMODIFIEDON", DateTime.Now.ToString("yyyy/MM/dd HH:mm:ss"));
+                    cmd_insert_log.ExecuteNonQuery();
                 }
             }
             conn.Close();
