@@ -29,14 +29,14 @@ namespace Importacao_XML
             {
                 string Xml_NFSe = dados.GetString(0);
                 string Id = dados.GetSqlInt64(1).ToString();
-                string DataEmissaoNFSe = DateTime.Parse(dados.GetString(2)).ToString("yyyy/MM/dd HH:mm:ss");
+                string DataInicio = DateTime.Parse(dados.GetString(2)).ToString("yyyy/MM/dd HH:mm:ss");
                 string SerieRPS = dados.GetString(3).ToString();
-                int NumeroNFSe = dados.GetInt32(4);
+                int TamanhoNumeroNFSe = dados.GetInt32(4);
                 try
                 {
                     XmlDocument Xml = new XmlDocument();
                     Xml.LoadXml(Xml_NFSe);
-                    Insere_NFSe(constring, Xml, Id, DataEmissaoNFSe, SerieRPS, NumeroNFSe);
+                    Insere_NFSe(constring, Xml, Id, DataInicio, SerieRPS, TamanhoNumeroNFSe);
                 }
                 catch (Exception e)
                 {
@@ -74,7 +74,7 @@ namespace Importacao_XML
         }
 
         // Parse e insert de uma NFS-e (raiz Nfse, sem namespace) em LORDEVIO_NFSE; usado também por API_ARQUIVEI_NFSE_SQLSERVER.
-        internal static void Insere_NFSe(string constring, XmlDocument Xml, string Id, string DataEmissaoNFSe, string SerieRPS, int NumeroNFSe)
+        internal static void Insere_NFSe(string constring, XmlDocument Xml, string Id, string DataInicio, string SerieRPS, int TamanhoNumeroNFSe)
         {
                 try
                 {
@@ -117,7 +117,7 @@ namespace Importacao_XML
                             // Localiza o nó Numero
                             var Numero = Xml.GetElementsByTagName("Numero");
                             string NUMERONFE = Numero[0].InnerText;
-                            NUMERONFE = NUMERONFE.PadLeft(NumeroNFSe,'0');
+                            NUMERONFE = NUMERONFE.PadLeft(TamanhoNumeroNFSe,'0');
                             // Localiza o nó DataEmissao
                             var DataEmissao = Xml.GetElementsByTagName("DataEmissao");
                             string DATAEMISSAO = DataEmissao[0].InnerText;
@@ -252,23 +252,23 @@ namespace Importacao_XML
                             cTribut = CTMNode != null ? CTMNode.InnerText : null;
                             string cMunPrest = "";
                             // Localiza o nó CodigoMunicipio
-                            XmlNode PATHNode = Xml.SelectSingleNode("//InfNfse/PrestadorServico/Endereco/CodigoMunicipio");
-                            string path = PATHNode != null ? PATHNode.InnerText : null;
-                            if (path == null)
+                            XmlNode CMunPrestNode = Xml.SelectSingleNode("//InfNfse/PrestadorServico/Endereco/CodigoMunicipio");
+                            string cMunPrestTag = CMunPrestNode != null ? CMunPrestNode.InnerText : null;
+                            if (cMunPrestTag == null)
                             {
-                                path = "";
+                                cMunPrestTag = "";
                             }
-                            cMunPrest = path;
+                            cMunPrest = cMunPrestTag;
                         
                             string alItemListaServico = "";
                             // Localiza o nó Aliquota
-                            XmlNode AISNode = Xml.SelectSingleNode("//InfNfse/ValoresNfse/Aliquota");
-                            string ais = AISNode != null ? AISNode.InnerText : null;
-                            if (ais == null)
+                            XmlNode ALIQNode = Xml.SelectSingleNode("//InfNfse/ValoresNfse/Aliquota");
+                            string aliq = ALIQNode != null ? ALIQNode.InnerText : null;
+                            if (aliq == null)
                             {
-                                ais = "0";
+                                aliq = "0";
                             }
-                            alItemListaServico = ais;
+                            alItemListaServico = aliq;
                             if (alItemListaServico.Equals(".0"))
                             {
                                 alItemListaServico = "0.00";
@@ -323,13 +323,13 @@ namespace Importacao_XML
                             vlISS = vis;
                             string cTributMun = "";
                             // Localiza o nó CodigoTributacaoMunicipio
-                            XmlNode CALNode = Xml.SelectSingleNode("//InfNfse/DeclaracaoPrestacaoServico/InfDeclaracaoPrestacaoServico/Servico/CodigoTributacaoMunicipio");
-                            string cal = CALNode != null ? CALNode.InnerText : null;
-                            if (cal == null)
+                            XmlNode CodTribMunNode = Xml.SelectSingleNode("//InfNfse/DeclaracaoPrestacaoServico/InfDeclaracaoPrestacaoServico/Servico/CodigoTributacaoMunicipio");
+                            string codTribMun = CodTribMunNode != null ? CodTribMunNode.InnerText : null;
+                            if (codTribMun == null)
                             {
-                                cal = "";
+                                codTribMun = "";
                             }
-                            cTributMun = cal;
+                            cTributMun = codTribMun;
 
                             string cnpjPrest = "";
                             // Localiza o nó CpfCnpj
@@ -645,23 +645,23 @@ namespace Importacao_XML
                             vlCSLL = vcsll;
                             string issRet = "";
                             // Localiza o nó Iss Retido
-                            XmlNode VISSNode = Xml.SelectSingleNode("//InfNfse/DeclaracaoPrestacaoServico/InfDeclaracaoPrestacaoServico/Servico/IssRetido");
-                            string vischaracte = VISSNode != null ? VISSNode.InnerText : null;
-                            if (vischaracte == null)
+                            XmlNode ISSRETNode = Xml.SelectSingleNode("//InfNfse/DeclaracaoPrestacaoServico/InfDeclaracaoPrestacaoServico/Servico/IssRetido");
+                            string issRetidoTag = ISSRETNode != null ? ISSRETNode.InnerText : null;
+                            if (issRetidoTag == null)
                             {
-                                vischaracte = "0";
+                                issRetidoTag = "0";
                             }
-                            issRet = vischaracte;
+                            issRet = issRetidoTag;
                             if (issRet == "true") { issRet = "1"; } else { issRet = "2"; }
                             string vlISS2 = "";
                             // Localiza o nó Iss
                             XmlNode VISSNode2 = Xml.SelectSingleNode("//InfNfse/DeclaracaoPrestacaoServico/InfDeclaracaoPrestacaoServico/Servico/Valores/ValorIss");
-                            string vischaract = VISSNode2 != null ? VISSNode2.InnerText : null;
-                            if (vischaract == null)
+                            string vlIssTag = VISSNode2 != null ? VISSNode2.InnerText : null;
+                            if (vlIssTag == null)
                             {
-                                vischaract = "0";
+                                vlIssTag = "0";
                             }
-                            vlISS2 = vischaract;
+                            vlISS2 = vlIssTag;
                             string outrasRet = "";
                             // Localiza o nó OutrasRetencoes
                             XmlNode ORNode = Xml.SelectSingleNode("//InfNfse/DeclaracaoPrestacaoServico/InfDeclaracaoPrestacaoServico/Servico/Valores/OutrasRetencoes");
@@ -683,13 +683,13 @@ namespace Importacao_XML
 
                             string vliquiNFSe = "";
                             // Localiza o nó ValorLiquidoNFSe
-                            XmlNode VLQF2Node = Xml.SelectSingleNode("//InfNfse/ValoresNfse/ValorLiquidoNfse");
-                            string vlqf2Tag = VLQF2Node != null ? VLQF2Node.InnerText : null;
-                            if (vlqf2Tag == null)
+                            XmlNode VLIQ2Node = Xml.SelectSingleNode("//InfNfse/ValoresNfse/ValorLiquidoNfse");
+                            string vlLiquidoTag = VLIQ2Node != null ? VLIQ2Node.InnerText : null;
+                            if (vlLiquidoTag == null)
                             {
-                                vlqf2Tag = "0";
+                                vlLiquidoTag = "0";
                             }
-                            vliquiNFSe = vlqf2Tag;
+                            vliquiNFSe = vlLiquidoTag;
                             string descIncond = "";
                             // Localiza o nó DescontoIncondicionado
                             XmlNode VDSCNode = Xml.SelectSingleNode("//InfNfse/DeclaracaoPrestacaoServico/InfDeclaracaoPrestacaoServico/Servico/Valores/DescontoIncondicionado");
@@ -720,12 +720,12 @@ namespace Importacao_XML
                             string cnae = "";
                             // Localiza o nó CodigoCnae
                             XmlNode CNode = Xml.SelectSingleNode("//InfNfse/DeclaracaoPrestacaoServico/InfDeclaracaoPrestacaoServico/Servico/CodigoCnae");
-                            string c = CNode != null ? CNode.InnerText : null;
-                            if (c == null)
+                            string cnaeTag = CNode != null ? CNode.InnerText : null;
+                            if (cnaeTag == null)
                             {
-                                c = "0";
+                                cnaeTag = "0";
                             }
-                            cnae = c;
+                            cnae = cnaeTag;
                             string cTributMun2 = "";
                             // Localiza o nó CodigoTributacaoMunicipio
                             XmlNode CTMNode2 = Xml.SelectSingleNode("//InfNfse/DeclaracaoPrestacaoServico/InfDeclaracaoPrestacaoServico/Servico/CodigoTributacaoMunicipio");
@@ -805,7 +805,7 @@ namespace Importacao_XML
                                 nnf = "0";
                             }
                             nnfse = nnf;
-                            nnfse = nnfse.PadLeft(NumeroNFSe, '0');
+                            nnfse = nnfse.PadLeft(TamanhoNumeroNFSe, '0');
                             string cVerificaNFSe = "";
                             // Localiza o nó CodigoVerificacao
                             XmlNode CVFNode = Xml.SelectSingleNode("//InfNfse/CodigoVerificacao");
@@ -878,7 +878,7 @@ namespace Importacao_XML
                                 vss3 = "0";
                             }
                             vlServicos3 = vss3;
-                            string nnse2 = "";
+                            string cMunGerador = "";
                             // Localiza o nó CodigoMunicipio
                             XmlNode CMUNINode = Xml.SelectSingleNode("//InfNfse/OrgaoGerador/CodigoMunicipio");
                             string cmuni = CMUNINode != null ? CMUNINode.InnerText : null;
@@ -886,8 +886,8 @@ namespace Importacao_XML
                             {
                                 cmuni = "0";
                             }
-                            nnse2 = cmuni;
-                            string nuse2 = "";
+                            cMunGerador = cmuni;
+                            string ufGerador = "";
                             // Localiza o nó Uf
                             XmlNode UFMUNINode = Xml.SelectSingleNode("//InfNfse/OrgaoGerador/Uf");
                             string ufmuni = UFMUNINode != null ? UFMUNINode.InnerText : null;
@@ -895,7 +895,7 @@ namespace Importacao_XML
                             {
                                 ufmuni = "0";
                             }
-                            nuse2 = ufmuni;
+                            ufGerador = ufmuni;
 
 
                             var ITEMLST = Xml.GetElementsByTagName("ItemListaServico");
@@ -908,13 +908,13 @@ namespace Importacao_XML
                             //BUSCA VALOR LIQUIDO (VALOR SOMENTE VALORSERVICOS MENOS AS RETENÇÕES)
                             string VALORLIQUIDO = "";
                             // Localiza o nó ValorLiquidoNFSe
-                            XmlNode VLQFNode = Xml.SelectSingleNode("//InfNfse/ValoresNfse/ValorLiquidoNfse");
-                            string vlqf = VLQFNode != null ? VLQFNode.InnerText : null;
-                            if (vlqf == null)
+                            XmlNode VLIQNode = Xml.SelectSingleNode("//InfNfse/ValoresNfse/ValorLiquidoNfse");
+                            string vlLiquido = VLIQNode != null ? VLIQNode.InnerText : null;
+                            if (vlLiquido == null)
                             {
-                                vlqf = "0";
+                                vlLiquido = "0";
                             }
-                            VALORLIQUIDO = vlqf;
+                            VALORLIQUIDO = vlLiquido;
                             //BUSCA A ALIQUOTA DO SERVICO
                             var ALIQSERV = Xml.GetElementsByTagName("AliquotaServico");
                             string ALIQUOTA = ALIQSERV.Count > 0 ? ALIQSERV[0].InnerText : "0.00";
@@ -1161,8 +1161,8 @@ namespace Importacao_XML
                                 "                                           </Contato>" +
                                 "                                       </TomadorServico>" +
                                 "                                       <OrgaoGerador>" +
-                                "                                           <CodigoMunicipio>" + nnse2 + "</CodigoMunicipio>" +
-                                "                                           <Uf>" + nuse2 + "</Uf>" +
+                                "                                           <CodigoMunicipio>" + cMunGerador + "</CodigoMunicipio>" +
+                                "                                           <Uf>" + ufGerador + "</Uf>" +
                                 "                                       </OrgaoGerador>" +
                                 "                                   </InfNfse>" +
                                 "                               </Nfse>" +
@@ -1306,7 +1306,7 @@ namespace Importacao_XML
                             cmd3.Parameters.AddWithValue("@CODIGOVERIFICACAO", CodigoVerificacao);
                             cmd3.Parameters.AddWithValue("@XML_TEXTO", NEOGRIDBRNFSEXML);
                             cmd3.Parameters.AddWithValue("@ID", Id);
-                            cmd3.Parameters.AddWithValue("@DATAEMISSAONFSE", DataEmissaoNFSe);
+                            cmd3.Parameters.AddWithValue("@DATAEMISSAONFSE", DataInicio);
                             cmd3.Parameters.AddWithValue("@RECCREATEDBY", RECCREATEDBY);
                             cmd3.Parameters.AddWithValue("@RECCREATEDON", RECCREATEDON);
                             cmd3.Parameters.AddWithValue("@RECMODIFIEDBY", RECMODIFIEDBY);
