@@ -25,8 +25,7 @@ namespace Importacao_XML
             string diretorio_destino = sdr.GetString(1);
             int destino_xml = sdr.GetInt32(2);
 
-            string path = @diretorio; //AMBIENTE DE PRODUÇÃO
-            string[] paths = System.IO.Directory.GetFiles(@path, "*.xml");
+            string[] paths = System.IO.Directory.GetFiles(diretorio, "*.xml");
             //foreach de varredura simples
             foreach (var file in paths)
             {
@@ -52,8 +51,8 @@ namespace Importacao_XML
                         string CODIGOSERVICO                                 = xmlDoc.GetElementsByTagName("CodigoServico")[0].InnerText;
                         string VLSERVICOS                                    = xmlDoc.GetElementsByTagName("ValorServicos")[0].InnerText;
                         string VLISS                                         = xmlDoc.GetElementsByTagName("ValorISS")[0].InnerText;
-                        string ALIQUOTASERVICOS_sem                          = xmlDoc.GetElementsByTagName("AliquotaServicos")[0].InnerText;
-                        string ALIQUOTASERVICOS                              = ALIQUOTASERVICOS_sem == "0" ? "0.0000" : ALIQUOTASERVICOS_sem.PadRight(6, '0'); ;                            
+                        string AliquotaServicos                              = xmlDoc.GetElementsByTagName("AliquotaServicos")[0].InnerText;
+                        string ALIQUOTASERVICOS                              = AliquotaServicos == "0" ? "0.0000" : AliquotaServicos.PadRight(6, '0'); ;                            
                         ALIQUOTASERVICOS                                     = Convert.ToString(Convert.ToDouble(ALIQUOTASERVICOS) / 100);
                         ALIQUOTASERVICOS                                     = ALIQUOTASERVICOS.Replace(",", ".");
                         string DISCRIMINACAO                                 = xmlDoc.GetElementsByTagName("Discriminacao")[0].InnerText;
@@ -116,9 +115,9 @@ namespace Importacao_XML
                             ITEM_CODIGOSERVICO                              = CodigoServico_NE1.InnerText;
 
                         string TIPO_TRIBUTACAO                              = "";
-                        string RETENCAO_ISS                                 = "";
+                        string CIDADE_PRESTADOR                             = "";
                         if (xmlDoc.SelectSingleNode("//EnderecoPrestador/Cidade") is XmlNode EnderecoPrestador_Cidade)
-                            RETENCAO_ISS                                    = EnderecoPrestador_Cidade.InnerText;
+                            CIDADE_PRESTADOR                                = EnderecoPrestador_Cidade.InnerText;
 
                         string ALICOTA                                      = ALIQUOTASERVICOS;
 
@@ -135,9 +134,9 @@ namespace Importacao_XML
                         if (xmlDoc.SelectSingleNode("//CPFCNPJPrestador/CNPJ") is XmlNode CPFCNPJPrestador_CNPJ)
                             CNPJPRESTADOR                                   = CPFCNPJPrestador_CNPJ.InnerText;
 
-                        string INSCRICAO_ESTADUAL                           = "";
+                        string INSCRICAO_MUNICIPAL                          = "";
                         if (xmlDoc.SelectSingleNode("//ChaveNFe/InscricaoPrestador") is XmlNode ChaveNFe_InscricaoPrestador)
-                            INSCRICAO_ESTADUAL                              = ChaveNFe_InscricaoPrestador.InnerText;
+                            INSCRICAO_MUNICIPAL                             = ChaveNFe_InscricaoPrestador.InnerText;
 
                         string NOME_FANTASIA_PRESTADOR                      = "";
                         if (xmlDoc.SelectSingleNode("//RazaoSocialPrestador") is XmlNode RazaoSocialPrestador_NE2)
@@ -155,15 +154,15 @@ namespace Importacao_XML
                         if (xmlDoc.SelectSingleNode("//EnderecoPrestador/NumeroEndereco") is XmlNode EnderecoPrestador_NumeroEndereco)
                             NUMERO_PRESTADOR                                = EnderecoPrestador_NumeroEndereco.InnerText;
 
-                        string CEP_PRESTADOR                                = "";
+                        string COMPLEMENTO_PRESTADOR                        = "";
                         if (xmlDoc.SelectSingleNode("//EnderecoPrestador/ComplementoEndereco") is XmlNode EnderecoPrestador_ComplementoEndereco)
-                            CEP_PRESTADOR                                   = SecurityElement.Escape(EnderecoPrestador_ComplementoEndereco.InnerText);
+                            COMPLEMENTO_PRESTADOR                           = SecurityElement.Escape(EnderecoPrestador_ComplementoEndereco.InnerText);
 
                         string BAIRRO_PRESTADOR                             = "";
                         if (xmlDoc.SelectSingleNode("//EnderecoPrestador/Bairro") is XmlNode EnderecoPrestador_Bairro)
                             BAIRRO_PRESTADOR                                = SecurityElement.Escape(EnderecoPrestador_Bairro.InnerText);
 
-                        string MUNICIPIO_PRESTADOR                          = RETENCAO_ISS;
+                        string MUNICIPIO_PRESTADOR                          = CIDADE_PRESTADOR;
                         string UF_PRESTADOR                                 = "";
                         if (xmlDoc.SelectSingleNode("//EnderecoPrestador/UF") is XmlNode EnderecoPrestador_UF)
                             UF_PRESTADOR                                    = EnderecoPrestador_UF.InnerText;
@@ -179,7 +178,7 @@ namespace Importacao_XML
                         if (xmlDoc.SelectSingleNode("//CPFCNPJTomador/CNPJ") is XmlNode CPFCNPJTomador_CNPJ)
                             CNPJTOMADOR                                     = CPFCNPJTomador_CNPJ.InnerText;
 
-                        string INSCRICAO_ESTADUAL_TOMADOR                   = "";
+                        string INSCRICAO_MUNICIPAL_TOMADOR                  = "";
                         string NOME_TOMADOR                                 = "";
                           if (xmlDoc.SelectSingleNode("//RazaoSocialTomador") is XmlNode RazaoSocialTomador_NE2)
                              NOME_TOMADOR                                   = RazaoSocialTomador_NE2.InnerText;
@@ -194,7 +193,7 @@ namespace Importacao_XML
                         if (xmlDoc.SelectSingleNode("//EnderecoTomador/NumeroEndereco") is XmlNode EnderecoTomador_NumeroEndereco)
                             NUMERO_TOMADOR                                  = EnderecoTomador_NumeroEndereco.InnerText;
 
-                        string CEP_TOMADOR                                  = "";
+                        string COMPLEMENTO_TOMADOR                          = "";
 
                         string BAIRRO_TOMADOR                               = "";
                         if (xmlDoc.SelectSingleNode("//EnderecoTomador/Bairro") is XmlNode EnderecoTomador_Bairro)
@@ -214,7 +213,7 @@ namespace Importacao_XML
 
                         string TELEFONE_TOMADOR                             = "";
                         string EMAIL_TOMADOR                                = "";
-                        string SITUACAO                                     = "";
+                        string PAIS_TOMADOR                                 = "";
 
                         string VALORSERVICOS                                = ITEM_VLSERVICO;
                         string DEDUCOES                                     = "";
@@ -242,11 +241,11 @@ namespace Importacao_XML
                         string VALOR_LIQUIDO                                = ITEM_VLSERVICO;
                         string DESCONTOINCONDICIONADO                       = "";
                         string DESCONTOCONDICIONADO                         = "";
-                        string CODIGO_TRIBUTACAO_MUNICIPIO                  = ITEM_CODIGOSERVICO;
+                        string ITEM_LISTA_SERVICO                           = ITEM_CODIGOSERVICO;
                         string CLASSIFICACAO_FISCAL                         = "";
                         string CODIGO_TRIBUTACAO_MUNICIPIO_NE2              = "";
 
-                        string MUNICIPIOSERVICO                             = RETENCAO_ISS;
+                        string MUNICIPIOSERVICO                             = CIDADE_PRESTADOR;
                         string ALIQUOTA                                     = ALICOTA;
 
                         string ALIQUOTAPIS                                  = "0";
@@ -271,7 +270,7 @@ namespace Importacao_XML
 
                         string DATANFSERPS                                  = DATAEMISSAO_NE1;
 
-                        string DATACOMPETENCIANFSERPS                       = DATANFSERPS;
+                        string DATAEMISSAORPS                               = DATANFSERPS;
                         string TIPORPSNFSERPS                               = "";
 
                         string SIMPLESNANCIONALNFSERPS                      = "";
@@ -283,7 +282,7 @@ namespace Importacao_XML
                         string VALORSERVICOSNFSERPS                         = ITEM_VLSERVICO;
 
                         string UFNFSERPS2                                   = UF_PRESTADOR;
-                        string CODIGOMUNICIPIONFSERPS_XmlNode               = MUNICIPIO_PRESTADOR;
+                        string CODIGOMUNICIPIONFSERPS                       = MUNICIPIO_PRESTADOR;
 
                         string XML_NFSE =
                         "<?xml version=\"1.0\" encoding=\"UTF-8\"?><procNeoGridNFSe tpMsg=\"retNFSe\" versao=\"2.01\">" +
@@ -311,7 +310,7 @@ namespace Importacao_XML
                         $"                               <CodigoItemListaServico>{ITEM_CODIGOSERVICO}</CodigoItemListaServico>" +
                         $"                               <cTribut>{TIPO_TRIBUTACAO}</cTribut>" +
                         "                               <vlISSRet/>" +
-                        $"                               <cMunPrest>{RETENCAO_ISS}</cMunPrest>" +
+                        $"                               <cMunPrest>{CIDADE_PRESTADOR}</cMunPrest>" +
                         $"                               <alItemListaServico>{ALICOTA}</alItemListaServico>" +
                         "                               <unItemListaServico/>" +
                         "                               <cItemListaServico/>" +
@@ -321,12 +320,12 @@ namespace Importacao_XML
                         "                           </item>" +
                         "                           <prestador>" +
                         $"                               <cnpjPrest>{CNPJPRESTADOR}</cnpjPrest>" +
-                        $"                               <inMunPrest>{INSCRICAO_ESTADUAL}</inMunPrest>" +
+                        $"                               <inMunPrest>{INSCRICAO_MUNICIPAL}</inMunPrest>" +
                         $"                               <rSocialPrest>{NOME_PRESTADOR}</rSocialPrest>" +
                         $"                               <nFantasiaPrest>{NOME_FANTASIA_PRESTADOR}</nFantasiaPrest>" +
                         $"                               <endPrest>{ENDERECO_PRESTADOR}</endPrest>" +
                         $"                               <nPrest>{NUMERO_PRESTADOR}</nPrest>" +
-                        $"                               <cPrest>{CEP_PRESTADOR}</cPrest>" +
+                        $"                               <cPrest>{COMPLEMENTO_PRESTADOR}</cPrest>" +
                         $"                               <bPrest>{BAIRRO_PRESTADOR}</bPrest>" +
                         $"                               <cMunPrest>{MUNICIPIO_PRESTADOR}</cMunPrest>" +
                         $"                               <ufPrest>{UF_PRESTADOR}</ufPrest>" +
@@ -341,12 +340,12 @@ namespace Importacao_XML
                         "                           </prestador>" +
                         "                           <tomador>" +
                         $"                               <cnpjTom>{CNPJTOMADOR}</cnpjTom>" +
-                        $"                               <inMunTom>{INSCRICAO_ESTADUAL_TOMADOR}</inMunTom>" +
+                        $"                               <inMunTom>{INSCRICAO_MUNICIPAL_TOMADOR}</inMunTom>" +
                         $"                               <rSocialTom>{NOME_TOMADOR}</rSocialTom>" +
                         "                               <tpLogrTom/>" +
                         $"                               <endTom>{ENDERECO_TOMADOR}</endTom>" +
                         $"                               <nTom>{NUMERO_TOMADOR}</nTom>" +
-                        $"                               <cTom>{CEP_TOMADOR}</cTom>" +
+                        $"                               <cTom>{COMPLEMENTO_TOMADOR}</cTom>" +
                         $"                               <bTom>{BAIRRO_TOMADOR}</bTom>" +
                         "                               <tpBTom/>" +
                         $"                               <cMunTom>{MUNICIPIO_TOMADOR}</cMunTom>" +
@@ -357,7 +356,7 @@ namespace Importacao_XML
                         $"                               <emailTom>{EMAIL_TOMADOR}</emailTom>" +
                         "                               <cSituacaoEspTom/>" +
                         "                               <cTomEstrangeiro/>" +
-                        $"                               <cPais>{SITUACAO}</cPais>" +
+                        $"                               <cPais>{PAIS_TOMADOR}</cPais>" +
                         "                               <dPais/>" +
                         "                               <cSiglaPais/>" +
                         "                           </tomador>" +
@@ -377,7 +376,7 @@ namespace Importacao_XML
                         $"                               <vliquiNFSe>{VALOR_LIQUIDO}</vliquiNFSe>" +
                         $"                               <descIncond>{DESCONTOINCONDICIONADO}</descIncond>" +
                         $"                               <descCond>{DESCONTOCONDICIONADO}</descCond>" +
-                        $"                               <itemListaServ>{CODIGO_TRIBUTACAO_MUNICIPIO}</itemListaServ>" +
+                        $"                               <itemListaServ>{ITEM_LISTA_SERVICO}</itemListaServ>" +
                         $"                               <cnae>{CLASSIFICACAO_FISCAL}</cnae>" +
                         $"                               <cTributMun>{CODIGO_TRIBUTACAO_MUNICIPIO_NE2}</cTributMun>" +
                         $"                               <cMunServ>{MUNICIPIOSERVICO}</cMunServ>" +
@@ -396,7 +395,7 @@ namespace Importacao_XML
                         $"                               <cMunIncidencia>{MUNICIPIOINCIDENCIA}</cMunIncidencia>" +
                         $"                               <endPrest>{ENDERECO_PRESTADOR}</endPrest>" +
                         $"                               <nPrest>{NUMERO_PRESTADOR}</nPrest>" +
-                        $"                               <cPrest>{CEP_PRESTADOR}</cPrest>" +
+                        $"                               <cPrest>{COMPLEMENTO_PRESTADOR}</cPrest>" +
                         $"                               <bPrest>{BAIRRO_PRESTADOR}</bPrest>" +
                         $"                               <cMunPrest>{MUNICIPIO_PRESTADOR}</cMunPrest>" +
                         $"                               <cUF>{UF_PRESTADOR}</cUF>" +
@@ -433,7 +432,7 @@ namespace Importacao_XML
                         $"                                           <Serie>{SERIERPS}</Serie>" +
                         $"                                           <Tipo>{TIPORPSNFSERPS}</Tipo>" +
                         "                                       </IdentificacaoRps>" +
-                        $"                                       <DataEmissaoRps>{DATACOMPETENCIANFSERPS}</DataEmissaoRps>" +
+                        $"                                       <DataEmissaoRps>{DATAEMISSAORPS}</DataEmissaoRps>" +
                         "                                       <NaturezaOperacao/>" +
                         $"                                       <OptanteSimplesNacional>{SIMPLESNANCIONALNFSERPS}</OptanteSimplesNacional>" +
                         $"                                       <IncentivadorCultural>{INCENTIVONFSERPS}</IncentivadorCultural>" +
@@ -447,7 +446,7 @@ namespace Importacao_XML
                         $"                                               <Aliquota>{ALIQUOTA}</Aliquota>" +
                         $"                                               <ValorLiquidoNfse>{VALOR_LIQUIDO}</ValorLiquidoNfse>" +
                         "                                           </Valores>" +
-                        $"                                           <ItemListaServico>{CODIGO_TRIBUTACAO_MUNICIPIO}</ItemListaServico>" +
+                        $"                                           <ItemListaServico>{ITEM_LISTA_SERVICO}</ItemListaServico>" +
                         $"                                           <CodigoTributacaoMunicipio>{CODIGO_TRIBUTACAO_MUNICIPIO_NE2}</CodigoTributacaoMunicipio>" +
                         $"                                           <Discriminacao>{DESCRICAO_SERVICO}</Discriminacao>" +
                         $"                                           <CodigoMunicipio>{MUNICIPIOSERVICO}</CodigoMunicipio>" +
@@ -455,14 +454,14 @@ namespace Importacao_XML
                         "                                       <PrestadorServico>" +
                         "                                           <IdentificacaoPrestador>" +
                         $"                                               <Cnpj>{CNPJPRESTADOR}</Cnpj>" +
-                        $"                                               <InscricaoMunicipal>{INSCRICAO_ESTADUAL}</InscricaoMunicipal>" +
+                        $"                                               <InscricaoMunicipal>{INSCRICAO_MUNICIPAL}</InscricaoMunicipal>" +
                         "                                           </IdentificacaoPrestador>" +
                         $"                                           <RazaoSocial>{NOME_PRESTADOR}</RazaoSocial>" +
                         $"                                           <NomeFantasia>{NOME_FANTASIA_PRESTADOR}</NomeFantasia>" +
                         "                                           <Endereco>" +
                         $"                                               <Endereco>{ENDERECO_PRESTADOR}</Endereco>" +
                         $"                                               <Numero>{NUMERO_PRESTADOR}</Numero>" +
-                        $"                                               <Complemento>{CEP_PRESTADOR}</Complemento>" +
+                        $"                                               <Complemento>{COMPLEMENTO_PRESTADOR}</Complemento>" +
                         $"                                               <Bairro>{BAIRRO_PRESTADOR}</Bairro>" +
                         $"                                               <CodigoMunicipio>{MUNICIPIO_PRESTADOR}</CodigoMunicipio>" +
                         $"                                               <Uf>{UF_PRESTADOR}</Uf>" +
@@ -478,7 +477,7 @@ namespace Importacao_XML
                         "                                               <CpfCnpj>" +
                         $"                                                   <Cnpj>{CNPJTOMADOR}</Cnpj>" +
                         "                                               </CpfCnpj>" +
-                        $"                                               <InscricaoMunicipal>{INSCRICAO_ESTADUAL_TOMADOR}</InscricaoMunicipal>" +
+                        $"                                               <InscricaoMunicipal>{INSCRICAO_MUNICIPAL_TOMADOR}</InscricaoMunicipal>" +
                         "                                           </IdentificacaoTomador>" +
                         $"                                           <RazaoSocial>{NOME_TOMADOR}</RazaoSocial>" +
                         "                                           <Endereco>" +
@@ -495,7 +494,7 @@ namespace Importacao_XML
                         "                                           </Contato>" +
                         "                                       </TomadorServico>" +
                         "                                       <OrgaoGerador>" +
-                        $"                                           <CodigoMunicipio>{CODIGOMUNICIPIONFSERPS_XmlNode}</CodigoMunicipio>" +
+                        $"                                           <CodigoMunicipio>{CODIGOMUNICIPIONFSERPS}</CodigoMunicipio>" +
                         $"                                           <Uf>{UFNFSERPS2}</Uf>" +
                         "                                       </OrgaoGerador>" +
                         "                                   </InfNfse>" +
@@ -648,8 +647,7 @@ namespace Importacao_XML
             string diretorio_destino = sdr.GetString(1);
             int destino_xml = sdr.GetInt32(2);
 
-            string path = @diretorio; //AMBIENTE DE PRODUÇÃO
-            string[] paths = System.IO.Directory.GetFiles(@path, "*.xml");          
+            string[] paths = System.IO.Directory.GetFiles(diretorio, "*.xml");          
             //foreach de varredura simples
             foreach (var file in paths)
             {
