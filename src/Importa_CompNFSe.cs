@@ -26,8 +26,7 @@ namespace Importacao_XML
             string DIRETORIO = dr1.GetString(0);
             string DIRETORIO_DESTINO = dr1.GetString(1);
             int DESTINO_XML = dr1.GetInt32(2);
-            var folderPath = DIRETORIO;
-            string[] arquivos = Directory.GetFiles(folderPath, "*.xml");
+            string[] arquivos = Directory.GetFiles(DIRETORIO, "*.xml");
             foreach (var arquivo in arquivos)
             {
                 XmlDocument doc = new XmlDocument();
@@ -41,10 +40,12 @@ namespace Importacao_XML
                     {
                     XmlNodeList elemList;
                     XmlElement element_CNPJ;
+                    XmlElement element_NUMERO;
                     XmlElement element_IM;
                     XmlElement element_NOME;
                     XmlElement element_CNPJ_INT;
                     XmlElement element_NOME_INT;
+                    XmlElement element_DATAEMISSAO;
                     XmlElement element_CIDADE;
                     XmlElement element_UF;
                     XmlElement element_CODIGO_SERVICO;
@@ -60,8 +61,8 @@ namespace Importacao_XML
 
                     // Numero
                     elemList = doc.GetElementsByTagName("Numero");
-                    element_CNPJ = (XmlElement)elemList[0];
-                    string NUMERO = element_CNPJ.InnerText;
+                    element_NUMERO = (XmlElement)elemList[0];
+                    string NUMERO = element_NUMERO.InnerText;
 
                     // NOME
                     elemList = doc.GetElementsByTagName("RazaoSocial");
@@ -85,8 +86,8 @@ namespace Importacao_XML
 
                     // DATA EMISSÃO NFSe
                     elemList = doc.GetElementsByTagName("DataEmissao");
-                    element_NOME_INT = (XmlElement)elemList[0];
-                    string DATA_PRE = element_NOME_INT.InnerText;
+                    element_DATAEMISSAO = (XmlElement)elemList[0];
+                    string DATA_PRE = element_DATAEMISSAO.InnerText;
                     DATAEMISSAO = DateTime.Parse(DATA_PRE).ToString("yyyy/MM/dd HH:mm:ss");
 
 
@@ -160,14 +161,14 @@ namespace Importacao_XML
                     XmlNode valorServicos = doc.SelectSingleNode("//InfNfse/DeclaracaoPrestacaoServico/InfDeclaracaoPrestacaoServico/Servico/Valores/ValorServicos");
                     _vlServicos = valorServicos == null? null : valorServicos.InnerText;
 
-                    string _disServ = "";
+                    string _vlUnit = "";
                     XmlNode valorServicos_1 = doc.SelectSingleNode("//InfNfse/DeclaracaoPrestacaoServico/InfDeclaracaoPrestacaoServico/Servico/Valores/ValorServicos");
-                    _disServ = valorServicos_1 == null? null : valorServicos_1.InnerText;
+                    _vlUnit = valorServicos_1 == null? null : valorServicos_1.InnerText;
 
-                    string _disServiceo = "";
+                    string _discriminacao = "";
                     XmlNode discriminacao = doc.SelectSingleNode("//InfNfse/DeclaracaoPrestacaoServico/InfDeclaracaoPrestacaoServico/Servico/Discriminacao");
-                    _disServiceo = discriminacao == null? null : discriminacao.InnerText;
-                    _disServiceo = SecurityElement.Escape(WebUtility.HtmlDecode(_disServiceo));
+                    _discriminacao = discriminacao == null? null : discriminacao.InnerText;
+                    _discriminacao = SecurityElement.Escape(WebUtility.HtmlDecode(_discriminacao));
 
                     string _CodigoItemListaServico = "";
                     XmlNode itemListaServico = doc.SelectSingleNode("//InfNfse/DeclaracaoPrestacaoServico/InfDeclaracaoPrestacaoServico/Servico/ItemListaServico");
@@ -229,8 +230,8 @@ namespace Importacao_XML
                     _bPrest = bPrest == null? null : SecurityElement.Escape(bPrest.InnerText);
                     string _cMunPrest1 = _cMunPrest;
                     string _ufPrest = "";
-                    XmlNode cPrest = doc.SelectSingleNode("//InfNfse/PrestadorServico/Endereco/Uf");
-                    _ufPrest = cPrest == null? null : cPrest.InnerText;
+                    XmlNode ufPrest = doc.SelectSingleNode("//InfNfse/PrestadorServico/Endereco/Uf");
+                    _ufPrest = ufPrest == null? null : ufPrest.InnerText;
 
                     string _cepPrest = "";
                     XmlNode cepPrest = doc.SelectSingleNode("//InfNfse/PrestadorServico/Endereco/Cep");
@@ -317,9 +318,9 @@ namespace Importacao_XML
                     XmlNode _issRet1 = doc.SelectSingleNode("//InfNfse/DeclaracaoPrestacaoServico/InfDeclaracaoPrestacaoServico/Servico/IssRetido");
                     _issRet = _issRet1 == null? null : _issRet1.InnerText;
 
-                    string _vlissRet = "";
-                    XmlNode _vlIssRet = doc.SelectSingleNode("//InfNfse/DeclaracaoPrestacaoServico/InfDeclaracaoPrestacaoServico/Servico/Valores/ValorIss");
-                    _vlissRet = _vlIssRet == null? null : _vlIssRet.InnerText;
+                    string _vlISSServico = "";
+                    XmlNode _vlISSServico1 = doc.SelectSingleNode("//InfNfse/DeclaracaoPrestacaoServico/InfDeclaracaoPrestacaoServico/Servico/Valores/ValorIss");
+                    _vlISSServico = _vlISSServico1 == null? null : _vlISSServico1.InnerText;
 
                     string _outrasRet = "";
 
@@ -383,7 +384,7 @@ namespace Importacao_XML
 
                     string _Competencia = _dtEmissao;
 
-                    string _outrasinformacoes2 = $@"<?xml version=""1.0"" encoding=""UTF-8""?>" +
+                    string XML_NFSE = $@"<?xml version=""1.0"" encoding=""UTF-8""?>" +
                     @"<procNeoGridNFSe tpMsg=""retNFSe"" versao=""2.01"">
                       <NeoGrid>
                         <NeoGridRPS tpMsg=""retNFSe"" versao=""2.01"">
@@ -404,8 +405,8 @@ namespace Importacao_XML
                                 <item>
                                     <vlItem>" + _vlServicos + @"</vlItem>
                                     <qtde/>
-                                    <vlUnit>" + _disServ + @"</vlUnit>
-                                    <disServ>" + _disServiceo + @"</disServ>
+                                    <vlUnit>" + _vlUnit + @"</vlUnit>
+                                    <disServ>" + _discriminacao + @"</disServ>
                                     <CodigoItemListaServico>" + _CodigoItemListaServico + @"</CodigoItemListaServico>
                                     <cTribut>" + _cTribut + @"</cTribut>
                                     <vlISSRet/>
@@ -468,7 +469,7 @@ namespace Importacao_XML
                                     <vlIR>" + _vlIR + @"</vlIR>
                                     <vlCSLL>" + _vlCSLL + @"</vlCSLL>
                                     <issRet>" + _issRet + @"</issRet>
-                                    <vlISS>" + _vlissRet + @"</vlISS>
+                                    <vlISS>" + _vlISSServico + @"</vlISS>
                                     <vlISSRet/>
                                     <outrasRet>" + _outrasRet + @"</outrasRet>
                                     <baseCalculo>" + _vlBaseCalculo1 + @"</baseCalculo>
@@ -541,14 +542,14 @@ namespace Importacao_XML
                                             <Valores>
                                                 <ValorServicos>" + _vlServicos2 + @"</ValorServicos>
                                                 <IssRetido>" + _issRet + @"</IssRetido>
-                                                <ValorIss>" + _vlissRet + @"</ValorIss>
+                                                <ValorIss>" + _vlISSServico + @"</ValorIss>
                                                 <BaseCalculo>" + _vlBaseCalculo1 + @"</BaseCalculo>
                                                 <Aliquota>" + _alItemListaServico + @"</Aliquota>
                                                 <ValorLiquidoNfse>" + _vliquiNFSe + @"</ValorLiquidoNfse>
                                             </Valores>
                                             <ItemListaServico>" + _itemListaServ + @"</ItemListaServico>
                                             <CodigoTributacaoMunicipio>" + _cTributMun1 + @"</CodigoTributacaoMunicipio>
-                                            <Discriminacao>" + _disServiceo + @"</Discriminacao>
+                                            <Discriminacao>" + _discriminacao + @"</Discriminacao>
                                             <CodigoMunicipio>" + _cMunServ + @"</CodigoMunicipio>
                                         </Servico>
                                         <PrestadorServico>
@@ -677,7 +678,7 @@ namespace Importacao_XML
                             cmd.Parameters.AddWithValue("@VLISS", VLISS);
                             cmd.Parameters.AddWithValue("@DISCRIMINACAO", DISCRIMINACAO);
                             cmd.Parameters.AddWithValue("@CODIGOVERIFICACAO", CODIGOVERIFICACAO);
-                            cmd.Parameters.AddWithValue("@XML_TEXTO", _outrasinformacoes2);
+                            cmd.Parameters.AddWithValue("@XML_TEXTO", XML_NFSE);
                             cmd.Parameters.AddWithValue("@RECCREATEDBY", RECCREATEDBY); 
                             cmd.Parameters.AddWithValue("@RECCREATEDON", RECCREATEDON); 
                             cmd.Parameters.AddWithValue("@RECMODIFIEDBY", RECMODIFIEDBY); 
