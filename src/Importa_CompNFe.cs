@@ -40,8 +40,7 @@ namespace Importacao_XML
             DIRETORIO_DESTINO = leitor.GetString(1);
             DESTINO_XML = leitor.GetInt32(2);
 
-            string direNFE = DIRETORIO;
-            string[] files = System.IO.Directory.GetFiles(direNFE, "*.xml");
+            string[] files = System.IO.Directory.GetFiles(DIRETORIO, "*.xml");
 
             foreach(string file in files)
             {
@@ -73,7 +72,7 @@ namespace Importacao_XML
                         string ALIQ_SERVICO = doc.GetElementsByTagName("Aliquota")[0].InnerText;
 
                         string DATACRIACAO = DateTime.Now.ToString("yyyy/MM/dd HH:mm:ss");
-                        string xmlGerado = System.IO.File.ReadAllText(file);
+                        string XML_TEXTO = System.IO.File.ReadAllText(file);
                         string STATUS = "0 - Não Processado";
                         string CODIGOVERIFICACAO = doc.GetElementsByTagName("CodigoVerificacao")[0].InnerText;
                         string RECCREATEDBY = "importador";
@@ -263,7 +262,7 @@ namespace Importacao_XML
                         XmlNode vlISS1Node = doc.SelectSingleNode("//Nfe/InfNFe/DeclaracaoPrestacaoServico/InfDeclaracaoPrestacaoServico/Servico/Valores/ValorIss");
                         vlISS1 = vlISS1Node != null ? vlISS1Node.InnerText : "";
 
-                        string outrasRetOtherRet = "";
+                        string outrasRet = "";
 
                         string baseCalculo = vlBaseCalculo;
                         string vliquiNFSe = "";
@@ -304,7 +303,7 @@ namespace Importacao_XML
                         var CodigoVerificacao = cVerificaNFSe2;
                         var DataEmissao = dtEmisNFSe;
                         var DataEmissaoRps = "";
-                        var NaturezaOperacao = "";
+                        var IdentificacaoRps_Tipo = "";
                         var OptanteSimplesNacional = "";
                         var IncentivadorCultural = "";
                         var Competencia = dtEmisNFSe;
@@ -458,7 +457,7 @@ namespace Importacao_XML
                                               "                               <issRet>"+ issRet + "</issRet>" +
                                               "                               <vlISS>"+ vlISS1 + "</vlISS>" +
                                               "                               <vlISSRet/>" + 
-                                              "                               <outrasRet>"+ outrasRetOtherRet + "</outrasRet>" +
+                                              "                               <outrasRet>"+ outrasRet + "</outrasRet>" +
                                               "                               <baseCalculo>"+ baseCalculo + "</baseCalculo>" +
                                               "                               <vliquiNFSe>"+ vliquiNFSe + "</vliquiNFSe>" +
                                               "                               <descIncond>"+ descIncond + "</descIncond>" +
@@ -517,7 +516,7 @@ namespace Importacao_XML
                                                   "                                       <IdentificacaoRps>" +
                                                       "                                           <Numero>" + nRPS + "</Numero>" +
                                                       "                                           <Serie>"+ serieRPS + "</Serie>" +
-                                                      "                                           <Tipo>"+ NaturezaOperacao  + "</Tipo>" +
+                                                      "                                           <Tipo>"+ IdentificacaoRps_Tipo + "</Tipo>" +
                                                   "                                       </IdentificacaoRps>" +
                                                   "                                       <DataEmissaoRps>"+ DataEmissaoRps + "</DataEmissaoRps>" +
                                                   "                                       <NaturezaOperacao/>" +
