@@ -25,8 +25,7 @@ namespace Importacao_XML
             string diretorioDestino = reader.GetString(1);
             int destino = reader.GetInt32(2);
 
-            string origem = diretorioOrigem;
-            string[] arquivos = System.IO.Directory.GetFiles(origem, "*.xml");
+            string[] arquivos = System.IO.Directory.GetFiles(diretorioOrigem, "*.xml");
 
             foreach (var xmlFile in arquivos)
             {
@@ -59,10 +58,10 @@ namespace Importacao_XML
                             XmlNodeList obsNodes = doc.GetElementsByTagName("xObs");
                             string vObs = obsNodes.Count > 0 ? obsNodes[0].InnerText : " ";
 
-                            XmlNodeList rempNodes = doc.GetElementsByTagName("emit");
-                            XmlNode cnpjTransp = rempNodes[0]["CNPJ"];
+                            XmlNodeList emitNodes = doc.GetElementsByTagName("emit");
+                            XmlNode cnpjTransp = emitNodes[0]["CNPJ"];
                             string vCnpjTransp = cnpjTransp.InnerText;
-                            XmlNode xNomeTransp = rempNodes[0]["xNome"];
+                            XmlNode xNomeTransp = emitNodes[0]["xNome"];
                             string vNomeTransp = xNomeTransp.InnerText;
 
                             XmlNodeList rementNodes = doc.GetElementsByTagName("rem");
@@ -283,8 +282,8 @@ namespace Importacao_XML
                                 }
                                 else if (destino == 0)
                                 {
-                                    string foldereExclusao = Path.Combine(diretorioOrigem, Path.GetFileName(xmlFile));
-                                    File.Delete(foldereExclusao);
+                                    string arquivoExclusao = Path.Combine(diretorioOrigem, Path.GetFileName(xmlFile));
+                                    File.Delete(arquivoExclusao);
                                 }
                             }
                         }
@@ -335,8 +334,7 @@ namespace Importacao_XML
             string diretorioDestino = reader.GetString(1);
             int destino = reader.GetInt32(2);
 
-            string origem = diretorioOrigem;
-            string[] arquivos = System.IO.Directory.GetFiles(origem, "*.xml");
+            string[] arquivos = System.IO.Directory.GetFiles(diretorioOrigem, "*.xml");
 
             foreach (var xmlFile in arquivos)
             {
@@ -369,10 +367,10 @@ namespace Importacao_XML
                             XmlNodeList obsNodes = doc.GetElementsByTagName("xObs");
                             string vObs = obsNodes.Count > 0 ? obsNodes[0].InnerText : " ";
 
-                            XmlNodeList rempNodes = doc.GetElementsByTagName("emit");
-                            XmlNode cnpjTransp = rempNodes[0]["CNPJ"];
+                            XmlNodeList emitNodes = doc.GetElementsByTagName("emit");
+                            XmlNode cnpjTransp = emitNodes[0]["CNPJ"];
                             string vCnpjTransp = cnpjTransp.InnerText;
-                            XmlNode xNomeTransp = rempNodes[0]["xNome"];
+                            XmlNode xNomeTransp = emitNodes[0]["xNome"];
                             string vNomeTransp = xNomeTransp.InnerText;
 
                             XmlNodeList destNodes = doc.GetElementsByTagName("dest");
@@ -614,8 +612,8 @@ namespace Importacao_XML
                                 }
                                 else if (destino == 0)
                                 {
-                                    string foldereExclusao = Path.Combine(diretorioOrigem, Path.GetFileName(xmlFile));
-                                    File.Delete(foldereExclusao);
+                                    string arquivoExclusao = Path.Combine(diretorioOrigem, Path.GetFileName(xmlFile));
+                                    File.Delete(arquivoExclusao);
                                 }
                             }
                         }
