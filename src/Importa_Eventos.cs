@@ -26,8 +26,7 @@ namespace Importacao_XML
                 string DIRETORIO_DESTINO = values.GetString(1);
                 int DESTINO_XML = values.GetInt32(2);
 
-                string DIRETORIO_ = DIRETORIO;
-                string[] files = Directory.GetFiles(DIRETORIO_, "*.xml");
+                string[] files = Directory.GetFiles(DIRETORIO, "*.xml");
 
                 foreach (string file in files)
                 {
@@ -54,8 +53,7 @@ namespace Importacao_XML
                             string CNPJ_DEST = CNPJDestNodes.Count > 0 ? CNPJDestNodes[0].InnerText : "";
                             string dhRegEvento = xmlData.GetElementsByTagName("dhRegEvento")[0].InnerText;
                             string DATAAUTORIZACAO = DateTime.Parse(dhRegEvento).ToString("yyyy/MM/dd HH:mm:ss");
-                            XmlNodeList nProtNodes2 = xmlData.GetElementsByTagName("nProt");
-                            string PROTOCOLOEVENTO = nProtNodes2.Count > 1 ? xmlData.GetElementsByTagName("nProt")[1].InnerText : xmlData.GetElementsByTagName("nProt")[0].InnerText;
+                            string PROTOCOLOEVENTO = nProtNodes.Count > 1 ? xmlData.GetElementsByTagName("nProt")[1].InnerText : xmlData.GetElementsByTagName("nProt")[0].InnerText;
                             string DATACRIACAO = DateTime.Now.ToString("yyyy/MM/dd HH:mm:ss");
                             string XML_TEXTO = File.ReadAllText(file);
                             XmlNodeList xCondUsoNodes = xmlData.GetElementsByTagName("xCondUso");

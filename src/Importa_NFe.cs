@@ -57,8 +57,7 @@ namespace Importacao_XML
                     }
                 }
 
-                string DIRETORIO_ = DIRETORIO;
-                string[] files = Directory.GetFiles(DIRETORIO_, "*.xml");
+                string[] files = Directory.GetFiles(DIRETORIO, "*.xml");
 
                 foreach (string file in files)
                 {
