@@ -21,7 +21,7 @@ namespace Importacao_XML
                     {
                         string xml = reader.GetString(0);
                         string id2 = reader.GetSqlInt64(1).ToString();
-                        string datainicio = DateTime.Parse(reader.GetString(2)).ToString("yyyy/MM/dd HH:mm:ss");
+                        string dataInicio = DateTime.Parse(reader.GetString(2)).ToString("yyyy/MM/dd HH:mm:ss");
                      try
                     {   
                          
@@ -134,7 +134,7 @@ namespace Importacao_XML
                                 cmd1.Parameters.AddWithValue("@CONDUSO", xCondUso);
                                 cmd1.Parameters.AddWithValue("@XML_TEXTO" , xml);
                                 cmd1.Parameters.AddWithValue("@ID2", id2);
-                                cmd1.Parameters.AddWithValue("@DATAEMISSAOEVT", datainicio);
+                                cmd1.Parameters.AddWithValue("@DATAEMISSAOEVT", dataInicio);
                                 cmd1.Parameters.AddWithValue("@RECCREATEDBY", reccreatedby);
                                 cmd1.Parameters.AddWithValue("@RECCREATEDON", reccreatedon);
                                 cmd1.Parameters.AddWithValue("@RECMODIFIEDBY", recmodifiedby);
@@ -204,7 +204,7 @@ namespace Importacao_XML
                     {
                         string xml = reader.GetString(0);
                         string id2 = reader.GetSqlInt64(1).ToString();
-                        string datainicio = DateTime.Parse(reader.GetString(2)).ToString("yyyy/MM/dd HH:mm:ss");
+                        string dataInicio = DateTime.Parse(reader.GetString(2)).ToString("yyyy/MM/dd HH:mm:ss");
                      try
                     {   
                          
@@ -281,7 +281,7 @@ namespace Importacao_XML
                                 cmd1.Parameters.AddWithValue("@CNPJ_DEST", Cnpj);
                                 cmd1.Parameters.AddWithValue("@XML_TEXTO" , xml);
                                 cmd1.Parameters.AddWithValue("@ID2", id2);
-                                cmd1.Parameters.AddWithValue("@DATAEMISSAOEVT", datainicio);
+                                cmd1.Parameters.AddWithValue("@DATAEMISSAOEVT", dataInicio);
                                 cmd1.Parameters.AddWithValue("@RECCREATEDBY", reccreatedby);
                                 cmd1.Parameters.AddWithValue("@RECCREATEDON", reccreatedon);
                                 cmd1.Parameters.AddWithValue("@RECMODIFIEDBY", recmodifiedby);
@@ -351,7 +351,7 @@ namespace Importacao_XML
                     {
                         string xml = reader.GetString(0);
                         string id2 = reader.GetSqlInt64(1).ToString();
-                        string datainicio = DateTime.Parse(reader.GetString(2)).ToString("yyyy/MM/dd HH:mm:ss");
+                        string dataInicio = DateTime.Parse(reader.GetString(2)).ToString("yyyy/MM/dd HH:mm:ss");
                         try
                     {  
                         XmlDocument doc = new XmlDocument();
@@ -442,7 +442,7 @@ namespace Importacao_XML
                                 cmd1.Parameters.AddWithValue("@CONDUSO", condicao);
                                 cmd1.Parameters.AddWithValue("@XML_TEXTO" , xml);
                                 cmd1.Parameters.AddWithValue("@ID", id2);
-                                cmd1.Parameters.AddWithValue("@DATAEMISSAOEVT", datainicio);
+                                cmd1.Parameters.AddWithValue("@DATAEMISSAOEVT", dataInicio);
                                 cmd1.Parameters.AddWithValue("@RECCREATEDBY", reccreatedby);
                                 cmd1.Parameters.AddWithValue("@RECCREATEDON", reccreatedon);
                                 cmd1.Parameters.AddWithValue("@RECMODIFIEDBY", recmodifiedby);

@@ -30,7 +30,7 @@ namespace Importacao_XML
                 string Xml_NFSe = dados.GetString(0);
                 string Id = dados.GetSqlInt64(1).ToString();
                 string DataInicio = DateTime.Parse(dados.GetString(2)).ToString("yyyy/MM/dd HH:mm:ss");
-                string SerieRPS = dados.GetString(3).ToString();
+                string SerieRPS = dados.GetString(3);
                 int TamanhoNumeroNFSe = dados.GetInt32(4);
                 try
                 {

@@ -9,13 +9,13 @@ namespace Importacao_XML
     {
         public static void Oracle_Atualiza_Registros(string constring)
         {
-            string Status1 = "Filial não cadastrada";
-            string Status2 = "Fornecedor não cadastrado";
-            string Status3 = "Importado TNFEENTRADA";
-            string Status4 = "Evento de Cancelamento";
-            string Status5 = "Integrado a movimento";
-            string Status6 = "Manifesto Confirmado";
-            string Status7 = "Transportadora não cadastrada";
+            string statusFilialNaoCadastrada = "Filial não cadastrada";
+            string statusFornecedorNaoCadastrado = "Fornecedor não cadastrado";
+            string statusImportadoTNFEENTRADA = "Importado TNFEENTRADA";
+            string statusEventoCancelamento = "Evento de Cancelamento";
+            string statusIntegradoMovimento = "Integrado a movimento";
+            string statusManifestoConfirmado = "Manifesto Confirmado";
+            string statusTransportadoraNaoCadastrada = "Transportadora não cadastrada";
             string recmodifiedby = "importador";
             string recmodifiedon = DateTime.Now.ToString("yyyy/MM/dd HH:mm:ss");
             string reccreatedby = "importador";
@@ -40,7 +40,7 @@ namespace Importacao_XML
 
             using (OracleCommand myCommand = new OracleCommand(SQLString, OracleCn))
             {
-                myCommand.Parameters.Add("Status", OracleDbType.Varchar2).Value = Status2;
+                myCommand.Parameters.Add("Status", OracleDbType.Varchar2).Value = statusFornecedorNaoCadastrado;
                 myCommand.Parameters.Add("recmodifiedby", OracleDbType.Varchar2).Value = recmodifiedby;
                 myCommand.Parameters.Add("recmodifiedon", OracleDbType.Date).Value = recmodifiedon;
                 myCommand.ExecuteNonQuery();
@@ -61,7 +61,7 @@ namespace Importacao_XML
 
             using (OracleCommand myCommand = new OracleCommand(SQLString, OracleCn))
             {
-                myCommand.Parameters.Add("Status", OracleDbType.Varchar2).Value = Status2;
+                myCommand.Parameters.Add("Status", OracleDbType.Varchar2).Value = statusFornecedorNaoCadastrado;
                 myCommand.Parameters.Add("recmodifiedby", OracleDbType.Varchar2).Value = recmodifiedby;
                 myCommand.Parameters.Add("recmodifiedon", OracleDbType.Date).Value = recmodifiedon;
                 myCommand.ExecuteNonQuery();
@@ -82,7 +82,7 @@ namespace Importacao_XML
 
             using (OracleCommand myCommand = new OracleCommand(SQLString, OracleCn))
             {
-                myCommand.Parameters.Add("Status", OracleDbType.Varchar2).Value = Status7;
+                myCommand.Parameters.Add("Status", OracleDbType.Varchar2).Value = statusTransportadoraNaoCadastrada;
                 myCommand.Parameters.Add("recmodifiedby", OracleDbType.Varchar2).Value = recmodifiedby;
                 myCommand.Parameters.Add("recmodifiedon", OracleDbType.Date).Value = recmodifiedon;
                 myCommand.ExecuteNonQuery();
@@ -101,7 +101,7 @@ namespace Importacao_XML
                                           ";
             using (OracleCommand myCommand = new OracleCommand(SQLString, OracleCn))
             {
-                myCommand.Parameters.Add("Status", OracleDbType.Varchar2).Value = Status3;
+                myCommand.Parameters.Add("Status", OracleDbType.Varchar2).Value = statusImportadoTNFEENTRADA;
                 myCommand.Parameters.Add("recmodifiedby", OracleDbType.Varchar2).Value = recmodifiedby;
                 myCommand.Parameters.Add("recmodifiedon", OracleDbType.Date).Value = recmodifiedon;
                 myCommand.ExecuteNonQuery();
@@ -120,7 +120,7 @@ namespace Importacao_XML
                                     ";
             using (OracleCommand myCommand = new OracleCommand(SQLString, OracleCn))
             {
-                myCommand.Parameters.Add("Status", OracleDbType.Varchar2).Value = Status3;
+                myCommand.Parameters.Add("Status", OracleDbType.Varchar2).Value = statusImportadoTNFEENTRADA;
                 myCommand.Parameters.Add("recmodifiedby", OracleDbType.Varchar2).Value = recmodifiedby;
                 myCommand.Parameters.Add("recmodifiedon", OracleDbType.Date).Value = recmodifiedon;
                 myCommand.ExecuteNonQuery();
@@ -138,7 +138,7 @@ namespace Importacao_XML
                                     ";
             using (OracleCommand myCommand = new OracleCommand(SQLString, OracleCn))
             {
-                myCommand.Parameters.Add("Status", OracleDbType.Varchar2).Value = Status3;
+                myCommand.Parameters.Add("Status", OracleDbType.Varchar2).Value = statusImportadoTNFEENTRADA;
                 myCommand.Parameters.Add("recmodifiedby", OracleDbType.Varchar2).Value = recmodifiedby;
                 myCommand.Parameters.Add("recmodifiedon", OracleDbType.Date).Value = recmodifiedon;
                 myCommand.ExecuteNonQuery();
@@ -167,7 +167,7 @@ namespace Importacao_XML
 
             using (OracleCommand myCommand = new OracleCommand(SQLString, OracleCn))
             {
-                myCommand.Parameters.Add("Status", OracleDbType.Varchar2).Value = Status4;
+                myCommand.Parameters.Add("Status", OracleDbType.Varchar2).Value = statusEventoCancelamento;
                 myCommand.Parameters.Add("recmodifiedby", OracleDbType.Varchar2).Value = recmodifiedby;
                 myCommand.Parameters.Add("recmodifiedon", OracleDbType.Date).Value = recmodifiedon;
                 myCommand.ExecuteNonQuery();
@@ -195,7 +195,7 @@ namespace Importacao_XML
 
             using (OracleCommand myCommand = new OracleCommand(SQLString, OracleCn))
             {
-                myCommand.Parameters.Add("Status", OracleDbType.Varchar2).Value = Status4;
+                myCommand.Parameters.Add("Status", OracleDbType.Varchar2).Value = statusEventoCancelamento;
                 myCommand.Parameters.Add("recmodifiedby", OracleDbType.Varchar2).Value = recmodifiedby;
                 myCommand.Parameters.Add("recmodifiedon", OracleDbType.Date).Value = recmodifiedon;
                 myCommand.ExecuteNonQuery();
@@ -223,7 +223,7 @@ namespace Importacao_XML
 
             using (OracleCommand myCommand = new OracleCommand(SQLString, OracleCn))
             {
-                myCommand.Parameters.Add("Status", OracleDbType.Varchar2).Value = Status4;
+                myCommand.Parameters.Add("Status", OracleDbType.Varchar2).Value = statusEventoCancelamento;
                 myCommand.Parameters.Add("recmodifiedby", OracleDbType.Varchar2).Value = recmodifiedby;
                 myCommand.Parameters.Add("recmodifiedon", OracleDbType.Date).Value = recmodifiedon;
                 myCommand.ExecuteNonQuery();
@@ -269,7 +269,7 @@ namespace Importacao_XML
 
             using (OracleCommand myCommand = new OracleCommand(SQLString, OracleCn))
             {
-                myCommand.Parameters.Add("Status", OracleDbType.Varchar2).Value = Status5;
+                myCommand.Parameters.Add("Status", OracleDbType.Varchar2).Value = statusIntegradoMovimento;
                 myCommand.Parameters.Add("recmodifiedby", OracleDbType.Varchar2).Value = recmodifiedby;
                 myCommand.Parameters.Add("recmodifiedon", OracleDbType.Date).Value = recmodifiedon;
                 myCommand.ExecuteNonQuery();
@@ -291,7 +291,7 @@ namespace Importacao_XML
 
             using (OracleCommand myCommand = new OracleCommand(SQLString, OracleCn))
             {
-                myCommand.Parameters.Add("Status", OracleDbType.Varchar2).Value = Status5;
+                myCommand.Parameters.Add("Status", OracleDbType.Varchar2).Value = statusIntegradoMovimento;
                 myCommand.Parameters.Add("recmodifiedby", OracleDbType.Varchar2).Value = recmodifiedby;
                 myCommand.Parameters.Add("recmodifiedon", OracleDbType.Date).Value = recmodifiedon;
                 myCommand.ExecuteNonQuery();
@@ -313,7 +313,7 @@ namespace Importacao_XML
 
             using (OracleCommand myCommand = new OracleCommand(SQLString, OracleCn))
             {
-                myCommand.Parameters.Add("Status", OracleDbType.Varchar2).Value = Status5;
+                myCommand.Parameters.Add("Status", OracleDbType.Varchar2).Value = statusIntegradoMovimento;
                 myCommand.Parameters.Add("recmodifiedby", OracleDbType.Varchar2).Value = recmodifiedby;
                 myCommand.Parameters.Add("recmodifiedon", OracleDbType.Date).Value = recmodifiedon;
                 myCommand.ExecuteNonQuery();
@@ -332,7 +332,7 @@ namespace Importacao_XML
 
             using (OracleCommand myCommand = new OracleCommand(SQLString, OracleCn))
             {
-                myCommand.Parameters.Add("Status", OracleDbType.Varchar2).Value = Status1;
+                myCommand.Parameters.Add("Status", OracleDbType.Varchar2).Value = statusFilialNaoCadastrada;
                 myCommand.Parameters.Add("recmodifiedby", OracleDbType.Varchar2).Value = recmodifiedby;
                 myCommand.Parameters.Add("recmodifiedon", OracleDbType.Date).Value = recmodifiedon;
                 myCommand.ExecuteNonQuery();
@@ -351,7 +351,7 @@ namespace Importacao_XML
 
             using (OracleCommand myCommand = new OracleCommand(SQLString, OracleCn))
             {
-                myCommand.Parameters.Add("Status", OracleDbType.Varchar2).Value = Status1;
+                myCommand.Parameters.Add("Status", OracleDbType.Varchar2).Value = statusFilialNaoCadastrada;
                 myCommand.Parameters.Add("recmodifiedby", OracleDbType.Varchar2).Value = recmodifiedby;
                 myCommand.Parameters.Add("recmodifiedon", OracleDbType.Date).Value = recmodifiedon;
                 myCommand.ExecuteNonQuery();
@@ -372,7 +372,7 @@ namespace Importacao_XML
 
             using (OracleCommand myCommand = new OracleCommand(SQLString, OracleCn))
             {
-                myCommand.Parameters.Add("Status", OracleDbType.Varchar2).Value = Status1;
+                myCommand.Parameters.Add("Status", OracleDbType.Varchar2).Value = statusFilialNaoCadastrada;
                 myCommand.Parameters.Add("recmodifiedby", OracleDbType.Varchar2).Value = recmodifiedby;
                 myCommand.Parameters.Add("recmodifiedon", OracleDbType.Date).Value = recmodifiedon;
                 myCommand.ExecuteNonQuery();
@@ -393,7 +393,7 @@ namespace Importacao_XML
 
             using (OracleCommand myCommand = new OracleCommand(SQLString, OracleCn))
             {
-                myCommand.Parameters.Add("Status", OracleDbType.Varchar2).Value = Status1;
+                myCommand.Parameters.Add("Status", OracleDbType.Varchar2).Value = statusFilialNaoCadastrada;
                 myCommand.Parameters.Add("recmodifiedby", OracleDbType.Varchar2).Value = recmodifiedby;
                 myCommand.Parameters.Add("recmodifiedon", OracleDbType.Date).Value = recmodifiedon;
                 myCommand.ExecuteNonQuery();
@@ -414,7 +414,7 @@ namespace Importacao_XML
 
             using (OracleCommand myCommand = new OracleCommand(SQLString, OracleCn))
             {
-                myCommand.Parameters.Add("Status", OracleDbType.Varchar2).Value = Status1;
+                myCommand.Parameters.Add("Status", OracleDbType.Varchar2).Value = statusFilialNaoCadastrada;
                 myCommand.Parameters.Add("recmodifiedby", OracleDbType.Varchar2).Value = recmodifiedby;
                 myCommand.Parameters.Add("recmodifiedon", OracleDbType.Date).Value = recmodifiedon;
                 myCommand.ExecuteNonQuery();
@@ -435,7 +435,7 @@ namespace Importacao_XML
 
             using (OracleCommand myCommand = new OracleCommand(SQLString, OracleCn))
             {
-                myCommand.Parameters.Add("Status", OracleDbType.Varchar2).Value = Status1;
+                myCommand.Parameters.Add("Status", OracleDbType.Varchar2).Value = statusFilialNaoCadastrada;
                 myCommand.Parameters.Add("recmodifiedby", OracleDbType.Varchar2).Value = recmodifiedby;
                 myCommand.Parameters.Add("recmodifiedon", OracleDbType.Date).Value = recmodifiedon;
                 myCommand.ExecuteNonQuery();
@@ -455,7 +455,7 @@ namespace Importacao_XML
 
             using (OracleCommand myCommand = new OracleCommand(SQLString, OracleCn))
             {
-                myCommand.Parameters.Add("Status", OracleDbType.Varchar2).Value = Status6;
+                myCommand.Parameters.Add("Status", OracleDbType.Varchar2).Value = statusManifestoConfirmado;
                 myCommand.Parameters.Add("recmodifiedby", OracleDbType.Varchar2).Value = recmodifiedby;
                 myCommand.Parameters.Add("recmodifiedon", OracleDbType.Date).Value = recmodifiedon;
                 myCommand.ExecuteNonQuery();
@@ -475,7 +475,7 @@ namespace Importacao_XML
 
             using (OracleCommand myCommand = new OracleCommand(SQLString, OracleCn))
             {
-                myCommand.Parameters.Add("Status", OracleDbType.Varchar2).Value = Status6;
+                myCommand.Parameters.Add("Status", OracleDbType.Varchar2).Value = statusManifestoConfirmado;
                 myCommand.Parameters.Add("recmodifiedby", OracleDbType.Varchar2).Value = recmodifiedby;
                 myCommand.Parameters.Add("recmodifiedon", OracleDbType.Date).Value = recmodifiedon;
                 myCommand.ExecuteNonQuery();

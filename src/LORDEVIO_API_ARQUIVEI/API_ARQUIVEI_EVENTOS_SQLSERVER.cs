@@ -65,10 +65,6 @@ namespace Importacao_XML.LORDEVIO_API_ARQUIVEI
                         string dataCriacao = DateTime.Now.ToString("yyyy/MM/dd HH:mm:ss");
                         string reccreatedby = "importador";
 
-
-
-
-
                         using (SqlConnection conn = new SqlConnection(constring))
                         {
                             conn.Open();
@@ -222,10 +218,6 @@ namespace Importacao_XML.LORDEVIO_API_ARQUIVEI
                         string dataCriacao = DateTime.Now.ToString("yyyy/MM/dd HH:mm:ss");
                         string reccreatedby = "importador";
 
-
-
-
-
                         using (SqlConnection conn = new SqlConnection(constring))
                         {
                             conn.Open();
@@ -358,10 +350,6 @@ namespace Importacao_XML.LORDEVIO_API_ARQUIVEI
 
                         string dataCriacao = DateTime.Now.ToString("yyyy/MM/dd HH:mm:ss");
                         string reccreatedby = "importador";
-
-
-
-
 
                         using (SqlConnection conn = new SqlConnection(constring))
                         {
